@@ -3,11 +3,8 @@ using System.ComponentModel;
 using Agilent.CalTest.Common.BaseTypes;
 using Agilent.CalTest.ModuleCommon;
 using Agilent.CalTest.Common.Services;
-using Agilent.CalTest.Modules.PsgCalibration.Adjustments;
-using Agilent.CalTest.Modules.PsgCalibration.Estimators;
 using Agilent.CalTest.Modules.PsgCalibration.Measurements;
 using Agilent.CalTest.Modules.PsgCalibration.WrapperServices;
-using Agilent.CalTest.Modules.PsgCalibration.Tests;
 
 namespace Agilent.CalTest.Modules.PsgCalibration
 {

@@ -9,9 +9,3 @@ namespace Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments.BBMeasuremen
     /// <summary>Measures the offset for a criteria value and returns the slope.</summary>
     public delegate double MinimizeOffsetMeasureValue(double criteria, ref double slope);
 }
-
-namespace Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments.RFMeasurementTools
-{
-    /// <summary>Measures the offset for a criteria value and returns the slope.</summary>
-    public delegate double MinimizeOffsetMeasureValue(double criteria, ref double slope);
-}

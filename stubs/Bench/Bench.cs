@@ -1,0 +1,160 @@
+// The simulated bench (a device stand-in): the generator under test and the bench's instruments
+// keep plain state, and every reading is the sum of the terms that the station file gives for it.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using Agilent.CalTest.Common.Services;
+using Agilent.Etms.Drivers.Interfaces;
+
+namespace SimulatedBench
+{
+    /// <summary>An instrument of the bench: named settings, and readings by the bench's rule.</summary>
+    public class Instrument : IDirectIO
+    {
+        private readonly Dictionary<string, double> mInitialSettings;
+        private Dictionary<string, double> mSettings;
+        private readonly Dictionary<string, string> mTexts = new Dictionary<string, string>();
+
+        public Instrument(string name, Bench bench, Dictionary<string, double> settings)
+        {
+            Name = name;
+            Bench = bench;
+            mInitialSettings = settings ?? new Dictionary<string, double>();
+            mSettings = new Dictionary<string, double>(mInitialSettings);
+        }
+
+        public string Name { get; }
+
+        public Bench Bench { get; }
+
+        public double Get(string setting) { return mSettings.TryGetValue(setting, out double value) ? value : 0; }
+
+        public void Set(string setting, double value) { mSettings[setting] = value; }
+
+        public string GetText(string setting) { return mTexts.TryGetValue(setting, out string text) ? text : ""; }
+
+        public void SetText(string setting, string text) { mTexts[setting] = text; }
+
+        /// <summary>The reading "NAME.reading" of the bench.</summary>
+        public double Read(string reading) { return Bench.Read(Name + "." + reading); }
+
+        /// <summary>Back to the station's settings.</summary>
+        public virtual void Reset() { mSettings = new Dictionary<string, double>(mInitialSettings); }
+    }
+
+    /// <summary>The generator under test: identity, settings, latches, cal arrays, error queue, answers.</summary>
+    public class Dut : Instrument
+    {
+        private readonly DutStation mStation;
+        private readonly Dictionary<string, int> mAnswersGiven = new Dictionary<string, int>();
+        private string mPendingQuery;
+
+        public Dut(Bench bench, DutStation station) : base("DUT", bench, station.Settings)
+        {
+            mStation = station;
+            Identity = station;
+            Latches = new Dictionary<string, double>(station.Latches);
+            CalArrays = station.CalArrays.ToDictionary(a => a.Key, a => new List<double>(a.Value));
+            Errors = new Queue<int>(station.Errors);
+        }
+
+        public DutStation Identity { get; }
+
+        public Dictionary<string, double> Latches { get; private set; }
+
+        /// <summary>Cal arrays by name; they survive a reset.</summary>
+        public Dictionary<string, List<double>> CalArrays { get; }
+
+        public Queue<int> Errors { get; }
+
+        public List<double> CalArray(string name)
+        {
+            if (!CalArrays.TryGetValue(name, out List<double> array))
+                throw new InvalidOperationException("The DUT holds no cal array named " + name);
+            return array;
+        }
+
+        /// <summary>Records the use of a member or command: queues the errors the station gives for it.</summary>
+        public void Use([CallerMemberName] string memberOrCommand = null)
+        {
+            if (mStation.ErrorsOn.TryGetValue(memberOrCommand, out List<int> errors))
+                errors.ForEach(Errors.Enqueue);
+        }
+
+        public void Write(string command)
+        {
+            Use(command);
+            if (command.Contains('?'))
+                mPendingQuery = command;
+        }
+
+        /// <summary>
+        /// The answer to the last query: the station's next answer for it (the last one repeats),
+        /// else the reading "DUT.query".
+        /// </summary>
+        public string ReadAnswer()
+        {
+            string query = mPendingQuery ?? throw new InvalidOperationException("The DUT was read with no query pending");
+            if (mStation.Queries.TryGetValue(query, out List<string> answers) && answers.Count > 0)
+            {
+                mAnswersGiven.TryGetValue(query, out int given);
+                mAnswersGiven[query] = given + 1;
+                return answers[Math.Min(given, answers.Count - 1)];
+            }
+            return Read(query).ToString(CultureInfo.InvariantCulture);
+        }
+
+        public override void Reset()
+        {
+            base.Reset();
+            Latches = new Dictionary<string, double>(mStation.Latches);
+        }
+    }
+
+    /// <summary>The bench's devices by name, and the reading rule.</summary>
+    public class Bench : IEquipmentService
+    {
+        private readonly Dictionary<string, Instrument> mDevices = new Dictionary<string, Instrument>();
+        private readonly Dictionary<string, List<Term>> mReadings;
+
+        public Bench(Station station)
+        {
+            mReadings = station.Readings;
+            if (station.Dut != null)
+                mDevices["DUT"] = Dut = new Dut(this, station.Dut);
+            foreach (KeyValuePair<string, Dictionary<string, double>> instrument in station.Instruments)
+                mDevices[instrument.Key] = new Instrument(instrument.Key, this, instrument.Value);
+        }
+
+        public Dut Dut { get; }
+
+        public object GetDevice(string name, Type type)
+        {
+            return mDevices.TryGetValue(name, out Instrument device) && type.IsInstanceOfType(device) ? device : null;
+        }
+
+        /// <summary>The sum of the station's terms for the reading; 0 when it gives none.</summary>
+        public double Read(string reading)
+        {
+            if (!mReadings.TryGetValue(reading, out List<Term> terms))
+                return 0;
+            return terms.Sum(term => term.Value(this));
+        }
+
+        /// <summary>
+        /// A state variable: "DEVICE.Setting", or "DEVICE.Latch.NAME" for a latch of the DUT.
+        /// </summary>
+        public double State(string variable)
+        {
+            int dot = variable.IndexOf('.');
+            if (dot < 0 || !mDevices.TryGetValue(variable.Substring(0, dot), out Instrument device))
+                throw new InvalidOperationException("The bench has no state variable " + variable);
+            string name = variable.Substring(dot + 1);
+            if (name.StartsWith("Latch.") && device is Dut dut)
+                return dut.Latches.TryGetValue(name.Substring(6), out double latch) ? latch : 0;
+            return device.Get(name);
+        }
+    }
+}

@@ -1,0 +1,97 @@
+// The station file of the simulated bench (JSON): the DUT, the bench's instruments, the flags, the
+// algorithm's vars and the terms of each reading.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace SimulatedBench
+{
+    public class Station
+    {
+        public DutStation Dut { get; set; }
+
+        /// <summary>Each bench instrument by name, with its initial settings.</summary>
+        public Dictionary<string, Dictionary<string, double>> Instruments { get; set; } = new Dictionary<string, Dictionary<string, double>>();
+
+        public Dictionary<string, string> Flags { get; set; } = new Dictionary<string, string>();
+
+        /// <summary>The algorithm's vars; null for its default list.</summary>
+        public JsonElement? Vars { get; set; }
+
+        public Dictionary<string, List<Term>> Readings { get; set; } = new Dictionary<string, List<Term>>();
+
+        public static Station Load(string path)
+        {
+            return JsonSerializer.Deserialize<Station>(File.ReadAllText(path), new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
+        }
+
+        public object[] VarsArray()
+        {
+            return Vars.HasValue && Vars.Value.ValueKind == JsonValueKind.Array ? (object[])ToObject(Vars.Value) : null;
+        }
+
+        private static object ToObject(JsonElement element)
+        {
+            switch (element.ValueKind)
+            {
+                case JsonValueKind.Array: return element.EnumerateArray().Select(ToObject).ToArray();
+                case JsonValueKind.Number: return element.GetDouble();
+                case JsonValueKind.True: return true;
+                case JsonValueKind.False: return false;
+                case JsonValueKind.Null: return null;
+                default: return element.GetString();
+            }
+        }
+    }
+
+    public class DutStation
+    {
+        public string Model { get; set; } = "";
+        public string SerialNumber { get; set; } = "";
+        public List<string> Options { get; set; } = new List<string>();
+        public string Vintage { get; set; } = "";
+        public string Firmware { get; set; } = "";
+        public bool Digital { get; set; }
+        public double MinFrequency_MHz { get; set; }
+        public double MaxFrequency_MHz { get; set; }
+        public Dictionary<string, double> Settings { get; set; } = new Dictionary<string, double>();
+        public Dictionary<string, double> Latches { get; set; } = new Dictionary<string, double>();
+        public Dictionary<string, List<double>> CalArrays { get; set; } = new Dictionary<string, List<double>>();
+        public Dictionary<string, List<string>> Queries { get; set; } = new Dictionary<string, List<string>>();
+        public List<int> Errors { get; set; } = new List<int>();
+        /// <summary>Errors queued each time the named member or command is used.</summary>
+        public Dictionary<string, List<int>> ErrorsOn { get; set; } = new Dictionary<string, List<int>>();
+    }
+
+    /// <summary>
+    /// One term of a reading: a constant ("value"), a gain times a state variable ("gain", "of"),
+    /// or a piecewise-linear table over a state variable ("table" of [x, y] pairs, "of").
+    /// </summary>
+    public class Term
+    {
+        [JsonPropertyName("value")] public double Constant { get; set; }
+        public double Gain { get; set; }
+        public string Of { get; set; }
+        public List<double[]> Table { get; set; }
+
+        public double Value(Bench bench)
+        {
+            if (Of == null)
+                return Constant;
+            double x = bench.State(Of);
+            return Table == null ? Gain * x : Interpolate(x);
+        }
+
+        private double Interpolate(double x)
+        {
+            if (x <= Table[0][0]) return Table[0][1];
+            for (int i = 1; i < Table.Count; i++)
+                if (x <= Table[i][0])
+                    return Table[i - 1][1] + (x - Table[i - 1][0]) * (Table[i][1] - Table[i - 1][1]) / (Table[i][0] - Table[i - 1][0]);
+            return Table[Table.Count - 1][1];
+        }
+    }
+}

@@ -1,0 +1,166 @@
+// Stand-in for the test executive framework's algorithm base class
+// (Agilent.CalTest.Common.BaseTypes.TmrMeasurementModule): keeps the status, the original and
+// modified cal arrays, the results and the progress, and runs an algorithm's lifecycle.
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using Agilent.CalTest.Common.Services;
+using Agilent.TMFramework.ComponentModel;
+
+namespace Agilent.CalTest.Common.BaseTypes
+{
+    public abstract class TmrMeasurementModule : Component
+    {
+        private readonly Dictionary<string, List<double>> mOriginalArrays = new Dictionary<string, List<double>>();
+        private readonly Dictionary<string, List<double>> mModifiedArrays = new Dictionary<string, List<double>>();
+
+        protected bool mHasAborted;
+
+        protected TmrMeasurementModule() { }
+
+        protected TmrMeasurementModule(IContainer container) { container.Add(this); }
+
+        /// <summary>Set by the module that the algorithm is joined to.</summary>
+        public SubModuleService SubmoduleService { get; set; }
+
+        public PauseService PauseService { get; } = new PauseService();
+
+        public GraphingService GraphingService { get; } = new GraphingService();
+
+        public PrimaryOutcome Status { get; set; }
+
+        public bool ReturnImmediatelyUponFailure { get; set; }
+
+        /// <summary>One line per result the algorithm recorded.</summary>
+        public List<string> Results { get; } = new List<string>();
+
+        public int ProgressTotalSteps { get; private set; }
+
+        public int Progress { get; private set; }
+
+        /// <summary>
+        /// Runs the lifecycle: assemble, setup and run, then cleanup whatever happened. An exception
+        /// makes the outcome Fail; the first one is rethrown after cleanup.
+        /// </summary>
+        public PrimaryOutcome Execute(object[] vars)
+        {
+            Exception error = null;
+            try
+            {
+                UserAssemble();
+                UserSetup();
+                Status = UserRun(vars);
+            }
+            catch (Exception ex)
+            {
+                error = ex;
+                Status = PrimaryOutcome.Fail;
+            }
+            try
+            {
+                UserCleanup();
+            }
+            catch (Exception ex)
+            {
+                error = error ?? ex;
+                Status = PrimaryOutcome.Fail;
+            }
+            if (error != null)
+                System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(error).Throw();
+            return Status;
+        }
+
+        protected virtual void UserAssemble() { }
+
+        protected virtual void UserSetup() { }
+
+        public abstract PrimaryOutcome UserRun(object[] vars);
+
+        protected virtual void UserCleanup() { }
+
+        protected void UpdateStatus(bool passed)
+        {
+            Status = passed ? PrimaryOutcome.Pass : PrimaryOutcome.Fail;
+        }
+
+        protected void SetProgressBarTotalSteps(int steps)
+        {
+            ProgressTotalSteps = steps;
+            Progress = 0;
+        }
+
+        protected void IncrementProgress()
+        {
+            Progress++;
+        }
+
+        protected void UpdateFrequencyIndexedResult(string name, double frequency_MHz, double value, string units, double upperLimit, double lowerLimit)
+        {
+            bool pass = value >= lowerLimit && value <= upperLimit;
+            Results.Add(string.Format("{0} @ {1:G10} MHz: {2:G10} {3} [{4}, {5}] {6}", name, frequency_MHz, value, units, lowerLimit, upperLimit, pass ? "Pass" : "Fail"));
+        }
+
+        /// <summary>The array as the DUT holds it, or as this run has modified it.</summary>
+        protected List<double> GetCalArrayForRead(string calArrayName)
+        {
+            if (mModifiedArrays.TryGetValue(calArrayName, out List<double> array))
+                return array;
+            return GetCalArray(calArrayName);
+        }
+
+        /// <summary>The array to modify in place; its original is kept for a restore.</summary>
+        protected List<double> GetCalArrayForReadWrite(string calArrayName)
+        {
+            if (!mModifiedArrays.TryGetValue(calArrayName, out List<double> array))
+            {
+                array = GetCalArray(calArrayName);
+                mOriginalArrays[calArrayName] = new List<double>(array);
+                mModifiedArrays[calArrayName] = array;
+            }
+            return array;
+        }
+
+        /// <summary>Writes the modified array when it passed, else its original.</summary>
+        protected void CommitModifiedArrayToDut(bool passed, string calArrayName)
+        {
+            WriteArray(calArrayName, passed ? mModifiedArrays[calArrayName] : mOriginalArrays[calArrayName]);
+            ApplyCalArrays();
+        }
+
+        protected void CommitModifiedArraysToDut()
+        {
+            CommitArrays(mModifiedArrays);
+        }
+
+        protected void CommitOriginalArraysToDut()
+        {
+            CommitArrays(mOriginalArrays);
+        }
+
+        private void CommitArrays(Dictionary<string, List<double>> arrays)
+        {
+            foreach (KeyValuePair<string, List<double>> array in arrays)
+                WriteArray(array.Key, array.Value);
+            PersistCalArrays();
+            ApplyCalArrays();
+        }
+
+        private void WriteArray(string calArrayName, List<double> array)
+        {
+            SetCalArraySize(calArrayName, array.Count);
+            WriteCalArray(calArrayName, array);
+        }
+
+        protected abstract void WriteCalArray(string calArrayName, List<double> array);
+
+        protected abstract List<double> GetCalArray(string calArrayName);
+
+        protected abstract void SetCalArraySize(string calArrayName, int size);
+
+        protected abstract int GetCalArraySize(string calArrayName);
+
+        protected abstract void PersistCalArrays();
+
+        protected abstract void ApplyCalArrays();
+    }
+}

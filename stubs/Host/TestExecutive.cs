@@ -1,0 +1,139 @@
+// Stand-in for the host test executive: lists the module's algorithms and runs one of them on a
+// simulated bench built from a station file.
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using Agilent.Apa.MfgTools.MfgUtils;
+using Agilent.CalTest.Common.BaseTypes;
+using Agilent.CalTest.Common.Services;
+using Agilent.CalTest.ModuleCommon;
+using Agilent.CalTest.Modules.PsgCalibration;
+using Agilent.TMFramework.ComponentModel;
+using SimulatedBench;
+
+namespace Host
+{
+    public static class TestExecutive
+    {
+        public static int Main(string[] args)
+        {
+            if (args.Length == 1 && args[0] == "list")
+                return List(Console.Out);
+            if (args.Length == 3 && args[0] == "run")
+                return Run(args[1], args[2], Console.Out);
+            Console.Error.WriteLine("usage: list | run STATION.json CLASSNAME");
+            return 2;
+        }
+
+        /// <summary>The module's algorithms with their attributes.</summary>
+        public static IEnumerable<Type> Algorithms()
+        {
+            return typeof(PsgCalibrationModule).Assembly.GetTypes()
+                .Where(t => !t.IsAbstract && t.GetCustomAttribute<CalTestAlgorithmAttribute>() != null)
+                .OrderBy(t => t.GetCustomAttribute<CalTestAlgorithmAttribute>().Id).ThenBy(t => t.Name);
+        }
+
+        public static int List(TextWriter output)
+        {
+            using (PsgCalibrationModule module = new PsgCalibrationModule())
+            {
+                foreach (Type type in Algorithms())
+                {
+                    CalTestAlgorithmAttribute algorithm = type.GetCustomAttribute<CalTestAlgorithmAttribute>();
+                    output.WriteLine("{0,4}  {1,-40} {2,-40} {3}", algorithm.Id, algorithm.Name, type.Name, module.GetOperationGroupName(algorithm.Id));
+                }
+            }
+            return 0;
+        }
+
+        /// <summary>Runs one algorithm, by class name, on the station's bench; 0 on Pass or Done.</summary>
+        public static int Run(string stationPath, string className, TextWriter output)
+        {
+            Station station = Station.Load(stationPath);
+            Type type = Algorithms().FirstOrDefault(t => t.Name == className);
+            if (type == null)
+            {
+                output.WriteLine("No algorithm class named " + className);
+                return 1;
+            }
+
+            using (BenchContainer container = new BenchContainer(new Bench(station)))
+            using (PsgCalibrationModule module = new PsgCalibrationModule())
+            {
+                foreach (KeyValuePair<string, string> flag in station.Flags)
+                {
+                    if (!module.ExpectedFlagsAndValues.TryGetValue(flag.Key, out List<string> allowed) || !allowed.Contains(flag.Value))
+                    {
+                        output.WriteLine("Flag \"{0}\" = \"{1}\" refused: allowed values are {2}", flag.Key, flag.Value,
+                            allowed == null ? "none (unknown flag)" : string.Join(", ", allowed));
+                        return 1;
+                    }
+                }
+                container.Add(module);
+
+                TmrMeasurementModule algorithm = (TmrMeasurementModule)Activator.CreateInstance(type);
+                module.Join(algorithm, station.Flags);
+                foreach (KeyValuePair<string, string> flag in station.Flags)
+                {
+                    PropertyInfo property = type.GetProperty(flag.Key);
+                    if (property != null)
+                        property.SetValue(algorithm, Enum.Parse(property.PropertyType, flag.Value));
+                }
+
+                Dictionary<string, List<double>> arraysBefore = Copy(container.Bench.Dut?.CalArrays);
+                LoggingUtils.Lines.Clear();
+                PrimaryOutcome outcome;
+                string error = null;
+                try
+                {
+                    outcome = algorithm.Execute(station.VarsArray());
+                }
+                catch (Exception ex)
+                {
+                    outcome = PrimaryOutcome.Fail;
+                    error = ex.Message;
+                }
+
+                CalTestAlgorithmAttribute attribute = type.GetCustomAttribute<CalTestAlgorithmAttribute>();
+                output.WriteLine("{0} {1} ({2}) on {3}", attribute.Id, attribute.Name, type.Name, stationPath);
+                output.WriteLine("Log:");
+                foreach (string line in LoggingUtils.Lines)
+                    output.WriteLine("  " + line);
+                output.WriteLine("Results:");
+                foreach (string result in algorithm.Results)
+                    output.WriteLine("  " + result);
+                if (error != null)
+                    output.WriteLine("Error: " + error);
+                output.WriteLine("Outcome: " + outcome);
+                foreach (KeyValuePair<string, List<double>> array in container.Bench.Dut?.CalArrays ?? new Dictionary<string, List<double>>())
+                {
+                    if (!arraysBefore.TryGetValue(array.Key, out List<double> before) || !before.SequenceEqual(array.Value))
+                        output.WriteLine("Cal array {0}: {1}", array.Key, string.Join(", ", array.Value.Select(v => v.ToString("G10"))));
+                }
+                algorithm.Dispose();
+                return outcome == PrimaryOutcome.Pass || outcome == PrimaryOutcome.Done ? 0 : 1;
+            }
+        }
+
+        private static Dictionary<string, List<double>> Copy(Dictionary<string, List<double>> arrays)
+        {
+            return arrays == null ? new Dictionary<string, List<double>>() : arrays.ToDictionary(a => a.Key, a => new List<double>(a.Value));
+        }
+
+        /// <summary>The host's container: its services hand out the bench.</summary>
+        private class BenchContainer : Container
+        {
+            public BenchContainer(Bench bench) { Bench = bench; }
+
+            public Bench Bench { get; }
+
+            protected override object GetService(Type service)
+            {
+                return service == typeof(IEquipmentService) ? Bench : base.GetService(service);
+            }
+        }
+    }
+}

@@ -1,0 +1,25 @@
+using System;
+using System.IO;
+using System.Text.Json.Nodes;
+using Host;
+
+namespace Tests
+{
+    /// <summary>Runs an algorithm through the host entry, on a station file of stubs/stations changed by the test.</summary>
+    public static class HostRun
+    {
+        public static string Stations = Path.Combine(AppContext.BaseDirectory, "../../../../stubs/stations");
+
+        public static (int ExitCode, string Output) Run(string station, string className, Action<JsonNode> change = null)
+        {
+            JsonNode json = JsonNode.Parse(File.ReadAllText(Path.Combine(Stations, station)));
+            change?.Invoke(json);
+            string path = Path.GetTempFileName();
+            File.WriteAllText(path, json.ToJsonString());
+            StringWriter output = new StringWriter();
+            int exitCode = TestExecutive.Run(path, className, output);
+            File.Delete(path);
+            return (exitCode, output.ToString());
+        }
+    }
+}
