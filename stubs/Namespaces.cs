@@ -1,4 +1,4 @@
-// Namespaces of the outside libraries that the module only names in a using line and that hold
+// Stand-in: namespaces of the outside libraries that the module only names in a using line and that hold
 // nothing it calls. Compiled into the module itself: a namespace without types is not visible
 // through a referenced assembly.
 namespace Agilent.TMFramework { }

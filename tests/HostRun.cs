@@ -2,6 +2,10 @@ using System;
 using System.IO;
 using System.Text.Json.Nodes;
 using Host;
+using Xunit;
+
+// The host runs one algorithm at a time; the log it prints is shared.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Tests
 {

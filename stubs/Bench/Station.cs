@@ -1,4 +1,4 @@
-// The station file of the simulated bench (JSON): the DUT, the bench's instruments, the flags, the
+// The station file of the simulated bench (part of the device stand-in), in JSON: the DUT, the bench's instruments, the flags, the
 // algorithm's vars and the terms of each reading.
 using System;
 using System.Collections.Generic;

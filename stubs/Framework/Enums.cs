@@ -11,6 +11,7 @@ namespace Agilent.TMFramework.ComponentModel
         Failed = Fail,
         Pass,
         Passed = Pass,
+        Top_Pass = Pass,
         Done,
         Cancel,
         MeasurementFailed,
