@@ -121,28 +121,3 @@ namespace Agilent.TMFramework.ComponentModel
         public SymbolType SymbolType { get; set; }
     }
 }
-
-namespace Agilent.Gondor.Base
-{
-    public enum SymbolType { Cross }
-
-    public interface IXYGraphProperties
-    {
-        string Title { get; set; }
-        string Name { get; set; }
-        string XAxisLabel { get; set; }
-        string YAxisLabel { get; set; }
-        double XAxisMin { get; set; }
-        double XAxisMax { get; set; }
-        bool CurveColorAutoMode { get; set; }
-        bool SymbolTypeAutoMode { get; set; }
-    }
-
-    public interface IXYCurveProperties
-    {
-        Color Color { get; set; }
-        Color YDataLimitViolationColor { get; set; }
-        string Label { get; set; }
-        SymbolType SymbolType { get; set; }
-    }
-}
