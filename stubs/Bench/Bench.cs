@@ -69,6 +69,9 @@ namespace SimulatedBench
 
         public Queue<int> Errors { get; }
 
+        /// <summary>The latch's value; 0 when it was never written.</summary>
+        public double Latch(string name) { return Latches.TryGetValue(name, out double value) ? value : 0; }
+
         public List<double> CalArray(string name)
         {
             if (!CalArrays.TryGetValue(name, out List<double> array))
@@ -153,7 +156,7 @@ namespace SimulatedBench
                 throw new InvalidOperationException("The bench has no state variable " + variable);
             string name = variable.Substring(dot + 1);
             if (name.StartsWith("Latch.") && device is Dut dut)
-                return dut.Latches.TryGetValue(name.Substring(6), out double latch) ? latch : 0;
+                return dut.Latch(name.Substring(6));
             return device.Get(name);
         }
     }

@@ -96,9 +96,9 @@ namespace Agilent.Etms.MeasurementDrivers
     /// <summary>The generator under test, driven on the bench's DUT.</summary>
     public class PsgAdjustmentDriver : BenchDriver, IPsgAdjustment
     {
-        private readonly Dut mDut;
+        public PsgAdjustmentDriver(IDirectIO directIO) : base(directIO) { }
 
-        public PsgAdjustmentDriver(IDirectIO directIO) : base(directIO) { mDut = (Dut)directIO; }
+        private Dut mDut { get { return (Dut)mInstrument; } }
 
         public string SerialNumber { get { return mDut.Identity.SerialNumber; } }
         public bool IsDigital { get { return mDut.Identity.Digital; } }
@@ -131,7 +131,7 @@ namespace Agilent.Etms.MeasurementDrivers
             value = double.Parse(mDut.ReadAnswer(), System.Globalization.CultureInfo.InvariantCulture);
         }
         public void WriteLatch(string latchName, double value) { mDut.Use(); mDut.Latches[latchName] = value; }
-        public double ReadLatch(string latchName) { return mDut.Latches.TryGetValue(latchName, out double value) ? value : 0; }
+        public double ReadLatch(string latchName) { return mDut.Latch(latchName); }
 
         public List<double> GetCalArray(string calArrayName) { return new List<double>(mDut.CalArray(calArrayName)); }
         public void WriteCalArray(string calArrayName, List<double> array) { mDut.Use(); mDut.CalArrays[calArrayName] = new List<double>(array); }
