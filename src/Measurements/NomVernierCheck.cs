@@ -7,8 +7,6 @@ using Agilent.CalTest.Common.ComponentModel;
 using Agilent.TMFramework.Instrument.DriverInterface.ES;
 using Agilent.TMFramework.InstrumentInterfaces;
 using Agilent.CalTest.ModuleCommon;
-using Agilent.CalTest.Modules.PsgCalibration.Adjustments;
-using Agilent.CalTest.Modules.PsgCalibration.Estimators.Entries;
 using Agilent.CalTest.Common.SerialComm;
 using Agilent.CalTest.Common.BaseTypes;
 using Agilent.CalTest.Common.Services;

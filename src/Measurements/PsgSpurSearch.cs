@@ -7,7 +7,6 @@ using Agilent.CalTest.Common.CalDriversEnum;
 using Agilent.CalTest.Common;
 using Agilent.CalTest.Common.Calibration;
 using Agilent.CalTest.Common.CommonTypes;
-using Agilent.CalTest.Modules.Agilent.CalTest.Modules;
 using Agilent.Etms.Drivers;
 using Agilent.Etms.Drivers.Interfaces;
 using Agilent.Etms.Drivers.Standalone;

@@ -24,35 +24,6 @@ namespace Agilent.Etms.MeasurementDrivers.Interfaces
         bool OperationComplete();
     }
 
-    public interface IPowerSensor : IInstrument
-    {
-        double Frequency_MHz { get; set; }
-        string TriggerMode { get; set; }
-        /// <summary>One reading of the sensor.</summary>
-        double ReadPower_dBm();
-    }
-
-    public interface IPowerMeter : IInstrument { }
-
-    public interface ISpectrumAnalyzer : IInstrument { }
-
-    public interface IModInputStimulus : IInstrument { }
-
-    public interface IFunctionGenerator : IInstrument
-    {
-        string WaveformType { get; set; }
-        double WaveformAmplitude_Vrms { get; set; }
-        double WaveformFrequency_kHz { get; set; }
-    }
-
-    public interface ICwSource : IInstrument { }
-
-    public interface IDigitalMultiMeter : IInstrument { }
-
-    public interface IAnalogModulationAnalyzer : IInstrument { }
-
-    public interface IDigitalModulationAnalyzer : IInstrument { }
-
     /// <summary>The generator under test, as the adjustment algorithms drive it.</summary>
     public interface IPsgAdjustment : IInstrument
     {

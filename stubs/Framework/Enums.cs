@@ -24,7 +24,6 @@ namespace Agilent.CalTest.ModuleCommon
 
     public enum OperationRecoverTypeEnum { AdjustPointsFailed, All, AutoReconnect, CalState, CalibrateOnPostAdjustFail, Clean, NextMeasurement, NoRecovery, None, Normal, Off, OffReset, OperationNotRequired, Reattempt, RepeatAllOperations, ResetAfterCurrentRevision, Restart, Resumable, Retry, Stop, UseLastPassedValue }
 
-    public enum ResourceKind { Assembly, CalTestSubmodule, Conditional, Device, DeviceDriver, Driver, FUNCTION, FuncGen, Host, Instrument, InstrumentDriver, Interface, MEASURING, Measurement, PowerSensor, RFSource, Signal, SubModule, Submodule }
 
     /// <summary>Names an algorithm to the host: its id and its display name.</summary>
     [AttributeUsage(AttributeTargets.Class)]
@@ -32,8 +31,8 @@ namespace Agilent.CalTest.ModuleCommon
     {
         public CalTestAlgorithmAttribute(int id, string name) { Id = id; Name = name; }
 
-        public CalTestAlgorithmAttribute(int id, string name, OperationTypeEnum operationType, OperationRecoverTypeEnum recoverType)
-            : this(id, name) { OperationType = operationType; RecoverType = recoverType; }
+        public CalTestAlgorithmAttribute(int id, string name, OperationTypeEnum operationType, OperationRecoverTypeEnum operationRecoverType = OperationRecoverTypeEnum.None)
+            : this(id, name) { OperationType = operationType; RecoverType = operationRecoverType; }
 
         public int Id { get; }
         public string Name { get; }
@@ -41,10 +40,17 @@ namespace Agilent.CalTest.ModuleCommon
         public OperationRecoverTypeEnum RecoverType { get; }
     }
 
+}
+
+namespace Agilent.TMDeveloper.ComponentModel
+{
+    public enum ResourceKind { FUNCTION_GENERATOR_PSG, Assembly, CalTestSubmodule, Conditional, Device, DeviceDriver, Driver, FUNCTION, FuncGen, Host, Instrument, InstrumentDriver, Interface, MEASURING, Measurement, PowerSensor, RFSource, Signal, SubModule, Submodule }
+
     /// <summary>Declares an instrument or sub-module that an algorithm uses; the condition is host text.</summary>
     [AttributeUsage(AttributeTargets.Field | AttributeTargets.Property, AllowMultiple = true)]
     public class ResourceAttribute : Attribute
     {
+        public ResourceAttribute(ResourceKind kind, string name) { }
         public ResourceAttribute(ResourceKind kind, string name, bool optional) { }
         public ResourceAttribute(ResourceKind kind, string name, bool optional, string condition) { }
     }
