@@ -9,20 +9,33 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>Runs an algorithm through the host entry, on a station file of stubs/stations changed by the test.</summary>
+    /// <summary>
+    /// Runs an algorithm through the host entry, on a station file of stubs/stations changed by the test, in the
+    /// given working directory or else in a new temporary one (the files an algorithm writes land there).
+    /// </summary>
     public static class HostRun
     {
         public static string Stations = Path.Combine(AppContext.BaseDirectory, "../../../../stubs/stations");
 
-        public static (int ExitCode, string Output) Run(string station, string className, Action<JsonNode> change = null)
+        public static (int ExitCode, string Output) Run(string station, string className, Action<JsonNode> change = null, string workingDirectory = null)
         {
             JsonNode json = JsonNode.Parse(File.ReadAllText(Path.Combine(Stations, station)));
             change?.Invoke(json);
             string path = Path.GetTempFileName();
             File.WriteAllText(path, json.ToJsonString());
             StringWriter output = new StringWriter();
-            int exitCode = TestExecutive.Run(path, className, output);
-            File.Delete(path);
+            string previous = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = workingDirectory ?? Directory.CreateTempSubdirectory().FullName;
+            int exitCode;
+            try
+            {
+                exitCode = TestExecutive.Run(path, className, output);
+            }
+            finally
+            {
+                Environment.CurrentDirectory = previous;
+                File.Delete(path);
+            }
             return (exitCode, output.ToString());
         }
     }

@@ -37,6 +37,11 @@ namespace SimulatedBench
 
         public void SetText(string setting, string text) { mTexts[setting] = text; }
 
+        public Queue<int> Errors { get; } = new Queue<int>();
+
+        /// <summary>A command sent to the instrument; a plain bench instrument takes no action on it.</summary>
+        public virtual void Write(string command) { }
+
         /// <summary>The reading "NAME.reading" of the bench.</summary>
         public double Read(string reading) { return Bench.Read(Name + "." + reading); }
 
@@ -47,9 +52,12 @@ namespace SimulatedBench
     /// <summary>The generator under test: identity, settings, latches, cal arrays, error queue, answers.</summary>
     public class Dut : Instrument
     {
+        private const string AbusSelect = "DIAG:BLOC:ABUS";
+        private const string AbusAverage = "DIAG:BLOC:ABUS:AVER?";
         private readonly DutStation mStation;
         private readonly Dictionary<string, int> mAnswersGiven = new Dictionary<string, int>();
         private string mPendingQuery;
+        private string mUnread;
 
         public Dut(Bench bench, DutStation station) : base("DUT", bench, station.Settings)
         {
@@ -57,7 +65,7 @@ namespace SimulatedBench
             Identity = station;
             Latches = new Dictionary<string, double>(station.Latches);
             CalArrays = station.CalArrays.ToDictionary(a => a.Key, a => new List<double>(a.Value));
-            Errors = new Queue<int>(station.Errors);
+            station.Errors.ForEach(Errors.Enqueue);
         }
 
         public DutStation Identity { get; }
@@ -67,7 +75,8 @@ namespace SimulatedBench
         /// <summary>Cal arrays by name; they survive a reset.</summary>
         public Dictionary<string, List<double>> CalArrays { get; }
 
-        public Queue<int> Errors { get; }
+        /// <summary>The ABUS node routed to the ABUS output; its voltage is the reading "DUT.Abus.NODE".</summary>
+        public string AbusNode { get; set; } = "";
 
         /// <summary>The latch's value; 0 when it was never written.</summary>
         public double Latch(string name) { return Latches.TryGetValue(name, out double value) ? value : 0; }
@@ -86,16 +95,20 @@ namespace SimulatedBench
                 errors.ForEach(Errors.Enqueue);
         }
 
-        public void Write(string command)
+        /// <summary>Sends a command; `DIAG:BLOC:ABUS "NODE"` routes that node to the ABUS.</summary>
+        public override void Write(string command)
         {
             Use(command);
+            mUnread = null;
+            if (Header(command) == AbusSelect)
+                AbusNode = command.Substring(command.IndexOf(' ') + 1).Trim().Trim('"');
             if (command.Contains('?'))
                 mPendingQuery = command;
         }
 
         /// <summary>
         /// The answer to the last query: the station's next answer for it (the last one repeats),
-        /// else the reading "DUT.query".
+        /// else for `DIAG:BLOC:ABUS:AVER?` the routed node's reading "DUT.Abus.NODE", else the reading "DUT.query".
         /// </summary>
         public string ReadAnswer()
         {
@@ -106,13 +119,36 @@ namespace SimulatedBench
                 mAnswersGiven[query] = given + 1;
                 return answers[Math.Min(given, answers.Count - 1)];
             }
-            return Read(query).ToString(CultureInfo.InvariantCulture);
+            return Read(Header(query) == AbusAverage ? "Abus." + AbusNode : query).ToString(CultureInfo.InvariantCulture);
+        }
+
+        /// <summary>The next count bytes of the answer (one byte per character), read in parts.</summary>
+        public byte[] ReadBytes(int count)
+        {
+            string unread = mUnread ?? ReadAnswer();
+            mUnread = unread.Substring(Math.Min(count, unread.Length));
+            return unread.Take(count).Select(c => (byte)c).ToArray();
+        }
+
+        /// <summary>The rest of an answer read in parts, else the whole answer.</summary>
+        public string ReadRest()
+        {
+            string rest = mUnread ?? ReadAnswer();
+            mUnread = null;
+            return rest;
         }
 
         public override void Reset()
         {
             base.Reset();
             Latches = new Dictionary<string, double>(mStation.Latches);
+            AbusNode = "";
+        }
+
+        /// <summary>The SCPI header of a command: without leading colon and arguments, upper case.</summary>
+        private static string Header(string command)
+        {
+            return command.TrimStart(':').Split(' ')[0].ToUpperInvariant();
         }
     }
 

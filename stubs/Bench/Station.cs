@@ -57,6 +57,12 @@ namespace SimulatedBench
         public bool Digital { get; set; }
         public double MinFrequency_MHz { get; set; }
         public double MaxFrequency_MHz { get; set; }
+        /// <summary>Each board's version (VUF) string, by board name (e.g. "RFMB").</summary>
+        public Dictionary<string, string> ModuleVufs { get; set; } = new Dictionary<string, string>();
+        /// <summary>Each board's part number, by board name.</summary>
+        public Dictionary<string, string> ModulePartNumbers { get; set; } = new Dictionary<string, string>();
+        /// <summary>The maximum specified power: a table of [MHz, dBm] for each value ("true", "false") of the driver's flag.</summary>
+        public Dictionary<string, List<double[]>> MaxSpecPower_dBm { get; set; } = new Dictionary<string, List<double[]>>();
         public Dictionary<string, double> Settings { get; set; } = new Dictionary<string, double>();
         public Dictionary<string, double> Latches { get; set; } = new Dictionary<string, double>();
         public Dictionary<string, List<double>> CalArrays { get; set; } = new Dictionary<string, List<double>>();
@@ -64,6 +70,8 @@ namespace SimulatedBench
         public List<int> Errors { get; set; } = new List<int>();
         /// <summary>Errors queued each time the named member or command is used.</summary>
         public Dictionary<string, List<int>> ErrorsOn { get; set; } = new Dictionary<string, List<int>>();
+        /// <summary>The text of each error number.</summary>
+        public Dictionary<int, string> ErrorTexts { get; set; } = new Dictionary<int, string>();
     }
 
     /// <summary>
@@ -82,16 +90,17 @@ namespace SimulatedBench
             if (Of == null)
                 return Constant;
             double x = bench.State(Of);
-            return Table == null ? Gain * x : Interpolate(x);
+            return Table == null ? Gain * x : Interpolate(Table, x);
         }
 
-        private double Interpolate(double x)
+        /// <summary>A piecewise-linear table of [x, y] pairs at x, flat beyond its ends.</summary>
+        public static double Interpolate(List<double[]> table, double x)
         {
-            if (x <= Table[0][0]) return Table[0][1];
-            for (int i = 1; i < Table.Count; i++)
-                if (x <= Table[i][0])
-                    return Table[i - 1][1] + (x - Table[i - 1][0]) * (Table[i][1] - Table[i - 1][1]) / (Table[i][0] - Table[i - 1][0]);
-            return Table[Table.Count - 1][1];
+            if (x <= table[0][0]) return table[0][1];
+            for (int i = 1; i < table.Count; i++)
+                if (x <= table[i][0])
+                    return table[i - 1][1] + (x - table[i - 1][0]) * (table[i][1] - table[i - 1][1]) / (table[i][0] - table[i - 1][0]);
+            return table[table.Count - 1][1];
         }
     }
 }

@@ -1,35 +1,18 @@
-// Stand-in for the calibration library's measurement classes (Agilent.CalTest.Common.CommonTypes):
-// a measurement reads its instrument; on the simulated bench no delay waits.
+// Stand-in for the calibration library's power sensor measurement (Agilent.CalTest.Common.CommonTypes).
 using System;
 using Agilent.Etms.MeasurementDrivers.Interfaces;
 
 namespace Agilent.CalTest.Common.CommonTypes
 {
-    /// <summary>A named measurement that keeps its last value.</summary>
-    public abstract class Meas
-    {
-        protected Meas(string name) { Name = name; }
-
-        public string Name { get; }
-
-        public double MeasValue { get; protected set; }
-
-        /// <summary>Wait before measuring; the simulated bench settles at once.</summary>
-        public int MeasDelay_ms { get; set; }
-
-        public abstract double MakeMeas();
-    }
-
     /// <summary>Power measured by a power sensor, with an offset in dB.</summary>
     public class PowerMeterMeas : Meas
     {
-        private const int MaxSettlingReadings = 10;
         private readonly IPowerSensor mSensor;
         private readonly double mOffset_dB;
         private readonly bool mWaitForSettling;
 
         public PowerMeterMeas(IPowerSensor sensor, string name, double offset_dB, bool waitForSettling, int numAverages = 1)
-            : base(name)
+            : base(name, 0)
         {
             mSensor = sensor;
             mOffset_dB = offset_dB;
@@ -47,16 +30,16 @@ namespace Agilent.CalTest.Common.CommonTypes
         /// <summary>The averaged reading plus the offset; with settling, once two successive readings agree.</summary>
         public override double MakeMeas()
         {
-            double reading = Average();
-            for (int i = 1; mWaitForSettling && i < MaxSettlingReadings; i++)
-            {
-                double previous = reading;
-                reading = Average();
-                if (Math.Abs(reading - previous) <= SettlingTolerance_dB)
-                    break;
-            }
+            double reading = mWaitForSettling ? Settle(Average, SettlingTolerance_dB) : Average();
             MeasValue = reading + mOffset_dB;
             return MeasValue;
+        }
+
+        /// <summary>Sets the sensor to the frequency, then measures.</summary>
+        public double MakeMeas(double frequency_MHz)
+        {
+            mSensor.Frequency_MHz = frequency_MHz;
+            return MakeMeas();
         }
 
         private double Average()
@@ -64,7 +47,7 @@ namespace Agilent.CalTest.Common.CommonTypes
             double sum = 0;
             int count = Math.Max(1, MeasNumAverages);
             for (int i = 0; i < count; i++)
-                sum += mSensor.ReadPower_dBm();
+                sum += mSensor.ReadPower();
             return sum / count;
         }
     }

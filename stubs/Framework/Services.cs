@@ -93,10 +93,17 @@ namespace Agilent.TMFramework.ComponentModel
             g.Curves.Add((XYCurve)curve);
         }
 
-        public void AddPointToCurve(IXYGraphProperties graph, IXYCurveProperties curve, double x, double y, bool withinLimits)
+        public void AddPointToCurve(IXYGraphProperties graph, IXYCurveProperties curve, double x, double y, bool withinLimits = true)
         {
             ((XYCurve)curve).Points.Add(new PointF((float)x, (float)y));
         }
+    }
+
+    /// <summary>The host's sequence: asks the operator a question.</summary>
+    public interface ISequenceService
+    {
+        /// <summary>Shows the message with up to five buttons (empty labels are not shown); the number of the one chosen, from 1.</summary>
+        int PopupDialogBox(string message, string button1, string button2, string button3, string button4, string button5);
     }
 
     public class XYGraph : IXYGraphProperties
@@ -108,6 +115,10 @@ namespace Agilent.TMFramework.ComponentModel
         public string YAxisLabel { get; set; }
         public double XAxisMin { get; set; }
         public double XAxisMax { get; set; }
+        public double YAxisMin { get; set; }
+        public double YAxisMax { get; set; }
+        public bool YAxisMinAutoScale { get; set; }
+        public bool YAxisMaxAutoScale { get; set; }
         public bool CurveColorAutoMode { get; set; }
         public bool SymbolTypeAutoMode { get; set; }
     }
@@ -119,5 +130,6 @@ namespace Agilent.TMFramework.ComponentModel
         public Color YDataLimitViolationColor { get; set; }
         public string Label { get; set; }
         public SymbolType SymbolType { get; set; }
+        public LineType LineType { get; set; }
     }
 }

@@ -4,7 +4,10 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Reflection;
+using Agilent.CalTest.Common.CommonTypes;
 using Agilent.CalTest.Common.Services;
+using Agilent.CalTest.ModuleCommon;
 using Agilent.TMFramework.ComponentModel;
 
 namespace Agilent.CalTest.Common.BaseTypes
@@ -29,10 +32,29 @@ namespace Agilent.CalTest.Common.BaseTypes
 
         public PrimaryOutcome Status { get; set; }
 
+        /// <summary>The name of the algorithm, from its CalTestAlgorithm attribute.</summary>
+        public string OperationName
+        {
+            get { return GetType().GetCustomAttribute<CalTestAlgorithmAttribute>().Name; }
+        }
+
         public bool ReturnImmediatelyUponFailure { get; set; }
 
         /// <summary>One line per result the algorithm recorded.</summary>
         public List<string> Results { get; } = new List<string>();
+
+        private ConditionResult mTestCondition;
+
+        /// <summary>The last test step's result; each one set is recorded in the results.</summary>
+        public ConditionResult TestCondition
+        {
+            get { return mTestCondition; }
+            set
+            {
+                mTestCondition = value;
+                Results.Add(value.ToString());
+            }
+        }
 
         public int ProgressTotalSteps { get; private set; }
 
@@ -100,6 +122,18 @@ namespace Agilent.CalTest.Common.BaseTypes
             Results.Add(string.Format("{0} @ {1:G10} MHz: {2:G10} {3} [{4}, {5}] {6}", name, frequency_MHz, value, units, lowerLimit, upperLimit, pass ? "Pass" : "Fail"));
         }
 
+        /// <summary>Records a value without limits.</summary>
+        protected void UpdateFrequencyIndexedResult(string name, double frequency_MHz, double value, string units = "")
+        {
+            Results.Add(string.Format("{0} @ {1:G10} MHz: {2:G10} {3}", name, frequency_MHz, value, units).TrimEnd());
+        }
+
+        /// <summary>Records the value of an array entry by its index.</summary>
+        protected void UpdateIndexedResult(string name, int index, double value, string units)
+        {
+            Results.Add(string.Format("{0} [{1}]: {2:G10} {3}", name, index, value, units).TrimEnd());
+        }
+
         /// <summary>The array as the DUT holds it, or as this run has modified it.</summary>
         protected List<double> GetCalArrayForRead(string calArrayName)
         {
@@ -124,6 +158,13 @@ namespace Agilent.CalTest.Common.BaseTypes
         protected void CommitModifiedArrayToDut(bool passed, string calArrayName)
         {
             WriteArray(calArrayName, passed ? mModifiedArrays[calArrayName] : mOriginalArrays[calArrayName]);
+            ApplyCalArrays();
+        }
+
+        /// <summary>Writes the modified array to the DUT now, pass or not; its original is still kept.</summary>
+        protected void WriteModifiedArrayToDut(string calArrayName)
+        {
+            WriteArray(calArrayName, mModifiedArrays[calArrayName]);
             ApplyCalArrays();
         }
 

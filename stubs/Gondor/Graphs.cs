@@ -4,7 +4,9 @@ using System.Drawing;
 
 namespace Agilent.Gondor.Base
 {
-    public enum SymbolType { Cross }
+    public enum SymbolType { Box, Circle, Cross, CrossedOval, Diamond, Plus, Square, TriUp, X }
+
+    public enum LineType { Solid, Dash, Dashed, Dashed2, Dot, Dotted, Dotted2 }
 
     public interface IXYGraphProperties
     {
@@ -14,6 +16,10 @@ namespace Agilent.Gondor.Base
         string YAxisLabel { get; set; }
         double XAxisMin { get; set; }
         double XAxisMax { get; set; }
+        double YAxisMin { get; set; }
+        double YAxisMax { get; set; }
+        bool YAxisMinAutoScale { get; set; }
+        bool YAxisMaxAutoScale { get; set; }
         bool CurveColorAutoMode { get; set; }
         bool SymbolTypeAutoMode { get; set; }
     }
@@ -24,5 +30,6 @@ namespace Agilent.Gondor.Base
         Color YDataLimitViolationColor { get; set; }
         string Label { get; set; }
         SymbolType SymbolType { get; set; }
+        LineType LineType { get; set; }
     }
 }

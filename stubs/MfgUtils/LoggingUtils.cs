@@ -9,7 +9,7 @@ namespace Agilent.Apa.MfgTools.MfgUtils
     {
         AbovePass, Basic, Brief, CimExtended, DEBUG, DETAILED, Debug, DebugExtra, DebugInfo, Default, Detail, Detailed,
         Development, Diagnostic, EngHigh, Error, Errors, ErrorsOnly, EverythingLevelVerbose, ExtraSummary, FAIL, FAILURE,
-        Failure, Full, General, HIGH, INFORMATION, Info, Inform, L, Low, MINIMAL, Medium, Minimal, NORMAL, NoLogging, None,
+        Failure, Full, General, HIGH, INFORMATION, Info, Inform, L, L1, L3, Low, MINIMAL, Medium, Minimal, NORMAL, NoLogging, None,
         Normal, PassFail, Production, ProgressChanged, Quiet, SPECIALDETAILED, Terse, TestStepFunction, VERBOSE,
         VERY_DETAILED, Verbose, Verbosity_Minimal, Verbosity_Normal, detail, general
     }

@@ -7,7 +7,7 @@ namespace Agilent.Apa.MfgTools.MfgUtils
     public static class MiscUtils
     {
         /// <summary>The text entries of an algorithm's driving data, in order.</summary>
-        public static List<string> DataPtString(object[] dataPoint)
+        public static List<string> DataPtString(this object[] dataPoint)
         {
             List<string> strings = new List<string>();
             foreach (object item in dataPoint)
@@ -16,7 +16,7 @@ namespace Agilent.Apa.MfgTools.MfgUtils
         }
 
         /// <summary>The numeric entries of an algorithm's driving data, in order.</summary>
-        public static List<double> DataPtValue(object[] dataPoint)
+        public static List<double> DataPtValue(this object[] dataPoint)
         {
             List<double> values = new List<double>();
             foreach (object item in dataPoint)
@@ -45,9 +45,43 @@ namespace Agilent.Apa.MfgTools.MfgUtils
         }
 
         /// <summary>True when the value lies within the limits, both included.</summary>
-        public static bool CheckLimits(double value, double lowerLimit, double upperLimit)
+        public static bool CheckLimits(this double value, double lowerLimit, double upperLimit)
         {
             return value >= lowerLimit && value <= upperLimit;
+        }
+
+        /// <summary>Returns at once: the simulated bench settles without waiting.</summary>
+        public static void sleep(int milliseconds) { }
+
+        /// <summary>The value rounded to a multiple of 10^power (power -3 keeps three decimals), halves away from zero.</summary>
+        public static double pround(this double value, int power)
+        {
+            double scale = Math.Pow(10, -power);
+            return Math.Round(value * scale, MidpointRounding.AwayFromZero) / scale;
+        }
+
+        /// <summary>The y at x on the line through (x1, y1) and (x2, y2).</summary>
+        public static double linearInterpolate(double x, double x1, double y1, double x2, double y2)
+        {
+            return y1 + (x - x1) * (y2 - y1) / (x2 - x1);
+        }
+
+        /// <summary>The two lists combined entry by entry with the operator '+', '-', '*' or '/'.</summary>
+        public static List<double> MathOperation(List<double> first, List<double> second, char operation)
+        {
+            List<double> result = new List<double>();
+            for (int i = 0; i < first.Count; i++)
+            {
+                switch (operation)
+                {
+                    case '+': result.Add(first[i] + second[i]); break;
+                    case '-': result.Add(first[i] - second[i]); break;
+                    case '*': result.Add(first[i] * second[i]); break;
+                    case '/': result.Add(first[i] / second[i]); break;
+                    default: throw new ArgumentException("Unknown operation " + operation, nameof(operation));
+                }
+            }
+            return result;
         }
     }
 }

@@ -948,6 +948,38 @@ namespace Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments.RFMeasuremen
             BBG3F
         }
 
+        /// <summary>
+        /// Enum to index the IQ CAL CONSTS array: ABUS period, averages and wait time, then the
+        /// tolerances. The spot cal keeps the first four (with the tolerance chosen for the band
+        /// as Tol_iq_gain) in an array of four.
+        /// </summary>
+        public enum CalConstsOrder
+        {
+            Period,
+            Avgs,
+            Wait_time_ms,
+            Tol_iq_gain,
+            Tol_iq_lb,
+            Tol_iq_mid
+        }
+
+        /// <summary>
+        /// Enum to index the IQ attenuator cal arrays as CalculateIQMGain reads them: the fine DAC
+        /// offset, the fine DAC codes per gain latch LSB, then the corrections of gain latch bits
+        /// 0 to 5 (bit 4 is the reference, Kf = 0)
+        /// </summary>
+        public enum IqAttnCalOrder
+        {
+            K0,
+            K6,
+            K5,
+            K4,
+            K3,
+            K2,
+            Kf,
+            K1
+        }
+
         #endregion
 
     }
