@@ -64,5 +64,44 @@ namespace Tests
             Assert.Contains("Outcome: Done", output);
             Assert.DoesNotContain("Cal array", output);
         }
+
+        [Fact]
+        public void SelfTestPassesAndLogsEachDetailAgainstItsLimits()
+        {
+            var (exitCode, output) = HostRun.Run("575-SelfTest.json", "SelfTest");
+            Assert.Equal(0, exitCode);
+            Assert.Contains("----------------------------------Power Supply----------------------------------", output);
+            Assert.Contains("101  |+15V supply                    |15.02        |14.5      |15.5      |P", output);
+            Assert.Contains("101  |-15V supply                    |-14.97       |-15.5     |-14.5     |P", output);
+            Assert.Contains("205  |VCO tune                       |3.1          |NaN       |NaN       |P", output);
+        }
+
+        [Theory]
+        [InlineData("*TST?=1", "Fail", "RunSelfTest(): Self test failure")]
+        [InlineData("DIAG:TEST:LIST?=0", "Fail", "Executing DUT self test")]
+        [InlineData("DIAG:TEST:STATUS? 205=FAIL", "Fail", "Details of test number 205:  FAIL")]
+        [InlineData("DIAG:TEST:STATUS? 101=FAIL", "Pass", "Details of test number 101:  FAIL")]
+        [InlineData("DIAG:TEST:STATUS? 101=FAIL;DIAG:TEST:STATUS? 205=NOTRUN", "Pass", "Details of test number 205:  NOTRUN")]
+        [InlineData("DIAG:TEST:STATUS? 205=BUSY", "Pass", "Unknown self test status: BUSY")]
+        public void SelfTestOutcomeFollowsTheSelfTestAndTheLastTestsStatus(string answers, string outcome, string logged)
+        {
+            var (exitCode, output) = HostRun.Run("575-SelfTest.json", "SelfTest", s =>
+            {
+                foreach (string answer in answers.Split(';'))
+                    s["dut"]["queries"][answer.Split('=')[0]] = new JsonArray(answer.Split('=')[1]);
+            });
+            Assert.Equal(outcome == "Pass" ? 0 : 1, exitCode);
+            Assert.Contains("Outcome: " + outcome, output);
+            Assert.Contains(logged, output);
+        }
+
+        [Fact]
+        public void NomVernierCheckReportsMeasurementFailed()
+        {
+            var (exitCode, output) = HostRun.Run("101-NomVernierCheck.json", "NomVernierCheck");
+            Assert.Equal(1, exitCode);
+            Assert.Contains("Measurement failed...writing ORIGINAL arrays", output);
+            Assert.Contains("Outcome: MeasurementFailed", output);
+        }
     }
 }
