@@ -103,5 +103,39 @@ namespace Tests
             Assert.Contains("Measurement failed...writing ORIGINAL arrays", output);
             Assert.Contains("Outcome: MeasurementFailed", output);
         }
+
+        [Fact]
+        public void CoraxDownloadMeasWritesTheEepromValuesAndTheDetectorSearchResults()
+        {
+            var (exitCode, output) = HostRun.Run("521-CoraxDownloadMeas.json", "CoraxDownloadMeas");
+            Assert.Equal(0, exitCode);
+            Assert.Contains("Eeprom Date = 15/6/2008", output);
+            Assert.Contains("Cal array IQ 20 MIXER BIAS 1: 1020, 1173, 1137, 1095", output);
+            Assert.Contains("Cal array OUTPUT IQ 20 PRELEVEL 1: 255, 255, 255, 255", output);
+            Assert.Contains("Cal array OUTPUT IQ 20 PRELEVEL 2: 0, 0, 0, 0", output);
+            Assert.Contains("Cal array OUTPUT IQ 20 PRELEVEL 3: 104, 135, 127, 119", output);
+            // 22 and 26 GHz: the DAC where 0.0002 V per step plus the frequency's offset reaches 0.25 and 0.30 V.
+            Assert.Contains("Cal array OUTPUT GAIN ADJUST 1: 1, 1100, 1200, 1300, 1400, 1190, 1520, 1", output);
+            Assert.Contains("Cal array OUTPUT GAIN ADJUST 2: 2, 510, 548, 610, 685, 552, 568, 538", output);
+            Assert.Contains("Cal array OUTPUT GAIN ADJUST 3: 3, 594, 572, 534, 489, 569, 559, 578", output);
+            Assert.Contains("Cal array OUTPUT GAIN ADJUST 4: 4, 1100, 1200, 1300, 1400, 1190, 1520, 1", output);
+        }
+
+        [Theory]
+        // Up to 20 GHz: no search, each point above 20 GHz copies the one before.
+        [InlineData(20000, 0.0002, "1, 1100, 1200, 1300, 1400, 1400, 1400, 1400")]
+        // The detector never reaches its target: the search's last setting (its upper limit) is stored.
+        [InlineData(30000, 0.00005, "1, 1100, 1200, 1300, 1400, 3000, 3000, 1")]
+        public void CoraxGainAdjust1AboveTwentyGHz(double maxFrequency_MHz, double detectorGain, string gainAdjust1)
+        {
+            var (exitCode, output) = HostRun.Run("521-CoraxDownloadMeas.json", "CoraxDownloadMeas", s =>
+            {
+                s["dut"]["maxFrequency_MHz"] = maxFrequency_MHz;
+                s["readings"]["DUT.Abus.MID: IQ20_TC672RF_ABUS"][0]["gain"] = detectorGain;
+            });
+            Assert.Equal(0, exitCode);
+            Assert.Contains("Cal array OUTPUT GAIN ADJUST 1: " + gainAdjust1 + "\n", output.Replace("\r", ""));
+            Assert.Contains("Cal array OUTPUT GAIN ADJUST 4: 4" + gainAdjust1.Substring(1) + "\n", output.Replace("\r", ""));
+        }
     }
 }
