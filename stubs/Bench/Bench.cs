@@ -183,7 +183,8 @@ namespace SimulatedBench
         }
 
         /// <summary>
-        /// A state variable: "DEVICE.Setting", or "DEVICE.Latch.NAME" for a latch of the DUT.
+        /// A state variable: "DEVICE.Setting", "DEVICE.Latch.NAME" for a latch of the DUT, or "DUT.Abus"
+        /// for the voltage at the DUT's ABUS output (the reading "DUT.Abus.NODE" of the routed node).
         /// </summary>
         public double State(string variable)
         {
@@ -193,6 +194,8 @@ namespace SimulatedBench
             string name = variable.Substring(dot + 1);
             if (name.StartsWith("Latch.") && device is Dut dut)
                 return dut.Latch(name.Substring(6));
+            if (name == "Abus" && device is Dut routed)
+                return Read("DUT.Abus." + routed.AbusNode);
             return device.Get(name);
         }
     }
