@@ -59,5 +59,42 @@ namespace Tests
             Assert.Contains("Unable to calibration LF OUT gain for FUNC1. It is outside the specified limits.", output);
             Assert.DoesNotContain("Cal array", output);
         }
+
+        [Fact]
+        public void ModGenInternalSourceCalZeroesEachSourcesAbusNode()
+        {
+            var (exitCode, output) = HostRun.Run("440-ModGenInternalSourceCal.json", "ModGenInternalSourceCal");
+            Assert.Equal(0, exitCode);
+            Assert.Contains("Cal Value = 1562", output);
+            Assert.Contains("Cal array FGEN1 OFFSET DAC: 1562, 1562", output);
+            Assert.Contains("Cal array FGEN2 OFFSET DAC: 1333, 1333", output);
+        }
+
+        [Theory]
+        [InlineData(-0.02, 0, "Cal array FGEN1 OFFSET DAC: 1600, 1600")]
+        [InlineData(-0.1, 1, "Outcome: Fail")]
+        public void ModGenInternalSourceCalCorrectsOnceWhenTheFirstValueMisses(double atDac1500_V, int expectedExitCode, string expected)
+        {
+            var (exitCode, output) = HostRun.Run("440-ModGenInternalSourceCal.json", "ModGenInternalSourceCal", s =>
+                s["readings"]["DUT.Abus.AMG: FGEN1_ABUS"] = new JsonArray(new JsonObject
+                {
+                    ["table"] = new JsonArray(new JsonArray(0, -0.3), new JsonArray(1500, atDac1500_V), new JsonArray(3000, 0.3)),
+                    ["of"] = "DUT.Latch.AMG: FGEN1_OFFSET_DAC",
+                }));
+            Assert.Equal(expectedExitCode, exitCode);
+            Assert.Contains("Cal Value = 1500", output);
+            Assert.Contains(expected, output);
+            if (expectedExitCode != 0)
+                Assert.DoesNotContain("Cal array", output);
+        }
+
+        [Fact]
+        public void ModGenInternalSourceCalStoresTheDcOffsetOfTheSourceItsVarsName()
+        {
+            var (exitCode, output) = HostRun.Run("440-ModGenInternalSourceCal.json", "ModGenInternalSourceCal", s => s["vars"] = new JsonArray("DC OFFSET CAL", "INT 2"));
+            Assert.Equal(0, exitCode);
+            Assert.Contains("Cal array FGEN2 OFFSET DAC: 1333, 2048", output);
+            Assert.DoesNotContain("FGEN1 OFFSET DAC:", output);
+        }
     }
 }
