@@ -141,8 +141,8 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
                 varlist.Add(new object[] { "MOD MUX", "EXT2 AC OFFSET", "PATH_1" });
                 varlist.Add(new object[] { "MOD MUX", "EXT2 DC OFFSET", "PATH_1" });
 
-                varlist.Add(new object[] { "MOD MUX", "INT1 NA OFFSET", "PATH_2" });
-                varlist.Add(new object[] { "MOD MUX", "INT2 NA OFFSET", "PATH_2" });
+                varlist.Add(new object[] { "MOD MUX", "INT1 OFFSET", "PATH_2" });
+                varlist.Add(new object[] { "MOD MUX", "INT2 OFFSET", "PATH_2" });
                 varlist.Add(new object[] { "MOD MUX", "EXT1 AC OFFSET", "PATH_2" });
                 varlist.Add(new object[] { "MOD MUX", "EXT1 DC OFFSET", "PATH_2" });
                 varlist.Add(new object[] { "MOD MUX", "EXT2 AC OFFSET", "PATH_2" });
