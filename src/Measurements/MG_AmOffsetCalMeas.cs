@@ -539,7 +539,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
             double abusOffset = noAmValue;
             mDut.WriteLatch("AMG: AM_OFFSET_DAC", dacValue);
             double offsetValue = mPowerSensorMeasObj.MakeMeas();
-            double modValue = offsetValue;
+            double modValue = mDmm.MeasureInput;
             // LIN and LOG modes must settle within 0.001; all other modes must settle within
             // 0.002.
             if (offsetToBeCalibrated.Contains("LIN")|| offsetToBeCalibrated.Contains("LOG"))
@@ -572,7 +572,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
                 mDut.WriteLatch("AMG: AM_OFFSET_DAC", dacValue);
                 mDut.OperationComplete();
                 offsetValue = mPowerSensorMeasObj.MakeMeas();
-                modValue = offsetValue;
+                modValue = mDmm.MeasureInput;
 
                 if (offsetToBeCalibrated.Contains("LIN") || offsetToBeCalibrated.Contains("LOG"))
                 {
