@@ -16,6 +16,7 @@ namespace Agilent.CalTest.Common.BaseTypes
     {
         private readonly Dictionary<string, List<double>> mOriginalArrays = new Dictionary<string, List<double>>();
         private readonly Dictionary<string, List<double>> mModifiedArrays = new Dictionary<string, List<double>>();
+        private readonly Dictionary<string, List<double>> mReadArrays = new Dictionary<string, List<double>>();
 
         protected bool mHasAborted;
 
@@ -139,7 +140,7 @@ namespace Agilent.CalTest.Common.BaseTypes
         {
             if (mModifiedArrays.TryGetValue(calArrayName, out List<double> array))
                 return array;
-            return GetCalArray(calArrayName);
+            return mReadArrays[calArrayName] = GetCalArray(calArrayName);
         }
 
         /// <summary>The array to modify in place; its original is kept for a restore.</summary>
@@ -154,9 +155,17 @@ namespace Agilent.CalTest.Common.BaseTypes
             return array;
         }
 
-        /// <summary>Writes the modified array when it passed, else its original.</summary>
+        /// <summary>
+        /// Writes the modified array when it passed, else its original. An array opened for read only
+        /// is taken as modified here: the list last handed out for it, the DUT's contents its original.
+        /// </summary>
         protected void CommitModifiedArrayToDut(bool passed, string calArrayName)
         {
+            if (!mModifiedArrays.ContainsKey(calArrayName) && mReadArrays.TryGetValue(calArrayName, out List<double> read))
+            {
+                mOriginalArrays[calArrayName] = GetCalArray(calArrayName);
+                mModifiedArrays[calArrayName] = read;
+            }
             WriteArray(calArrayName, passed ? mModifiedArrays[calArrayName] : mOriginalArrays[calArrayName]);
             ApplyCalArrays();
         }
