@@ -96,5 +96,35 @@ namespace Tests
             Assert.Contains("Cal array FGEN2 OFFSET DAC: 1333, 2048", output);
             Assert.DoesNotContain("FGEN1 OFFSET DAC:", output);
         }
+
+        /// <summary>
+        /// The ALC modes tune the AM bus to the ACOM voltage, then the level DAC; each source of each path gets its
+        /// own entry, both internal sources of path 2 included (entries 0 and 1).
+        /// </summary>
+        [Fact]
+        public void MG_AmOffsetCalCalibratesEachModeAndSourceIntoItsOwnEntry()
+        {
+            var (exitCode, output) = HostRun.Run("445-MG_AmOffsetCalMeas.json", "MG_AmOffsetCalMeas");
+            Assert.Equal(0, exitCode);
+            Assert.Contains("Cal array ALC AM MOD OFS: 9, 18", output);
+            Assert.Contains("Cal array ANALOG AM NON SCALED OFFSET: 1201", output);
+            Assert.Contains("Cal array ANALOG AM PATH 1 OFFSET: -54, 33, 2, 2, 48, 48", output);
+            Assert.Contains("Cal array ANALOG AM PATH 2 OFFSET: 4, 70, 50, 50, 79, 79", output);
+        }
+
+        [Theory]
+        [InlineData("E9304A.Power_dBm", 1, null)]
+        [InlineData("DUT.Abus.AMG: AM_ABUS", 1, "[[0, -0.2363], [500, -0.1363], [1000, -0.1], [2000, 0.2]]")]
+        public void MG_AmOffsetCalFailsWhenATuningLoopDoesNotConverge(string reading, int term, string table)
+        {
+            // Either the power ignores the level DAC, or the AM bus bends away from the line through its two points.
+            var (exitCode, output) = HostRun.Run("445-MG_AmOffsetCalMeas.json", "MG_AmOffsetCalMeas", s =>
+                s["readings"][reading][term] = table == null
+                    ? new JsonObject { ["value"] = 0 }
+                    : new JsonObject { ["table"] = JsonNode.Parse(table), ["of"] = "DUT.Latch.AMG: AM_OFFSET_DAC" });
+            Assert.Equal(1, exitCode);
+            Assert.Contains("Adjustment failed at: LIN AM OFFSET", output);
+            Assert.DoesNotContain("Cal array", output);
+        }
     }
 }
