@@ -141,8 +141,8 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
                 varlist.Add(new object[] { "MOD MUX", "EXT2 AC OFFSET", "PATH_1" });
                 varlist.Add(new object[] { "MOD MUX", "EXT2 DC OFFSET", "PATH_1" });
 
-                varlist.Add(new object[] { "MOD MUX", "INT1 NA OFFSET", "PATH_2" });
-                varlist.Add(new object[] { "MOD MUX", "INT2 NA OFFSET", "PATH_2" });
+                varlist.Add(new object[] { "MOD MUX", "INT1 OFFSET", "PATH_2" });
+                varlist.Add(new object[] { "MOD MUX", "INT2 OFFSET", "PATH_2" });
                 varlist.Add(new object[] { "MOD MUX", "EXT1 AC OFFSET", "PATH_2" });
                 varlist.Add(new object[] { "MOD MUX", "EXT1 DC OFFSET", "PATH_2" });
                 varlist.Add(new object[] { "MOD MUX", "EXT2 AC OFFSET", "PATH_2" });
@@ -539,7 +539,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
             double abusOffset = noAmValue;
             mDut.WriteLatch("AMG: AM_OFFSET_DAC", dacValue);
             double offsetValue = mPowerSensorMeasObj.MakeMeas();
-            double modValue = offsetValue;
+            double modValue = mDmm.MeasureInput;
             // LIN and LOG modes must settle within 0.001; all other modes must settle within
             // 0.002.
             if (offsetToBeCalibrated.Contains("LIN")|| offsetToBeCalibrated.Contains("LOG"))
@@ -572,7 +572,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
                 mDut.WriteLatch("AMG: AM_OFFSET_DAC", dacValue);
                 mDut.OperationComplete();
                 offsetValue = mPowerSensorMeasObj.MakeMeas();
-                modValue = offsetValue;
+                modValue = mDmm.MeasureInput;
 
                 if (offsetToBeCalibrated.Contains("LIN") || offsetToBeCalibrated.Contains("LOG"))
                 {
