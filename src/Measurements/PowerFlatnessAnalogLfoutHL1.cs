@@ -168,7 +168,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
                     
                     
                     
-                    mArrayName.ToUpper();
+                    mArrayName = mArrayName.ToUpper();
 
                     
                     // start flattn the LFOUT Path Error array
