@@ -64,5 +64,27 @@ namespace Tests
             Assert.Contains("Error: " + error, output);
             Assert.DoesNotContain("Cal array", output);
         }
+
+        [Fact]
+        public void DigitalPrelevelSearchesTheDacForTheTargetOfEachFrequency()
+        {
+            var (exitCode, output) = HostRun.Run(Prelevel, "DigitalPrelevel");
+            Assert.Equal(0, exitCode);
+            // -6 dBm up to 250 MHz, -5.3 dBm at 1 GHz, -3.25 dBm at 3.2 GHz; 6 GHz keeps the last
+            // setting and the duplicate entry ends the sweep.
+            Assert.Contains("Cal array OUTPUT PRELEVEL 3: 2400, 2450, 2570, 2925, 2925, 2500", output);
+        }
+
+        [Theory]
+        [InlineData(Prelevel, "DigitalPrelevel", "HF")]
+        public void MissingPowerSensorFailsBeforeAnythingRuns(string station, string className, string sensor)
+        {
+            string folder = Directory.CreateTempSubdirectory().FullName;
+            var (exitCode, output) = HostRun.Run(station, className, s => s["instruments"].AsObject().Remove(sensor), folder);
+            Assert.Equal(1, exitCode);
+            Assert.Contains("Error: No instrument at this address", output);
+            Assert.DoesNotContain("Cal array", output);
+            Assert.Empty(Directory.GetFiles(folder));
+        }
     }
 }
