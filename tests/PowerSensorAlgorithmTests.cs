@@ -86,5 +86,74 @@ namespace Tests
             Assert.DoesNotContain("Cal array", output);
             Assert.Empty(Directory.GetFiles(folder));
         }
+
+        // With the step attenuator at 0 the sensor reads 18, 17.5, 16 and 14 dBm; the output
+        // drops once the attenuator passes 4 dB, 1 dB lower with the LB filter on.
+        [Fact]
+        public void PmaxAddsTheAttenuatorStepsBeforeCompressionForEachFilterCase()
+        {
+            var (exitCode, output) = HostRun.Run(Pmax, "PmaxCalibration");
+            Assert.Equal(0, exitCode);
+            Assert.Contains("Cal array LB PMAX: 0, 23000, 17500, 18000, 19000, 0", output);
+            Assert.Contains("Cal array LB PMAX LBF ON: 0, 22000, 16500, 17000, 18000, 0", output);
+        }
+
+        // The starting attenuation: a 4-stage synthesizer starts at 2 dB below 1.3 GHz and 6 dB
+        // above; option 521 starts at 0 dB in 360-600 MHz.
+        [Theory]
+        [InlineData("AB149", "1EU", "Cal array LB PMAX: 0, 21000, 20500, 16000, 14000, 0")]
+        [InlineData("AB160", "521", "Cal array LB PMAX: 0, 23000, 22500, 18000, 19000, 0")]
+        public void PmaxStartsTheAttenuatorByStagesAndOption521(string vuf, string option, string array)
+        {
+            var (exitCode, output) = HostRun.Run(Pmax, "PmaxCalibration", s =>
+            {
+                s["dut"]["moduleVufs"]["YttSynthesizer"] = vuf;
+                s["dut"]["options"] = new JsonArray(option);
+            });
+            Assert.Equal(0, exitCode);
+            Assert.Contains(array, output);
+            Assert.DoesNotContain("LBF ON", output);
+        }
+
+        [Fact]
+        public void PmaxOnTheHighPowerBandReadsMmPad20()
+        {
+            var (exitCode, output) = HostRun.Run(Pmax, "PmaxCalibration", s =>
+            {
+                s["flags"] = new JsonObject { ["AdjustmentBand"] = "HighPowerBand" };
+                s["instruments"] = new JsonObject { ["MM_PAD20"] = new JsonObject() };
+                s["readings"]["MM_PAD20.Power_dBm"] = s["readings"]["LF_PAD.Power_dBm"].DeepClone();
+                s["readings"]["MM_PAD20.Power_dBm"].AsArray().Add(new JsonObject { ["value"] = 1 });
+            });
+            Assert.Equal(0, exitCode);
+            Assert.Contains("Cal array LB PMAX: 0, 24000, 18500, 19000, 20000, 0", output);
+        }
+
+        // HY2 adds the SNR case (no starting attenuation, 2 dB lower); the sync constant is
+        // resynced to 5 unless it already is, and put back at cleanup.
+        [Theory]
+        [InlineData(4, true)]
+        [InlineData(5, false)]
+        public void PmaxWithHy2CalibratesSnrAndRestoresTheSyncConstant(double syncConst, bool resync)
+        {
+            var (exitCode, output) = HostRun.Run(Pmax, "PmaxCalibration", s =>
+            {
+                s["dut"]["options"] = new JsonArray("1EU", "HY2");
+                s["dut"]["calArrays"]["FREQ FRACN RF OUT SYNC CONST"][0] = syncConst;
+            });
+            Assert.Equal(0, exitCode);
+            Assert.Contains("Cal array LB PMAX SNR: 0, 21000, 20500, 19000, 17000, 0", output);
+            Assert.Equal(resync, output.Contains("It is currently resyncing"));
+            Assert.Equal(resync, output.Contains("Cal array FREQ FRACN RF OUT SYNC CONST: 5, 7"));
+        }
+
+        [Fact]
+        public void PmaxRefusesAnUnknownUseCase()
+        {
+            var (exitCode, output) = HostRun.Run(Pmax, "PmaxCalibration", s => s["vars"] = new JsonArray("PMAX CAL", "LB FILTER SIDEWAYS"));
+            Assert.Equal(1, exitCode);
+            Assert.Contains("Error: the use case doesn't exist in the VAR", output);
+            Assert.DoesNotContain("Cal array", output);
+        }
     }
 }
