@@ -155,5 +155,15 @@ namespace Tests
             Assert.Contains("Error: the use case doesn't exist in the VAR", output);
             Assert.DoesNotContain("Cal array", output);
         }
+
+        [Fact]
+        public void MaxPowerCheckLogsTheSpecUpToTheMaximumFrequency()
+        {
+            var (exitCode, output) = HostRun.Run("1999-MaxPowerCheckQA.json", "MaxPowerCheckQA");
+            Assert.Equal(0, exitCode);
+            Assert.Contains("Freq = 11600 MHz ; MaxSpecPower = 16 dBm", output);
+            Assert.Contains("Freq = 20000 MHz ; MaxSpecPower = 14 dBm", output);
+            Assert.DoesNotContain("Freq = 40000", output);
+        }
     }
 }
