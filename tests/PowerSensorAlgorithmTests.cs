@@ -165,5 +165,25 @@ namespace Tests
             Assert.Contains("Freq = 20000 MHz ; MaxSpecPower = 14 dBm", output);
             Assert.DoesNotContain("Freq = 40000", output);
         }
+
+        // The first row is read with the station's power limit DAC (3 dB of clamp), the rest once
+        // it is at 4095; the sensor's frequency must follow the DUT's for both readings.
+        [Fact]
+        public void CorrettoWritesClampAndOutputPowerPerFrequencyUnderTheWorkingDirectory()
+        {
+            string folder = Directory.CreateTempSubdirectory().FullName;
+            var (exitCode, _) = HostRun.Run(Corretto, "CorrettoLboutCharacterization", null, folder);
+            Assert.Equal(0, exitCode);
+            string[] rows = File.ReadAllLines(Path.Combine(folder, @"C:\PSG\Corretto\Measurements\US00003999LboutDefaultPrelevelandClamp.csv"));
+            Assert.Equal(119, rows.Length);
+            Assert.Equal(new[] { 275, 15.925, 18.925 }, Numbers(rows[1], ';'));
+            Assert.Equal(new[] { 3200, 16.0, 16.0 }, Numbers(rows[118], ';'));
+        }
+
+
+        private static double[] Numbers(string row, char separator)
+        {
+            return row.Split(separator).Select(f => Math.Round(double.Parse(f, CultureInfo.InvariantCulture), 9)).ToArray();
+        }
     }
 }

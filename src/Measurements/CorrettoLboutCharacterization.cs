@@ -121,9 +121,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
                 mDut.WriteLatch("LBOUT: PWR_LIMIT_DAC", 4095);
                 mDut.OperationComplete();
                 
-                // Here the sensor frequency comes from the RF CHAIN INDEX table in Hz, divided by
-                // 1e6 to get MHz, rather than from FreqMeas.
-                mPowerSensor.Frequency_MHz = mFreqIndexArray[iFreqCnt] / 1e6;
+                mPowerSensor.Frequency_MHz = FreqMeas;
                 outputPower[iFreqCnt] = myPowerMeasurement.MakeMeas();
 
                 toWrite = String.Format("{0,20:g11} {1,15:g12} {2,15:g12}", FreqMeas + " ; ", outputPowerClamp[iFreqCnt] + ";", outputPower[iFreqCnt] + "\r\n");
