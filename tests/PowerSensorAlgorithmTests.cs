@@ -77,6 +77,7 @@ namespace Tests
 
         [Theory]
         [InlineData(Prelevel, "DigitalPrelevel", "HF")]
+        [InlineData(Linearity, "PowerLinearityCharacterization", "LF_PAD")]
         public void MissingPowerSensorFailsBeforeAnythingRuns(string station, string className, string sensor)
         {
             string folder = Directory.CreateTempSubdirectory().FullName;
@@ -180,6 +181,19 @@ namespace Tests
             Assert.Equal(new[] { 3200, 16.0, 16.0 }, Numbers(rows[118], ';'));
         }
 
+        // Per frequency the DACs are read, offset and put back after each point.
+        [Fact]
+        public void PowerLinearityWritesEveryPointUnderTheWorkingDirectory()
+        {
+            string folder = Directory.CreateTempSubdirectory().FullName;
+            var (exitCode, _) = HostRun.Run(Linearity, "PowerLinearityCharacterization", null, folder);
+            Assert.Equal(0, exitCode);
+            string[] rows = File.ReadAllLines(Path.Combine(folder, @"C:\PSG\PowerLinearity\US00002999_PowerLinearity.csv"));
+            Assert.Equal(1 + 5 * 7 * 7 * 46, rows.Length);
+            Assert.Equal(new[] { 10, 35, 1000, 30000, -20, -20.25, -0.25, 0, 0.1 }, Numbers(rows[1], ','));
+            Assert.Equal(new[] { 10, 35, 3200, 30000, -20, -20.55, -0.55, 0, 0.1 }, Numbers(rows[1 + 4 * 7 * 7 * 46], ','));
+            Assert.Equal(new[] { 70, 65, 3200, 30000, 25, 23.85, -1.15, 4.5, 0.7 }, Numbers(rows[^1], ','));
+        }
 
         private static double[] Numbers(string row, char separator)
         {
