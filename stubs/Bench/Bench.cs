@@ -49,7 +49,7 @@ namespace SimulatedBench
         public virtual void Reset() { mSettings = new Dictionary<string, double>(mInitialSettings); }
     }
 
-    /// <summary>The generator under test: identity, settings, latches, cal arrays, error queue, answers.</summary>
+    /// <summary>The generator under test: identity, settings, latches, counters, cal arrays, error queue, answers.</summary>
     public class Dut : Instrument
     {
         private const string AbusSelect = "DIAG:BLOC:ABUS";
@@ -65,6 +65,7 @@ namespace SimulatedBench
             Identity = station;
             Latches = new Dictionary<string, double>(station.Latches);
             CalArrays = station.CalArrays.ToDictionary(a => a.Key, a => new List<double>(a.Value));
+            Counts = station.Counters.ToDictionary(c => c.Key, c => c.Value.Value);
             station.Errors.ForEach(Errors.Enqueue);
         }
 
@@ -74,6 +75,18 @@ namespace SimulatedBench
 
         /// <summary>Cal arrays by name; they survive a reset.</summary>
         public Dictionary<string, List<double>> CalArrays { get; }
+
+        /// <summary>The counters' counts by name; they survive a reset.</summary>
+        public Dictionary<string, double> Counts { get; }
+
+        /// <summary>Stores the latch; a write of 1 to a counter's pulse latch steps that counter.</summary>
+        public void WriteLatch(string name, double value)
+        {
+            Latches[name] = value;
+            foreach (KeyValuePair<string, CounterStation> counter in mStation.Counters)
+                if (counter.Value.Pulse == name && value == 1)
+                    Counts[counter.Key] += Latch(counter.Value.Up) != 0 ? 1 : -1;
+        }
 
         /// <summary>The ABUS node routed to the ABUS output; its voltage is the reading "DUT.Abus.NODE".</summary>
         public string AbusNode { get; set; } = "";
@@ -183,7 +196,8 @@ namespace SimulatedBench
         }
 
         /// <summary>
-        /// A state variable: "DEVICE.Setting", or "DEVICE.Latch.NAME" for a latch of the DUT.
+        /// A state variable: "DEVICE.Setting", "DEVICE.Latch.NAME" for a latch of the DUT, or
+        /// "DEVICE.Counter.NAME" for a counter of the DUT.
         /// </summary>
         public double State(string variable)
         {
@@ -193,6 +207,8 @@ namespace SimulatedBench
             string name = variable.Substring(dot + 1);
             if (name.StartsWith("Latch.") && device is Dut dut)
                 return dut.Latch(name.Substring(6));
+            if (name.StartsWith("Counter.") && device is Dut counted)
+                return counted.Counts[name.Substring(8)];
             return device.Get(name);
         }
     }

@@ -72,11 +72,25 @@ namespace SimulatedBench
         public Dictionary<string, List<int>> ErrorsOn { get; set; } = new Dictionary<string, List<int>>();
         /// <summary>The text of each error number.</summary>
         public Dictionary<int, string> ErrorTexts { get; set; } = new Dictionary<int, string>();
+        /// <summary>Counters stepped by latch pulses (e.g. an electronic pot), by name.</summary>
+        public Dictionary<string, CounterStation> Counters { get; set; } = new Dictionary<string, CounterStation>();
+    }
+
+    /// <summary>
+    /// A count kept through presets: each write of 1 to the latch "pulse" steps it by one, up while
+    /// the latch "up" is not 0, else down; "value" is where it starts.
+    /// </summary>
+    public class CounterStation
+    {
+        public string Pulse { get; set; }
+        public string Up { get; set; }
+        public double Value { get; set; }
     }
 
     /// <summary>
     /// One term of a reading: a constant ("value"), a gain times a state variable ("gain", "of"),
-    /// or a piecewise-linear table over a state variable ("table" of [x, y] pairs, "of").
+    /// or a piecewise-linear table over a state variable ("table" of [x, y] pairs, "of"); a gain or
+    /// table term may be multiplied by a second state variable ("times").
     /// </summary>
     public class Term
     {
@@ -84,13 +98,15 @@ namespace SimulatedBench
         public double Gain { get; set; }
         public string Of { get; set; }
         public List<double[]> Table { get; set; }
+        public string Times { get; set; }
 
         public double Value(Bench bench)
         {
             if (Of == null)
                 return Constant;
             double x = bench.State(Of);
-            return Table == null ? Gain * x : Interpolate(Table, x);
+            double value = Table == null ? Gain * x : Interpolate(Table, x);
+            return Times == null ? value : value * bench.State(Times);
         }
 
         /// <summary>A piecewise-linear table of [x, y] pairs at x, flat beyond its ends.</summary>
