@@ -1,0 +1,49 @@
+using System.Globalization;
+using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>The FM path and DAC offset algorithms on their stations (stubs/stations/4xx, 5xx).</summary>
+    public class FmOffsetAlgorithmTests
+    {
+        /// <summary>The number that follows the text in the output.</summary>
+        private static double Logged(string output, string text)
+        {
+            Match match = Regex.Match(output, Regex.Escape(text) + @"\s*(-?[0-9.E+-]+)");
+            Assert.True(match.Success, "Not in the output: " + text);
+            return double.Parse(match.Groups[1].Value, CultureInfo.InvariantCulture);
+        }
+
+        [Fact]
+        public void FMScaleDacOffsetCalStoresTheCrossingOfTheTwoScaleLines()
+        {
+            // Carrier = 525 MHz + 300 Hz + 20 Hz x offset - 0.05 Hz x offset x scale + 5.02 Hz x scale: the lines cross at offset 100.4.
+            var (exitCode, output) = HostRun.Run("470-FMScaleDacOffsetCal.json", "FMScaleDacOffsetCal");
+            Assert.Equal(0, exitCode);
+            Assert.Equal(20, Logged(output, "M1="), 6);
+            Assert.Equal(5.05, Logged(output, "M2="), 6);
+            Assert.Equal(100.4, Logged(output, "RESULT: Scale Offset="), 6);
+            Assert.Equal(-5.98, Logged(output, "RESULT: Freq Error="), 6);
+            Assert.Contains("Cal array ANALOG FM CONST: 0, 2048, 0, 100.4", output);
+        }
+
+        [Theory]
+        [InlineData("crossing", "is beyond the 255 bit limit, value is: 300")]
+        [InlineData("preset", "RESULT: Freq Error=-1500.9")]
+        public void FMScaleDacOffsetCalFailsOnAnOffsetBeyond255OrAVerifyErrorBeyond500Hz(string fault, string message)
+        {
+            var (exitCode, output) = HostRun.Run("470-FMScaleDacOffsetCal.json", "FMScaleDacOffsetCal", s =>
+            {
+                if (fault == "crossing")
+                    s["readings"]["SpecAn.MarkerFrequency_MHz"][4]["gain"] = 1.5e-5;
+                else
+                    s["dut"]["latches"]["AMG: FM2_OFFSET_DAC"] = 0;
+            });
+            Assert.Equal(1, exitCode);
+            Assert.Contains(message, output);
+            Assert.DoesNotContain("Cal array", output);
+        }
+    }
+}
