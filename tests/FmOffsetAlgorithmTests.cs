@@ -45,5 +45,25 @@ namespace Tests
             Assert.Contains(message, output);
             Assert.DoesNotContain("Cal array", output);
         }
+
+        [Theory]
+        [InlineData(1.6, "1.192", "1.184")]
+        [InlineData(0.6, "1.016", "1.024")]
+        public void F2PreAdjustCalMeasStepsThePotIntoTheWindowFromEitherSide(double start, string final, string afterPreset)
+        {
+            var (exitCode, output) = HostRun.Run("580-F2PreAdjustCalMeas.json", "F2PreAdjustCalMeas", s => s["readings"]["DUT.Abus.SYNTH: F_2_ABUS"][0]["value"] = start);
+            Assert.Equal(0, exitCode);
+            Assert.Contains("Final ABUS Measurement is: " + final, output);
+            Assert.Contains("After DUT is reinitialized, ABUS measurement is: " + afterPreset, output);
+        }
+
+        [Fact]
+        public void F2PreAdjustCalMeasFailsWhenThePotMovesTheWrongWay()
+        {
+            var (exitCode, output) = HostRun.Run("580-F2PreAdjustCalMeas.json", "F2PreAdjustCalMeas", s => s["readings"]["DUT.Abus.SYNTH: F_2_ABUS"][1]["gain"] = 0.008);
+            Assert.Equal(1, exitCode);
+            Assert.Contains("Final ABUS Measurement is: 2.4", output);
+            Assert.DoesNotContain("After DUT is reinitialized", output);
+        }
     }
 }
