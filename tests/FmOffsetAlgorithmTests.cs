@@ -65,5 +65,27 @@ namespace Tests
             Assert.Contains("Final ABUS Measurement is: 2.4", output);
             Assert.DoesNotContain("After DUT is reinitialized", output);
         }
+
+        [Fact]
+        public void FMInBandDacOffsetCalStoresTheCrossingOfTheTwoInBandLines()
+        {
+            // Carrier = 525 MHz + 300 Hz + 0.5 Hz x offset + 0.001 Hz x offset x inband - 1.2345 Hz x inband: crossing at 1234.5.
+            var (exitCode, output) = HostRun.Run("480-FMInBandDacOffsetCal.json", "FMInBandDacOffsetCal");
+            Assert.Equal(0, exitCode);
+            Assert.Equal(0.5, Logged(output, "M1:"), 6);
+            Assert.Equal(0.799, Logged(output, "M2:"), 6);
+            Assert.Equal(1234.5, Logged(output, "Cal Value ="), 6);
+            Assert.Equal(0, Logged(output, "Delta Freq ="), 6);
+            Assert.Contains("Cal array ANALOG FM SENS MULT: 1, 1, 1, 1, 1, 1, 1234.5", output);
+        }
+
+        [Fact]
+        public void FMInBandDacOffsetCalFailsOnACrossingOutsideTheDacRange()
+        {
+            var (exitCode, output) = HostRun.Run("480-FMInBandDacOffsetCal.json", "FMInBandDacOffsetCal", s => s["readings"]["SpecAn.MarkerFrequency_MHz"][4]["gain"] = -5e-6);
+            Assert.Equal(1, exitCode);
+            Assert.Equal(5000, Logged(output, "outside of DAC range.  The value is"), 6);
+            Assert.DoesNotContain("Cal array", output);
+        }
     }
 }
