@@ -87,5 +87,35 @@ namespace Tests
             Assert.Equal(5000, Logged(output, "outside of DAC range.  The value is"), 6);
             Assert.DoesNotContain("Cal array", output);
         }
+
+        [Fact]
+        public void FMInvertingAmpOffsetCalStoresTheZeroCrossingLessTheStoredDac()
+        {
+            // FM_ABUS = 0.871 V - 0.01 V x FM1 offset + 0.002 V x FM2 offset (128): zero at 112.7, stored 112 - 100.
+            var (exitCode, output) = HostRun.Run("485-FMInvertingAmpOffsetCal.json", "FMInvertingAmpOffsetCal");
+            Assert.Equal(0, exitCode);
+            Assert.Contains("M: -0.01    B: 1.127", output);
+            Assert.Contains("Offset Dac Value: 112", output);
+            Assert.Contains("Cal array ANALOG FM CONST: 0, 2048, 12, 128", output);
+        }
+
+        [Theory]
+        [InlineData(0.871, 60, 112, 1)]
+        [InlineData(2.371, 250, 255, 0)]
+        [InlineData(2.371, 200, 255, 1)]
+        public void FMInvertingAmpOffsetCalClampsTheDacAndFailsBeyond20CodesFromTheStoredOne(double abus_V, double storedDac, int dac, int exitCode)
+        {
+            var (code, output) = HostRun.Run("485-FMInvertingAmpOffsetCal.json", "FMInvertingAmpOffsetCal", s =>
+            {
+                s["readings"]["DUT.Abus.SYNTH: FM_ABUS"][0]["value"] = abus_V;
+                s["dut"]["calArrays"]["ANALOG FM MOD PATH 1 OFFSET"][6] = storedDac;
+            });
+            Assert.Equal(exitCode, code);
+            Assert.Contains("Offset Dac Value: " + dac, output);
+            if (exitCode == 0)
+                Assert.Contains("Cal array ANALOG FM CONST: 0, 2048, " + (dac - storedDac) + ", 128", output);
+            else
+                Assert.DoesNotContain("Cal array", output);
+        }
     }
 }
