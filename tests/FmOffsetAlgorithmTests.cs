@@ -117,5 +117,33 @@ namespace Tests
             else
                 Assert.DoesNotContain("Cal array", output);
         }
+
+        [Fact]
+        public void FMPathOffsetCalStoresEachPathsDacAndFm2AsTheDifferenceFromFm1()
+        {
+            // Path offsets 120.3 (EXT1), 95.6 (INT1), 130.2 (OFF), 124.8 (FM2 EXT1) codes; FM2 stored less FM1 EXT1 DC's 120.
+            var (exitCode, output) = HostRun.Run("475-FMPathOffsetCal.json", "FMPathOffsetCal");
+            Assert.Equal(0, exitCode);
+            Assert.Contains("Cal array ANALOG FM MOD PATH 1 OFFSET: 95, 91, 92, 120, 94, 95, 130", output);
+            Assert.Contains("Cal array ANALOG FM MOD PATH 2 OFFSET: 0, 0, 0, 4, 0, 0", output);
+        }
+
+        [Theory]
+        [InlineData(300.3, 300)]
+        [InlineData(-10.3, -10)]
+        public void FMPathOffsetCalStopsAtAPathWhoseDacIsOutside0To255(double pathOffset, int dac)
+        {
+            var (exitCode, output) = HostRun.Run("475-FMPathOffsetCal.json", "FMPathOffsetCal", s =>
+            {
+                JsonNode carrier = s["readings"]["SpecAn.MarkerFrequency_MHz"];
+                carrier[3]["table"][0][1] = -1e-4 * pathOffset;
+                carrier[4]["table"][0][1] = 2e-4 * pathOffset;
+            });
+            Assert.Equal(1, exitCode);
+            Assert.Contains("The value calculated for the FM Offset DAC 1 is beyond the 0-255 bit limit.", output);
+            Assert.Contains("FM Offset DAC value= " + dac, output);
+            Assert.DoesNotContain("path= INT1", output);
+            Assert.DoesNotContain("Cal array", output);
+        }
     }
 }
