@@ -145,5 +145,16 @@ namespace Tests
             Assert.DoesNotContain("path= INT1", output);
             Assert.DoesNotContain("Cal array", output);
         }
+
+        [Fact]
+        public void FM1FM2PathOffsetCalStoresTheScaleDacThatMatchesTheFm1Shift()
+        {
+            // FM1 path 100 kHz/V + 2 Hz x FM1 offset (120) against FM2 40 Hz/V per scale code + 2 Hz x 4: (100240 - 8) / 40 = 2505.8.
+            var (exitCode, output) = HostRun.Run("510-FM1FM2PathOffsetCal.json", "FM1FM2PathOffsetCal");
+            Assert.Equal(0, exitCode);
+            Assert.Equal(40, Logged(output, "M:"), 6);
+            Assert.Contains("FM2 Scale DAC:     2506", output);
+            Assert.Contains("Cal array ANALOG FM CONST: 0, 2506, 12, 100.4", output);
+        }
     }
 }
