@@ -156,5 +156,26 @@ namespace Tests
             Assert.Contains("FM2 Scale DAC:     2506", output);
             Assert.Contains("Cal array ANALOG FM CONST: 0, 2506, 12, 100.4", output);
         }
+
+        [Fact]
+        public void DCFMCalLogsThePercentErrorOfTheDeviationPerVolt()
+        {
+            // 1.002 MHz per volt of the function generator's 1 V DC while FM is on.
+            var (exitCode, output) = HostRun.Run("525-DCFMCal.json", "DCFMCal");
+            Assert.Equal(0, exitCode);
+            Assert.Contains("Frequency with FM off = 1000000000 Hz", output);
+            Assert.Equal(1001002000, Logged(output, "Frequency with FM Dev at 1 MHz ="), 3);
+            Assert.Equal(0.2, Logged(output, "Percent Error ="), 6);
+        }
+
+        [Theory]
+        [InlineData("510-FM1FM2PathOffsetCal.json", "FM1FM2PathOffsetCal", "DMM")]
+        [InlineData("525-DCFMCal.json", "DCFMCal", "FuncGen")]
+        public void ABenchWithoutAnInstrumentItAsksForFails(string station, string className, string instrument)
+        {
+            var (exitCode, output) = HostRun.Run(station, className, s => s["instruments"].AsObject().Remove(instrument));
+            Assert.Equal(1, exitCode);
+            Assert.Contains("Error: No instrument at this address", output);
+        }
     }
 }
