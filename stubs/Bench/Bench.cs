@@ -56,6 +56,7 @@ namespace SimulatedBench
         private const string AbusAverage = "DIAG:BLOC:ABUS:AVER?";
         private readonly DutStation mStation;
         private readonly Dictionary<string, int> mAnswersGiven = new Dictionary<string, int>();
+        private readonly Dictionary<string, int> mUses = new Dictionary<string, int>();
         private string mPendingQuery;
         private string mUnread;
 
@@ -88,9 +89,14 @@ namespace SimulatedBench
             return array;
         }
 
-        /// <summary>Records the use of a member or command: queues the errors the station gives for it.</summary>
+        /// <summary>How many times the member or command was used; the state "DUT.Uses.NAME".</summary>
+        public double Uses(string memberOrCommand) { return mUses.TryGetValue(memberOrCommand, out int count) ? count : 0; }
+
+        /// <summary>Records the use of a member or command: counts it and queues the errors the station gives for it.</summary>
         public void Use([CallerMemberName] string memberOrCommand = null)
         {
+            mUses.TryGetValue(memberOrCommand, out int uses);
+            mUses[memberOrCommand] = uses + 1;
             if (mStation.ErrorsOn.TryGetValue(memberOrCommand, out List<int> errors))
                 errors.ForEach(Errors.Enqueue);
         }
@@ -183,7 +189,8 @@ namespace SimulatedBench
         }
 
         /// <summary>
-        /// A state variable: "DEVICE.Setting", or "DEVICE.Latch.NAME" for a latch of the DUT.
+        /// A state variable: "DEVICE.Setting", "DEVICE.Latch.NAME" for a latch of the DUT, or
+        /// "DEVICE.Uses.NAME" for the number of times a member or command of the DUT was used.
         /// </summary>
         public double State(string variable)
         {
@@ -193,6 +200,8 @@ namespace SimulatedBench
             string name = variable.Substring(dot + 1);
             if (name.StartsWith("Latch.") && device is Dut dut)
                 return dut.Latch(name.Substring(6));
+            if (name.StartsWith("Uses.") && device is Dut user)
+                return user.Uses(name.Substring(5));
             return device.Get(name);
         }
     }
