@@ -429,7 +429,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
                     else
                     {
                         // Do a perturbation off of the max output power
-                        mPassStatus = DoLeveledPowerSearch(mDut.Amplitude_dBm); 
+                        mPassStatus = DoLeveledPowerSearch(mDut.Amplitude_dBm) && mPassStatus;
 
                         detLvl = mDetLvlAbusMeasObj.MakeMeas();
                         LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Verbose, "Uncompressed Detector Lvl = " + detLvl + " V");

@@ -1,0 +1,106 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>PowerClampCal, LbPowerClampCal, PsgAttenCal and LbfStepAttenCal on their stations.</summary>
+    public class ClampAndAttenuatorAlgorithmTests
+    {
+        private const string PowerClamp = "195-PowerClampCal.json";
+        private const string LbPowerClamp = "160-LbPowerClampCal.json";
+        private const string Atten = "300-PsgAttenCal.json";
+        private const string LbfStepAtten = "221-LbfStepAttenCal.json";
+
+        /// <summary>The values of the cal array the run printed as changed.</summary>
+        private static double[] CalArray(string output, string name)
+        {
+            Match line = Regex.Match(output, "^Cal array " + Regex.Escape(name) + ": (.*?)\r?$", RegexOptions.Multiline);
+            Assert.True(line.Success, "No changed cal array " + name + " in:\n" + output);
+            return line.Groups[1].Value.Split(", ").Select(v => double.Parse(v, CultureInfo.InvariantCulture)).ToArray();
+        }
+
+        private static void AssertFailsAndKeepsTheOriginalArrays(int exitCode, string output)
+        {
+            Assert.Equal(1, exitCode);
+            Assert.Contains("Outcome: Fail", output);
+            Assert.DoesNotContain("Cal array", output);
+        }
+
+        // PowerClampCal: the detector rises 10 mV per clamp DAC count up to 150 and is flat above,
+        // so each point's clamp edge is 150 whatever the stored start value.
+
+        [Fact]
+        public void PowerClampCalFindsTheClampEdgeAtEachPoint()
+        {
+            var (exitCode, output) = HostRun.Run(PowerClamp, "PowerClampCal");
+            Assert.Equal(0, exitCode);
+            Assert.Contains("Cal array ALC POWER LIMIT: 150, 150, 150, 0", output);
+            Assert.Contains("Cal array ALC POWER LIMIT 1EA: 150, 150, 150, 0", output);
+        }
+
+        [Fact]
+        public void PowerClampCalWithOption521CalibratesItsHighPowerFilterAndProtectCases()
+        {
+            var (exitCode, output) = HostRun.Run(PowerClamp, "PowerClampCal", s => s["dut"]["options"] = new JsonArray("521", "1E1", "1EU"));
+            Assert.Equal(0, exitCode);
+            // 1EA above 700 MHz stays unclamped; LBF ON stops at 2 GHz.
+            Assert.Contains("Cal array ALC POWER LIMIT 1EA: 150, 255, 255, 0", output);
+            Assert.Contains("Cal array ALC POWER LIMIT LBF ON: 150, 150, 230, 0", output);
+            Assert.Contains("Cal array ALC POWER LIMIT ATTEN PROTECT: 150, 150, 150, 0", output);
+            Assert.DoesNotContain("Cal array ALC POWER LIMIT:", output);
+        }
+
+        [Theory]
+        [InlineData(23.8, 182.4)]   // 1.8 dB over 24 dBm: 18 counts per dB
+        [InlineData(25, 194)]       // 3 dB over: 36 counts for 2 dB, then 8 per dB
+        public void PowerClampCalAddsTheCountsOfAClampPowerCappedAt24Dbm(double maxPowerSetting, double stored)
+        {
+            var (exitCode, output) = HostRun.Run(PowerClamp, "PowerClampCal", s => s["dut"]["calArrays"]["SYSTEM VALUES"][3] = maxPowerSetting);
+            Assert.Equal(0, exitCode);
+            double[] array = CalArray(output, "ALC POWER LIMIT");
+            Assert.Equal(stored, array[0], 9);
+            Assert.Equal(stored, array[1], 9);
+        }
+
+        private static readonly Dictionary<string, Action<JsonNode>> PowerClampFaults = new Dictionary<string, Action<JsonNode>>
+        {
+            ["integrator railed"] = s => s["readings"]["DUT.Abus.ALC: INT_OUT_ABUS"].AsArray().Add(new JsonObject { ["value"] = 20 }),
+            ["max spec power above clamp power"] = s => s["dut"]["maxSpecPower_dBm"]["false"] = JsonNode.Parse("[[100, 25]]"),
+            ["detector flat in level DAC"] = s => s["readings"]["DUT.Abus.ALC: DET_LVL_ABUS"][1]["gain"] = 0,
+            ["no clamp edge below 255"] = s =>
+            {
+                s["vars"] = new JsonArray("ATTEN PROTECT");
+                s["readings"]["DUT.Abus.ALC: DET_LVL_ABUS"][0]["table"] = JsonNode.Parse("[[0, 0.5], [300, 3.5]]");
+            },
+        };
+
+        [Theory]
+        [InlineData("integrator railed", "Instrument unable to level above 0 dBm.  Cal will fail.")]
+        [InlineData("max spec power above clamp power", "dBm, is unlevel at or below the max  specified power level.  Cal will fail.")]
+        [InlineData("detector flat in level DAC", "Something went wrong in FindCompressionPtSlopeMethod routine.  Did not converge")]
+        [InlineData("no clamp edge below 255", "Can't find a Clamp DAC value at 100 MHz")]
+        public void PowerClampCalFailsOnItsOwnChecks(string fault, string message)
+        {
+            var (exitCode, output) = HostRun.Run(PowerClamp, "PowerClampCal", PowerClampFaults[fault]);
+            AssertFailsAndKeepsTheOriginalArrays(exitCode, output);
+            Assert.Contains(message, output);
+        }
+
+        [Fact]
+        public void PowerClampCalFailsWhenOnlyTheSecondPowerSearchFails()
+        {
+            // The integrator is offset beyond the offset DAC's reach while the ABUS is zeroed for the
+            // second time: the second search of the first point fails, every other one passes.
+            var (exitCode, output) = HostRun.Run(PowerClamp, "PowerClampCal", s => s["readings"]["DUT.Abus.ALC: INT_OUT_ABUS"].AsArray()
+                .Add(new JsonObject { ["table"] = JsonNode.Parse("[[1, 0], [2, 9], [3, 0]]"), ["of"] = "DUT.Uses.ZeroAbusNode" }));
+            AssertFailsAndKeepsTheOriginalArrays(exitCode, output);
+            Assert.Contains("Unable to successfully do a power search at 19.8", output);
+            Assert.DoesNotContain("@ 1000 MHz", output);
+        }
+    }
+}
