@@ -102,5 +102,45 @@ namespace Tests
             Assert.Contains("Unable to successfully do a power search at 19.8", output);
             Assert.DoesNotContain("@ 1000 MHz", output);
         }
+
+        // LbPowerClampCal: its own sleeps take 1 s, and 0.8 s per point.
+
+        /// <summary>Ends the sweep after its first point.</summary>
+        private static void OnePoint(JsonNode s) { s["dut"]["calArrays"]["RF CHAIN INDEX"][51] = 4000e6; }
+
+        [Fact]
+        public void LbPowerClampCalSetsTheClampHalfADbBelowTheMaximumAndRestoresTheSyncConstant()
+        {
+            var (exitCode, output) = HostRun.Run(LbPowerClamp, "LbPowerClampCal", s => s["dut"]["calArrays"]["FREQ FRACN RF OUT SYNC CONST"][0] = 3);
+            Assert.Equal(0, exitCode);
+            // The clamp term falls 10 dB over 3000 counts: 0.5 dB down at 2850, within 0.05 dB (15 counts).
+            double[] clamp = CalArray(output, "LOWBAND ANALOG OUTPUT CLAMP SNR");
+            Assert.InRange(clamp[50], 2835, 2865);
+            Assert.InRange(clamp[51], 2835, 2865);
+            Assert.All(clamp.Take(50).Append(clamp[52]), value => Assert.Equal(0, value));
+            // A sync constant other than 5 is resynced, and 5 is put back in cleanup.
+            Assert.Contains("It is currently resyncing", output);
+            Assert.Equal(new double[] { 5 }, CalArray(output, "FREQ FRACN RF OUT SYNC CONST"));
+        }
+
+        private static readonly Dictionary<string, Action<JsonNode>> LbPowerClampFaults = new Dictionary<string, Action<JsonNode>>
+        {
+            ["ALC search error"] = s =>
+            {
+                s["dut"]["errorsOn"] = new JsonObject { ["pow:alc:sear once"] = new JsonArray(-221) };
+                s["dut"]["errorTexts"] = new JsonObject { ["-221"] = "Settings conflict" };
+            },
+            ["clamp never 0.5 dB down"] = s => s["readings"]["LF_PAD.Power_dBm"][3]["table"] = JsonNode.Parse("[[0, -0.2], [3000, 0]]"),
+        };
+
+        [Theory]
+        [InlineData("ALC search error", "Error: power is not levelled Settings conflict")]
+        [InlineData("clamp never 0.5 dB down", "LOWBAND ANALOG OUTPUT CLAMP SNR @ 1000 MHz: 0")]
+        public void LbPowerClampCalFailsOnItsOwnChecks(string fault, string message)
+        {
+            var (exitCode, output) = HostRun.Run(LbPowerClamp, "LbPowerClampCal", s => { OnePoint(s); LbPowerClampFaults[fault](s); });
+            AssertFailsAndKeepsTheOriginalArrays(exitCode, output);
+            Assert.Contains(message, output);
+        }
     }
 }
