@@ -142,5 +142,64 @@ namespace Tests
             AssertFailsAndKeepsTheOriginalArrays(exitCode, output);
             Assert.Contains(message, output);
         }
+
+        // PsgAttenCal: the 40 dB cards (latches 4 and 16) measure 40.2 and 39.7 dB against the
+        // 20 dB card (latch 8); each correction adds the 20 dB card's own.
+
+        [Fact]
+        public void PsgAttenCalAddsTheMeasured40DbCardsToTheOtherCards()
+        {
+            var (exitCode, output) = HostRun.Run(Atten, "PsgAttenCal");
+            Assert.Equal(0, exitCode);
+            Assert.Contains("Cal array ATTEN 30DB: 0.15, -0.1, 0.2, 0", output);
+            Assert.Contains("Cal array ATTEN 40DB: -0.2, -0.5, 0, 0", output);
+            Assert.Contains("Cal array ATTEN 80DB: 0.1, -0.5, 0.5, 0", output);
+            Assert.Contains("Cal array ATTEN 115DB: 0.27, -0.63, 0.74, 0", output);
+        }
+
+        private static readonly Dictionary<string, Action<JsonNode>> AttenBenches = new Dictionary<string, Action<JsonNode>>
+        {
+            ["analog"] = s => s["dut"]["digital"] = false,
+            ["option 567"] = s =>
+            {
+                s["dut"]["options"] = new JsonArray("1EU", "567");
+                s["dut"]["calArrays"]["ATTEN 0DB 1"] = new JsonArray(0, 0, 0, 0);
+                s["readings"]["SA.MarkerBandPower_dBm"][1]["table"] = JsonNode.Parse("[[0, 0], [4, -20.1], [8, -20.2], [28, -60.3]]");
+            },
+            ["V-band sensor"] = s =>
+            {
+                s["flags"]["AdjustmentBand"] = "VBand";
+                s["instruments"] = new JsonObject { ["V-Band"] = new JsonObject() };
+                s["dut"]["maxFrequency_MHz"] = 67000;
+                s["dut"]["calArrays"]["ATTEN FREQ INDEX"] = JsonNode.Parse("[10e6, 50000e6, 60000e6, 67000e6]");
+                JsonArray terms = s["readings"]["SA.MarkerBandPower_dBm"].DeepClone().AsArray();
+                terms.RemoveAt(2);   // the analyzer's flatness
+                s["readings"]["V-Band.Power_dBm"] = terms;
+            },
+        };
+
+        [Theory]
+        // 10 and 20 dB cards from ATTEN 15DB and 25DB less ATTEN 5DB; only the odd steps.
+        [InlineData("analog", "Cal array ATTEN 115DB: 0.37, -0.71, 0.58, 0", "Cal array ATTEN 30DB")]
+        // 20 dB cards of 20.1, 20.2 dB and a 60 dB card of 60.3 dB, in 10 dB steps to 90 dB.
+        [InlineData("option 567", "Cal array ATTEN 80DB: 0.4, 0.1, 0.6, 0", "Cal array ATTEN 35DB")]
+        // The points above 50 GHz only, read by the V-band sensor.
+        [InlineData("V-band sensor", "Cal array ATTEN 80DB: 0, 0, 0.5, -0.1", "Power Measured at Reference Step at 50000")]
+        public void PsgAttenCalMeasuresTheCardsOfItsBench(string bench, string written, string absent)
+        {
+            var (exitCode, output) = HostRun.Run(Atten, "PsgAttenCal", AttenBenches[bench]);
+            Assert.Equal(0, exitCode);
+            Assert.Contains(written, output);
+            Assert.DoesNotContain(absent, output);
+        }
+
+        [Fact]
+        public void PsgAttenCalFailsOnACardErrorOver3Db()
+        {
+            var (exitCode, output) = HostRun.Run(Atten, "PsgAttenCal", s => s["readings"]["SA.MarkerBandPower_dBm"][1]["table"][2][1] = -44);
+            AssertFailsAndKeepsTheOriginalArrays(exitCode, output);
+            Assert.Contains("Too much error measured in \"40 dB\" card.  Cal will fail.", output);
+            Assert.DoesNotContain("at 1000 MHz", output);
+        }
     }
 }
