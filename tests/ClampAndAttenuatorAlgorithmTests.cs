@@ -201,5 +201,47 @@ namespace Tests
             Assert.Contains("Too much error measured in \"40 dB\" card.  Cal will fail.", output);
             Assert.DoesNotContain("at 1000 MHz", output);
         }
+
+        // LbfStepAttenCal: step j reads e(j) dB off nominal; the correction is e(j) times the
+        // sensitivity (400, 300, 440 counts) over 5, rounded.
+
+        [Fact]
+        public void LbfStepAttenCalWritesEachStepsErrorInOffsetDacCounts()
+        {
+            var (exitCode, output) = HostRun.Run(LbfStepAtten, "LbfStepAttenCal");
+            Assert.Equal(0, exitCode);
+            Assert.Contains("Cal array LB STEP ATTN 1DB CORR: -2, -1, -2, 20", output);
+            Assert.Contains("Cal array LB STEP ATTN 8DB CORR: 5, 4, 5, 20", output);
+            Assert.Contains("Cal array LB STEP ATTN 16DB CORR: -14, -11, -16, 20", output);
+        }
+
+        [Fact]
+        public void LbfStepAttenCalFromStep2WritesEachStepToItsOwnArray()
+        {
+            var (exitCode, output) = HostRun.Run(LbfStepAtten, "LbfStepAttenCal", s => s["vars"] = new JsonArray("LB STEP ATTEN CAL", 2, 16));
+            Assert.Equal(0, exitCode);
+            Assert.Contains("Cal array LB STEP ATTN 2DB CORR: 2, 1, 2, 20", output);
+            Assert.Contains("Cal array LB STEP ATTN 3DB CORR: -0, -0, -0, 20", output);
+            Assert.Contains("Cal array LB STEP ATTN 16DB CORR: -14, -11, -16, 20", output);
+            Assert.DoesNotContain("Cal array LB STEP ATTN 1DB CORR", output);
+        }
+
+        [Fact]
+        public void LbfStepAttenCalFailsWhenTheOffsetDacCannotNullTheAlc()
+        {
+            // The integrator's zero lies at 4000 counts, above the DAC's 3000.
+            var (exitCode, output) = HostRun.Run(LbfStepAtten, "LbfStepAttenCal", s => s["readings"]["DUT.Abus.ALC: INT_OUT_ABUS"][1]["value"] = -20);
+            AssertFailsAndKeepsTheOriginalArrays(exitCode, output);
+            Assert.Contains("LB STEP ATTN 16DB CORR @ 3200 MHz", output);
+        }
+
+        [Fact]
+        public void LbfStepAttenCalMeasuresNothingOnAnAnalogUnit()
+        {
+            var (exitCode, output) = HostRun.Run(LbfStepAtten, "LbfStepAttenCal", s => s["dut"]["digital"] = false);
+            Assert.Equal(0, exitCode);
+            Assert.DoesNotContain("Frequency(MHz)", output);
+            Assert.DoesNotContain("Cal array", output);
+        }
     }
 }

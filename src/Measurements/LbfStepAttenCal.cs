@@ -214,9 +214,8 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
 
                 for (int j = startAtten; j <= 16; j++)
                 {
-                    // Correction arrays are held from startAtten upward, so this index matches the
-                    // list only when startAtten is 1, the default.
-                    int attenIndexHybrid = j - 1;
+                    // Correction arrays are held from startAtten upward.
+                    int attenIndexHybrid = j - startAtten;
                     mDut.WriteLatch("LBF: STEP_ATTEN", j);
                     // Relative power drops by j dB when j dB is switched in, so adding j leaves
                     // only the step's error; an exact step gives 0.
