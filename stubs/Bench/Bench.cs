@@ -56,6 +56,7 @@ namespace SimulatedBench
         private const string AbusAverage = "DIAG:BLOC:ABUS:AVER?";
         private readonly DutStation mStation;
         private readonly Dictionary<string, int> mAnswersGiven = new Dictionary<string, int>();
+        private readonly Dictionary<string, int> mUses = new Dictionary<string, int>();
         private string mPendingQuery;
         private string mUnread;
 
@@ -101,9 +102,14 @@ namespace SimulatedBench
             return array;
         }
 
-        /// <summary>Records the use of a member or command: queues the errors the station gives for it.</summary>
+        /// <summary>How many times the member or command was used; the state "DUT.Uses.NAME".</summary>
+        public double Uses(string memberOrCommand) { return mUses.TryGetValue(memberOrCommand, out int count) ? count : 0; }
+
+        /// <summary>Records the use of a member or command: counts it and queues the errors the station gives for it.</summary>
         public void Use([CallerMemberName] string memberOrCommand = null)
         {
+            mUses.TryGetValue(memberOrCommand, out int uses);
+            mUses[memberOrCommand] = uses + 1;
             if (mStation.ErrorsOn.TryGetValue(memberOrCommand, out List<int> errors))
                 errors.ForEach(Errors.Enqueue);
         }
@@ -196,9 +202,10 @@ namespace SimulatedBench
         }
 
         /// <summary>
-        /// A state variable: "DEVICE.Setting", "DEVICE.Latch.NAME" for a latch of the DUT,
-        /// "DEVICE.Counter.NAME" for a counter of the DUT, or "DUT.Abus" for the voltage at the DUT's
-        /// ABUS output (the reading "DUT.Abus.NODE" of the routed node).
+        /// A state variable: "DEVICE.Setting", or of the DUT "DUT.Latch.NAME" (a latch),
+        /// "DUT.Counter.NAME" (a counter), "DUT.Uses.NAME" (how many times a member or command was
+        /// used) and "DUT.Abus" (the voltage at the ABUS output: the reading "DUT.Abus.NODE" of the
+        /// routed node).
         /// </summary>
         public double State(string variable)
         {
@@ -206,12 +213,17 @@ namespace SimulatedBench
             if (dot < 0 || !mDevices.TryGetValue(variable.Substring(0, dot), out Instrument device))
                 throw new InvalidOperationException("The bench has no state variable " + variable);
             string name = variable.Substring(dot + 1);
-            if (name.StartsWith("Latch.") && device is Dut dut)
-                return dut.Latch(name.Substring(6));
-            if (name.StartsWith("Counter.") && device is Dut counted)
-                return counted.Counts[name.Substring(8)];
-            if (name == "Abus" && device is Dut routed)
-                return Read("DUT.Abus." + routed.AbusNode);
+            if (device is Dut dut)
+            {
+                if (name.StartsWith("Latch."))
+                    return dut.Latch(name.Substring(6));
+                if (name.StartsWith("Counter."))
+                    return dut.Counts[name.Substring(8)];
+                if (name.StartsWith("Uses."))
+                    return dut.Uses(name.Substring(5));
+                if (name == "Abus")
+                    return Read("DUT.Abus." + dut.AbusNode);
+            }
             return device.Get(name);
         }
     }
