@@ -88,11 +88,14 @@ namespace SimulatedBench
             return array;
         }
 
-        /// <summary>Records the use of a member or command: queues the errors the station gives for it.</summary>
+        /// <summary>Records the use of a member or command: queues the errors and sets the settings the station gives for it.</summary>
         public void Use([CallerMemberName] string memberOrCommand = null)
         {
             if (mStation.ErrorsOn.TryGetValue(memberOrCommand, out List<int> errors))
                 errors.ForEach(Errors.Enqueue);
+            if (mStation.SettingsOn.TryGetValue(memberOrCommand, out Dictionary<string, double> settings))
+                foreach (KeyValuePair<string, double> setting in settings)
+                    Set(setting.Key, setting.Value);
         }
 
         /// <summary>Sends a command; `DIAG:BLOC:ABUS "NODE"` routes that node to the ABUS.</summary>
@@ -174,6 +177,9 @@ namespace SimulatedBench
             return mDevices.TryGetValue(name, out Instrument device) && type.IsInstanceOfType(device) ? device : null;
         }
 
+        /// <summary>True when the station gives terms for the reading.</summary>
+        public bool HasReading(string reading) { return mReadings.ContainsKey(reading); }
+
         /// <summary>The sum of the station's terms for the reading; 0 when it gives none.</summary>
         public double Read(string reading)
         {
@@ -183,7 +189,8 @@ namespace SimulatedBench
         }
 
         /// <summary>
-        /// A state variable: "DEVICE.Setting", or "DEVICE.Latch.NAME" for a latch of the DUT.
+        /// A state variable: "DEVICE.Setting", "DEVICE.Latch.NAME" for a latch of the DUT, or
+        /// "DEVICE.Cal.NAME.INDEX" for an entry of a cal array of the DUT.
         /// </summary>
         public double State(string variable)
         {
@@ -193,6 +200,11 @@ namespace SimulatedBench
             string name = variable.Substring(dot + 1);
             if (name.StartsWith("Latch.") && device is Dut dut)
                 return dut.Latch(name.Substring(6));
+            if (name.StartsWith("Cal.") && device is Dut calDut)
+            {
+                int index = name.LastIndexOf('.');
+                return calDut.CalArray(name.Substring(4, index - 4))[int.Parse(name.Substring(index + 1), CultureInfo.InvariantCulture)];
+            }
             return device.Get(name);
         }
     }

@@ -70,13 +70,16 @@ namespace SimulatedBench
         public List<int> Errors { get; set; } = new List<int>();
         /// <summary>Errors queued each time the named member or command is used.</summary>
         public Dictionary<string, List<int>> ErrorsOn { get; set; } = new Dictionary<string, List<int>>();
+        /// <summary>Settings set (by name, to a value) each time the named member or command is used.</summary>
+        public Dictionary<string, Dictionary<string, double>> SettingsOn { get; set; } = new Dictionary<string, Dictionary<string, double>>();
         /// <summary>The text of each error number.</summary>
         public Dictionary<int, string> ErrorTexts { get; set; } = new Dictionary<int, string>();
     }
 
     /// <summary>
     /// One term of a reading: a constant ("value"), a gain times a state variable ("gain", "of"),
-    /// or a piecewise-linear table over a state variable ("table" of [x, y] pairs, "of").
+    /// a piecewise-linear table over a state variable ("table" of [x, y] pairs, "of"), or the
+    /// product of such terms ("product", a list of terms).
     /// </summary>
     public class Term
     {
@@ -84,9 +87,12 @@ namespace SimulatedBench
         public double Gain { get; set; }
         public string Of { get; set; }
         public List<double[]> Table { get; set; }
+        public List<Term> Product { get; set; }
 
         public double Value(Bench bench)
         {
+            if (Product != null)
+                return Product.Aggregate(1.0, (value, factor) => value * factor.Value(bench));
             if (Of == null)
                 return Constant;
             double x = bench.State(Of);

@@ -77,8 +77,12 @@ namespace Agilent.Etms.MeasurementDrivers
         /// <summary>Sets the setting "IqCirclePoint.MUX" of this DUT to the point.</summary>
         public void IqCirclePoint(IPsgAdjustment dut, int point, string mux) { Set(point, "IqCirclePoint." + mux); }
 
-        /// <summary>Sets the setting "AnalogModulation.PATH.SOURCE" to 1.</summary>
-        public void TurnOnAnalogModulation(PsgAnalogModulationPathEnum path, PsgAnalogModulationSourceEnum source) { Set(1, "AnalogModulation." + path + "." + source); }
+        /// <summary>Sets the setting "AnalogModulation.PATH.SOURCE" to 1 and the path's other sources to 0: a path takes one source.</summary>
+        public void TurnOnAnalogModulation(PsgAnalogModulationPathEnum path, PsgAnalogModulationSourceEnum source)
+        {
+            foreach (PsgAnalogModulationSourceEnum other in Enum.GetValues<PsgAnalogModulationSourceEnum>())
+                Set(other == source ? 1 : 0, "AnalogModulation." + path + "." + other);
+        }
         public void TurnOffAnalogModulation(PsgAnalogModulationPathEnum path, PsgAnalogModulationSourceEnum source) { Set(0, "AnalogModulation." + path + "." + source); }
         public double FmDeviation_kHz { get { return Get(); } set { Set(value); } }
         public string ExtInCoupling { get { return GetText(); } set { SetText(value); } }
@@ -121,7 +125,11 @@ namespace Agilent.Etms.MeasurementDrivers
         }
 
         public void WriteLatch(string latchName, double value) { mDut.Use(); mDut.Latches[latchName] = value; }
-        public double ReadLatch(string latchName) { return mDut.Latch(latchName); }
+        /// <summary>The reading "DUT.LatchReadback.NAME" where the station gives one (a latch the hardware sets), else the latch's value.</summary>
+        public double ReadLatch(string latchName)
+        {
+            return mDut.Bench.HasReading("DUT.LatchReadback." + latchName) ? mDut.Read("LatchReadback." + latchName) : mDut.Latch(latchName);
+        }
 
         public List<double> GetCalArray(string calArrayName) { return new List<double>(mDut.CalArray(calArrayName)); }
         public void WriteCalArray(string calArrayName, List<double> array) { mDut.Use(); mDut.CalArrays[calArrayName] = new List<double>(array); }
