@@ -384,7 +384,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
             // Read FM dev
             double FreqVsPMDevOffset150kHzAt100kDev_Hz_Ib = mAnalogModulationAnalyzer.MeasureFMDeviation_kHz();   //kHz
 
-            // Up to 11 passes (i = 0..10). The last pass returns false if still outside the 300
+            // Up to 11 passes (i = 0..10). The last pass returns false if still outside the 0.3 kHz
             // window, so a successful break is the only way to reach the final return true.
             for (int i = 0; i <= 10; i++)
             {//count the number of attempts
@@ -462,7 +462,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Normal," numTries=" + (i+1) + ", Meas_dev_fn=" + FreqVsPMDevOffset30kHzAt100kDev_Hz_fn + ", Meas_dev_yo=" + FreqVsPMDevOffset150kHzAt100kDev_Hz_Ib);
                 
                 //check if it's done: not tolerance, really just inner percent
-                if (Math.Abs(FreqVsPMDevOffset30kHzAt100kDev_Hz_fn - FreqVsPMDevOffset150kHzAt100kDev_Hz_Ib) < 300  &&  Math.Abs(FreqVsPMDevOffsetIbRef_Hz_fn - FreqVsPMDevOffset30kHzAt100kDev_Hz_fn) < 300)
+                if (Math.Abs(FreqVsPMDevOffset30kHzAt100kDev_Hz_fn - FreqVsPMDevOffset150kHzAt100kDev_Hz_Ib) < 0.3  &&  Math.Abs(FreqVsPMDevOffsetIbRef_Hz_fn - FreqVsPMDevOffset30kHzAt100kDev_Hz_fn) < 0.3)
                 {
                     // if the SA was unable to find peaks or the value is -999 report error.
                     if (FreqVsPMDevOffsetIbRef_Hz_fn == mBadPSAReadValue || FreqVsPMDevOffset30kHzAt100kDev_Hz_fn == mBadPSAReadValue || FreqVsPMDevOffset150kHzAt100kDev_Hz_Ib == mBadPSAReadValue)
