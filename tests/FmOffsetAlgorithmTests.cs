@@ -137,7 +137,7 @@ namespace Tests
             {
                 JsonNode carrier = s["readings"]["SpecAn.MarkerFrequency_MHz"];
                 carrier[3]["table"][0][1] = -1e-4 * pathOffset;
-                carrier[4]["table"][0][1] = 2e-4 * pathOffset;
+                carrier[4]["product"][0]["table"][0][1] = 2e-4 * pathOffset;
             });
             Assert.Equal(1, exitCode);
             Assert.Contains("The value calculated for the FM Offset DAC 1 is beyond the 0-255 bit limit.", output);

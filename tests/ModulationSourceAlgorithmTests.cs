@@ -108,8 +108,8 @@ namespace Tests
             Assert.Equal(0, exitCode);
             Assert.Contains("Cal array ALC AM MOD OFS: 9, 18", output);
             Assert.Contains("Cal array ANALOG AM NON SCALED OFFSET: 1201", output);
-            Assert.Contains("Cal array ANALOG AM PATH 1 OFFSET: -54, 33, 2, 2, 48, 48", output);
-            Assert.Contains("Cal array ANALOG AM PATH 2 OFFSET: 4, 70, 50, 50, 79, 79", output);
+            Assert.Contains("Cal array ANALOG AM PATH 1 OFFSET: -54, 88, -30, -30, 47, 47", output);
+            Assert.Contains("Cal array ANALOG AM PATH 2 OFFSET: 3, 114, 26, 26, 76, 76", output);
         }
 
         [Theory]

@@ -105,13 +105,19 @@ namespace SimulatedBench
         /// <summary>How many times the member or command was used; the state "DUT.Uses.NAME".</summary>
         public double Uses(string memberOrCommand) { return mUses.TryGetValue(memberOrCommand, out int count) ? count : 0; }
 
-        /// <summary>Records the use of a member or command: counts it and queues the errors the station gives for it.</summary>
+        /// <summary>
+        /// Records the use of a member or command: counts it, queues the errors and sets the settings
+        /// the station gives for it.
+        /// </summary>
         public void Use([CallerMemberName] string memberOrCommand = null)
         {
             mUses.TryGetValue(memberOrCommand, out int uses);
             mUses[memberOrCommand] = uses + 1;
             if (mStation.ErrorsOn.TryGetValue(memberOrCommand, out List<int> errors))
                 errors.ForEach(Errors.Enqueue);
+            if (mStation.SettingsOn.TryGetValue(memberOrCommand, out Dictionary<string, double> settings))
+                foreach (KeyValuePair<string, double> setting in settings)
+                    Set(setting.Key, setting.Value);
         }
 
         /// <summary>Sends a command; `DIAG:BLOC:ABUS "NODE"` routes that node to the ABUS.</summary>
@@ -193,6 +199,9 @@ namespace SimulatedBench
             return mDevices.TryGetValue(name, out Instrument device) && type.IsInstanceOfType(device) ? device : null;
         }
 
+        /// <summary>True when the station gives terms for the reading.</summary>
+        public bool HasReading(string reading) { return mReadings.ContainsKey(reading); }
+
         /// <summary>The sum of the station's terms for the reading; 0 when it gives none.</summary>
         public double Read(string reading)
         {
@@ -203,9 +212,9 @@ namespace SimulatedBench
 
         /// <summary>
         /// A state variable: "DEVICE.Setting", or of the DUT "DUT.Latch.NAME" (a latch),
-        /// "DUT.Counter.NAME" (a counter), "DUT.Uses.NAME" (how many times a member or command was
-        /// used) and "DUT.Abus" (the voltage at the ABUS output: the reading "DUT.Abus.NODE" of the
-        /// routed node).
+        /// "DUT.Counter.NAME" (a counter), "DUT.Cal.NAME.INDEX" (an entry of a cal array),
+        /// "DUT.Uses.NAME" (how many times a member or command was used) and "DUT.Abus" (the voltage
+        /// at the ABUS output: the reading "DUT.Abus.NODE" of the routed node).
         /// </summary>
         public double State(string variable)
         {
@@ -219,6 +228,11 @@ namespace SimulatedBench
                     return dut.Latch(name.Substring(6));
                 if (name.StartsWith("Counter."))
                     return dut.Counts[name.Substring(8)];
+                if (name.StartsWith("Cal."))
+                {
+                    int index = name.LastIndexOf('.');
+                    return dut.CalArray(name.Substring(4, index - 4))[int.Parse(name.Substring(index + 1), CultureInfo.InvariantCulture)];
+                }
                 if (name.StartsWith("Uses."))
                     return dut.Uses(name.Substring(5));
                 if (name == "Abus")

@@ -70,6 +70,8 @@ namespace SimulatedBench
         public List<int> Errors { get; set; } = new List<int>();
         /// <summary>Errors queued each time the named member or command is used.</summary>
         public Dictionary<string, List<int>> ErrorsOn { get; set; } = new Dictionary<string, List<int>>();
+        /// <summary>Settings set (by name, to a value) each time the named member or command is used.</summary>
+        public Dictionary<string, Dictionary<string, double>> SettingsOn { get; set; } = new Dictionary<string, Dictionary<string, double>>();
         /// <summary>The text of each error number.</summary>
         public Dictionary<int, string> ErrorTexts { get; set; } = new Dictionary<int, string>();
         /// <summary>Counters stepped by latch pulses (e.g. an electronic pot), by name.</summary>
@@ -89,8 +91,8 @@ namespace SimulatedBench
 
     /// <summary>
     /// One term of a reading: a constant ("value"), a gain times a state variable ("gain", "of"),
-    /// or a piecewise-linear table over a state variable ("table" of [x, y] pairs, "of"); a gain or
-    /// table term may be multiplied by a second state variable ("times").
+    /// a piecewise-linear table over a state variable ("table" of [x, y] pairs, "of"), or the
+    /// product of such terms ("product", a list of terms).
     /// </summary>
     public class Term
     {
@@ -98,15 +100,16 @@ namespace SimulatedBench
         public double Gain { get; set; }
         public string Of { get; set; }
         public List<double[]> Table { get; set; }
-        public string Times { get; set; }
+        public List<Term> Product { get; set; }
 
         public double Value(Bench bench)
         {
+            if (Product != null)
+                return Product.Aggregate(1.0, (value, factor) => value * factor.Value(bench));
             if (Of == null)
                 return Constant;
             double x = bench.State(Of);
-            double value = Table == null ? Gain * x : Interpolate(Table, x);
-            return Times == null ? value : value * bench.State(Times);
+            return Table == null ? Gain * x : Interpolate(Table, x);
         }
 
         /// <summary>A piecewise-linear table of [x, y] pairs at x, flat beyond its ends.</summary>
