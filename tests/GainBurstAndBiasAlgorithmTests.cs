@@ -6,6 +6,79 @@ namespace Tests
     /// <summary>LbBypassGainAdjust (140), DigitalGainAdjust (150), LbBurstModCal (203) and VbloBiasCal (120) on their stations.</summary>
     public class GainBurstAndBiasAlgorithmTests
     {
+        private const string LbBypass = "140-LbBypassGainAdjust.json";
+        private const string DriveAbus = "DUT.Abus.LBOUT: PRELEVEL_DRIVE_ABUS";
+
+        [Fact]
+        public void LbBypassGainAdjustWritesTheGainDacThatBringsTheDriveToItsTarget()
+        {
+            var (exitCode, output) = HostRun.Run(LbBypass, "LbBypassGainAdjust");
+            Assert.Equal(0, exitCode);
+            Assert.Contains("Prelevel Dac Adjust: setting 600,", output);
+            Assert.Contains("OUTPUT GAIN ADJUST 1 @ 1500 MHz: 1650", output);
+            Assert.Contains("Outcome: Pass", output);
+            Assert.Contains("Cal array OUTPUT GAIN ADJUST 1: 2200, 1650, 1000", output);
+        }
+
+        [Fact]
+        public void LbBypassGainAdjustKeeps4095WhenTheDriveIsAboveItsTargetAtFullGain()
+        {
+            var (exitCode, output) = HostRun.Run(LbBypass, "LbBypassGainAdjust", s =>
+            {
+                s["dut"]["maxFrequency_MHz"] = 1000;
+                s["readings"][DriveAbus][3]["table"][0][1] = 10;
+            });
+            Assert.Equal(0, exitCode);
+            Assert.Contains("Cal array OUTPUT GAIN ADJUST 1: 4095, 1000, 1000", output);
+        }
+
+        [Theory]
+        [InlineData(-0.6, 0.0005, "Failed at prelevel Detector value check")]
+        [InlineData(-0.5, 0.0001, "Insufficient power available to lock the loop with an additional 6 dB of power. at 500MHZ")]
+        public void LbBypassGainAdjustFailsOnItsPrelevelDetectorChecks(double offset, double gain, string message)
+        {
+            var (exitCode, output) = HostRun.Run(LbBypass, "LbBypassGainAdjust", s =>
+            {
+                s["dut"]["maxFrequency_MHz"] = 1000;
+                s["readings"]["DUT.Abus.LBOUT: PRE_LEVEL_DET_ABUS"][0]["value"] = offset;
+                s["readings"]["DUT.Abus.LBOUT: PRE_LEVEL_DET_ABUS"][1]["gain"] = gain;
+            });
+            Assert.Equal(1, exitCode);
+            Assert.Contains(message, output);
+            Assert.Contains("Outcome: Fail", output);
+            Assert.DoesNotContain("Cal array", output);
+        }
+
+        /// <summary>
+        /// The high-power mode calibrates array 4, which only a digital unit has: an analog unit
+        /// writes nothing; on a digital unit the gain search at 500 MHz can't reach its target,
+        /// and the outlier handling that passes it leaves array 1 alone.
+        /// </summary>
+        [Theory]
+        [InlineData(false, null)]
+        [InlineData(true, "Cal array OUTPUT GAIN ADJUST 4: 2500, 3000, 3000")]
+        public void LbBypassGainAdjustHighPowerModeWritesOnlyArray4OfADigitalUnit(bool digital, string array4)
+        {
+            var (exitCode, output) = HostRun.Run(LbBypass, "LbBypassGainAdjust", s =>
+            {
+                s["vars"] = new JsonArray("GAIN ADJUST CAL HP");
+                s["dut"]["maxFrequency_MHz"] = 1000;
+                s["dut"]["digital"] = digital;
+                if (digital)
+                {
+                    s["readings"][DriveAbus][1]["of"] = "DUT.Latch.LBOUT: GAIN_ADJ_MOD_BIAS_DAC";
+                    s["readings"][DriveAbus][3]["table"][0][1] = -6;
+                }
+            });
+            Assert.Equal(0, exitCode);
+            Assert.Contains("Outcome: Pass", output);
+            Assert.DoesNotContain("Cal array OUTPUT GAIN ADJUST 1", output);
+            if (array4 == null)
+                Assert.DoesNotContain("Cal array", output);
+            else
+                Assert.Contains(array4, output);
+        }
+
         [Fact]
         public void VbloBiasCalWritesThePeakOfTheDetectorLessItsBackOff()
         {

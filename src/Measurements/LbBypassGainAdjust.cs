@@ -489,13 +489,14 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
                                     // capped at 4095. mPassStatus is then forced true, so the run
                                     // continues. The stored value is overwritten below by
                                     // ReadSetting.
+                                    List<double> outlierArray = (calMode == "CAL_HP") ? mOutputGainAdjust4Array : mOutputGainAdjust1Array;
                                     if (FrequencyIndex == 0)
-                                        mOutputGainAdjust1Array[FrequencyIndex] = 4095;
+                                        outlierArray[FrequencyIndex] = 4095;
                                     else
-                                        mOutputGainAdjust1Array[FrequencyIndex] = mOutputGainAdjust1Array[FrequencyIndex - 1] + 150; //+150 counts
+                                        outlierArray[FrequencyIndex] = outlierArray[FrequencyIndex - 1] + 150; //+150 counts
 
-                                    if (mOutputGainAdjust1Array[FrequencyIndex] >= 4095)
-                                        mOutputGainAdjust1Array[FrequencyIndex] = 4095;
+                                    if (outlierArray[FrequencyIndex] >= 4095)
+                                        outlierArray[FrequencyIndex] = 4095;
 
                                     //allow it to pass no matter what
                                     mPassStatus = true;
@@ -535,7 +536,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
                                     mOutputGainAdjust4Array[FrequencyIndex] = 100;
                             }
                         }
-                        else if (calMode == "CAL_HP")
+                        else if (calMode == "CAL_HP" && mDut.IsDigital)
                         {
                             //Update Freq Indexed result for Output Gain Adjust 4 Array.
                             mOutputGainAdjust4Array[FrequencyIndex] = gainAdjustDac.ReadSetting();
