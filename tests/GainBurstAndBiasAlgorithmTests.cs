@@ -80,6 +80,35 @@ namespace Tests
         }
 
         [Fact]
+        public void DigitalGainAdjustWritesGains2And3FromTheExcessGainAndGain6FromTheWidebandPower()
+        {
+            // One cal 1 point (500 MHz, 3 s of the code's own wait) and one cal 6 point (100 MHz).
+            var (exitCode, output) = HostRun.Run("150-DigitalGainAdjust.json", "DigitalGainAdjust", s =>
+            {
+                s["dut"]["minFrequency_MHz"] = 400;
+                s["dut"]["maxFrequency_MHz"] = 1000;
+            });
+            Assert.Equal(0, exitCode);
+            Assert.Contains("The Gain Dac Knee = 1120,OUTPUT GAIN ADJUST 2 [5] = 2660", output);
+            Assert.Contains("Cal array OUTPUT GAIN ADJUST 2: 2200, 2200, 2200, 2200, 2200, 2660, 2200, 2200", output);
+            Assert.Contains("Cal array OUTPUT GAIN ADJUST 3: 2200, 2200, 2200, 2200, 2200, 2660, 2200, 2200", output);
+            Assert.Contains("Cal array OUTPUT GAIN ADJUST 6: 3150, 2060, 1800, 1670, 2185, 2660, 2200, 2200", output);
+        }
+
+        [Fact]
+        public void DigitalGainAdjustCal6FailsWithoutTheFunctionGeneratorsDrive()
+        {
+            var (exitCode, output) = HostRun.Run("150-DigitalGainAdjust.json", "DigitalGainAdjust", s =>
+            {
+                s["vars"] = new JsonArray("GAIN ADJUST CAL 6");
+                s["readings"]["LF_PAD.Power_dBm"][3]["gain"] = 0;
+            });
+            Assert.Equal(1, exitCode);
+            Assert.Contains("Check the test station Func Gen output = 0.2Vrms??", output);
+            Assert.DoesNotContain("Cal array", output);
+        }
+
+        [Fact]
         public void VbloBiasCalWritesThePeakOfTheDetectorLessItsBackOff()
         {
             var (exitCode, output) = HostRun.Run("120-VbloBiasCal.json", "VbloBiasCal");
