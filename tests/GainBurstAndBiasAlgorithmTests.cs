@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Text.Json.Nodes;
 using Xunit;
 
@@ -105,6 +106,31 @@ namespace Tests
             });
             Assert.Equal(1, exitCode);
             Assert.Contains("Check the test station Func Gen output = 0.2Vrms??", output);
+            Assert.DoesNotContain("Cal array", output);
+        }
+
+        [Fact]
+        public void LbBurstModCalWritesTheBurstDacThatGivesTheModulatorCurrentOf5dBAlcAttenuation()
+        {
+            // One point (1000 MHz): the code waits about 5 s per point.
+            var (exitCode, output) = HostRun.Run("203-LbBurstModCal.json", "LbBurstModCal", s => s["dut"]["maxFrequency_MHz"] = 2000);
+            Assert.Equal(0, exitCode);
+            Assert.Contains("1000; 4.3999999999999995;           -9.5; 4.8999999999999995;            2150", output);
+            string array = string.Join(", ", Enumerable.Repeat("1500", 40).Append("2150").Concat(Enumerable.Repeat("1500", 16)));
+            Assert.Contains("Cal array BURST MOD OFFS SNR: " + array + "\n", output.Replace("\r", ""));
+            Assert.DoesNotContain("Cal array FREQ FRACN RF OUT SYNC CONST", output);
+        }
+
+        [Fact]
+        public void LbBurstModCalFailsWhenTheBurstDacCannotReachItsPower()
+        {
+            var (exitCode, output) = HostRun.Run("203-LbBurstModCal.json", "LbBurstModCal", s =>
+            {
+                s["dut"]["maxFrequency_MHz"] = 2000;
+                s["readings"]["LF_PAD.Power_dBm"][1]["gain"] = 0;
+            });
+            Assert.Equal(1, exitCode);
+            Assert.Contains("Outcome: Fail", output);
             Assert.DoesNotContain("Cal array", output);
         }
 
