@@ -31,7 +31,7 @@ namespace SimulatedBench
 
         public double Get(string setting) { return mSettings.TryGetValue(setting, out double value) ? value : 0; }
 
-        public void Set(string setting, double value) { mSettings[setting] = value; }
+        public virtual void Set(string setting, double value) { mSettings[setting] = value; }
 
         public string GetText(string setting) { return mTexts.TryGetValue(setting, out string text) ? text : ""; }
 
@@ -78,8 +78,19 @@ namespace SimulatedBench
         /// <summary>The ABUS node routed to the ABUS output; its voltage is the reading "DUT.Abus.NODE".</summary>
         public string AbusNode { get; set; } = "";
 
-        /// <summary>The latch's value; 0 when it was never written.</summary>
-        public double Latch(string name) { return Latches.TryGetValue(name, out double value) ? value : 0; }
+        /// <summary>The latch's value; when it was never written, the reading "DUT.Latch.NAME" (0 without one).</summary>
+        public double Latch(string name) { return Latches.TryGetValue(name, out double value) ? value : Read("Latch." + name); }
+
+        /// <summary>
+        /// Changes a setting. The firmware then sets again each latch that the station computes
+        /// (a latch with a reading "DUT.Latch.NAME"): the value last written to it is dropped.
+        /// </summary>
+        public override void Set(string setting, double value)
+        {
+            base.Set(setting, value);
+            foreach (string latch in Latches.Keys.Where(l => Bench.Gives("DUT.Latch." + l)).ToList())
+                Latches.Remove(latch);
+        }
 
         public List<double> CalArray(string name)
         {
@@ -173,6 +184,9 @@ namespace SimulatedBench
         {
             return mDevices.TryGetValue(name, out Instrument device) && type.IsInstanceOfType(device) ? device : null;
         }
+
+        /// <summary>True when the station gives terms for the reading.</summary>
+        public bool Gives(string reading) { return mReadings.ContainsKey(reading); }
 
         /// <summary>The sum of the station's terms for the reading; 0 when it gives none.</summary>
         public double Read(string reading)

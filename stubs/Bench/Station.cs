@@ -76,7 +76,8 @@ namespace SimulatedBench
 
     /// <summary>
     /// One term of a reading: a constant ("value"), a gain times a state variable ("gain", "of"),
-    /// or a piecewise-linear table over a state variable ("table" of [x, y] pairs, "of").
+    /// or a piecewise-linear table over a state variable ("table" of [x, y] pairs, "of"); with
+    /// "times", the term is multiplied by a second state variable.
     /// </summary>
     public class Term
     {
@@ -84,13 +85,12 @@ namespace SimulatedBench
         public double Gain { get; set; }
         public string Of { get; set; }
         public List<double[]> Table { get; set; }
+        public string Times { get; set; }
 
         public double Value(Bench bench)
         {
-            if (Of == null)
-                return Constant;
-            double x = bench.State(Of);
-            return Table == null ? Gain * x : Interpolate(Table, x);
+            double value = Of == null ? Constant : Table == null ? Gain * bench.State(Of) : Interpolate(Table, bench.State(Of));
+            return Times == null ? value : value * bench.State(Times);
         }
 
         /// <summary>A piecewise-linear table of [x, y] pairs at x, flat beyond its ends.</summary>

@@ -52,12 +52,12 @@ namespace Agilent.Apa.MfgTools.PsgUtils
         }
 
         /// <summary>
-        /// The ALC modulator gain rule: the measurement at the setting's present value less the
-        /// measurement with the setting lowered by the delta. The setting is put back.
+        /// The ALC modulator gain rule: the measurement at the setting's present value (read
+        /// back) less the measurement with the setting lowered by the delta. The setting is put back.
         /// </summary>
         public static double SettingDeltaMeas(Meas meas, Setting setting, double settingDelta)
         {
-            double present = setting.SettingValue;
+            double present = setting.ReadSetting();
             double high = meas.MakeMeas();
             setting.ApplySetting(present - settingDelta);
             double low = meas.MakeMeas();
