@@ -1,0 +1,67 @@
+using System.Text.Json.Nodes;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>The ALC algorithms: linearity, high power DAC, modulator offset DAC sensitivity, modulator cals.</summary>
+    public class AlcAlgorithmTests
+    {
+        [Fact]
+        public void ALCLinearityAdjustsTheFiveDacsAtTheLowBandPoint()
+        {
+            var (exitCode, output) = HostRun.Run("102-ALCLinearity.json", "ALCLinearity", s => s["vars"] = new JsonArray("Linearity Adjust", 290.1));
+            Assert.Equal(0, exitCode);
+            Assert.Contains("Cal array ALC LEVEL DAC OFS: 0, -2999", output);
+            Assert.Contains("Cal array ALC LEVEL DAC GAIN: 1, 1.001001", output);
+            Assert.Contains("Cal array ALC DETECTOR OFS: 150, 170, 150, 150,", output);
+            Assert.Contains("Cal array ALC LOG BREAK PTS: 1000, 1900", output);
+            Assert.Contains("Cal array ALC HIPWRCAL: 30, 40", output);
+            Assert.Contains("Cal array ALC HIGH PWR CAL: 40, 40, 30, 30, 30", output);
+        }
+
+        /// <summary>The detector offset search takes two settings; its result code (0) passes it.</summary>
+        [Fact]
+        public void ALCLinearityDetectorOffsetFillsTheSlotOfItsFrequency()
+        {
+            var (exitCode, output) = HostRun.Run("102-ALCLinearity.json", "ALCLinearity", s => s["vars"] = new JsonArray("Detector Offset", 10));
+            Assert.Equal(0, exitCode);
+            Assert.Contains("Detector Offset Iteration: setting 166, measured -19.98", output);
+            Assert.Contains("Cal array ALC DETECTOR OFS: 150, 150, 150, 150, 150, 166, 150, 150, 150, 150", output);
+        }
+
+        [Fact]
+        public void ALCLinearityDetectorOffsetFailsWhenTheDacDoesNotMoveTheLevel()
+        {
+            var (exitCode, output) = HostRun.Run("102-ALCLinearity.json", "ALCLinearity", s =>
+            {
+                s["vars"] = new JsonArray("Detector Offset", 10);
+                s["readings"]["LF_PAD.Power_dBm"].AsArray().RemoveAt(2);
+            });
+            Assert.Equal(1, exitCode);
+            Assert.Contains("Failed Detector Offset at 10 MHz", output);
+            Assert.Contains("Measurement failed...writing ORIGINAL arrays", output);
+            Assert.DoesNotContain("Cal array", output);
+        }
+
+        [Fact]
+        public void HighPowerALCLinearityFindsTheDacOfEachPointInItsRange()
+        {
+            var (exitCode, output) = HostRun.Run("114-HighPowerALCLinearity.json", "HighPowerALCLinearity");
+            Assert.Equal(0, exitCode);
+            Assert.Contains("Cal array ALC HIGH PWR CAL: 32, 30, 36, 44, 32", output);
+        }
+
+        [Fact]
+        public void HighPowerALCLinearityFailsWhenThePowerIsOutOfTheDacsReach()
+        {
+            // At 1000 MHz the target power needs the DAC at 80, beyond its 64.
+            var (exitCode, output) = HostRun.Run("114-HighPowerALCLinearity.json", "HighPowerALCLinearity",
+                s => s["readings"]["LF_PAD.Power_dBm"][2]["table"][1][1] = 4);
+            Assert.Equal(1, exitCode);
+            Assert.Contains("ALC HIGH PWR CAL @ 1000 MHz: 64", output);
+            Assert.Contains("Can't get in tolerance, adjustment will fail.", output);
+            Assert.Equal(5, output.Split("High Power Iteration: setting 64").Length - 1);
+            Assert.DoesNotContain("Cal array", output);
+        }
+    }
+}
