@@ -63,5 +63,38 @@ namespace Tests
             Assert.Equal(5, output.Split("High Power Iteration: setting 64").Length - 1);
             Assert.DoesNotContain("Cal array", output);
         }
+
+        [Fact]
+        public void AlcModOfsDacSensStoresTheDacStepOfFiveDbAtEachPoint()
+        {
+            var (exitCode, output) = HostRun.Run("210-AlcModOfsDacSens.json", "AlcModOfsDacSens");
+            Assert.Equal(0, exitCode);
+            Assert.Contains("Cal array LB MOD OFFSET DAC SENS: 185, 179, 197, 175", output);
+        }
+
+        /// <summary>A sensitivity of 238 lies beyond the 150 to 200 limits, within the 100 to 300 of an HY2 unit.</summary>
+        [Theory]
+        [InlineData(null, 1)]
+        [InlineData("HY2", 0)]
+        public void AlcModOfsDacSensChecksTheSensitivityAgainstTheLimitsOfItsOptions(string option, int expectedExitCode)
+        {
+            var (exitCode, output) = HostRun.Run("210-AlcModOfsDacSens.json", "AlcModOfsDacSens", s =>
+            {
+                if (option != null)
+                    s["dut"]["options"].AsArray().Add(option);
+                s["vars"] = new JsonArray("LB ALC MOD DAC SENSITIVITY CAL", "ANALOG MODE");
+                s["readings"]["DUT.Abus.ALC: DET_LVL_ABUS"][0]["gain"] = 0.045;
+                s["readings"]["DUT.Abus.ALC: DET_LVL_ABUS"][1]["gain"] = -0.045;
+            });
+            Assert.Equal(expectedExitCode, exitCode);
+            if (option == null)
+            {
+                Assert.Contains("DAC Sens Value = 238 out of range.  Calibration will fail!!!", output);
+                Assert.DoesNotContain("@ 1000 MHz", output);
+                Assert.DoesNotContain("Cal array", output);
+            }
+            else
+                Assert.Contains("Cal array LB MOD OFFSET DAC SENS: 238, 230, 250, 175", output);
+        }
     }
 }
