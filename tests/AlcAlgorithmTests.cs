@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Text.Json.Nodes;
 using Xunit;
 
@@ -95,6 +96,64 @@ namespace Tests
             }
             else
                 Assert.Contains("Cal array LB MOD OFFSET DAC SENS: 238, 230, 250, 175", output);
+        }
+
+        [Fact]
+        public void LbAlcModulatorCalFindsBiasAndGainThenTheStepAttenuatorCorrection()
+        {
+            var (exitCode, output) = HostRun.Run("230-LbAlcModulatorCal.json", "LbAlcModulatorCal");
+            Assert.Equal(0, exitCode);
+            Assert.Contains("Cal array ALC MOD BIAS 1: 2010, 2090, 2210, 2150", output);
+            Assert.Contains("Cal array ALC MOD GAIN: 1800, 1850, 1900, 2048", output);
+            Assert.Contains("Cal array LB STEP ATTN 16DB CORR: -5, -10, 5, 0", output);
+        }
+
+        [Fact]
+        public void LbAlcModulatorCalFailsOnABiasArrayFarFromItsDac()
+        {
+            var (exitCode, output) = HostRun.Run("230-LbAlcModulatorCal.json", "LbAlcModulatorCal", s => s["dut"]["calArrays"]["ALC MOD BIAS 1"][1] = 2300);
+            Assert.Equal(1, exitCode);
+            Assert.Contains("There is a large offset between the LBOUT: ALC_MOD_OFFSET_DAC DAC and the ALC MOD BIAS 1 array.  Failing Calibration.", output);
+            Assert.DoesNotContain("ALC MOD GAIN @ 1000 MHz", output);
+            Assert.DoesNotContain("Cal array", output);
+        }
+
+        /// <summary>The PSG333xB vintage first sets the unset entries of ALC MOD GAIN 3 to their defaults.</summary>
+        [Fact]
+        public void LbAlcModulatorCalRunsOnThePsg333xBVintage()
+        {
+            var (exitCode, output) = HostRun.Run("230-LbAlcModulatorCal.json", "LbAlcModulatorCal", s =>
+            {
+                s["dut"]["vintage"] = "PSG333xB";
+                s["dut"]["calArrays"]["ALC MOD GAIN 3"] = new JsonArray(Enumerable.Range(0, 80).Select(i => (JsonNode)(i == 0 ? 1200 : 0)).ToArray());
+            });
+            Assert.Equal(0, exitCode);
+            Assert.Contains("Cal array ALC MOD GAIN 3: 1200, 1200,", output);
+            Assert.Contains(", 1200, 1600,", output);
+            Assert.Contains("Cal array ALC MOD GAIN: 1800, 1850, 1900, 2048", output);
+        }
+
+        [Fact]
+        public void LbAlcModPrepCalCalibratesTheCwAndSnrPaths()
+        {
+            var (exitCode, output) = HostRun.Run("205-LbAlcModPrepCal.json", "LbAlcModPrepCal");
+            Assert.Equal(0, exitCode);
+            Assert.Contains("Cal array ALC MOD BIAS 1: 2010, 2090, 2210, 2150", output);
+            Assert.Contains("Cal array ALC MOD GAIN: 1800, 1850, 1900, 2048", output);
+            Assert.Contains("Cal array ALC MOD BIAS 8: 2000, 2040, 2060, 2000", output);
+            Assert.Contains("Cal array ALC MOD GAIN SNR: 1800, 1850, 1900, 2048", output);
+        }
+
+        /// <summary>The pass status stays failed: the SNR path is set up but calibrates no point.</summary>
+        [Fact]
+        public void LbAlcModPrepCalAfterAFailedCwPathCalibratesNoSnrPoint()
+        {
+            var (exitCode, output) = HostRun.Run("205-LbAlcModPrepCal.json", "LbAlcModPrepCal", s => s["dut"]["calArrays"]["ALC MOD BIAS 1"][0] = 2200);
+            Assert.Equal(1, exitCode);
+            Assert.Contains("There is a large offset between the LBOUT: ALC_MOD_OFFSET_DAC DAC and the ALC MOD BIAS 1 array.", output);
+            Assert.Contains("Calibrating Analog Mode Mod Gain and Bias: ANALOG CW SNR", output);
+            Assert.DoesNotContain("ALC MOD BIAS 8 @", output);
+            Assert.DoesNotContain("Cal array", output);
         }
     }
 }

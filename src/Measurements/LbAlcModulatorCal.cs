@@ -76,11 +76,8 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
                 defaultAlcModGain3Array();
             }
 
-            //Memoize LbfStepAtten Table - Voltage in Corr table won't be the same on Pre-0333C vintages
-            if (mDut.ProductVintage != PsgProductVintageEnum.PSG333xB)
-            {
-                mLbfStepAttenArray = GetCalArrayForRead("LBF STEP ATTEN");
-            }
+            //Memoize LbfStepAtten Table
+            mLbfStepAttenArray = GetCalArrayForRead("LBF STEP ATTEN");
 
             //Memoize RF chain index and start/stop indices and FreqIndexBins
             mFreqIndexArray = GetCalArrayForRead("RF CHAIN INDEX");
@@ -202,9 +199,8 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
                 //Determine mPcal(s)
                 if (mode.Contains("SNR"))
                 {
-                    // mLbfStepAttenArray is only loaded for vintages other than PSG333xB, so on
-                    // that vintage this indexing has no table to read; the index is a position in
-                    // the LBF STEP ATTEN table, not a dB value computed here.
+                    // The index is a position in the LBF STEP ATTEN table, not a dB value computed
+                    // here.
                     mPcal = mLbfStepAttenArray[11]; // 11 dB Pcal for Analog SNR Modes
                 }
                 else
