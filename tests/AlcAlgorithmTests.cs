@@ -155,5 +155,47 @@ namespace Tests
             Assert.DoesNotContain("ALC MOD BIAS 8 @", output);
             Assert.DoesNotContain("Cal array", output);
         }
+
+        [Theory]
+        [InlineData("250-HbAlcModulatorCal.json", "HbAlcModulatorCal")]
+        [InlineData("251-HbAlcModulatorCalSoft.json", "HbAlcModulatorCalSoft")]
+        public void HbAlcModulatorCalsFindGainLinearityAndBiasOfEachPath(string station, string className)
+        {
+            var (exitCode, output) = HostRun.Run(station, className);
+            Assert.Equal(0, exitCode);
+            Assert.Contains("Cal array ALC MOD BIAS 1: 2048, 2048, 1962, 2200, 2048", output);
+            Assert.Contains("Cal array ALC MOD GAIN: 128, 128, 120, 130, 128", output);
+            Assert.Contains("Cal array ALC MOD LIN: 128, 128, 90, 90, 128", output);
+            Assert.Contains("Cal array ALC MOD BIAS 2: 2048, 2048, 1856, 2436, 2048", output);
+            Assert.Contains("Cal array ALC MOD GAIN 3: 128, 128, 120, 130, 128", output);
+            Assert.Contains("Cal array ALC MOD BIAS 3: 2048, 2048, 1987, 2148, 2048", output);
+            Assert.Contains("Cal array ALC MOD BIAS 4: 2048, 2048, 1859, 2430, 2048", output);
+            Assert.Contains("Cal array ALC MOD BIAS 5: 2048, 2048, 1859, 2430, 2048", output);
+        }
+
+        /// <summary>A path given in vars is calibrated over the band's window.</summary>
+        [Theory]
+        [InlineData("250-HbAlcModulatorCal.json", "HbAlcModulatorCal")]
+        [InlineData("251-HbAlcModulatorCalSoft.json", "HbAlcModulatorCalSoft")]
+        public void HbAlcModulatorCalsRunThePathGivenInVars(string station, string className)
+        {
+            var (exitCode, output) = HostRun.Run(station, className, s => s["vars"] = new JsonArray("HB ALC MOD BIAS", "CW HI PWR"));
+            Assert.Equal(0, exitCode);
+            Assert.Contains("Cal array ALC MOD BIAS 2: 2048, 2048, 1856, 2436, 2048", output);
+            Assert.DoesNotContain("Cal array ALC MOD BIAS 1", output);
+        }
+
+        /// <summary>At 20 GHz the bias that nulls the integrator lies beyond the DAC's 4095: the sweep stops there.</summary>
+        [Theory]
+        [InlineData("250-HbAlcModulatorCal.json", "HbAlcModulatorCal")]
+        [InlineData("251-HbAlcModulatorCalSoft.json", "HbAlcModulatorCalSoft")]
+        public void HbAlcModulatorCalsFailWhenTheBiasCannotNullTheIntegrator(string station, string className)
+        {
+            var (exitCode, output) = HostRun.Run(station, className, s => s["readings"]["DUT.Abus.ALC: INT_OUT_ABUS"][1]["table"][1][1] = -7.5);
+            Assert.Equal(1, exitCode);
+            Assert.Contains("ALC MOD BIAS 1 @ 10000 MHz: 1962", output);
+            Assert.Contains("Minimize Offset Iteration - ALC: ALCMOD_BIAS_DAC: setting 4095", output);
+            Assert.DoesNotContain("Cal array", output);
+        }
     }
 }

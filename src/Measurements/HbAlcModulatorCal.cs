@@ -90,10 +90,8 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
             List<Object[]> runningList = new List<object[]>();
             mH18orHtsFreqOffset_Hz = 0.0;
 
-            // Build a list of runningLists to run.
-            if (vars != null) runningList.Add(vars);
-
-            else
+            // Build a list of runningLists to run. The band sets the frequency window, also for a
+            // step passed in through vars, which then replaces the list.
             {
                 // Each entry is an algorithm name plus a path. Steps run in list order, and the
                 // H18 high-power steps depend on the arrays left by the step before them.
@@ -155,6 +153,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
                         break;
                 }
             }
+            if (vars != null) runningList = new List<object[]> { vars };
             foreach (Object[] vars2 in runningList)
             {
                 calpath = Convert.ToString(vars2[1]);

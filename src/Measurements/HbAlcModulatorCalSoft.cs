@@ -78,11 +78,9 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements {
  
 			mH18orHtsFreqOffset_Hz = 0.0;
 			
-			// A path passed in by the caller replaces the built-in list, and then mMinCalFreq and
-			// mMaxCalFreq keep whatever values were set earlier.
-			if(vars != null) {
-				calPathList.Add(vars);
-			} else {
+			// A path passed in by the caller replaces the built-in list; the band still sets
+			// mMinCalFreq and mMaxCalFreq.
+			{
 				switch(AdjustmentBand) {
 					case AdjustmentBandEnum.VBand:
 						calPathList.Add(new object[] { "VB ALC MOD DRIVER CAL", "CW" });
@@ -129,6 +127,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements {
 						break;
 				}
 			}
+			if(vars != null) { calPathList = new List<object[]> { vars }; }
 			foreach(object[] args in calPathList) {
 				calPath = Convert.ToString(args[1]);
 				h18orHtsDpt = calPath.Contains("H18"); 
