@@ -76,8 +76,8 @@ namespace SimulatedBench
 
     /// <summary>
     /// One term of a reading: a constant ("value"), a gain times a state variable ("gain", "of"),
-    /// or a piecewise-linear table over a state variable ("table" of [x, y] pairs, "of"); with
-    /// "times", the term is multiplied by a second state variable.
+    /// or a piecewise-linear table over a state variable ("table" of [x, y] pairs, "of"); a gain or
+    /// table term may be multiplied by a second state variable ("times").
     /// </summary>
     public class Term
     {
@@ -89,7 +89,10 @@ namespace SimulatedBench
 
         public double Value(Bench bench)
         {
-            double value = Of == null ? Constant : Table == null ? Gain * bench.State(Of) : Interpolate(Table, bench.State(Of));
+            if (Of == null)
+                return Constant;
+            double x = bench.State(Of);
+            double value = Table == null ? Gain * x : Interpolate(Table, x);
             return Times == null ? value : value * bench.State(Times);
         }
 
