@@ -67,7 +67,7 @@ namespace Tests
         }
 
         [Theory]
-        [InlineData(0, "DUT.LatchReadback.SYNTH: PRESTO_44", 3, 0.8, "Value for Kpx is lower than expected. Kpx = 0.8 and value limit is 0.84")]
+        [InlineData(0, "DUT.Latch.SYNTH: PRESTO_44", 3, 0.8, "Value for Kpx is lower than expected. Kpx = 0.8 and value limit is 0.84")]
         [InlineData(1, "SpecAn.MarkerFrequency_MHz", 4, 0.99, "Starting frequency too far from the expected value.")]
         public void UnyFracNDcFMCalFailsOnABadInt1Reading(int term, string reading, int factor, double value, string message)
         {

@@ -125,11 +125,7 @@ namespace Agilent.Etms.MeasurementDrivers
         }
 
         public void WriteLatch(string latchName, double value) { mDut.Use(); mDut.WriteLatch(latchName, value); }
-        /// <summary>The reading "DUT.LatchReadback.NAME" where the station gives one (a latch the hardware sets), else the latch's value.</summary>
-        public double ReadLatch(string latchName)
-        {
-            return mDut.Bench.HasReading("DUT.LatchReadback." + latchName) ? mDut.Read("LatchReadback." + latchName) : mDut.Latch(latchName);
-        }
+        public double ReadLatch(string latchName) { return mDut.Latch(latchName); }
 
         public List<double> GetCalArray(string calArrayName) { return new List<double>(mDut.CalArray(calArrayName)); }
         public void WriteCalArray(string calArrayName, List<double> array) { mDut.Use(); mDut.CalArrays[calArrayName] = new List<double>(array); }
