@@ -21,6 +21,9 @@ namespace SimulatedBench
         /// <summary>The algorithm's vars; null for its default list.</summary>
         public JsonElement? Vars { get; set; }
 
+        /// <summary>The operator's answers to the host's questions, in order: each the label of the button chosen.</summary>
+        public List<string> Answers { get; set; } = new List<string>();
+
         public Dictionary<string, List<Term>> Readings { get; set; } = new Dictionary<string, List<Term>>();
 
         public static Station Load(string path)

@@ -60,7 +60,7 @@ namespace Host
                 return 1;
             }
 
-            using (BenchContainer container = new BenchContainer(new Bench(station)))
+            using (BenchContainer container = new BenchContainer(new Bench(station), new OperatorAnswers(station.Answers)))
             using (PsgCalibrationModule module = new PsgCalibrationModule())
             {
                 foreach (KeyValuePair<string, string> flag in station.Flags)
@@ -75,6 +75,7 @@ namespace Host
                 container.Add(module);
 
                 TmrMeasurementModule algorithm = (TmrMeasurementModule)Activator.CreateInstance(type);
+                container.Add(algorithm);
                 module.Join(algorithm, station.Flags);
                 foreach (KeyValuePair<string, string> flag in station.Flags)
                 {
@@ -102,6 +103,10 @@ namespace Host
                 output.WriteLine("Log:");
                 foreach (string line in LoggingUtils.Lines)
                     output.WriteLine("  " + line);
+                if (container.Operator.Asked.Count > 0)
+                    output.WriteLine("Operator:");
+                foreach (string question in container.Operator.Asked)
+                    output.WriteLine("  " + question);
                 output.WriteLine("Results:");
                 foreach (string result in algorithm.Results)
                     output.WriteLine("  " + result);
@@ -123,16 +128,52 @@ namespace Host
             return arrays == null ? new Dictionary<string, List<double>>() : arrays.ToDictionary(a => a.Key, a => new List<double>(a.Value));
         }
 
-        /// <summary>The host's container: its services hand out the bench.</summary>
+        /// <summary>The host's container: its services hand out the bench and the operator's answers.</summary>
         private class BenchContainer : Container
         {
-            public BenchContainer(Bench bench) { Bench = bench; }
+            public BenchContainer(Bench bench, OperatorAnswers answers)
+            {
+                Bench = bench;
+                Operator = answers;
+            }
 
             public Bench Bench { get; }
 
+            public OperatorAnswers Operator { get; }
+
             protected override object GetService(Type service)
             {
-                return service == typeof(IEquipmentService) ? Bench : base.GetService(service);
+                if (service == typeof(IEquipmentService))
+                    return Bench;
+                return service == typeof(ISequenceService) ? Operator : base.GetService(service);
+            }
+        }
+
+        /// <summary>
+        /// The host's sequence: each question gets the station's next answer, the label of the button
+        /// chosen; a question with no answer left, or an answer that is no button of it, ends the run.
+        /// </summary>
+        private class OperatorAnswers : ISequenceService
+        {
+            private readonly Queue<string> mAnswers;
+
+            public OperatorAnswers(IEnumerable<string> answers) { mAnswers = new Queue<string>(answers); }
+
+            /// <summary>Each question asked, with its buttons and the answer given.</summary>
+            public List<string> Asked { get; } = new List<string>();
+
+            public int PopupDialogBox(string message, string button1, string button2, string button3, string button4, string button5)
+            {
+                string[] buttons = { button1, button2, button3, button4, button5 };
+                string shown = message + " [" + string.Join("/", buttons.Where(b => !string.IsNullOrEmpty(b))) + "]";
+                if (mAnswers.Count == 0)
+                    throw new InvalidOperationException("The operator gave no answer to: " + shown);
+                string answer = mAnswers.Dequeue();
+                Asked.Add(shown + " -> " + answer);
+                int chosen = Array.FindIndex(buttons, b => !string.IsNullOrEmpty(b) && b == answer);
+                if (chosen < 0)
+                    throw new InvalidOperationException("The operator's answer \"" + answer + "\" is no button of: " + shown);
+                return chosen + 1;
             }
         }
     }
