@@ -21,6 +21,9 @@ namespace SimulatedBench
         /// <summary>The algorithm's vars; null for its default list.</summary>
         public JsonElement? Vars { get; set; }
 
+        /// <summary>A sequence's vectors, one for each run of the algorithm in turn; null to run it once with the vars.</summary>
+        public List<JsonElement> Sequence { get; set; }
+
         /// <summary>The operator's answers to the host's questions, in order: each the label of the button chosen.</summary>
         public List<string> Answers { get; set; } = new List<string>();
 
@@ -34,6 +37,12 @@ namespace SimulatedBench
         public object[] VarsArray()
         {
             return Vars.HasValue && Vars.Value.ValueKind == JsonValueKind.Array ? (object[])ToObject(Vars.Value) : null;
+        }
+
+        /// <summary>The vars of each run: the sequence's vectors, else the vars alone.</summary>
+        public List<object[]> Runs()
+        {
+            return Sequence == null ? new List<object[]> { VarsArray() } : Sequence.Select(v => (object[])ToObject(v)).ToList();
         }
 
         private static object ToObject(JsonElement element)

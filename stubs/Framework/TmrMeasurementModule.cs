@@ -62,17 +62,23 @@ namespace Agilent.CalTest.Common.BaseTypes
         public int Progress { get; private set; }
 
         /// <summary>
-        /// Runs the lifecycle: assemble, setup and run, then cleanup whatever happened. An exception
-        /// makes the outcome Fail; the first one is rethrown after cleanup.
+        /// Runs the lifecycle: assemble, setup, a run for each vars in turn (a sequence passes one
+        /// vector per run and stops after a run that neither passes nor is done), then cleanup
+        /// whatever happened. An exception makes the outcome Fail; the first one is rethrown after cleanup.
         /// </summary>
-        public PrimaryOutcome Execute(object[] vars)
+        public PrimaryOutcome Execute(IEnumerable<object[]> runs)
         {
             Exception error = null;
             try
             {
                 UserAssemble();
                 UserSetup();
-                Status = UserRun(vars);
+                foreach (object[] vars in runs)
+                {
+                    Status = UserRun(vars);
+                    if (Status != PrimaryOutcome.Pass && Status != PrimaryOutcome.Done)
+                        break;
+                }
             }
             catch (Exception ex)
             {

@@ -90,7 +90,7 @@ namespace Host
                 string error = null;
                 try
                 {
-                    outcome = algorithm.Execute(station.VarsArray());
+                    outcome = algorithm.Execute(station.Runs());
                 }
                 catch (Exception ex)
                 {
