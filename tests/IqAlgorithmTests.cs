@@ -9,6 +9,45 @@ namespace Tests
     public class IqAlgorithmTests
     {
         [Fact]
+        public void TargetIQCalStoresTheTargetsInterpolatedOverTheIndex()
+        {
+            // 200 and 3200 MHz settle on the second pass, 20000 MHz (8 dB more noise at 40 dB) on the third;
+            // 27 and 31.8 GHz map to 9000 and 6360 MHz less 7 dB, 40 GHz lies above the DUT's range.
+            var (exitCode, output) = HostRun.Run("555-TargetIQCal.json", "TargetIQCal");
+            Assert.Equal(0, exitCode);
+            Assert.Contains("IQ PWR TGT @ 200 MHz: -5.5 dBc", output);
+            Assert.Contains("IQ PWR TGT @ 3200 MHz: -5.16 dBc", output);
+            Assert.Contains("IQ PWR TGT @ 20000 MHz: -3.16 dBc", output);
+            Assert.Contains("Cal array IQ PWR TGT: -5.5, -5.5, -5.296, -4.35047619, -3.16, -11.46952381, -11.78380952, 0", output);
+        }
+
+        [Theory]
+        [InlineData("[[0, -30], [40, -30]]", 1, "-5.83")]
+        [InlineData("[[0, -30], [10, -60], [40, -30]]", 3, "-3.84")]
+        public void TargetIQCalSearchStopsOnADistortionDropOfAtMost13dBOrStepsBackFromOneBelow9dB(string acpr, int passes, string target)
+        {
+            var (exitCode, output) = HostRun.Run("555-TargetIQCal.json", "TargetIQCal", s =>
+            {
+                s["sequence"] = JsonNode.Parse("[[\"Target IQ Cal\", 1000]]");
+                s["readings"]["DigModAnalyzer.Acpr_dB"] = JsonNode.Parse("[{ \"table\": " + acpr + ", \"of\": \"DUT.IQAtten\" }]");
+            });
+            Assert.Equal(0, exitCode);
+            Assert.Equal(passes, Regex.Matches(output, "Distortion dBc").Count);
+            Assert.Contains("IQ PWR TGT @ 1000 MHz: " + target + " dBc", output);
+        }
+
+        [Theory]
+        [InlineData("555-TargetIQCal.json", "TargetIQCal", "Store Target", "Invalid driving data for Target IQ Cal")]
+        public void AStepOfUnknownNameFailsTheRunAndStoresNothing(string station, string className, string step, string error)
+        {
+            var (exitCode, output) = HostRun.Run(station, className, s => s["sequence"][3] = new JsonArray(step));
+            Assert.Equal(1, exitCode);
+            Assert.Contains("Error: " + error, output);
+            Assert.Contains("Measurement failed...writing ORIGINAL arrays", output);
+            Assert.DoesNotContain("Cal array", output);
+        }
+
+        [Fact]
         public void PhaseCoherencyPassesWithEveryPortAbove10dBmBelowAndTheSamplerUnlocked()
         {
             var (exitCode, output) = HostRun.Run("599-PhaseCoherency.json", "PhaseCoherency");

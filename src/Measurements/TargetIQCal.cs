@@ -298,7 +298,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
 		   mFreqIndexArray = mDut.GetCalArray(mIndexArrayName);
 		   // Both arrays are read from the instrument, so mCalArrayName must already be set by an
 		   // earlier Target IQ Cal step; mCalArray is indexed with the same i as mFreqIndexArray.
-		   mCalArray = mDut.GetCalArray(mCalArrayName);
+		   mCalArray = GetCalArrayForReadWrite(mCalArrayName);
 
 		   // interpolate the final array, accounting for multiplier effect, no multiplier
 		   double freqPt, lower, upper, interpolatedLower;
