@@ -38,6 +38,7 @@ namespace Tests
 
         [Theory]
         [InlineData("555-TargetIQCal.json", "TargetIQCal", "Store Target", "Invalid driving data for Target IQ Cal")]
+        [InlineData("560-OneOverEffCal.json", "OneOverEffCal", "STORE 1/F CORNER", "Invalid driving data for 1/f Corner Cal")]
         public void AStepOfUnknownNameFailsTheRunAndStoresNothing(string station, string className, string step, string error)
         {
             var (exitCode, output) = HostRun.Run(station, className, s => s["sequence"][3] = new JsonArray(step));
@@ -45,6 +46,19 @@ namespace Tests
             Assert.Contains("Error: " + error, output);
             Assert.Contains("Measurement failed...writing ORIGINAL arrays", output);
             Assert.DoesNotContain("Cal array", output);
+        }
+
+        [Fact]
+        public void OneOverEffCalStoresTheCornersInterpolatedOverTheIndex()
+        {
+            // Adjacent less carrier band power is -1e-9 x MHz x offset in Hz: 2.97 dB more at 10 ksps than at
+            // 1 Msps at 2000 MHz, 5.94 dB at 4000 MHz; at 200 MHz the 715 found is raised to 1000.
+            var (exitCode, output) = HostRun.Run("560-OneOverEffCal.json", "OneOverEffCal");
+            Assert.Equal(0, exitCode);
+            Assert.Contains("IQ PWR 1_F CORNER @ 200 MHz: 1000 sps", output);
+            Assert.Contains("IQ PWR 1_F CORNER @ 2000 MHz: 9815.270258 sps", output);
+            Assert.Contains("IQ PWR 1_F CORNER @ 4000 MHz: 29264.49354 sps", output);
+            Assert.Contains("Cal array IQ PWR 1_F CORNER: 1000, 4917.897892, 19539.8819, 87612.16339, -7, 0", output);
         }
 
         [Fact]

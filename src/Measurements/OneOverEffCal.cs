@@ -305,7 +305,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
             bool stepStatus = true;
 
             mFreqIndexArray = mDut.GetCalArray(mIndexArrayName);
-            mCalArray = mDut.GetCalArray(mCalArrayName);
+            mCalArray = GetCalArrayForReadWrite(mCalArrayName);
             int nyquistRate;
             double ubFreqMHz;
             int lbFreqIndex, ubFreqIndex;
