@@ -61,6 +61,25 @@ namespace Tests
             Assert.Contains("Cal array IQ PWR 1_F CORNER: 1000, 4917.897892, 19539.8819, 87612.16339, -7, 0", output);
         }
 
+        [Theory]
+        [InlineData(6000, "1000, 250, 250, -2400, 0")]
+        [InlineData(2000, "1000, 250, 250, 0, 0")]
+        public void IqBoostCalStoresPowerLess5dBAndTheTargetToFloorGapUpTo3200MHzOrTheDutsMaximum(double maxFrequency_MHz, string boost)
+        {
+            var (exitCode, output) = HostRun.Run("240-IqBoostCal.json", "IqBoostCal", s => s["dut"]["maxFrequency_MHz"] = maxFrequency_MHz);
+            Assert.Equal(0, exitCode);
+            Assert.Contains("Cal array IQ BOOST: " + boost, output);
+        }
+
+        [Fact]
+        public void IqBoostCalFailsOnABenchWithoutItsPowerSensor()
+        {
+            var (exitCode, output) = HostRun.Run("240-IqBoostCal.json", "IqBoostCal", s => s["instruments"] = new JsonObject());
+            Assert.Equal(1, exitCode);
+            Assert.Contains("Error: No instrument at this address", output);
+            Assert.DoesNotContain("Cal array", output);
+        }
+
         [Fact]
         public void PhaseCoherencyPassesWithEveryPortAbove10dBmBelowAndTheSamplerUnlocked()
         {
