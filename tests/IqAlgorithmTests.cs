@@ -81,6 +81,39 @@ namespace Tests
         }
 
         [Fact]
+        public void IqPowerFloorStoresTheLowBandFloorUpTo3200MHz()
+        {
+            // Floor = 7 - 25.5 + 6 - power + vernier 0.4 dB, power = 16 dBm less the station's table.
+            var (exitCode, output) = HostRun.Run("180-IqPowerFloor.json", "IqPowerFloor");
+            Assert.Equal(0, exitCode);
+            Assert.Contains("Cal array IQ PWR FLOOR: 0.1, 0.4, 0.9, 2, -1", output);
+        }
+
+        [Theory]
+        [InlineData(false, 0, "IQ PWR FLOOR @ 6000 MHz: 3")]
+        [InlineData(true, 1, "Measurement failed...writing ORIGINAL arrays")]
+        public void IqPowerFloorHighBandMeasuresAbove3200MHzOnlyAfterTheFirmwareIqCalPasses(bool calIqError, int exitCode, string expected)
+        {
+            // The high band index: its 3.2 GHz entry at 36, its first entry above 20 GHz at 213.
+            double[] index = Enumerable.Range(0, 214).Select(i => i < 36 ? 100e6 + i * 80e6 : i == 36 ? 3.2e9 : i == 37 ? 4.5e9 : i < 213 ? 6e9 + (i - 38) * 80e6 : 22e9).ToArray();
+            var (code, output) = HostRun.Run("180-IqPowerFloor.json", "IqPowerFloor", s =>
+            {
+                s["flags"]["AdjustmentBand"] = "HighBand";
+                s["instruments"] = JsonNode.Parse("{ \"MM\": {}, \"FuncGen\": {} }");
+                s["dut"]["options"] = new JsonArray("544");
+                s["dut"]["vintage"] = "P3203";
+                s["dut"]["calArrays"]["IQ PWR TGT INDEX"] = new JsonArray(index.Select(f => (JsonNode)f).ToArray());
+                s["dut"]["calArrays"]["IQ PWR FLOOR"] = new JsonArray(index.Select(f => (JsonNode)(-1.0)).ToArray());
+                s["readings"]["MM.Power_dBm"] = JsonNode.Parse("[{ \"gain\": 1, \"of\": \"DUT.Amplitude_dBm\" }, { \"table\": [[4500, -29.6], [6000, -31.1]], \"of\": \"DUT.Frequency_MHz\" }]");
+                if (calIqError)
+                    s["dut"]["errorsOn"] = JsonNode.Parse("{ \":CAL:IQ\": [-220] }");
+            });
+            Assert.Equal(exitCode, code);
+            Assert.Contains(expected, output);
+            Assert.Equal(calIqError ? 0 : 2, Regex.Matches(output, "IQ PWR FLOOR @").Count);
+        }
+
+        [Fact]
         public void PhaseCoherencyPassesWithEveryPortAbove10dBmBelowAndTheSamplerUnlocked()
         {
             var (exitCode, output) = HostRun.Run("599-PhaseCoherency.json", "PhaseCoherency");
