@@ -45,8 +45,12 @@ namespace SimulatedBench
         /// <summary>The reading "NAME.reading" of the bench.</summary>
         public double Read(string reading) { return Bench.Read(Name + "." + reading); }
 
-        /// <summary>Back to the station's settings.</summary>
-        public virtual void Reset() { mSettings = new Dictionary<string, double>(mInitialSettings); }
+        /// <summary>Back to the station's settings; the text settings (the station gives none) are cleared.</summary>
+        public virtual void Reset()
+        {
+            mSettings = new Dictionary<string, double>(mInitialSettings);
+            mTexts.Clear();
+        }
     }
 
     /// <summary>The generator under test: identity, settings, latches, cal arrays, error queue, answers.</summary>
@@ -80,6 +84,23 @@ namespace SimulatedBench
 
         /// <summary>The latch's value; 0 when it was never written.</summary>
         public double Latch(string name) { return Latches.TryGetValue(name, out double value) ? value : 0; }
+
+        /// <summary>
+        /// Writes the latch. A latch that the station names as a counter's pulse steps that counter (itself a
+        /// latch) by one on each falling edge (written 0 after a non-zero value): up when the counter's direction
+        /// latch holds its "up" value, else down, held within its limits.
+        /// </summary>
+        public void WriteLatch(string name, double value)
+        {
+            double previous = Latch(name);
+            Latches[name] = value;
+            foreach (KeyValuePair<string, Counter> counter in mStation.Counters)
+            {
+                Counter c = counter.Value;
+                if (c.Pulse == name && previous != 0 && value == 0)
+                    Latches[counter.Key] = Math.Min(c.Max, Math.Max(c.Min, Latch(counter.Key) + (Latch(c.Direction) == c.Up ? 1 : -1)));
+            }
+        }
 
         public List<double> CalArray(string name)
         {

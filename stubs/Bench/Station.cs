@@ -18,6 +18,9 @@ namespace SimulatedBench
 
         public Dictionary<string, string> Flags { get; set; } = new Dictionary<string, string>();
 
+        /// <summary>The algorithm's public properties that the host sets before the run, by name.</summary>
+        public Dictionary<string, JsonElement> Properties { get; set; } = new Dictionary<string, JsonElement>();
+
         /// <summary>The algorithm's vars; null for its default list.</summary>
         public JsonElement? Vars { get; set; }
 
@@ -65,6 +68,8 @@ namespace SimulatedBench
         public Dictionary<string, List<double[]>> MaxSpecPower_dBm { get; set; } = new Dictionary<string, List<double[]>>();
         public Dictionary<string, double> Settings { get; set; } = new Dictionary<string, double>();
         public Dictionary<string, double> Latches { get; set; } = new Dictionary<string, double>();
+        /// <summary>Up/down counters kept in latches (a digital pot's wiper), by the counter's latch name.</summary>
+        public Dictionary<string, Counter> Counters { get; set; } = new Dictionary<string, Counter>();
         public Dictionary<string, List<double>> CalArrays { get; set; } = new Dictionary<string, List<double>>();
         public Dictionary<string, List<string>> Queries { get; set; } = new Dictionary<string, List<string>>();
         public List<int> Errors { get; set; } = new List<int>();
@@ -72,6 +77,19 @@ namespace SimulatedBench
         public Dictionary<string, List<int>> ErrorsOn { get; set; } = new Dictionary<string, List<int>>();
         /// <summary>The text of each error number.</summary>
         public Dictionary<int, string> ErrorTexts { get; set; } = new Dictionary<int, string>();
+    }
+
+    /// <summary>A counter stepped by pulses on one latch, in the direction another latch gives.</summary>
+    public class Counter
+    {
+        /// <summary>The latch whose falling edge steps the counter.</summary>
+        public string Pulse { get; set; }
+        /// <summary>The latch that gives the direction.</summary>
+        public string Direction { get; set; }
+        /// <summary>The direction latch's value that counts up; any other counts down.</summary>
+        public double Up { get; set; } = 1;
+        public double Min { get; set; }
+        public double Max { get; set; } = double.MaxValue;
     }
 
     /// <summary>

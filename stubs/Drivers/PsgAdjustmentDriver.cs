@@ -120,7 +120,7 @@ namespace Agilent.Etms.MeasurementDrivers
             value = (int)answer;
         }
 
-        public void WriteLatch(string latchName, double value) { mDut.Use(); mDut.Latches[latchName] = value; }
+        public void WriteLatch(string latchName, double value) { mDut.Use(); mDut.WriteLatch(latchName, value); }
         public double ReadLatch(string latchName) { return mDut.Latch(latchName); }
 
         public List<double> GetCalArray(string calArrayName) { return new List<double>(mDut.CalArray(calArrayName)); }

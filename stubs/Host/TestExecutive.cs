@@ -6,6 +6,7 @@ using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text.Json;
 using Agilent.Apa.MfgTools.MfgUtils;
 using Agilent.CalTest.Common.BaseTypes;
 using Agilent.CalTest.Common.Services;
@@ -81,6 +82,16 @@ namespace Host
                     PropertyInfo property = type.GetProperty(flag.Key);
                     if (property != null)
                         property.SetValue(algorithm, Enum.Parse(property.PropertyType, flag.Value));
+                }
+                foreach (KeyValuePair<string, JsonElement> setting in station.Properties)
+                {
+                    PropertyInfo property = type.GetProperty(setting.Key);
+                    if (property == null || !property.CanWrite)
+                    {
+                        output.WriteLine("Property \"{0}\" refused: {1} has no such public property", setting.Key, className);
+                        return 1;
+                    }
+                    property.SetValue(algorithm, setting.Value.Deserialize(property.PropertyType));
                 }
 
                 Dictionary<string, List<double>> arraysBefore = Copy(container.Bench.Dut?.CalArrays);
