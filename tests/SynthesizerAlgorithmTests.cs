@@ -1,0 +1,136 @@
+using System;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Text.Json.Nodes;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// FracNRfOut, FracNSyncStatisticsDataCollections, FracNSyncDataCollectionon1Over2and1Over4Path. Their fixed
+    /// Windows file paths hold backslashes, which are plain file name characters here: the files land in the
+    /// working directory under the whole path as their name.
+    /// </summary>
+    public class SynthesizerAlgorithmTests
+    {
+        private const string StatisticsFile = @"C:\PSG\Corretto\Measurements\FRACN_RFOut.txt";
+
+        /// <summary>The values of a cal array the host printed as changed; null when it printed none.</summary>
+        private static double[] CalArray(string output, string name)
+        {
+            string line = output.Split('\n').Select(l => l.TrimEnd('\r')).FirstOrDefault(l => l.StartsWith("Cal array " + name + ": "));
+            return line?.Substring(("Cal array " + name + ": ").Length).Split(", ").Select(v => double.Parse(v, CultureInfo.InvariantCulture)).ToArray();
+        }
+
+        /// <summary>The factory grid: 25 MHz steps from 1 GHz, 1 mHz above 1 GHz at index 0, 2000.000000001 MHz inserted at index 41.</summary>
+        private static double GridHz(int i)
+        {
+            return i == 0 ? 1000.000000001e6 : i == 41 ? 2000.000000001e6 : (1000 + (i > 41 ? i - 1 : i) * 25) * 1e6;
+        }
+
+        /// <summary>The station's ABUS_RF_OUT: 0.5 V, 0.2 V more with RF on, and 0.11 V more from 1000 to 3200 MHz.</summary>
+        private static double RfOut(double frequency_Hz, bool rfOn)
+        {
+            return 0.5 + (rfOn ? 0.2 : 0) + 0.11 * (frequency_Hz / 1e6 - 1000) / 2200;
+        }
+
+        [Fact]
+        public void FracNRfOutRefillsTheFrequencyArrayAndStoresTheRfOnAndOffReadings()
+        {
+            var (exitCode, output) = HostRun.Run("90-FracNRfOut.json", "FracNRfOut");
+            Assert.Equal(0, exitCode);
+            double[] frequencies = CalArray(output, "FREQ FRACN RF OUT SYNC FREQ");
+            // The host prints ten digits: 1000.000000001 MHz shows as 1000000000.
+            Assert.Equal(Enumerable.Range(0, 90).Select(GridHz), frequencies, (a, b) => Math.Abs(a - b) < 1);
+            double[] on = CalArray(output, "FREQ FRACN RF OUT SYNC ABUS");
+            double[] off = CalArray(output, "FREQ FRACN RF OUT SYNC ABUS RF OFF");
+            for (int i = 0; i < 90; i++)
+            {
+                Assert.Equal(RfOut(frequencies[i], true), on[i], 9);
+                Assert.Equal(RfOut(frequencies[i], false), off[i], 9);
+            }
+        }
+
+        [Fact]
+        public void FracNRfOutSweepsAFrequencyArrayWithTheFactoryAnchorsAsItIs()
+        {
+            // Entries 0, 41 and 89 as the factory writes them: entry 1 at 3200 MHz is kept and swept.
+            JsonArray frequencies = new JsonArray(Enumerable.Range(0, 90).Select(i => (JsonNode)(i == 1 ? 3200e6 : GridHz(i))).ToArray());
+            var (exitCode, output) = HostRun.Run("90-FracNRfOut.json", "FracNRfOut", s => s["dut"]["calArrays"]["FREQ FRACN RF OUT SYNC FREQ"] = frequencies);
+            Assert.Equal(0, exitCode);
+            Assert.Null(CalArray(output, "FREQ FRACN RF OUT SYNC FREQ"));
+            Assert.Equal(0.81, CalArray(output, "FREQ FRACN RF OUT SYNC ABUS")[1], 9);
+            Assert.Equal(0.61, CalArray(output, "FREQ FRACN RF OUT SYNC ABUS RF OFF")[1], 9);
+        }
+
+        [Theory]
+        [InlineData(0.2, 0.2)]   // RF off reads 0.2 V at 1000 MHz, below 0.3 V
+        [InlineData(0.5, 0.45)]  // RF on reads 1.06 V at 3200 MHz, above 1.0 V
+        public void FracNRfOutReadingOutsideItsLimitsFailsAndRestoresEveryArray(double offset, double rfOnGain)
+        {
+            var (exitCode, output) = HostRun.Run("90-FracNRfOut.json", "FracNRfOut", s =>
+            {
+                s["readings"]["DUT.Abus.SYNTH: ABUS_RF_OUT"][0]["value"] = offset;
+                s["readings"]["DUT.Abus.SYNTH: ABUS_RF_OUT"][1]["gain"] = rfOnGain;
+            });
+            Assert.Equal(1, exitCode);
+            Assert.Contains("Measurement failed...writing ORIGINAL arrays", output);
+            Assert.DoesNotContain("Cal array", output);
+        }
+
+        [Fact]
+        public void FracNSyncStatisticsWritesTheFourModesSideBySide()
+        {
+            string folder = Directory.CreateTempSubdirectory().FullName;
+            var (exitCode, output) = HostRun.Run("91-FracNSyncStatisticsDataCollections.json", "FracNSyncStatisticsDataCollections", workingDirectory: folder);
+            Assert.Equal(0, exitCode);
+            Assert.Equal(89, CalArray(output, "FREQ FRACN RF OUT SYNC FREQ").Length);
+            string[] lines = File.ReadAllLines(Path.Combine(folder, StatisticsFile));
+            Assert.Equal(90, lines.Length);
+            Assert.Equal("Frequency_MHZ ;    RfOnOnePath ;  RfOffOnePath ; RfOnTwoPathes ; RfOffTwoPathes", lines[0].Trim());
+            for (int i = 0; i < 89; i++)
+            {
+                double[] row = lines[i + 1].Split(';').Select(v => double.Parse(v, CultureInfo.InvariantCulture)).ToArray();
+                double frequency_Hz = i == 0 ? 1000000000.001 : (1000 + 25 * i) * 1e6;
+                Assert.Equal(frequency_Hz, row[0]);
+                Assert.Equal(new[] { RfOut(frequency_Hz, true), RfOut(frequency_Hz, false), RfOut(frequency_Hz, true), RfOut(frequency_Hz, false) }, row.Skip(1), (a, b) => Math.Abs(a - b) < 1e-9);
+            }
+        }
+
+        [Theory]
+        [InlineData("RF_ON_One_Path", 1)]
+        [InlineData("RF_OFF_One_Path", 2)]
+        [InlineData("RF_ON_Two_Pathes", 3)]
+        [InlineData("RF_OFF_Two_Pathes", 4)]
+        public void FracNSyncStatisticsOneModeFillsOnlyItsColumn(string mode, int column)
+        {
+            string folder = Directory.CreateTempSubdirectory().FullName;
+            var (exitCode, output) = HostRun.Run("91-FracNSyncStatisticsDataCollections.json", "FracNSyncStatisticsDataCollections", s => s["vars"] = new JsonArray(mode), folder);
+            Assert.Equal(0, exitCode);
+            double[] row = File.ReadAllLines(Path.Combine(folder, StatisticsFile))[89].Split(';').Select(v => double.Parse(v, CultureInfo.InvariantCulture)).ToArray();
+            for (int k = 1; k <= 4; k++)
+                Assert.Equal(k == column ? RfOut(3200e6, column % 2 == 1) : 0, row[k], 9);
+        }
+
+        [Fact]
+        public void FracNSyncStatisticsWithoutADutFailsOnTheMissingSubModule()
+        {
+            var (exitCode, output) = HostRun.Run("91-FracNSyncStatisticsDataCollections.json", "FracNSyncStatisticsDataCollections", s => s.AsObject().Remove("dut"));
+            Assert.Equal(1, exitCode);
+            Assert.Contains("Error: SubModuleService could not find a match for DUT of type IPsgAdjustment", output);
+        }
+
+        [Fact]
+        public void FracNSync1Over2And1Over4RefusesAnUnknownModeBeforeMeasuring()
+        {
+            // A mode it knows takes 20.1 s of the algorithm's own sleeps: 100 points of two 100 ms waits.
+            string folder = Directory.CreateTempSubdirectory().FullName;
+            var (exitCode, output) = HostRun.Run("95-FracNSyncDataCollectionon1Over2and1Over4Path.json", "FracNSyncDataCollectionon1Over2and1Over4Path",
+                s => s["vars"] = new JsonArray("RF_ON_1Over8_1GHZ"), folder);
+            Assert.Equal(1, exitCode);
+            Assert.Contains("Error: no such a case", output);
+            Assert.Empty(Directory.GetFiles(folder));
+        }
+    }
+}
