@@ -132,5 +132,68 @@ namespace Tests
             Assert.Contains("Error: no such a case", output);
             Assert.Empty(Directory.GetFiles(folder));
         }
+    
+        private static int Count(string output, string text)
+        {
+            return output.Split(text).Length - 1;
+        }
+
+        // FracNVcoBiasAdjustment and F2AdjustCalMeas walk the same digital pot: 100 pulses down to 0, up to the tone
+        // (pot 3), up to a 4 dB noise rise (34), back to a rise of 1 dB (31), then down to the reading 0.1746 V
+        // below the one there. The F_2_ABUS reads 0.7 V + 0.02 V per step.
+        [Theory]
+        [InlineData("FracNVcoBiasAdjustment")]
+        [InlineData("F2AdjustCalMeas")]
+        public void PotAdjustmentSettlesOnTheReadingNearestItsTarget(string className)
+        {
+            var (exitCode, output) = HostRun.Run("430-" + className + ".json", className);
+            Assert.Equal(0, exitCode);
+            Assert.Equal(3, Count(output, "No signal present"));
+            Assert.Contains("Count = 34; Noise Meas = 4", output);
+            Assert.Contains("ABUS Target = 1.1453968253968254", output);
+            // 1.14 V at pot 22 lies nearer the target than 1.16 V: one step back up.
+            Assert.Contains("Count = 22; Abus Meas = 1.14\n", output.Replace("\r", ""));
+            Assert.Contains("Final Count = 23", output);
+            if (className == "FracNVcoBiasAdjustment")
+                Assert.Contains("VCO Bias Voltage = 1.14\n", output.Replace("\r", ""));
+        }
+
+        [Theory]
+        [InlineData("FracNVcoBiasAdjustment")]
+        [InlineData("F2AdjustCalMeas")]
+        public void PotAdjustmentKeepsAFirstStepThatReachesItsTarget(string className)
+        {
+            // 0.2 V per step: the first step from 1.3 V reads 1.1 V, 0.025 V from the target, nearer than 1.3 V.
+            var (exitCode, output) = HostRun.Run("430-" + className + ".json", className, s =>
+                s["readings"]["DUT.Abus.SYNTH: F_2_ABUS"] = new JsonArray(new JsonObject { ["value"] = -4.9 }, new JsonObject { ["gain"] = 0.2, ["of"] = "DUT.Latch.SYNTH: E_POT" }));
+            Assert.Equal(0, exitCode);
+            Assert.Contains("Count = 30; Abus Meas = 1.0999999999999996", output);
+            Assert.Contains("Final Count = 31", output);
+        }
+
+        [Theory]
+        [InlineData("FracNVcoBiasAdjustment")]
+        [InlineData("F2AdjustCalMeas")]
+        public void PotAdjustmentWithoutAToneFailsAtOnce(string className)
+        {
+            var (exitCode, output) = HostRun.Run("430-" + className + ".json", className, s => s["readings"]["SpecAn.MarkerLevel_dBm"] = new JsonArray(new JsonObject { ["value"] = -20 }));
+            Assert.Equal(1, exitCode);
+            Assert.Equal(100, Count(output, "No signal present"));
+            Assert.Contains("Too many DAC increments.  Cal will fail.", output);
+            Assert.DoesNotContain("Final Count", output);
+        }
+
+        [Theory]
+        [InlineData("FracNVcoBiasAdjustment")]
+        [InlineData("F2AdjustCalMeas")]
+        public void PotAdjustmentOutsideOneTo1p4VoltsFailsAfterThreeTries(string className)
+        {
+            // 1 V more: the chosen reading is 2.14 V; each try starts again from the pot's end and the tone search.
+            var (exitCode, output) = HostRun.Run("430-" + className + ".json", className, s => s["readings"]["DUT.Abus.SYNTH: F_2_ABUS"][0]["value"] = 1.7);
+            Assert.Equal(1, exitCode);
+            Assert.Equal(9, Count(output, "No signal present"));
+            Assert.Equal(3, Count(output, "Final Count = 23"));
+            Assert.Contains("Unable to adjust VCO bias within spec.  Aborting Adjustment.", output);
+        }
     }
 }

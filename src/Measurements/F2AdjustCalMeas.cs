@@ -246,7 +246,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.NoLogging, "Finding Epot setting to achieve target voltage");
                 mDut.WriteLatch("SYNTH: UP_DOWN", 1);
                 double ABUSLessThanLower, ABUSGreaterThanHigher;
-                ABUSLessThanLower = 0;
+                ABUSLessThanLower = ABUS1;
                 // Stops at the first reading at or below the target, or when compteur reaches 0.
                 do
                 {
@@ -256,7 +256,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
                     mDut.WriteLatch("SYNTH: INCREMENT", 0);
                     MiscUtils.sleep(100);
                     // Holds the reading from before this step, so after the loop it is the last
-                    // value above the target (0 if the first step already met it).
+                    // value above the target (ABUS1 if the first step already met it).
                     ABUSGreaterThanHigher = ABUSLessThanLower; //'save the voltage that was above ABUSupper later if needed
                     ABUSLessThanLower = mDut.ReadAbus("SYNTH: F_2_ABUS", 1024, 20, 10);
                     LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.NoLogging, "Count = " + compteur + "; Abus Meas = " + ABUSLessThanLower);

@@ -295,7 +295,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
                 // With the direction set to 1 the ABUS voltage falls, so the loop runs until it
                 // drops to the target or count reaches zero.
                 mDut.WriteLatch("SYNTH: UP_DOWN", 1);					// Going down in voltage
-                double ABus = 0;
+                double ABus = startAbus;
                 double PreVolt;
 
                 do
