@@ -195,5 +195,45 @@ namespace Tests
             Assert.Equal(3, Count(output, "Final Count = 23"));
             Assert.Contains("Unable to adjust VCO bias within spec.  Aborting Adjustment.", output);
         }
+    
+        [Fact]
+        public void TimeBaseDacCalCountsTheTenMHzOutputWithinOneHz()
+        {
+            // The analyzer reads 0.05 ppm high: 0.5 Hz at 10 MHz.
+            var (exitCode, output) = HostRun.Run("465-TimeBaseDacCal.json", "TimeBaseDacCal");
+            Assert.Equal(0, exitCode);
+            Assert.Contains("Measured Frequency is 10.0000005 MHz", output);
+        }
+
+        [Theory]
+        [InlineData("EXT", 1.00000005, "Outcome: Fail")]
+        [InlineData("INT", 1.0000005, "Measured frequency is more than 1 Hz away from set Frequency.Timebase Check will fail!!")]
+        public void TimeBaseDacCalFailsOnAnExternalReferenceOrAFrequencyError(string referenceSource, double analyzerGain, string logged)
+        {
+            var (exitCode, output) = HostRun.Run("465-TimeBaseDacCal.json", "TimeBaseDacCal", s =>
+            {
+                s["dut"]["queries"]["ROSC:SOUR?"] = new JsonArray(referenceSource);
+                s["readings"]["SpecAn.MarkerFrequency_MHz"][0]["gain"] = analyzerGain;
+            });
+            Assert.Equal(1, exitCode);
+            Assert.Contains(logged, output);
+            Assert.Equal(referenceSource == "INT", output.Contains("Measured Frequency is"));
+        }
+
+        [Theory]
+        [InlineData("UNR", 2.5, 0)]
+        [InlineData("UNX", -6.5, 1)]
+        public void TimeBaseDacCalOnAnE8267DWithUnrOrUnxChecksTheTuneVoltageInstead(string option, double tuneVoltage, int expectedExit)
+        {
+            var (exitCode, output) = HostRun.Run("465-TimeBaseDacCal.json", "TimeBaseDacCal", s =>
+            {
+                s["dut"]["model"] = "E8267D";
+                s["dut"]["options"] = new JsonArray(option);
+                s["readings"]["DUT.Abus.REF: 100MHZ_TUNE_B"][0]["value"] = tuneVoltage;
+            });
+            Assert.Equal(expectedExit, exitCode);
+            Assert.Contains("Measured Voltage at REF: 100MHZ_TUNE_B abus node:     " + tuneVoltage, output);
+            Assert.DoesNotContain("Measured Frequency is", output);
+        }
     }
 }
