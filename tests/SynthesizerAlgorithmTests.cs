@@ -235,5 +235,65 @@ namespace Tests
             Assert.Contains("Measured Voltage at REF: 100MHZ_TUNE_B abus node:     " + tuneVoltage, output);
             Assert.DoesNotContain("Measured Frequency is", output);
         }
+    
+        /// <summary>PsgSpurSearch writes "C://...csv": the folder "C:" of the working directory must exist.</summary>
+        private static (int ExitCode, string Output, string Folder) RunSpurSearch(Action<JsonNode> change = null)
+        {
+            string folder = Directory.CreateTempSubdirectory().FullName;
+            Directory.CreateDirectory(Path.Combine(folder, "C:"));
+            var (exitCode, output) = HostRun.Run("899-PsgSpurSearch.json", "PsgSpurSearch", change, folder);
+            return (exitCode, output, Path.Combine(folder, "C:"));
+        }
+
+        [Fact]
+        public void PsgSpurSearchStoresEachCarriersSpursWithTheirOrder()
+        {
+            // Carriers 1000 and 1500 MHz, the DUT set to half of each (scaling 0.5): the analyzer sees twice the DUT's
+            // frequency, so a 5 Hz nudge of the DUT moves a spur 10 Hz, order 2. The second spur of 1000 MHz is only
+            // found with the DUT back at 500 MHz after the first spur's nudge.
+            var (exitCode, output, folder) = RunSpurSearch();
+            Assert.Equal(0, exitCode);
+            Assert.Equal(new[] { "Spurs1000MHz.csv", "Spurs1500MHz.csv" }, Directory.GetFiles(folder).Select(Path.GetFileName).OrderBy(f => f));
+            Assert.Equal(new[] { "Spur Freq (MHz), Offset Freq (MHz), Spur Level (dBc),Spur Order", "994.699999,-5.300001,-90", "994.7,-5.3,-70,2",
+                "994.700001,-5.299999,-90", "1003.999999,3.999999,-90", "1004,4,-65,2", "1004.000001,4.000001,-90" }, File.ReadAllLines(Path.Combine(folder, "Spurs1000MHz.csv")));
+            Assert.Equal("1507.3,7.3,-72,2", File.ReadAllLines(Path.Combine(folder, "Spurs1500MHz.csv"))[2]);
+            Assert.DoesNotContain("Unable to zoom in", output);
+        }
+
+        [Fact]
+        public void PsgSpurSearchTakesTheOrderFromA1HzNudgeWhenThe5HzNudgeLosesTheSpur()
+        {
+            // The analyzer sees the DUT's output at 1000 MHz only while the DUT is set within 3 Hz above 500 MHz.
+            var (exitCode, output, folder) = RunSpurSearch(s =>
+            {
+                s["readings"]["SA.MarkerLevel_dBm"][1]["table"][2][0] = 500.000003;
+                s["readings"]["SA.MarkerLevel_dBm"][1]["table"][3][0] = 500.000004;
+            });
+            Assert.Equal(0, exitCode);
+            Assert.Contains("1004,4,-65,2", File.ReadAllLines(Path.Combine(folder, "Spurs1000MHz.csv")));
+        }
+
+        [Theory]
+        [InlineData("carrier", "Carrier Power too low!! -40 dBm")]
+        [InlineData("order", "Unable to find spur order, spur dissapeared!")]
+        [InlineData("range", "ImpDeltaStop must be greater than ImpDeltaStart")]
+        public void PsgSpurSearchStopsOnItsOwnChecks(string fault, string error)
+        {
+            var (exitCode, output, folder) = RunSpurSearch(s =>
+            {
+                if (fault == "carrier")
+                    s["readings"]["SA.MarkerLevel_dBm"].AsArray().Add(new JsonObject { ["value"] = -40 });
+                else if (fault == "order") // seen only within 0.5 Hz above 500 MHz: lost at either nudge
+                {
+                    s["readings"]["SA.MarkerLevel_dBm"][1]["table"][2][0] = 500.0000005;
+                    s["readings"]["SA.MarkerLevel_dBm"][1]["table"][3][0] = 500.0000006;
+                }
+                else
+                    s["properties"]["ImpDeltaStartFreqMhz"] = 10;
+            });
+            Assert.Equal(1, exitCode);
+            Assert.Contains("Error: " + error, output);
+            Assert.Empty(Directory.GetFiles(folder));
+        }
     }
 }

@@ -465,9 +465,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
                         else
                             throw new Exception("Unable to find spur order, spur dissapeared!");
                     }
-                    // This restores the carrier without DutFreqScaling, unlike the other writes to
-                    // mDut.Frequency_MHz in this method.
-                    mDut.Frequency_MHz = mFreqMHz;
+                    mDut.Frequency_MHz = mFreqMHz * DutFreqScaling;
                 }
                 else
                 {
