@@ -8,9 +8,9 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// FracNRfOut, FracNSyncStatisticsDataCollections, FracNSyncDataCollectionon1Over2and1Over4Path. Their fixed
-    /// Windows file paths hold backslashes, which are plain file name characters here: the files land in the
-    /// working directory under the whole path as their name.
+    /// The Frac-N, timebase and spur search algorithms. The FracNSync data collections' fixed Windows file paths
+    /// hold backslashes, plain file name characters here: the file lands in the working directory under the whole
+    /// path as its name. PsgSpurSearch's "C://" paths name the folder "C:" of the working directory.
     /// </summary>
     public class SynthesizerAlgorithmTests
     {
