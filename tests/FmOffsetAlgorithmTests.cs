@@ -47,8 +47,8 @@ namespace Tests
         }
 
         [Theory]
-        [InlineData(1.6, "1.192", "1.184")]
-        [InlineData(0.6, "1.016", "1.024")]
+        [InlineData(1.6, "1.192", "1.192")]
+        [InlineData(0.6, "1.016", "1.016")]
         public void F2PreAdjustCalMeasStepsThePotIntoTheWindowFromEitherSide(double start, string final, string afterPreset)
         {
             var (exitCode, output) = HostRun.Run("580-F2PreAdjustCalMeas.json", "F2PreAdjustCalMeas", s => s["readings"]["DUT.Abus.SYNTH: F_2_ABUS"][0]["value"] = start);

@@ -45,8 +45,12 @@ namespace SimulatedBench
         /// <summary>The reading "NAME.reading" of the bench.</summary>
         public double Read(string reading) { return Bench.Read(Name + "." + reading); }
 
-        /// <summary>Back to the station's settings.</summary>
-        public virtual void Reset() { mSettings = new Dictionary<string, double>(mInitialSettings); }
+        /// <summary>Back to the station's settings; the text settings (the station gives none) are cleared.</summary>
+        public virtual void Reset()
+        {
+            mSettings = new Dictionary<string, double>(mInitialSettings);
+            mTexts.Clear();
+        }
     }
 
     /// <summary>The generator under test: identity, settings, latches, counters, cal arrays, error queue, answers.</summary>
@@ -80,15 +84,6 @@ namespace SimulatedBench
         /// <summary>The counters' counts by name; they survive a reset.</summary>
         public Dictionary<string, double> Counts { get; }
 
-        /// <summary>Stores the latch; a write of 1 to a counter's pulse latch steps that counter.</summary>
-        public void WriteLatch(string name, double value)
-        {
-            Latches[name] = value;
-            foreach (KeyValuePair<string, CounterStation> counter in mStation.Counters)
-                if (counter.Value.Pulse == name && value == 1)
-                    Counts[counter.Key] += Latch(counter.Value.Up) != 0 ? 1 : -1;
-        }
-
         /// <summary>The ABUS node routed to the ABUS output; its voltage is the reading "DUT.Abus.NODE".</summary>
         public string AbusNode { get; set; } = "";
 
@@ -104,6 +99,23 @@ namespace SimulatedBench
             base.Set(setting, value);
             foreach (string latch in Latches.Keys.Where(l => Bench.HasReading("DUT.Latch." + l)).ToList())
                 Latches.Remove(latch);
+        }
+
+        /// <summary>
+        /// Writes the latch. A latch that the station names as a counter's pulse steps that counter by
+        /// one on each falling edge (written 0 after a non-zero value): up when the counter's direction
+        /// latch holds its "up" value, else down, held within its limits.
+        /// </summary>
+        public void WriteLatch(string name, double value)
+        {
+            double previous = Latch(name);
+            Latches[name] = value;
+            foreach (KeyValuePair<string, Counter> counter in mStation.Counters)
+            {
+                Counter c = counter.Value;
+                if (c.Pulse == name && previous != 0 && value == 0)
+                    Counts[counter.Key] = Math.Min(c.Max, Math.Max(c.Min, Counts[counter.Key] + (Latch(c.Direction) == c.Up ? 1 : -1)));
+            }
         }
 
         public List<double> CalArray(string name)

@@ -18,6 +18,9 @@ namespace SimulatedBench
 
         public Dictionary<string, string> Flags { get; set; } = new Dictionary<string, string>();
 
+        /// <summary>The algorithm's public properties that the host sets before the run, by name.</summary>
+        public Dictionary<string, JsonElement> Properties { get; set; } = new Dictionary<string, JsonElement>();
+
         /// <summary>The algorithm's vars; null for its default list.</summary>
         public JsonElement? Vars { get; set; }
 
@@ -77,6 +80,8 @@ namespace SimulatedBench
         public Dictionary<string, List<double[]>> MaxSpecPower_dBm { get; set; } = new Dictionary<string, List<double[]>>();
         public Dictionary<string, double> Settings { get; set; } = new Dictionary<string, double>();
         public Dictionary<string, double> Latches { get; set; } = new Dictionary<string, double>();
+        /// <summary>Up/down counters stepped by latch pulses (a digital pot's wiper), by name.</summary>
+        public Dictionary<string, Counter> Counters { get; set; } = new Dictionary<string, Counter>();
         public Dictionary<string, List<double>> CalArrays { get; set; } = new Dictionary<string, List<double>>();
         public Dictionary<string, List<string>> Queries { get; set; } = new Dictionary<string, List<string>>();
         public List<int> Errors { get; set; } = new List<int>();
@@ -86,18 +91,22 @@ namespace SimulatedBench
         public Dictionary<string, Dictionary<string, double>> SettingsOn { get; set; } = new Dictionary<string, Dictionary<string, double>>();
         /// <summary>The text of each error number.</summary>
         public Dictionary<int, string> ErrorTexts { get; set; } = new Dictionary<int, string>();
-        /// <summary>Counters stepped by latch pulses (e.g. an electronic pot), by name.</summary>
-        public Dictionary<string, CounterStation> Counters { get; set; } = new Dictionary<string, CounterStation>();
     }
 
     /// <summary>
-    /// A count kept through presets: each write of 1 to the latch "pulse" steps it by one, up while
-    /// the latch "up" is not 0, else down; "value" is where it starts.
+    /// A count kept through presets, stepped by pulses on one latch in the direction another latch
+    /// gives; "value" is where it starts.
     /// </summary>
-    public class CounterStation
+    public class Counter
     {
+        /// <summary>The latch whose falling edge steps the counter.</summary>
         public string Pulse { get; set; }
-        public string Up { get; set; }
+        /// <summary>The latch that gives the direction.</summary>
+        public string Direction { get; set; }
+        /// <summary>The direction latch's value that counts up; any other counts down.</summary>
+        public double Up { get; set; } = 1;
+        public double Min { get; set; } = double.MinValue;
+        public double Max { get; set; } = double.MaxValue;
         public double Value { get; set; }
     }
 
