@@ -88,14 +88,26 @@ namespace SimulatedBench
             return array;
         }
 
-        /// <summary>Records the use of a member or command: queues the errors the station gives for it.</summary>
+        /// <summary>
+        /// Records the use of a member or command: queues the errors the station gives for it and sets
+        /// the states it gives for it (a setting by name, a latch as "Latch.NAME"), as the firmware would.
+        /// </summary>
         public void Use([CallerMemberName] string memberOrCommand = null)
         {
             if (mStation.ErrorsOn.TryGetValue(memberOrCommand, out List<int> errors))
                 errors.ForEach(Errors.Enqueue);
+            if (mStation.StatesOn.TryGetValue(memberOrCommand, out Dictionary<string, double> states))
+                foreach (KeyValuePair<string, double> state in states)
+                    if (state.Key.StartsWith("Latch."))
+                        Latches[state.Key.Substring(6)] = state.Value;
+                    else
+                        Set(state.Key, state.Value);
         }
 
-        /// <summary>Sends a command; `DIAG:BLOC:ABUS "NODE"` routes that node to the ABUS.</summary>
+        /// <summary>
+        /// Sends a command; `DIAG:BLOC:ABUS "NODE"` routes that node to the ABUS, and a command whose
+        /// first argument is a number keeps it as the setting named by its header (e.g. "DIAG:BBG1:DELAY").
+        /// </summary>
         public override void Write(string command)
         {
             Use(command);
@@ -104,6 +116,8 @@ namespace SimulatedBench
                 AbusNode = command.Substring(command.IndexOf(' ') + 1).Trim().Trim('"');
             if (command.Contains('?'))
                 mPendingQuery = command;
+            else if (command.Contains(' ') && double.TryParse(command.Substring(command.IndexOf(' ') + 1).Split(',', ' ')[0], NumberStyles.Float, CultureInfo.InvariantCulture, out double value))
+                Set(Header(command), value);
         }
 
         /// <summary>

@@ -70,13 +70,16 @@ namespace SimulatedBench
         public List<int> Errors { get; set; } = new List<int>();
         /// <summary>Errors queued each time the named member or command is used.</summary>
         public Dictionary<string, List<int>> ErrorsOn { get; set; } = new Dictionary<string, List<int>>();
+        /// <summary>States (a setting by name, a latch as "Latch.NAME") set each time the named member or command is used.</summary>
+        public Dictionary<string, Dictionary<string, double>> StatesOn { get; set; } = new Dictionary<string, Dictionary<string, double>>();
         /// <summary>The text of each error number.</summary>
         public Dictionary<int, string> ErrorTexts { get; set; } = new Dictionary<int, string>();
     }
 
     /// <summary>
     /// One term of a reading: a constant ("value"), a gain times a state variable ("gain", "of"),
-    /// or a piecewise-linear table over a state variable ("table" of [x, y] pairs, "of").
+    /// or a piecewise-linear table over a state variable ("table" of [x, y] pairs, "of"); multiplied
+    /// by the value of each of the terms "times" when it gives them.
     /// </summary>
     public class Term
     {
@@ -84,13 +87,12 @@ namespace SimulatedBench
         public double Gain { get; set; }
         public string Of { get; set; }
         public List<double[]> Table { get; set; }
+        public List<Term> Times { get; set; }
 
         public double Value(Bench bench)
         {
-            if (Of == null)
-                return Constant;
-            double x = bench.State(Of);
-            return Table == null ? Gain * x : Interpolate(Table, x);
+            double value = Of == null ? Constant : Table == null ? Gain * bench.State(Of) : Interpolate(Table, bench.State(Of));
+            return Times == null ? value : Times.Aggregate(value, (product, term) => product * term.Value(bench));
         }
 
         /// <summary>A piecewise-linear table of [x, y] pairs at x, flat beyond its ends.</summary>
