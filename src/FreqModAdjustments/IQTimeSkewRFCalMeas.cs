@@ -1155,8 +1155,8 @@ namespace Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments
             double slope = Double.NaN;
             I_f_adj_dac = (int)Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments.RFMeasurementTools.MinimizeOffset.MinimizeOffsetIntWithSlope(
                 I_RefValue, I_f_adj_dac, ref criteria, Tol_g_mux, CheckItErr,
-                ULevel: 0x3FFF, LLevel: 0, settleTimeMs: 35, measVal: ref slope,
-                MinimizeOffsetMeasurementValue: this.MinimizeOffset_P1IFAdj);
+                upperLimit: 0x3FFF, lowerLimit: 0, maxIterations: 35, measuredValue: ref slope,
+                measure: this.MinimizeOffset_P1IFAdj);
             // K0 is the midpoint code: round((dac + 4096) / 2). For example, dac = 12288 gives
             // 8192. Math.Round rounds halves to even.
             K0 = (double)Convert.ToInt32(Math.Round((double)(I_f_adj_dac + 8192 - 4096) / 2.0));
@@ -1176,8 +1176,8 @@ namespace Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments
                 slope = Double.NaN;
                 I_f_adj_dac = (int)Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments.RFMeasurementTools.MinimizeOffset.MinimizeOffsetIntWithSlope(
                     I_RefValue, I_f_adj_dac, ref criteria, Tol_g_mux, CheckItErr,
-                    ULevel: 0x3FFF, LLevel: 0, settleTimeMs: 35, measVal: ref slope,
-                    MinimizeOffsetMeasurementValue: this.MinimizeOffset_P1IFAdj);
+                    upperLimit: 0x3FFF, lowerLimit: 0, maxIterations: 35, measuredValue: ref slope,
+                    measure: this.MinimizeOffset_P1IFAdj);
                 if (CheckItErr == true) mPassStatus = false;
                 // Exactly six deltas must be added, because CalculateDeltasAndFillArray reads
                 // indices 0..5.
@@ -1201,8 +1201,8 @@ namespace Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments
             slope = Double.NaN;
             Q_f_adj_dac = (int)Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments.RFMeasurementTools.MinimizeOffset.MinimizeOffsetIntWithSlope(
                 Q_RefValue, Q_f_adj_dac, ref criteria, Tol_g_mux, CheckItErr,
-                ULevel: 0x3FFF, LLevel: 0, settleTimeMs: 35, measVal: ref slope,
-                MinimizeOffsetMeasurementValue: this.MinimizeOffset_P1QFAdj);
+                upperLimit: 0x3FFF, lowerLimit: 0, maxIterations: 35, measuredValue: ref slope,
+                measure: this.MinimizeOffset_P1QFAdj);
             K0 = (double)Convert.ToInt32(Math.Round((double)(Q_f_adj_dac + 8192 - 4096) / 2.0));
             PauseService.Check(this);
             Delta.Clear();
@@ -1218,8 +1218,8 @@ namespace Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments
                 slope = Double.NaN;
                 Q_f_adj_dac = (int)Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments.RFMeasurementTools.MinimizeOffset.MinimizeOffsetIntWithSlope(
                     Q_RefValue, Q_f_adj_dac, ref criteria, Tol_g_mux, CheckItErr,
-                    ULevel: 0x3FFF, LLevel: 0, settleTimeMs: 35, measVal: ref slope,
-                    MinimizeOffsetMeasurementValue: this.MinimizeOffset_P1QFAdj);
+                    upperLimit: 0x3FFF, lowerLimit: 0, maxIterations: 35, measuredValue: ref slope,
+                    measure: this.MinimizeOffset_P1QFAdj);
                 Delta.Add(Q_f_adj_dac - K0);
             }
             QAttn_cal = GetCalArrayForReadWrite(QAttnCal);

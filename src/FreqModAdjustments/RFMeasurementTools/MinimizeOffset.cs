@@ -497,21 +497,21 @@ namespace Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments.RFMeasuremen
         /// <param name="initialSlope"></param>
         /// <param name="tolerance"></param>
         /// <param name="requireTolerance"></param>
-        /// <param name="ULevel"></param>
-        /// <param name="LLevel"></param>
-        /// <param name="settleTimeMs">The most iterations the search makes</param>
-        /// <param name="measVal"></param>
-        /// <param name="MinimizeOffsetMeasurementValue"></param>
+        /// <param name="upperLimit"></param>
+        /// <param name="lowerLimit"></param>
+        /// <param name="maxIterations"></param>
+        /// <param name="measuredValue"></param>
+        /// <param name="measure"></param>
         /// <returns></returns>
         public static int MinimizeOffsetIntWithSlope(double desiredMeas, int initialValue, ref double initialSlope,
-            double tolerance, bool requireTolerance, int ULevel, int LLevel,
-            int settleTimeMs, ref double measVal, MinimizeOffsetMeasureValue MinimizeOffsetMeasurementValue)
+            double tolerance, bool requireTolerance, int upperLimit, int lowerLimit,
+            int maxIterations, ref double measuredValue, MinimizeOffsetMeasureValue measure)
         {
             // The routine overwrites m_slope from initialSlope itself; after the call m_slope
             // holds the last slope the search used, which is handed back to the caller.
             m_slope = initialSlope;
             int retVal = MinimizeOffsetRoutine(desiredMeas, initialValue, initialSlope, tolerance,
-                requireTolerance, ULevel, LLevel, settleTimeMs, ref measVal, 1, MinimizeOffsetMeasurementValue);
+                requireTolerance, upperLimit, lowerLimit, maxIterations, ref measuredValue, 1, measure);
             initialSlope = m_slope;
             return retVal;
         }
