@@ -129,8 +129,9 @@ namespace SimulatedBench
         public double Uses(string memberOrCommand) { return mUses.TryGetValue(memberOrCommand, out int count) ? count : 0; }
 
         /// <summary>
-        /// Records the use of a member or command: counts it, queues the errors and sets the settings
-        /// the station gives for it.
+        /// Records the use of a member or command: counts it, queues the errors the station gives for it
+        /// and sets the states it gives for it (a setting by name, a latch as "Latch.NAME"), as the
+        /// firmware would.
         /// </summary>
         public void Use([CallerMemberName] string memberOrCommand = null)
         {
@@ -138,12 +139,18 @@ namespace SimulatedBench
             mUses[memberOrCommand] = uses + 1;
             if (mStation.ErrorsOn.TryGetValue(memberOrCommand, out List<int> errors))
                 errors.ForEach(Errors.Enqueue);
-            if (mStation.SettingsOn.TryGetValue(memberOrCommand, out Dictionary<string, double> settings))
-                foreach (KeyValuePair<string, double> setting in settings)
-                    Set(setting.Key, setting.Value);
+            if (mStation.StatesOn.TryGetValue(memberOrCommand, out Dictionary<string, double> states))
+                foreach (KeyValuePair<string, double> state in states)
+                    if (state.Key.StartsWith("Latch."))
+                        Latches[state.Key.Substring(6)] = state.Value;
+                    else
+                        Set(state.Key, state.Value);
         }
 
-        /// <summary>Sends a command; `DIAG:BLOC:ABUS "NODE"` routes that node to the ABUS.</summary>
+        /// <summary>
+        /// Sends a command; `DIAG:BLOC:ABUS "NODE"` routes that node to the ABUS, and a command whose
+        /// first argument is a number keeps it as the setting named by its header (e.g. "DIAG:BBG1:DELAY").
+        /// </summary>
         public override void Write(string command)
         {
             Use(command);
@@ -152,6 +159,8 @@ namespace SimulatedBench
                 AbusNode = command.Substring(command.IndexOf(' ') + 1).Trim().Trim('"');
             if (command.Contains('?'))
                 mPendingQuery = command;
+            else if (command.Contains(' ') && double.TryParse(command.Substring(command.IndexOf(' ') + 1).Split(',', ' ')[0], NumberStyles.Float, CultureInfo.InvariantCulture, out double value))
+                Set(Header(command), value);
         }
 
         /// <summary>

@@ -87,8 +87,8 @@ namespace SimulatedBench
         public List<int> Errors { get; set; } = new List<int>();
         /// <summary>Errors queued each time the named member or command is used.</summary>
         public Dictionary<string, List<int>> ErrorsOn { get; set; } = new Dictionary<string, List<int>>();
-        /// <summary>Settings set (by name, to a value) each time the named member or command is used.</summary>
-        public Dictionary<string, Dictionary<string, double>> SettingsOn { get; set; } = new Dictionary<string, Dictionary<string, double>>();
+        /// <summary>States (a setting by name, a latch as "Latch.NAME") set each time the named member or command is used.</summary>
+        public Dictionary<string, Dictionary<string, double>> StatesOn { get; set; } = new Dictionary<string, Dictionary<string, double>>();
         /// <summary>The text of each error number.</summary>
         public Dictionary<int, string> ErrorTexts { get; set; } = new Dictionary<int, string>();
     }
