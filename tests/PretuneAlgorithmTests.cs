@@ -21,5 +21,27 @@ namespace Tests
             Assert.Equal(expectedExitCode, exitCode);
             Assert.Contains(expected, output);
         }
+
+        [Fact]
+        public void UnyFracnPretuneCalStepsEachDacIntoTheWindow()
+        {
+            // Up from 2000 to 2010, down from 2020 to 2015, and 2019 kept: its reading is already in (0, 3.5 mV).
+            var (exitCode, output) = HostRun.Run("410-UnyFracnPretuneCal.json", "UnyFracnPretuneCal");
+            Assert.Equal(0, exitCode);
+            Assert.Contains("DAC= 2015 Abus= -0.002", output);
+            Assert.Contains("Cal array FREQ FRACN PRETUNE DAC: 2010, 2015, 2019", output);
+        }
+
+        [Theory]
+        [InlineData(25, "Unable to adjust FracN pretune DAC. Value too high.")]
+        [InlineData(-1, "Unable to adjust FracN pretune DAC. Value too low.")]
+        public void UnyFracnPretuneCalFailsWhenThePretuneLiesBeyondTheDac(double atSecondPoint_V, string expected)
+        {
+            var (exitCode, output) = HostRun.Run("410-UnyFracnPretuneCal.json", "UnyFracnPretuneCal",
+                s => s["readings"]["DUT.Abus.SYNTH: ABUS_INT_OUTPUT"][0]["table"][1][1] = atSecondPoint_V);
+            Assert.Equal(1, exitCode);
+            Assert.Contains(expected, output);
+            Assert.DoesNotContain("Cal array", output);
+        }
     }
 }
