@@ -43,5 +43,21 @@ namespace Tests
             Assert.Contains(expected, output);
             Assert.DoesNotContain("Cal array", output);
         }
+
+        /// <summary>
+        /// A pass needs the full 101-point table (81 s of the code's sleeps): the last point pairs with the point below
+        /// only from 1015.625 MHz on. On a shorter table its pair lies above, its KV comes out negative, and the run fails.
+        /// </summary>
+        [Fact]
+        public void UnyKVvsFrequencyCalAveragesTenOverTheTuneStepAndChecksTheLastPoint()
+        {
+            var (exitCode, output) = HostRun.Run("455-UnyKVvsFrequencyCal.json", "UnyKVvsFrequencyCal",
+                s => s["dut"]["calArrays"]["ANALOG FM SENS KV PATH"] = new JsonArray(0, 0));
+            Assert.Equal(1, exitCode);
+            Assert.Contains("KV value returned: 36.6541622519", output);
+            Assert.Contains("KV value returned: -36.6541622519", output);
+            Assert.DoesNotContain("Last KV value returned as Datum", output);
+            Assert.DoesNotContain("Cal array", output);
+        }
     }
 }
