@@ -59,5 +59,30 @@ namespace Tests
             Assert.DoesNotContain("Last KV value returned as Datum", output);
             Assert.DoesNotContain("Cal array", output);
         }
+
+        /// <summary>One frequency each (2.5 s of the code's sleeps); the station has both.</summary>
+        [Theory]
+        [InlineData(550e6, "79.36507937, 60")]
+        [InlineData(900e6, "52.91005291, 60")]
+        public void KVvsFrequencyCalStoresTheSlewRateBelowAndAbove600MHz(double frequency_Hz, string stored)
+        {
+            // 1 / (3.15 * 4 mV/MHz) stepping up from 550 MHz, 1 / (3.15 * 6 mV/MHz) stepping down from 900 MHz.
+            var (exitCode, output) = HostRun.Run("460-KVvsFrequencyCal.json", "KVvsFrequencyCal", s => s["dut"]["calArrays"]["ANALOG FM SENS FREQ"] = new JsonArray(frequency_Hz));
+            Assert.Equal(0, exitCode);
+            Assert.Contains("Cal array ANALOG FM SENS KV PATH: " + stored, output);
+        }
+
+        [Theory]
+        [InlineData(3200, 0)]
+        [InlineData(3201, 1)]
+        public void KVvsFrequencyCalFailsOnAGainControlDacAbove3200(double gainControlDac, int expectedExitCode)
+        {
+            var (exitCode, output) = HostRun.Run("460-KVvsFrequencyCal.json", "KVvsFrequencyCal", s =>
+            {
+                s["dut"]["calArrays"]["ANALOG FM SENS FREQ"] = new JsonArray();
+                s["dut"]["latches"]["SYNTH: GAIN_CONTROL_DAC"] = gainControlDac;
+            });
+            Assert.Equal(expectedExitCode, exitCode);
+        }
     }
 }

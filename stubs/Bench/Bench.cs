@@ -95,13 +95,19 @@ namespace SimulatedBench
                 errors.ForEach(Errors.Enqueue);
         }
 
-        /// <summary>Sends a command; `DIAG:BLOC:ABUS "NODE"` routes that node to the ABUS.</summary>
+        /// <summary>
+        /// Sends a command; `DIAG:BLOC:ABUS "NODE"` routes that node to the ABUS, and a command with one
+        /// number, `HEADER NUMBER`, sets the setting HEADER (the state "DUT.HEADER") to that number.
+        /// </summary>
         public override void Write(string command)
         {
             Use(command);
             mUnread = null;
+            string argument = command.Substring(command.IndexOf(' ') + 1).Trim();
             if (Header(command) == AbusSelect)
-                AbusNode = command.Substring(command.IndexOf(' ') + 1).Trim().Trim('"');
+                AbusNode = argument.Trim('"');
+            else if (command.Contains(' ') && !command.Contains('?') && double.TryParse(argument, NumberStyles.Float, CultureInfo.InvariantCulture, out double number))
+                Set(Header(command), number);
             if (command.Contains('?'))
                 mPendingQuery = command;
         }
