@@ -84,5 +84,58 @@ namespace Tests
             });
             Assert.Equal(expectedExitCode, exitCode);
         }
+
+        [Fact]
+        public void YD_PretuneCalMeasFitsTheYoConstantsFromTheErrorVoltages()
+        {
+            // The breakpoints are quantised by the two-point tune (offset 2, gain 1.0004); the refit gives the YO's own
+            // line (1.5 counts, 0.3725 counts/MHz) and the 3-count bend at 10 GHz as the cubic.
+            var (exitCode, output) = HostRun.Run("420-YD_PretuneCalMeas.json", "YD_PretuneCalMeas");
+            Assert.Equal(0, exitCode);
+            Assert.Contains("3202.57639132  2.601056993931252", output);
+            Assert.Contains("ERROR VOLTS DOWN 4001 2.7473", output);
+            Assert.Contains("Cal array FREQ YO CONST: 1.5, 1.000366211, 3.006053603, 7000000000", output);
+        }
+
+        [Fact]
+        public void YD_PretuneCalMeasReadsTheOffsetLoopIntegratorWithOptionUny()
+        {
+            var (exitCode, output) = HostRun.Run("420-YD_PretuneCalMeas.json", "YD_PretuneCalMeas", s =>
+            {
+                s["dut"]["options"] = new JsonArray("UNY");
+                JsonObject readings = s["readings"].AsObject();
+                JsonNode errorVolts = readings["DUT.Abus.SMP: YO_PHSLK_ABUS"];
+                readings.Remove("DUT.Abus.SMP: YO_PHSLK_ABUS");
+                readings["DUT.Abus.OFS: YOL_INT_OUT"] = errorVolts;
+                s["vars"] = new JsonArray("PRETUNE CAL", "NotSpecified", 999);
+            });
+            Assert.Equal(0, exitCode);
+            Assert.Contains("Cal array FREQ YO CONST: 1.5, 1.000366211, 3.006053603, 7000000000", output);
+        }
+
+        [Fact]
+        public void YD_PretuneCalMeasFailsAndRestoresTheArrayWhenTheCubicIsBeyondItsLimit()
+        {
+            var (exitCode, output) = HostRun.Run("420-YD_PretuneCalMeas.json", "YD_PretuneCalMeas", s =>
+            {
+                s["readings"]["DUT.Abus.SMP: YO_PHSLK_ABUS"][0]["table"][4][1] = 5156.4485;
+                s["vars"] = new JsonArray("PRETUNE CAL", "NotSpecified", 999);
+            });
+            Assert.Equal(1, exitCode);
+            Assert.Contains("FREQ YO CONST @ 2 MHz: 113.228", output);
+            Assert.DoesNotContain("Cal array", output);
+        }
+
+        [Fact]
+        public void YD_PretuneCalMeasFailsOnAnErrorVoltageBeyond5V()
+        {
+            var (exitCode, output) = HostRun.Run("420-YD_PretuneCalMeas.json", "YD_PretuneCalMeas", s =>
+            {
+                s["readings"]["DUT.Latch.YO: PRETUNE_DAC"][0]["table"][0][1] = 1487.4545;
+                s["vars"] = new JsonArray("ERROR VOLTS", "UP", 4001);
+            });
+            Assert.Equal(1, exitCode);
+            Assert.Contains("ERROR VOLTS UP 4001 5.43", output);
+        }
     }
 }

@@ -78,8 +78,8 @@ namespace SimulatedBench
         /// <summary>The ABUS node routed to the ABUS output; its voltage is the reading "DUT.Abus.NODE".</summary>
         public string AbusNode { get; set; } = "";
 
-        /// <summary>The latch's value; 0 when it was never written.</summary>
-        public double Latch(string name) { return Latches.TryGetValue(name, out double value) ? value : 0; }
+        /// <summary>The latch's value; when it was never written, the reading "DUT.Latch.NAME" (0 without one).</summary>
+        public double Latch(string name) { return Latches.TryGetValue(name, out double value) ? value : Read("Latch." + name); }
 
         public List<double> CalArray(string name)
         {
