@@ -137,5 +137,39 @@ namespace Tests
             Assert.Equal(1, exitCode);
             Assert.Contains("ERROR VOLTS UP 4001 5.43", output);
         }
+
+        /// <summary>One band (4) of an E8663D with option 509; the station's two bands take 11 s of the code's sleeps.</summary>
+        [Fact]
+        public void UnyOffsetLoopPretuneCalStoresTheLockedDacOfEachBandInBothSlots()
+        {
+            // Down from 900 to the lock edge at 899, then down to 898 where the integrator reads -3 mV and the loop is locked.
+            var (exitCode, output) = HostRun.Run("415-UnyOffsetLoopPretuneCal.json", "UnyOffsetLoopPretuneCal", s => s["dut"]["maxFrequency_MHz"] = 3150);
+            Assert.Equal(0, exitCode);
+            Assert.Contains("DAC= 899 Event= 1", output);
+            Assert.Contains("Cal array FREQ OFFSET PRETUNE DAC: 0, 0, 0, 0, 0, 0, 0, 0, 0, 898, 0, 0, 898, 0, 0,", output);
+        }
+
+        [Fact]
+        public void UnyOffsetLoopPretuneCalFailsWhenTheLoopNeverLocks()
+        {
+            var (exitCode, output) = HostRun.Run("415-UnyOffsetLoopPretuneCal.json", "UnyOffsetLoopPretuneCal", s =>
+            {
+                s["dut"]["maxFrequency_MHz"] = 3150;
+                s["readings"].AsObject().Remove("DUT.Latch.OFS: INT_SOURCE");
+            });
+            Assert.Equal(1, exitCode);
+            Assert.Contains("Offset loop is UNLOCKED", output);
+            Assert.DoesNotContain("Cal array", output);
+        }
+
+        [Theory]
+        [InlineData("503", "Run the firmware version on this E8663D option 503")]
+        [InlineData("UNY", "Unexpected options on E8663D passed to run method")]
+        public void UnyOffsetLoopPretuneCalRefusesAnE8663DWithoutOption509(string option, string expected)
+        {
+            var (exitCode, output) = HostRun.Run("415-UnyOffsetLoopPretuneCal.json", "UnyOffsetLoopPretuneCal", s => s["dut"]["options"] = new JsonArray(option));
+            Assert.Equal(1, exitCode);
+            Assert.Contains(expected, output);
+        }
     }
 }

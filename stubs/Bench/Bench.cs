@@ -195,6 +195,9 @@ namespace SimulatedBench
         public double State(string variable)
         {
             int dot = variable.IndexOf('.');
+            // A name without a device is a sum of terms that the station gives under that name, so a term can follow a sum.
+            if (dot < 0 && mReadings.ContainsKey(variable))
+                return Read(variable);
             if (dot < 0 || !mDevices.TryGetValue(variable.Substring(0, dot), out Instrument device))
                 throw new InvalidOperationException("The bench has no state variable " + variable);
             string name = variable.Substring(dot + 1);
