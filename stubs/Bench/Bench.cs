@@ -243,7 +243,8 @@ namespace SimulatedBench
         }
 
         /// <summary>
-        /// A state variable: "DEVICE.Setting", or of the DUT "DUT.Latch.NAME" (a latch),
+        /// A state variable: a name without a device for the sum of the terms the station gives under
+        /// that name (so that a term can follow a sum), "DEVICE.Setting", or of the DUT "DUT.Latch.NAME" (a latch),
         /// "DUT.Counter.NAME" (a counter), "DUT.Cal.NAME.INDEX" (an entry of a cal array),
         /// "DUT.Uses.NAME" (how many times a member or command was used) and "DUT.Abus" (the voltage
         /// at the ABUS output: the reading "DUT.Abus.NODE" of the routed node).
@@ -251,6 +252,8 @@ namespace SimulatedBench
         public double State(string variable)
         {
             int dot = variable.IndexOf('.');
+            if (dot < 0 && mReadings.ContainsKey(variable))
+                return Read(variable);
             if (dot < 0 || !mDevices.TryGetValue(variable.Substring(0, dot), out Instrument device))
                 throw new InvalidOperationException("The bench has no state variable " + variable);
             string name = variable.Substring(dot + 1);
