@@ -3,7 +3,6 @@
 // through a referenced assembly.
 namespace Agilent.TMFramework { }
 namespace Agilent.TMFramework.TestExec { }
-namespace Agilent.TMDeveloper.ComponentModel { }
 namespace Agilent.TMDeveloper.ComponentModel.Common { }
 namespace Agilent.CalTest.ModuleCommon.EnumTypes { }
 namespace Agilent.Etms.MeasurementDrivers.SS { }
@@ -11,7 +10,6 @@ namespace Agilent.Etms.MeasurementDrivers.SS.Interfaces { }
 namespace Agilent.Etms.MeasurementDrivers.SS.Standalone { }
 namespace Agilent.Etms.MeasurementDrivers.Standalone { }
 namespace Agilent.Etms.Drivers.Standalone { }
-namespace Agilent.Apa.MfgTools.PsgUtils { }
 namespace Agilent.Apa.MfgTools.ModuleServices { }
 namespace Agilent.Apa.MfgTools.Modules { }
 namespace Agilent.Apa.MfgTools.Modules.MiscEquip { }
