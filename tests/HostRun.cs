@@ -11,7 +11,8 @@ namespace Tests
 {
     /// <summary>
     /// Runs an algorithm through the host entry, on a station file of stubs/stations changed by the test, in the
-    /// given working directory or else in a new temporary one (the files an algorithm writes land there).
+    /// given working directory or else in a new temporary one, removed after the run (the files an algorithm
+    /// writes land there).
     /// </summary>
     public static class HostRun
     {
@@ -25,7 +26,8 @@ namespace Tests
             File.WriteAllText(path, json.ToJsonString());
             StringWriter output = new StringWriter();
             string previous = Environment.CurrentDirectory;
-            Environment.CurrentDirectory = workingDirectory ?? Directory.CreateTempSubdirectory().FullName;
+            string folder = workingDirectory ?? Directory.CreateTempSubdirectory().FullName;
+            Environment.CurrentDirectory = folder;
             int exitCode;
             try
             {
@@ -35,6 +37,8 @@ namespace Tests
             {
                 Environment.CurrentDirectory = previous;
                 File.Delete(path);
+                if (workingDirectory == null)
+                    Directory.Delete(folder, true);
             }
             return (exitCode, output.ToString());
         }
