@@ -252,7 +252,7 @@ namespace SimulatedBench
         public double State(string variable)
         {
             int dot = variable.IndexOf('.');
-            if (dot < 0 && mReadings.ContainsKey(variable))
+            if (dot < 0 && HasReading(variable))
                 return Read(variable);
             if (dot < 0 || !mDevices.TryGetValue(variable.Substring(0, dot), out Instrument device))
                 throw new InvalidOperationException("The bench has no state variable " + variable);
