@@ -51,7 +51,6 @@ namespace Agilent.Internal.TMAFramework.ComponentModel { }
 namespace Agilent.Internal.TMAFramework.Utilities { }
 namespace Agilent.TMDeveloper.ComponentModel.Common.FrameworkProvided { }
 namespace Agilent.TMDeveloper.ComponentModel.Errors { }
-namespace Agilent.TMDeveloper.ComponentModel.Exceptions { }
 namespace Agilent.TMDeveloper.ComponentModel.Interfaces { }
 namespace Agilent.TMDeveloper.ComponentModel.Reflection { }
 namespace Agilent.TMDeveloper.ComponentModel.Validation { }

@@ -87,20 +87,4 @@ namespace Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments.RFMeasuremen
 
         public CouldNotConvergeBestValueException(string message) : base(message) { }
     }
-
-    /// <summary>
-    /// This exception is thrown when a measurement that a calibration
-    /// starts from lies outside the range it expects
-    /// </summary>
-    public class MeasurementOutOfRangeException : Exception
-    {
-        /// <summary>
-        /// Raised when a reference reading lies too far from its nominal value.
-        /// </summary>
-        public MeasurementOutOfRangeException() : base() { }
-
-        public MeasurementOutOfRangeException(string message, Exception e) : base(message, e) { }
-
-        public MeasurementOutOfRangeException(string message) : base(message) { }
-    }
 }
