@@ -20,12 +20,13 @@ namespace Tests
         public void FMScaleDacOffsetCalStoresTheCrossingOfTheTwoScaleLines()
         {
             // Carrier = 525 MHz + 300 Hz + 20 Hz x offset - 0.05 Hz x offset x scale + 5.02 Hz x scale: the lines cross at offset 100.4.
+            // After the preset the offset latch follows the stored entry, so the verify reads no change over the scale DAC.
             var (exitCode, output) = HostRun.Run("470-FMScaleDacOffsetCal.json", "FMScaleDacOffsetCal");
             Assert.Equal(0, exitCode);
             Assert.Equal(20, Logged(output, "M1="), 6);
             Assert.Equal(5.05, Logged(output, "M2="), 6);
             Assert.Equal(100.4, Logged(output, "RESULT: Scale Offset="), 6);
-            Assert.Equal(-5.98, Logged(output, "RESULT: Freq Error="), 6);
+            Assert.Equal(0, Logged(output, "RESULT: Freq Error="), 6);
             Assert.Contains("Cal array ANALOG FM CONST: 0, 2048, 0, 100.4", output);
         }
 
@@ -39,7 +40,7 @@ namespace Tests
                 if (fault == "crossing")
                     s["readings"]["SpecAn.MarkerFrequency_MHz"][4]["gain"] = 1.5e-5;
                 else
-                    s["dut"]["latches"]["AMG: FM2_OFFSET_DAC"] = 0;
+                    s["readings"]["DUT.Latch.AMG: FM2_OFFSET_DAC"][0] = new JsonObject { ["value"] = 0 };
             });
             Assert.Equal(1, exitCode);
             Assert.Contains(message, output);
