@@ -99,22 +99,25 @@ namespace Tests
 
         /// <summary>
         /// The ALC modes tune the AM bus to the ACOM voltage, then the level DAC; each source of each path gets its
-        /// own entry, both internal sources of path 2 included (entries 0 and 1).
+        /// own entry, both internal sources of path 2 included (entries 0 and 1). With AM on, the power falls 10 dB
+        /// per volt of AM bus above 5.35 mV, 6.75 counts of the offset DAC above the bus's zero crossing on the DMM
+        /// (INT1 of path 1: 1146.5, started at 1146): the power fine tune steps from there to 1153, less 1201 = -48.
         /// </summary>
         [Fact]
         public void MG_AmOffsetCalCalibratesEachModeAndSourceIntoItsOwnEntry()
         {
             var (exitCode, output) = HostRun.Run("445-MG_AmOffsetCalMeas.json", "MG_AmOffsetCalMeas");
             Assert.Equal(0, exitCode);
+            Assert.Contains("InitialdacValue = 1146", output);
             Assert.Contains("Cal array ALC AM MOD OFS: 9, 18", output);
             Assert.Contains("Cal array ANALOG AM NON SCALED OFFSET: 1201", output);
-            Assert.Contains("Cal array ANALOG AM PATH 1 OFFSET: -54, 88, -30, -30, 47, 47", output);
-            Assert.Contains("Cal array ANALOG AM PATH 2 OFFSET: 3, 114, 26, 26, 76, 76", output);
+            Assert.Contains("Cal array ANALOG AM PATH 1 OFFSET: -48, 93, -24, -24, 52, 52", output);
+            Assert.Contains("Cal array ANALOG AM PATH 2 OFFSET: 9, 119, 32, 32, 81, 81", output);
         }
 
         [Theory]
         [InlineData("E9304A.Power_dBm", 1, null)]
-        [InlineData("DUT.Abus.AMG: AM_ABUS", 1, "[[0, -0.2363], [500, -0.1363], [1000, -0.1], [2000, 0.2]]")]
+        [InlineData("AmBus_V", 1, "[[0, -0.2363], [500, -0.1363], [1000, -0.1], [2000, 0.2]]")]
         public void MG_AmOffsetCalFailsWhenATuningLoopDoesNotConverge(string reading, int term, string table)
         {
             // Either the power ignores the level DAC, or the AM bus bends away from the line through its two points.
