@@ -121,6 +121,22 @@ namespace Tests
             Assert.Contains("Cal array OUTPUT GAIN ADJUST 4: 4, 1100, 1200, 1300, 1400, 1190, 1520, 1", output);
         }
 
+        // FPGA revision 4 reads the older layout's 292 words of the same block (revision 5 reads its first 279):
+        // VBLO at the same words, prelevel one word later and gain 2 two words later (so 2 and 10 more on the rising
+        // blocks), the CW gain words 274-277 (3000 to 4500) and the detector words 278 and 279 (0.5 and 0.55 V).
+        [Fact]
+        public void CoraxDownloadMeasReadsTheOlderLayoutBelowFpgaRevision5()
+        {
+            var (exitCode, output) = HostRun.Run("521-CoraxDownloadMeas.json", "CoraxDownloadMeas", s => s["dut"]["latches"]["MID: IQ20_FPGA_REV"] = 4);
+            Assert.Equal(0, exitCode);
+            Assert.Contains("Cal array IQ 20 MIXER BIAS 1: 1020, 1173, 1137, 1095", output);
+            Assert.Contains("Cal array OUTPUT IQ 20 PRELEVEL 3: 106, 137, 129, 121", output);
+            Assert.Contains("Cal array OUTPUT GAIN ADJUST 1: 1, 3000, 3500, 4000, 4500, 2440, 2770, 1", output);
+            Assert.Contains("Cal array OUTPUT GAIN ADJUST 2: 2, 520, 558, 620, 695, 562, 578, 548", output);
+            // Gain adjust 3 repeats gain adjust 2.
+            Assert.Contains("Cal array OUTPUT GAIN ADJUST 3: 3, 520, 558, 620, 695, 562, 578, 548", output);
+        }
+
         [Theory]
         // Up to 20 GHz: no search, each point above 20 GHz copies the one before.
         [InlineData(20000, 0.0002, "1, 1100, 1200, 1300, 1400, 1400, 1400, 1400")]

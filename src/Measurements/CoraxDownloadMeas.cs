@@ -233,6 +233,9 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
             }
             else
             {
+                mEepromDay.AddRange(eepromArray.GetRange(1, 1));
+                mEepromMonth.AddRange(eepromArray.GetRange(1, 1));
+                mEepromYear.AddRange(eepromArray.GetRange(1, 1));
                 mEepromSerialNum.AddRange(eepromArray.GetRange(3, 1));
                 mEepromVBLOArray.AddRange(eepromArray.GetRange(54, 43));
                 mEepromPrelevelArray.AddRange(eepromArray.GetRange(98, 43));
@@ -285,13 +288,13 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
             }
 
             LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Development, "Eeprom Gain Adjust 3= ");
-            for (i = 0; i < mEepromVBLOArray.Count; i++)
+            for (i = 0; i < mEepromGain3Array.Count; i++)
             {
                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Development, String.Format(mEepromGain3Array[i] + ""));
             }
 
             LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Development, "Eeprom Gain Adjust 5= ");
-            for (i = 0; i < mEepromVBLOArray.Count; i++)
+            for (i = 0; i < mEepromGain5Array.Count; i++)
             {
                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Development, String.Format(mEepromGain5Array[i] + ""));
             }
