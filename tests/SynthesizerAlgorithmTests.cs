@@ -121,6 +121,25 @@ namespace Tests
             Assert.Contains("Error: SubModuleService could not find a match for DUT of type IPsgAdjustment", output);
         }
 
+        // The RF out ABUS reads 0.68 V with both 1/4-path dividers on (DIVIDER_DUAL_CTL 60) and 0.48 V with one off
+        // (48), 0.025 V more at 1500 MHz, and 1 mV more per latch write: after the divider path's write, point i is
+        // read after write 2 + 2i (both on) and 3 + 2i (one off), so each row differs.
+        [Fact]
+        public void FracNSync1Over2And1Over4AppendsBothOnAndOneOffPerPoint()
+        {
+            string folder = Directory.CreateTempSubdirectory().FullName;
+            var (exitCode, _) = HostRun.Run("95-FracNSyncDataCollectionon1Over2and1Over4Path.json", "FracNSyncDataCollectionon1Over2and1Over4Path",
+                s => s["vars"] = new JsonArray("RF_ON_1Over4_1p5GHZ"), folder);
+            Assert.Equal(0, exitCode);
+            string[] lines = File.ReadAllLines(Path.Combine(folder, @"C:\PSG\Corretto\Measurements\FRACN_RFONSatisticsBothPathesversusOnePath.txt"));
+            Directory.Delete(folder, true);
+            Assert.Equal(102, lines.Length);
+            Assert.Equal("RF_ON_1Over4_1p5GHZ", lines[0]);
+            for (int i = 0; i < 100; i++)
+                Assert.Equal(new[] { i, 0.705 + 0.001 * (2 + 2 * i), 0.505 + 0.001 * (3 + 2 * i) },
+                    lines[i + 2].Split(';').Select(v => double.Parse(v, CultureInfo.InvariantCulture)), (a, b) => Math.Abs(a - b) < 1e-9);
+        }
+
         [Fact]
         public void FracNSync1Over2And1Over4RefusesAnUnknownModeBeforeMeasuring()
         {
