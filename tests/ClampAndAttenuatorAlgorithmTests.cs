@@ -32,13 +32,23 @@ namespace Tests
         }
 
         // PowerClampCal: the detector rises 10 mV per clamp DAC count up to 150 and is flat above,
-        // so each point's clamp edge is 150 whatever the stored start value.
+        // so each point's clamp edge is 150 whatever the stored start value. It also rises 50 uV
+        // per level DAC count up to a knee at 50000 and 10 uV above: the 1EA case at 100 MHz
+        // starts with the level DAC above the knee (compressed), guesses 1080 counts below it
+        // (21.2 dBm is 1.2 dB over max spec power; linear there) and bisects between the two
+        // down to a bracket of 100 counts or less.
+        // From 50500 the last midpoint 50129 is compressed; from 50550 the midpoint 50112 is not,
+        // the bracket's top 50145 is. The search ends there and leaves the level DAC at it.
 
-        [Fact]
-        public void PowerClampCalFindsTheClampEdgeAtEachPoint()
+        [Theory]
+        [InlineData(50500, 50129)]
+        [InlineData(50550, 50145)]
+        public void PowerClampCalFindsTheClampEdgeAtEachPoint(double levelDac, double compressedAt)
         {
-            var (exitCode, output) = HostRun.Run(PowerClamp, "PowerClampCal");
+            var (exitCode, output) = HostRun.Run(PowerClamp, "PowerClampCal", s => s["dut"]["latches"]["ALC: LVL_DAC"] = levelDac);
             Assert.Equal(0, exitCode);
+            Assert.Contains("Compressed ALC DAC level is " + compressedAt, output);
+            Assert.Contains("Alc lvl DAC = " + compressedAt + ";", output);
             Assert.Contains("Cal array ALC POWER LIMIT: 150, 150, 150, 0", output);
             Assert.Contains("Cal array ALC POWER LIMIT 1EA: 150, 150, 150, 0", output);
         }
@@ -71,7 +81,7 @@ namespace Tests
         {
             ["integrator railed"] = s => s["readings"]["DUT.Abus.ALC: INT_OUT_ABUS"].AsArray().Add(new JsonObject { ["value"] = 20 }),
             ["max spec power above clamp power"] = s => s["dut"]["maxSpecPower_dBm"]["false"] = JsonNode.Parse("[[100, 25]]"),
-            ["detector flat in level DAC"] = s => s["readings"]["DUT.Abus.ALC: DET_LVL_ABUS"][1]["gain"] = 0,
+            ["detector flat in level DAC"] = s => s["readings"]["DUT.Abus.ALC: DET_LVL_ABUS"].AsArray().RemoveAt(1),
             ["no clamp edge below 255"] = s =>
             {
                 s["vars"] = new JsonArray("ATTEN PROTECT");

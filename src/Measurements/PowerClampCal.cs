@@ -939,10 +939,12 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
                     if (Math.Round(FindSlope(midlvlDacSetting, compreessedLvlDacStep) / linearSlope_dV_Step, 1) <= 0.5)
                     {
                         LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Verbose, "Compressed ALC DAC level is " + mLvlDacSetting.ReadSetting());
+                        break;
                     }
                     else if (Math.Round(FindSlope(lvlDacMaxSettings, compreessedLvlDacStep) / linearSlope_dV_Step, 1) <= 0.5)
                     {
                         LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Verbose, "Compressed ALC DAC level is " + mLvlDacSetting.ReadSetting());
+                        break;
                     }
                     else
                     {
