@@ -195,6 +195,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments.BBMeasuremen
 
             // The sign of the returned value is flipped when minimizing; settingCurrent is left at
             // the best point found.
+            measuredValue = measuredPoint[0];
             if (minimize)
                 measuredValue = -1.0 * measuredValue;
             settingCurrent = testPoint[0];
