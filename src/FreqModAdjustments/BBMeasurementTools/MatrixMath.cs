@@ -482,14 +482,14 @@ namespace Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments.BBMeasuremen
                 }
 
                 index[j] = imaxIndex;
-                // A zero pivot is replaced by tiny. Because tiny is zero, the division that
-                // follows gives infinity.
+                // A zero pivot is replaced by tiny. Because tiny is zero, the column below it is
+                // left unscaled rather than divided by it.
                 if (matrix[j, j] == 0.0)
                 {
                     matrix[j, j] = tiny;
                 }
 
-                if (j != uob)
+                if (j != uob && matrix[j, j] != 0.0)
                 {
                     dum = 1.0 / matrix[j, j];
                     i = j + 1;

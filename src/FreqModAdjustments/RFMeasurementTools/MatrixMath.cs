@@ -519,12 +519,12 @@ namespace Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments.RFMeasuremen
 
                 if (matrix[j, j] == 0.0)
                 {
-                    // tiny is zero here, so a zero pivot stays zero and later divisions by it are
-                    // not avoided.
+                    // tiny is zero here, so a zero pivot stays zero and the column below it is
+                    // left unscaled rather than divided by it.
                     matrix[j, j] = tiny;
                 }
 
-                if (j != indx_row1)
+                if (j != indx_row1 && matrix[j, j] != 0.0)
                 {
                     temp = 1.0 / matrix[j, j];
                     for (i = j + 1; i <= indx_row1; i++)
