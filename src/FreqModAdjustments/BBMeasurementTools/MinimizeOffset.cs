@@ -147,6 +147,8 @@ namespace Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments.BBMeasuremen
                         outOfBounds = true;
 
                         CalculateFirstVal(desiredMeas, val1, meas1, m_slope, lowerBound, upperBound, defaultStep, initialValue, ref delta, ref deltaSign, ref val2);
+                        prevDeltaSign = deltaSign;
+                        prevSignDelta = Math.Sign(desiredMeas - meas1);
                     }
                     else     //normal case
                     {
@@ -546,7 +548,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments.BBMeasuremen
             {
                 // With no slope, a fixed step is taken away from the upper bound whenever a
                 // forward step would reach it.
-                if (initialValue + defaultStep >= upperBound)
+                if (val1 + defaultStep >= upperBound)
                     delta = -defaultStep;
                 else
                     delta = defaultStep;
