@@ -759,7 +759,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments
             mDut.Amplitude_dBm = -20;
             mDut.RFState = false;
 
-            return mPassStatus = true;
+            return mPassStatus;
 
         }//PerformIQTimeSkewRFCal
 
