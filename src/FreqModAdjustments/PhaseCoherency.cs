@@ -304,9 +304,9 @@ namespace Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments
             ISequenceService service = (ISequenceService)(this.GetService(typeof(ISequenceService)));
             if (service != null)
                 return service.PopupDialogBox(message, sk1, sk2, sk3, sk4, sk5);
-            // Without a sequence service no dialog can be shown, and 1 is returned as if the first
-            // button was chosen; a failed measurement then retries with no way to stop.
-            return 1;
+            // Without a sequence service no dialog can be shown, and 0 is returned as if no
+            // button was chosen; a failed measurement then fails its port instead of retrying.
+            return 0;
         }
 
     } // end of class PhaseCoherency
