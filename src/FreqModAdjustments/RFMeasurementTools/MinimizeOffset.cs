@@ -202,6 +202,8 @@ namespace Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments.RFMeasuremen
                         
                         CalculateFirstVal(desiredMeas, val1, measurementDelta, m_slope, lowerBound, upperBound,
                             defaultStep, initialValue, ref delta, ref signOfDelta, ref val2);
+                        previousResult = signOfDelta;
+                        signOfPrevious = (int)Math.Sign(desiredMeas - measurementDelta);
                     }
                     else
                     {
@@ -632,7 +634,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments.RFMeasuremen
             {
                 // With no slope the default step is taken upward, or downward when that would
                 // reach the upper bound.
-                if (initialValue + defaultStep >= upperBound)
+                if (val1 + defaultStep >= upperBound)
                     delta = -defaultStep;
                 else
                     delta = defaultStep;
