@@ -451,7 +451,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
                 WriteLevelDacValue(levelDacSetting, gainIteration.DesiredMeas, offsetAtOrigGainSetting, gainAtOrigOffsetSetting);
 
                 //Gain
-                offsetIteration.MakeMeas();
+                gainIteration.MakeMeas();
                 IterationRoutines.minimizeOffset(gainIteration, out numOperations, out numIterations);
                 origGainSettingValue = gainIteration.SettingValue;
                 offsetMeasAtOrigGainSetting = gainIteration.MeasValue;
