@@ -57,11 +57,11 @@ namespace Tests
             string folder = Directory.CreateTempSubdirectory().FullName;
             Assert.Equal(0, HostRun.Run("999-CalArrayExtraction.json", "CalArrayExtraction", workingDirectory: folder).ExitCode);
             var (exitCode, output) = HostRun.Run("998-CalArrayDLfromCsv.json", "CalArrayDLfromCsv", workingDirectory: folder);
-            Assert.Equal(0, exitCode);
+            Assert.Equal(1, exitCode);
             Assert.Equal(10, Directory.GetFiles(folder, "*.csv").Length);
             Assert.Contains($"CalArrayDLfromCsv.cs: Could not find file '{Path.Combine(folder, LbFolder)}OUTPUT GAIN ADJUST 2.csv'", output);
             Assert.DoesNotContain("Downloading OUTPUT GAIN ADJUST 3", output);
-            Assert.Contains("Outcome: Done", output);
+            Assert.Contains("Outcome: Fail", output);
             Assert.DoesNotContain("Cal array", output);
         }
 

@@ -70,6 +70,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
             catch (Exception ex)
             {
                 LoggingUtils.logErrorMessage("CalArrayDLfromCsv.cs", ex.Message);
+                throw;
             }
             
             // Done makes the base cleanup keep the arrays now in the DUT instead of restoring the
