@@ -159,6 +159,15 @@ namespace Tests
         }
 
         [Fact]
+        public void FM1FM2PathOffsetCalFailsWhenTheScaleDacDoesNotMoveTheCarrier()
+        {
+            var (exitCode, output) = HostRun.Run("510-FM1FM2PathOffsetCal.json", "FM1FM2PathOffsetCal", s => s["readings"]["SpecAn.MarkerFrequency_MHz"][2]["product"][0]["gain"] = 0);
+            Assert.Equal(1, exitCode);
+            Assert.Contains("FM2 Scale DAC out of range:", output);
+            Assert.DoesNotContain("Cal array", output);
+        }
+
+        [Fact]
         public void DCFMCalLogsThePercentErrorOfTheDeviationPerVolt()
         {
             // 1.002 MHz per volt of the function generator's 1 V DC while FM is on.

@@ -188,8 +188,14 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
             AgInstReporting.LoggingUtils.WriteTextBasedOnVerbosity(AgInstReporting.LogVerbosityEnum.NORMAL, "M:      " + slope + "       B:      " + offset);
 
             // Solves the line for the target frequency. A slope of zero, which happens when both
-            // readings are equal, gives an infinite or NaN code.
+            // readings are equal, gives an infinite or NaN code; that code, like any outside
+            // 0..4095, fails the cal and is not written.
             double dacCode = Math.Round((nyquistExpectedFreq - offset) / slope);
+            if (double.IsNaN(dacCode) || double.IsInfinity(dacCode) || dacCode < 0 || dacCode > 4095)
+            {
+                AgInstReporting.LoggingUtils.WriteTextBasedOnVerbosity(AgInstReporting.LogVerbosityEnum.NORMAL, "FM2 Scale DAC out of range:     " + dacCode);
+                return false;
+            }
             AgInstReporting.LoggingUtils.WriteTextBasedOnVerbosity(AgInstReporting.LogVerbosityEnum.NORMAL, "FM2 Scale DAC:     " + dacCode);
             mDut.WriteLatch("AMG: FM2_SCALE_DAC", dacCode);
             AgInstReporting.MiscUtils.sleep(500);
