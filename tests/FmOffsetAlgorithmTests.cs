@@ -31,14 +31,15 @@ namespace Tests
         }
 
         [Theory]
-        [InlineData("crossing", "is beyond the 255 bit limit, value is: 300")]
+        [InlineData("crossing", "is beyond the 255 bit limit, value is: 300", 1.5e-5)]
+        [InlineData("crossing", "is beyond the 255 bit limit, value is: -100.39", -5.02e-6)]
         [InlineData("preset", "RESULT: Freq Error=-1500.9")]
-        public void FMScaleDacOffsetCalFailsOnAnOffsetBeyond255OrAVerifyErrorBeyond500Hz(string fault, string message)
+        public void FMScaleDacOffsetCalFailsOnAnOffsetOutside0To255OrAVerifyErrorBeyond500Hz(string fault, string message, double scaleShift = 0)
         {
             var (exitCode, output) = HostRun.Run("470-FMScaleDacOffsetCal.json", "FMScaleDacOffsetCal", s =>
             {
                 if (fault == "crossing")
-                    s["readings"]["SpecAn.MarkerFrequency_MHz"][4]["gain"] = 1.5e-5;
+                    s["readings"]["SpecAn.MarkerFrequency_MHz"][4]["gain"] = scaleShift;
                 else
                     s["readings"]["DUT.Latch.AMG: FM2_OFFSET_DAC"][0] = new JsonObject { ["value"] = 0 };
             });

@@ -197,9 +197,9 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
 
 			LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Normal, "FM Mod scale offset=" + Offset);
 
-			// Only the upper bound is checked; a negative or NaN result passes this test and is
-			// stored in slot 3 of the cal array.
-			if (Offset > 255)
+			// Only a result from 0 to 255 is stored in slot 3 of the cal array; a negative, NaN or
+			// larger result fails this test.
+			if (!(Offset >= 0 && Offset <= 255))
 			{
 				LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Normal, "The value calculated for the FM Mod Scale Offset DAC");
 				LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Normal, "is beyond the 255 bit limit, value is: " + Offset);
