@@ -93,7 +93,7 @@ namespace Tests
             {
                 double[] row = lines[i + 1].Split(';').Select(v => double.Parse(v, CultureInfo.InvariantCulture)).ToArray();
                 double frequency_Hz = i == 0 ? 1000000000.001 : (1000 + 25 * i) * 1e6;
-                Assert.Equal(frequency_Hz, row[0]);
+                Assert.Equal(frequency_Hz / 1e6, row[0]);
                 Assert.Equal(new[] { RfOut(frequency_Hz, true), RfOut(frequency_Hz, false), RfOut(frequency_Hz, true), RfOut(frequency_Hz, false) }, row.Skip(1), (a, b) => Math.Abs(a - b) < 1e-9);
             }
         }

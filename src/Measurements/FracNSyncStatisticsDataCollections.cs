@@ -169,7 +169,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
             for (int j = 0; j <= 88; j++)
             {
                 write2File = string.Format("{0,20:g11} {1,15:g12} {2,15:g12} {3,15:g12} {4,15:g12}",
-                    mFreqFracnRfOutSyncFreqArray[j] + "; ", mRfOnOnePathArray[j] + " ;", mRfOffOnePathArray[j] + " ;",
+                    (mFreqFracnRfOutSyncFreqArray[j] / 1E6) + "; ", mRfOnOnePathArray[j] + " ;", mRfOffOnePathArray[j] + " ;",
                         mRfOnTwoPathesArray[j] + " ; ", mRfOffTwoPathesArray[j] + "\r\n");
                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Debug, write2File);
                 localWriteToFile(mSavedDir, mFileName, write2File);
