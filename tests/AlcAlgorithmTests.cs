@@ -173,13 +173,19 @@ namespace Tests
             Assert.Contains("Cal array ALC MOD BIAS 5: 2048, 2048, 1859, 2430, 2048", output);
         }
 
-        /// <summary>A path given in vars is calibrated over the band's window.</summary>
+        /// <summary>A path given in vars is calibrated over the band's window, from its first point above the band edge.</summary>
         [Theory]
-        [InlineData("250-HbAlcModulatorCal.json", "HbAlcModulatorCal")]
-        [InlineData("251-HbAlcModulatorCalSoft.json", "HbAlcModulatorCalSoft")]
-        public void HbAlcModulatorCalsRunThePathGivenInVars(string station, string className)
+        [InlineData("250-HbAlcModulatorCal.json", "HbAlcModulatorCal", 3.2e9)]
+        [InlineData("251-HbAlcModulatorCalSoft.json", "HbAlcModulatorCalSoft", 3.2e9)]
+        [InlineData("250-HbAlcModulatorCal.json", "HbAlcModulatorCal", 3.1e9)]
+        [InlineData("251-HbAlcModulatorCalSoft.json", "HbAlcModulatorCalSoft", 3.1e9)]
+        public void HbAlcModulatorCalsRunThePathGivenInVars(string station, string className, double belowEdge_Hz)
         {
-            var (exitCode, output) = HostRun.Run(station, className, s => s["vars"] = new JsonArray("HB ALC MOD BIAS", "CW HI PWR"));
+            var (exitCode, output) = HostRun.Run(station, className, s =>
+            {
+                s["vars"] = new JsonArray("HB ALC MOD BIAS", "CW HI PWR");
+                s["dut"]["calArrays"]["RF CHAIN INDEX"][1] = belowEdge_Hz;
+            });
             Assert.Equal(0, exitCode);
             Assert.Contains("Cal array ALC MOD BIAS 2: 2048, 2048, 1856, 2436, 2048", output);
             Assert.DoesNotContain("Cal array ALC MOD BIAS 1", output);

@@ -563,16 +563,16 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
 
             for (var = 0; var < mFreqIndexArray.Count; var++)
             {
-                // The inner loop advances var to the first entry at or above the minimum, and the
-                // for increment then moves one further. The table must hold an entry at or above
-                // HzCalMinFreq, or indexing runs past the end.
+                // The inner loop advances var to the first entry at or above the minimum, or to the
+                // end of the table, and steps back one, so the for increment lands on that entry.
                 if (mFreqIndexArray[var] <= HzCalMinFreq)
                 {
                     // skip frequency points between minimum frequency for updating band
                     do
                     {
                         ++var;
-                    } while (mFreqIndexArray[var] < HzCalMinFreq);
+                    } while (var < mFreqIndexArray.Count && mFreqIndexArray[var] < HzCalMinFreq);
+                    --var;
                 }
                 else if (mFreqIndexArray[var] <= HzCalMaxFreq)
                 {
@@ -690,15 +690,15 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
             // says. Only the arrays are still committed below.
             for (int var = 0; var < mFreqIndexArray.Count & mPassStatus; var++)
             {
-                // Same skip as in CalibrateAlcOffset. The table must contain an entry at or above
-                // HzCalMinFreq, or the index runs past the end.
+                // Same skip as in CalibrateAlcOffset.
                 if (mFreqIndexArray[var] <= HzCalMinFreq)
                 {
                     // skip frequency points between minimum frequency for updating band
                     do
                     {
                         ++var;
-                    } while (mFreqIndexArray[var] < HzCalMinFreq);
+                    } while (var < mFreqIndexArray.Count && mFreqIndexArray[var] < HzCalMinFreq);
+                    --var;
                 }
                 else if (mFreqIndexArray[var] <= HzCalMaxFreq)
                 {

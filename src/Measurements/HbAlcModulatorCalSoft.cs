@@ -461,13 +461,13 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements {
 			for(int rfLoop = 0; rfLoop < mFreqIndexArray.Count; rfLoop++) {
 				#region ** Check to see if Frequency is in range **
                 // Frequencies at or below the lower bound are skipped; the do-while walks forward
-                // while still below it, and the loop's own increment then adds one more, so the
-                // first index at or above the bound is also skipped. The scan assumes a later
-                // entry reaches the bound, otherwise indexing runs past the end of the list.
+                // while still below it and steps back one, so the loop's own increment lands on
+                // the first index at or above the bound. The scan stops at the end of the list.
                 if (mFreqIndexArray[rfLoop] <= minCalFreq) {
                     do {
                         rfLoop++;
-                    } while (mFreqIndexArray[rfLoop] < minCalFreq);
+                    } while (rfLoop < mFreqIndexArray.Count && mFreqIndexArray[rfLoop] < minCalFreq);
+                    rfLoop--;
                     continue;
                 }
                 if (mFreqIndexArray[rfLoop] > maxCalFreq) { continue; }
@@ -608,15 +608,15 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements {
             for (rfIndex = 0; rfIndex < mFreqIndexArray.Count && mPassStatus; rfIndex++)
             {
 				#region ** Check to see if Frequency is in range **
-                // Same skip as in the bias-only routine: the first point at or above the lower
-                // bound is passed over as well, and the list must contain a value at or above the
-                // bound.
+                // Same skip as in the bias-only routine: points at or below the lower bound are
+                // passed over, and the scan stops at the end of the list.
                 if (mFreqIndexArray[rfIndex] <= minCalFreq)
                 {
                     do
                     {
                         rfIndex++;
-                    } while (mFreqIndexArray[rfIndex] < minCalFreq);
+                    } while (rfIndex < mFreqIndexArray.Count && mFreqIndexArray[rfIndex] < minCalFreq);
+                    rfIndex--;
                     continue;
                 }
                 if (mFreqIndexArray[rfIndex] > maxCalFreq) continue;
