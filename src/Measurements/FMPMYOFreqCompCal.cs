@@ -280,7 +280,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
                 else
                     mFunctionGenerator.WaveformAmplitude_Vrms = fngMidAmp_Vpk;
 
-                ((ISourceAdjustment)mDut).WriteDevice(":SOUR:FM1:DEV " + fngMidDev_Vpk + " KHZ");
+                ((ISourceAdjustment)mDut).WriteDevice(":SOUR:FM1:DEV " + fngMidDev_Vpk.ToString(System.Globalization.CultureInfo.InvariantCulture) + " KHZ");
 
                 if (mHasOptionUNYorHNY)
                     mDut.WriteLatch("OFS: YO_LOOP_OPEN_L", 0);
@@ -317,7 +317,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
                 else
                     mFunctionGenerator.WaveformAmplitude_Vrms = fngLoAmp_Vpk;
 
-                ((ISourceAdjustment)mDut).WriteDevice(":SOUR:FM1:DEV " + fngHiDev_Vpk + " KHZ");
+                ((ISourceAdjustment)mDut).WriteDevice(":SOUR:FM1:DEV " + fngHiDev_Vpk.ToString(System.Globalization.CultureInfo.InvariantCulture) + " KHZ");
                 mSpectrumAnalyzer.FrequencySpan_MHz = 5 * fngHiDev_kHz / 1000;
                 
                 if (mHasOptionUNYorHNY)
@@ -369,7 +369,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
                 else
                     mFunctionGenerator.WaveformAmplitude_Vrms = fngHiAmp_Vpk;
 
-                ((ISourceAdjustment)mDut).WriteDevice(":SOUR:FM1:DEV " + fngLoDev_Vpk + " KHZ");
+                ((ISourceAdjustment)mDut).WriteDevice(":SOUR:FM1:DEV " + fngLoDev_Vpk.ToString(System.Globalization.CultureInfo.InvariantCulture) + " KHZ");
                 mSpectrumAnalyzer.FrequencySpan_MHz = 5 * fngLoDev_kHz / 1000;
 
                 if (mHasOptionUNYorHNY)

@@ -489,7 +489,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
                             #endregion
 
                             //Max: set BBG1 output to backed-off value
-                            ((ISourceAdjustment)mDut).WriteDevice(string.Format(SourceDmIqadExtGain, Iq_ext_attn));
+                            ((ISourceAdjustment)mDut).WriteDevice(string.Format(System.Globalization.CultureInfo.InvariantCulture, SourceDmIqadExtGain, Iq_ext_attn));
                             ((ISourceAdjustment)mDut).WriteDevice(string.Format(DiagBbg1DelayStateOnOff, "ON"));
                             #endregion
 
@@ -511,7 +511,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
                                 new Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments.BBMeasurementTools.FindMinMaxSetupValue(FindMinMax_SetupIQTimeSkewBBG1));
 
                             //Get the write value from the time skew slider. Save the rounded value.
-                            ((ISourceAdjustment)mDut).WriteDevice(string.Format(DiagBbg1DelayNs, TimeSkew_NS));
+                            ((ISourceAdjustment)mDut).WriteDevice(string.Format(System.Globalization.CultureInfo.InvariantCulture, DiagBbg1DelayNs, TimeSkew_NS));
                             // Stored rounded to 3 decimals, i.e. 1 ps, in slot CalIndexPtr[k1] - 1
                             // = k1 + 1.
                             Iq_time_skew_cf[(CalIndexPtr[k1]) - 1] = Math.Round(TimeSkew_NS, 3);
@@ -571,6 +571,8 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
                                 // the carrier slot.
                                 Tone_beta[j1] = Q_tone_ampl_ln[j,k1][j1] / I_tone_ampl_ln[j,k1][j1];
                             }
+                            IMaxTone = 0.0;
+                            QMaxTone = 0.0;
                             // find IMaxTone
                             for (int j2 = 0; j2 <= (I_tone_ampl_ln[j,k1].Length - 1); j2++)
                             {
@@ -700,7 +702,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
             PauseService.Check(this);
 
             // Setup skew delay
-            ((ISourceAdjustment)mDut).WriteDevice(string.Format(DiagBbg1DelayNs, setting));
+            ((ISourceAdjustment)mDut).WriteDevice(string.Format(System.Globalization.CultureInfo.InvariantCulture, DiagBbg1DelayNs, setting));
 
             // The wait is needed so that the system can settle after writing to Ext_Gain
             System.Threading.Thread.Sleep(new TimeSpan(0, 0, 0, 0, 200));
@@ -745,7 +747,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
         {
             PauseService.Check(this);
 
-            ((ISourceAdjustment)mDut).WriteDevice(string.Format(SourceDmIqadExtGain, setting));
+            ((ISourceAdjustment)mDut).WriteDevice(string.Format(System.Globalization.CultureInfo.InvariantCulture, SourceDmIqadExtGain, setting));
             ((ISourceAdjustment)mDut).WriteDevice(string.Format(DiagBbg1DelayStateOnOff, "ON"));
             // The wait is needed so that the system can settle after writing the attn
             System.Threading.Thread.Sleep(new TimeSpan(0, 0, 0, 0, 200));

@@ -294,7 +294,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
             mDut.WriteDevice("POWER:LIMIT:ADJUST ON");
             // The power limit and the amplitude are both set from SYSTEM VALUES[11], so the
             // ALC-open output starts at the maximum amplifier power.
-            mDut.WriteDevice("POWER:LIMIT " + maxamppwr + " DBM");
+            mDut.WriteDevice("POWER:LIMIT " + maxamppwr.ToString(System.Globalization.CultureInfo.InvariantCulture) + " DBM");
             mDut.Amplitude_dBm = maxamppwr;
 
             if (mode == "IQ")

@@ -217,7 +217,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
                 // being set.
                 double ampPwrLimit = mSystemValuesArray[11];
                 mDut.WriteDevice("pow:lim:adj 1");
-                mDut.WriteDevice("pow:lim " + ampPwrLimit);
+                mDut.WriteDevice("pow:lim " + ampPwrLimit.ToString(System.Globalization.CultureInfo.InvariantCulture));
                 if (mode == "IQ")
                 {
                     mDut.DigModState = true;
