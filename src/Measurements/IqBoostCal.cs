@@ -91,14 +91,19 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
             foreach (object[] args in tempCmnList)
             {
                 string targetPath = Convert.ToString(args[0]);
-                // Only a STD path sets the array; any other path leaves it unset and the fill that
-                // follows has no array to write to.
+                // Only a STD path sets the array; any other path is logged and skipped.
                 if (targetPath.Contains("STD"))
                 {
                     arrayToFill = "IQ BOOST";
                     miqBoostArray = GetCalArrayForReadWrite(arrayToFill);
                     mDut.LBFilterOn = false;
                     mDut.H18DownConvOn = false;
+                }
+                else
+                {
+                    LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Normal, "No array defined for path " + targetPath + "; skipped.");
+                    mPassStatus = false;
+                    continue;
                 }
 
                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Normal, "Filling " + arrayToFill + " Array.");
