@@ -44,8 +44,7 @@ namespace Tests
             var (exitCode, output) = HostRun.Run("530-LFOutputCal.json", "LFOutputCal");
             Assert.Equal(0, exitCode);
             Assert.Contains("Lf Out Gain=0.9428", output);
-            Assert.Contains("Lf Out Gain=0.992", output);
-            Assert.Contains("Cal array ANALOG LF GAIN: 1, 1, 1, 1, 0.9428090416, 0.9919768684", output);
+            Assert.Contains("Cal array ANALOG LF GAIN: 1, 1, 1, 1, 0.9428090416, 0.9428090416", output);
         }
 
         [Theory]

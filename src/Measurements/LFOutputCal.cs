@@ -137,11 +137,15 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
                 // below rejects it.
                 actualcalGain = 2 * mCalVoltsPeak / measuredVolts / Math.Sqrt(2);
                 lastValue = mDut.ReadLatch("AMG: LF_OUT_DAC");
-                // The latch is scaled immediately and the output read again, but that second
-                // reading is only logged and never checked.
-                mDut.WriteLatch("AMG: LF_OUT_DAC", lastValue * actualcalGain);
-                AgInstReporting.MiscUtils.sleep(200);
-                measuredVolts = mDigitalMultiMeter.MeasureInput;
+                // When the gain is in range the latch is scaled, the output read again and the latch
+                // restored; that second reading is only logged and never checked.
+                if (actualcalGain >= 0.7 && actualcalGain <= 1.0)
+                {
+                    mDut.WriteLatch("AMG: LF_OUT_DAC", lastValue * actualcalGain);
+                    AgInstReporting.MiscUtils.sleep(200);
+                    measuredVolts = mDigitalMultiMeter.MeasureInput;
+                    mDut.WriteLatch("AMG: LF_OUT_DAC", lastValue);
+                }
 
                 AgInstReporting.LoggingUtils.WriteTextBasedOnVerbosity(AgInstReporting.LogVerbosityEnum.NORMAL, "Lf Out Gain=" + AgInstReporting.MiscUtils.pround(actualcalGain, -4));
                 AgInstReporting.LoggingUtils.WriteTextBasedOnVerbosity(AgInstReporting.LogVerbosityEnum.NORMAL, "DMM Out voltage=" + AgInstReporting.MiscUtils.pround(measuredVolts, -4));
