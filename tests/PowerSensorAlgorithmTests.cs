@@ -167,6 +167,14 @@ namespace Tests
             Assert.DoesNotContain("Freq = 40000", output);
         }
 
+        [Fact]
+        public void MaxPowerCheckStopsAtTheEndOfATableWithinTheMaximumFrequency()
+        {
+            var (exitCode, output) = HostRun.Run("1999-MaxPowerCheckQA.json", "MaxPowerCheckQA", s => s["dut"]["maxFrequency_MHz"] = 40000);
+            Assert.Equal(0, exitCode);
+            Assert.Contains("Freq = 40000 MHz", output);
+        }
+
         // The first row is read with the station's power limit DAC (3 dB of clamp), the rest once
         // it is at 4095; the sensor's frequency must follow the DUT's for both readings.
         [Fact]

@@ -103,10 +103,9 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
           // computed but not used in the loop, which starts at index 0.
           mMinCalFreq_Hz = Math.Max(mDut.MinFrequency_MHz * 1.0e6, mFreqIndexArray[0]);
 
-          // The loop has no bound on the array length and stops only when an entry exceeds the
-          // maximum instrument frequency. The array must contain such an entry, or indexing runs
-          // past the end and throws.
-          for (int i = 0; mFreqIndexArray[i] <= mMaxCalFreq_Hz; i++)
+          // The loop stops when an entry exceeds the maximum instrument frequency or the end of
+          // the array is reached.
+          for (int i = 0; i < mFreqIndexArray.Count && mFreqIndexArray[i] <= mMaxCalFreq_Hz; i++)
           {
               double freq = mFreqIndexArray[i] / 1e6;
               mMaxSpecPower = mDut.GetMaxSpecPower(freq, false);

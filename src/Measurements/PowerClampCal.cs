@@ -275,10 +275,9 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
 
                 // Start of Cal loop
                 int mMinFreqIndex = mFreqIndexArray.IndexOf(mMinCalFreq_Hz); 
-                // The loop condition reads mFreqIndexArray at the current index before testing the
-                // frequency. The table must therefore hold an entry beyond mMaxCalFreq_Hz, or the
-                // sweep must stop early on a failure.
-                for (int mFreqIndex = mMinFreqIndex; (mFreqIndexArray[mFreqIndex] <= mMaxCalFreq_Hz) && mPassStatus; mFreqIndex++)
+                // The sweep stops at the first entry beyond mMaxCalFreq_Hz, at the end of the table
+                // or at the first failure.
+                for (int mFreqIndex = mMinFreqIndex; mFreqIndex < mFreqIndexArray.Count && (mFreqIndexArray[mFreqIndex] <= mMaxCalFreq_Hz) && mPassStatus; mFreqIndex++)
                 {
                     // Check for Pause
                     PauseService.Check(this);
