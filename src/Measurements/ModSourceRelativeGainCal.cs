@@ -172,7 +172,8 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
             
             // Cleanup calls this directly. If setup failed before the corrected generator was
             // created, this reference is still null.
-            mFunctionGenerator.Reset();
+            if (mFunctionGenerator != null)
+                mFunctionGenerator.Reset();
 
             base.UserCleanup();
         }
