@@ -231,8 +231,17 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
             foreach (double symbolRate in SymbolRates)
             {
                 PauseService.Check(this);
+                int dutTimeOut = mDut.TimeOut_ms;
+                mDut.TimeOut_ms = 10 * 1000;
                 mDut.TurnOnRealTimeCustomIQMod(CustomIQModDataSequenceEnum.PN9, CustomIQModFilterTypeEnum.Nyquist,
                 CustomIQModulationType.QPSK, symbolRate);
+                mDut.OperationComplete();
+                mDut.TimeOut_ms = dutTimeOut;
+
+                // reapply the custom filter alpha
+                mDut.CustomIQModFilterAlpha = mFilterAlpha;
+                mDut.CustomIQModFilterEvmOptimize = false;
+                mDut.OperationComplete();
 
                 // The span scales with the symbol rate: 5 MHz at 1e6 symbols per second and 0.05
                 // MHz at 10e3.
