@@ -295,7 +295,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
                             {
                                 mDut.DigModState = false;
                             }
-                            else if (mHY2AndLowBand && (arrayName.ToUpper() == "ATTEN 10DB" || arrayName.ToUpper() == "ATTEN 20DB"))
+                            if (mHY2AndLowBand && (arrayName.ToUpper() == "ATTEN 10DB" || arrayName.ToUpper() == "ATTEN 20DB"))
                             {
                                 // The noise state is on only around this array and is turned off
                                 // right after, so later arrays run without it.
@@ -500,7 +500,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
 
             // This sets how many points go by per progress tick; e.g. 1000 steps over 5 arrays
             // gives 200 per array, and 200 over 41 points gives 4.
-            Int32 flatnessCalCounter = Convert.ToInt16(numProgressSteps / calsRun);
+            Int32 flatnessCalCounter = Math.Max(1, (Int32)Convert.ToInt16(numProgressSteps / calsRun));
 
             // V band widens the upper limit to 16 dB.
             if (AdjustmentBand == AdjustmentBandEnum.VBand)  // using typicals for prepost
@@ -579,8 +579,8 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
                         if (Math.Abs(powerSensor_dBm) > Math.Abs(worstCaseDelta_dB))
                             worstCaseDelta_dB = powerSensor_dBm;
 
-                        // This throws DivideByZeroException if flatnessCalCounter is 0, which
-                        // happens when numProgressSteps / calsRun rounds to zero.
+                        // flatnessCalCounter is at least 1, even when numProgressSteps / calsRun
+                        // rounds to zero.
                         if (i % flatnessCalCounter == 0)
                             IncrementProgress();
                     }
