@@ -143,9 +143,9 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
                 // IndexOf needs an exact match of the DUT minimum in the frequency table; without
                 // one it returns -1, which would fail on the first array access.
                 mMinCalIndex = mFreqIndexArray.IndexOf(mDut.MinFrequency_MHz * 1e6);
-                // Finds the last index at or below the DUT maximum. It reads past the end and
-                // throws if every table entry is at or below that maximum.
-                for (int x = 0; mFreqIndexArray[x] <= mDut.MaxFrequency_MHz * 1e6; x++)
+                // Finds the last index at or below the DUT maximum, stopping at the end of the
+                // table.
+                for (int x = 0; x < mFreqIndexArray.Count && mFreqIndexArray[x] <= mDut.MaxFrequency_MHz * 1e6; x++)
                 {
                     mMaxCalIndex = x;
                 }
