@@ -83,6 +83,7 @@ namespace Tests
         [InlineData("DIAG:TEST:STATUS? 101=FAIL", "Pass", "Details of test number 101:  FAIL")]
         [InlineData("DIAG:TEST:STATUS? 101=FAIL;DIAG:TEST:STATUS? 205=NOTRUN", "Pass", "Details of test number 205:  NOTRUN")]
         [InlineData("DIAG:TEST:STATUS? 205=BUSY", "Pass", "Unknown self test status: BUSY")]
+        [InlineData("DIAG:TEST:DETAILS?=", "Pass", "Details of test number 205:  PASS")]
         public void SelfTestOutcomeFollowsTheSelfTestAndTheLastTestsStatus(string answers, string outcome, string logged)
         {
             var (exitCode, output) = HostRun.Run("575-SelfTest.json", "SelfTest", s =>

@@ -288,10 +288,15 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
 
 					// Hopefully this means there are no more details to be had
 					// It should return an empty string if there are no more lines, however.
-					if ( dataString == "0") break;
+					if ( dataString == "0" || String.IsNullOrEmpty(dataString)) break;
 
 					guts = dataString.Split(',');
 					len = guts.GetLength(0); // for debugging test results that don't look right in the log
+					if (len < 4)
+					{
+						LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.DEBUG,testNum+" Self test detail line has too few fields: "+dataString);
+						continue;
+					}
 
 					// we need to know which direcion to look for NANs
 
