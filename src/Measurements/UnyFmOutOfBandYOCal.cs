@@ -155,14 +155,15 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
         #region UserCleanUp
 
         /// <summary>
-        /// This restores the log scale and turns loop relock back on (RELOCK,1). Both methods leave
-        /// these changed, and an early return inside either one would otherwise leave them that
-        /// way.
+        /// This restores the log scale, turns loop relock back on (RELOCK,1) and returns the FracN
+        /// PLL to normal bandwidth (FM_CAL,0). The methods leave these changed, and an early
+        /// return inside either one would otherwise leave them that way.
         /// </summary>
         protected override void UserCleanup()
         {
             mSpectrumAnalyzer.VerticalScaleType = "LOG";
             mDut.WriteDevice("DIAG:MFG \"RELOCK,1\";");
+            mDut.WriteDevice("DIAG:MFG \"FM_CAL,0\";");
             mFunctionGenerator.Reset();
             base.UserCleanup();
         }
@@ -245,7 +246,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
             double readAbus = Math.Abs(mDut.ReadAbus("SYNTH: ABUS_FM_DAC", 1024, 20, 1));
             LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Medium, "Reducing the FN PLL to narrow BW...");
             // FM_CAL,1 narrows the FracN PLL bandwidth for the nulling. It is undone with FM_CAL,0
-            // only on the success path below.
+            // on the success path below and again in UserCleanup.
             mDut.WriteDevice("DIAG:MFG \"FM_CAL,1\";");
 
             LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Medium, "Setting Presto 51 to 0.5...");
@@ -611,8 +612,9 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
             bool usingIBDelay = false;
             // The loop compares the carrier with the sideband on its right. If the sideband is
             // larger, 6 dB is added and the reading is repeated. If the carrier is more than twice
-            // the sideband, it steps back 6 dB once, unless attenuation was already added, and
-            // then stops. The attenuation can step past 102 dB, and the map then throws.
+            // the sideband, 6 dB is taken off and the reading is repeated; once attenuation has
+            // been added, it stops there instead. The attenuation can step past 102 dB or below 0,
+            // and the map then throws.
             do
             {
                 this.PauseService.Check(this);
