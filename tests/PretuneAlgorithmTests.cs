@@ -146,7 +146,7 @@ namespace Tests
             var (exitCode, output) = HostRun.Run("415-UnyOffsetLoopPretuneCal.json", "UnyOffsetLoopPretuneCal", s => s["dut"]["maxFrequency_MHz"] = 3150);
             Assert.Equal(0, exitCode);
             Assert.Contains("DAC= 899 Event= 1", output);
-            Assert.Contains("Cal array FREQ OFFSET PRETUNE DAC: 0, 0, 0, 0, 0, 0, 0, 0, 0, 898, 0, 0, 898, 0, 0,", output);
+            Assert.Contains("Cal array FREQ OFFSET PRETUNE DAC: 0, 0, 0, 0, 0, 0, 0, 0, 0, 898, 898, 0, 0, 0, 0,", output);
         }
 
         [Fact]

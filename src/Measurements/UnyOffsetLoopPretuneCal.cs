@@ -403,9 +403,9 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
 
                 //SAVE DAC
                 mOffsetPretuneCalArray[2 * NEC_BAND + 1] = DAC;
-                // Each band's DAC is stored in two slots, 2*NEC_BAND+1 and 2*NEC_BAND+4. The +1
+                // Each band's DAC is stored in two slots, 2*NEC_BAND+1 and 2*NEC_BAND+2. The +1
                 // slot is the one the next band reads as its starting guess.
-                mOffsetPretuneCalArray[2 * NEC_BAND + 4] = DAC;
+                mOffsetPretuneCalArray[2 * NEC_BAND + 2] = DAC;
 
                 // The first band that fails to lock returns false, and later bands are not
                 // calibrated. The values written so far stay in the array.
