@@ -194,6 +194,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
 
                     bool Escape = true;
                     int IterationCount = 0;
+                    var initialLowerLimit = MinimizeOffsetObj.SettingLowerLimit;
                     while (Escape)
                     {
                         // The "&& mPassStatus" keeps an earlier failure sticky, so a pass here
@@ -230,6 +231,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
                             mPassStatus = true;
                         }
                     }
+                    MinimizeOffsetObj.SettingLowerLimit = initialLowerLimit;
                 }
                 else
                 {
