@@ -285,8 +285,8 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
             // the refit values, not the two-point values just written.
             yoPretune(mCalArray[0], mCalArray[1], mCalArray[2], mCalArray[3]);
 
-            // mPassStatus is never reset to true in the code shown. Once any limit or lock check
-            // fails, every later check in this run also reports failure.
+            // mPassStatus is reset to true only at the start of each PLL lock check. Until then,
+            // once any limit or lock check fails, later checks also report failure.
             if((mCalArray[0] < -100) || (mCalArray[0] > 100)) mPassStatus = false;
             if((mCalArray[1] < 0.7) || (mCalArray[1] > 1.25)) mPassStatus = false;
             if((mCalArray[2] < -100) || (mCalArray[2] > 100)) mPassStatus = false;
@@ -451,6 +451,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
             // The short settle before reading errors lets an unlock be reported for this
             // frequency. The error queue is cleared first so that older errors are not counted.
             System.Threading.Thread.Sleep(25); 
+            mPassStatus = true;
             checkLock();
             passed = mPassStatus;
             if (!passed) LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Low, String.Format("{0} {1} {2} {3}", Actions, FreqDir, Yo_Freq_MHz, "YO LOOP UNLOCK")); 
