@@ -186,7 +186,7 @@ namespace Tests
         {
             var (exitCode, output) = HostRun.Run(station, className, s => s["instruments"].AsObject().Remove(instrument));
             Assert.Equal(1, exitCode);
-            Assert.Contains("Error: No instrument at this address", output);
+            Assert.Contains("Error: SubModuleService could not find a match for " + instrument + " of type", output);
         }
     }
 }

@@ -76,7 +76,7 @@ namespace Tests
         {
             var (exitCode, output) = HostRun.Run("240-IqBoostCal.json", "IqBoostCal", s => s["instruments"] = new JsonObject());
             Assert.Equal(1, exitCode);
-            Assert.Contains("Error: No instrument at this address", output);
+            Assert.Contains("Error: SubModuleService could not find a match for LF_PAD of type", output);
             Assert.DoesNotContain("Cal array", output);
         }
 

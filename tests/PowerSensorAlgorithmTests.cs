@@ -83,7 +83,7 @@ namespace Tests
             string folder = Directory.CreateTempSubdirectory().FullName;
             var (exitCode, output) = HostRun.Run(station, className, s => s["instruments"].AsObject().Remove(sensor), folder);
             Assert.Equal(1, exitCode);
-            Assert.Contains("Error: No instrument at this address", output);
+            Assert.Contains("Error: SubModuleService could not find a match for " + sensor + " of type", output);
             Assert.DoesNotContain("Cal array", output);
             Assert.Empty(Directory.GetFiles(folder));
         }

@@ -74,7 +74,11 @@ namespace Agilent.CalTest.Modules.PsgCalibration.WrapperServices
                         // The checks test type.IsAssignableFrom(interface), so a request for a
                         // base interface matches the first branch whose interface derives from it;
                         // the order of these branches decides which driver is built.
-                        if (type.IsAssignableFrom(typeof(IPowerSensor)))
+                        if (directIO == null)
+                        {
+                            // No IDirectIO device under this name: module stays null.
+                        }
+                        else if (type.IsAssignableFrom(typeof(IPowerSensor)))
                         {
                             module = new PowerSensorWithEPM(directIO);
 
