@@ -57,11 +57,11 @@ namespace Tests
             string folder = Directory.CreateTempSubdirectory().FullName;
             Assert.Equal(0, HostRun.Run("999-CalArrayExtraction.json", "CalArrayExtraction", workingDirectory: folder).ExitCode);
             var (exitCode, output) = HostRun.Run("998-CalArrayDLfromCsv.json", "CalArrayDLfromCsv", workingDirectory: folder);
-            Assert.Equal(0, exitCode);
+            Assert.Equal(1, exitCode);
             Assert.Equal(10, Directory.GetFiles(folder, "*.csv").Length);
             Assert.Contains($"CalArrayDLfromCsv.cs: Could not find file '{Path.Combine(folder, LbFolder)}OUTPUT GAIN ADJUST 2.csv'", output);
             Assert.DoesNotContain("Downloading OUTPUT GAIN ADJUST 3", output);
-            Assert.Contains("Outcome: Done", output);
+            Assert.Contains("Outcome: Fail", output);
             Assert.DoesNotContain("Cal array", output);
         }
 
@@ -83,6 +83,7 @@ namespace Tests
         [InlineData("DIAG:TEST:STATUS? 101=FAIL", "Pass", "Details of test number 101:  FAIL")]
         [InlineData("DIAG:TEST:STATUS? 101=FAIL;DIAG:TEST:STATUS? 205=NOTRUN", "Pass", "Details of test number 205:  NOTRUN")]
         [InlineData("DIAG:TEST:STATUS? 205=BUSY", "Pass", "Unknown self test status: BUSY")]
+        [InlineData("DIAG:TEST:DETAILS?=", "Pass", "Details of test number 205:  PASS")]
         public void SelfTestOutcomeFollowsTheSelfTestAndTheLastTestsStatus(string answers, string outcome, string logged)
         {
             var (exitCode, output) = HostRun.Run("575-SelfTest.json", "SelfTest", s =>

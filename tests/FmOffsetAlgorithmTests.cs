@@ -31,14 +31,15 @@ namespace Tests
         }
 
         [Theory]
-        [InlineData("crossing", "is beyond the 255 bit limit, value is: 300")]
+        [InlineData("crossing", "is beyond the 255 bit limit, value is: 300", 1.5e-5)]
+        [InlineData("crossing", "is beyond the 255 bit limit, value is: -100.39", -5.02e-6)]
         [InlineData("preset", "RESULT: Freq Error=-1500.9")]
-        public void FMScaleDacOffsetCalFailsOnAnOffsetBeyond255OrAVerifyErrorBeyond500Hz(string fault, string message)
+        public void FMScaleDacOffsetCalFailsOnAnOffsetOutside0To255OrAVerifyErrorBeyond500Hz(string fault, string message, double scaleShift = 0)
         {
             var (exitCode, output) = HostRun.Run("470-FMScaleDacOffsetCal.json", "FMScaleDacOffsetCal", s =>
             {
                 if (fault == "crossing")
-                    s["readings"]["SpecAn.MarkerFrequency_MHz"][4]["gain"] = 1.5e-5;
+                    s["readings"]["SpecAn.MarkerFrequency_MHz"][4]["gain"] = scaleShift;
                 else
                     s["readings"]["DUT.Latch.AMG: FM2_OFFSET_DAC"][0] = new JsonObject { ["value"] = 0 };
             });
@@ -159,6 +160,15 @@ namespace Tests
         }
 
         [Fact]
+        public void FM1FM2PathOffsetCalFailsWhenTheScaleDacDoesNotMoveTheCarrier()
+        {
+            var (exitCode, output) = HostRun.Run("510-FM1FM2PathOffsetCal.json", "FM1FM2PathOffsetCal", s => s["readings"]["SpecAn.MarkerFrequency_MHz"][2]["product"][0]["gain"] = 0);
+            Assert.Equal(1, exitCode);
+            Assert.Contains("FM2 Scale DAC out of range:", output);
+            Assert.DoesNotContain("Cal array", output);
+        }
+
+        [Fact]
         public void DCFMCalLogsThePercentErrorOfTheDeviationPerVolt()
         {
             // 1.002 MHz per volt of the function generator's 1 V DC while FM is on.
@@ -176,7 +186,7 @@ namespace Tests
         {
             var (exitCode, output) = HostRun.Run(station, className, s => s["instruments"].AsObject().Remove(instrument));
             Assert.Equal(1, exitCode);
-            Assert.Contains("Error: No instrument at this address", output);
+            Assert.Contains("Error: SubModuleService could not find a match for " + instrument + " of type", output);
         }
     }
 }

@@ -83,7 +83,7 @@ namespace Tests
             string folder = Directory.CreateTempSubdirectory().FullName;
             var (exitCode, output) = HostRun.Run(station, className, s => s["instruments"].AsObject().Remove(sensor), folder);
             Assert.Equal(1, exitCode);
-            Assert.Contains("Error: No instrument at this address", output);
+            Assert.Contains("Error: SubModuleService could not find a match for " + sensor + " of type", output);
             Assert.DoesNotContain("Cal array", output);
             Assert.Empty(Directory.GetFiles(folder));
         }
@@ -165,6 +165,14 @@ namespace Tests
             Assert.Contains("Freq = 11600 MHz ; MaxSpecPower = 16 dBm", output);
             Assert.Contains("Freq = 20000 MHz ; MaxSpecPower = 14 dBm", output);
             Assert.DoesNotContain("Freq = 40000", output);
+        }
+
+        [Fact]
+        public void MaxPowerCheckStopsAtTheEndOfATableWithinTheMaximumFrequency()
+        {
+            var (exitCode, output) = HostRun.Run("1999-MaxPowerCheckQA.json", "MaxPowerCheckQA", s => s["dut"]["maxFrequency_MHz"] = 40000);
+            Assert.Equal(0, exitCode);
+            Assert.Contains("Freq = 40000 MHz", output);
         }
 
         // The first row is read with the station's power limit DAC (3 dB of clamp), the rest once
