@@ -6,7 +6,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// IQ time skew algorithms, RF and baseband (issue 15). Each condition of an active IQ filter sleeps over 15 s in
+    /// IQ time skew algorithms, RF and baseband. Each condition of an active IQ filter sleeps over 15 s in
     /// the algorithms' own code, so the passing runs keep the stations' one filter on, whose conditions are the fewest
     /// the code runs for a filter (RF: both polarities in both bands, about 70 s; baseband: both paths, about 40 s).
     /// </summary>

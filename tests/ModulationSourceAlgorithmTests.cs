@@ -3,7 +3,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>External input, LF output and modulation generator algorithms (issue 12).</summary>
+    /// <summary>External input, LF output and modulation generator algorithms.</summary>
     public class ModulationSourceAlgorithmTests
     {
         [Fact]

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>Pretune and KV-versus-frequency algorithms (issue 14). Their own sleeps set how long each run takes.</summary>
+    /// <summary>Pretune and KV-versus-frequency algorithms. Their own sleeps set how long each run takes.</summary>
     public class PretuneAlgorithmTests
     {
         [Theory]
