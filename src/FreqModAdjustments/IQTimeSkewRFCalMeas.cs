@@ -1009,8 +1009,8 @@ namespace Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments
         }
 
         /// <summary>
-        /// Steps the eight circle points and keeps the extremes. min_val ends as the largest
-        /// reading (its point is kept in P_pos) and max_val as the smallest. The target is half
+        /// Steps the eight circle points and keeps the extremes, max_val the largest reading (its
+        /// point is kept in P_pos) and min_val the smallest. The target is half
         /// their difference: for example, readings of 3 and 1 give 1. If the largest reading is
         /// more than 0.25 from the target, the ALC level DAC is searched over 0..65535.
         /// </summary>
@@ -1019,15 +1019,15 @@ namespace Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments
             mDut.WriteLatch(LDetLvlX25, 1.0);
             HardwareControl8200(HwCtrlFunction.AbusNode, AlcDetLvlAbus, null);
             double criteria = 81;
-            double max_val = 999;
-            double min_val = -999;
+            double min_val = 999;
+            double max_val = -999;
             double settle_ms = 50;
             SGInstrumentHelpers.CirclePointPosition Cur_pos;
             SGInstrumentHelpers.CirclePointPosition P_pos = RFMeasurementTools.SGInstrumentHelpers.CirclePointPosition._1;
             SGInstrumentHelpers.CirclePointPosition N_pos;
-            SGInstrumentHelpers.CirclePointMode Position;
-            if (source.CompareTo("BBG1F") == 0) Position = SGInstrumentHelpers.CirclePointMode.BBG1F;
-            else if (source.CompareTo("IQ_MUX") == 0) Position = SGInstrumentHelpers.CirclePointMode.IQMux;
+            SGInstrumentHelpers.CirclePointMode mode;
+            if (source.CompareTo("BBG1F") == 0) mode = SGInstrumentHelpers.CirclePointMode.BBG1F;
+            else if (source.CompareTo("IQ_MUX") == 0) mode = SGInstrumentHelpers.CirclePointMode.IQMux;
             else throw new Exception("Invalid circle point mode for Check_level");
             for (int i = 0; i <= 7; i++)
             {
@@ -1061,22 +1061,22 @@ namespace Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments
                         throw new Exception("Invalid circle point position for Check_level");
 
                 }
-                Helpers.SetCirclePoint(Cur_pos, Position, TimeSpan.FromMilliseconds(settle_ms), scaleFactor);
+                Helpers.SetCirclePoint(Cur_pos, mode, TimeSpan.FromMilliseconds(settle_ms), scaleFactor);
                 double val = Helpers.GetABUSAvg(abusAvg, abusPrd);
-                if (val > min_val)
+                if (val > max_val)
                 {
                     P_pos = Cur_pos;
-                    min_val = val;
-                }
-                if (val < max_val)
-                {
-                    N_pos = Cur_pos;
                     max_val = val;
                 }
+                if (val < min_val)
+                {
+                    N_pos = Cur_pos;
+                    min_val = val;
+                }
             }
-            double target = min_val - (min_val + max_val) / 2.0;
-            Helpers.SetCirclePoint(P_pos, Position, TimeSpan.FromMilliseconds(settle_ms), scaleFactor);
-            if (Math.Abs(min_val - target) > 0.25)
+            double target = max_val - (max_val + min_val) / 2.0;
+            Helpers.SetCirclePoint(P_pos, mode, TimeSpan.FromMilliseconds(settle_ms), scaleFactor);
+            if (Math.Abs(max_val - target) > 0.25)
             {
                 dacName = AlcLvlDac;
                 Pow_ref_err = Double.NaN;
@@ -1152,10 +1152,10 @@ namespace Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments
             I_f_adj_dac = 0x3000;
             mDut.WriteLatch(string.Format(IQMPath12IQFineAdjDac, 1, "I"), I_f_adj_dac);
             double criteria = 0.0;
-            double slope = Double.NaN;
+            double measured = Double.NaN;
             I_f_adj_dac = (int)Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments.RFMeasurementTools.MinimizeOffset.MinimizeOffsetIntWithSlope(
                 I_RefValue, I_f_adj_dac, ref criteria, Tol_g_mux, CheckItErr,
-                upperLimit: 0x3FFF, lowerLimit: 0, maxIterations: 35, measuredValue: ref slope,
+                upperLimit: 0x3FFF, lowerLimit: 0, maxIterations: 35, measuredValue: ref measured,
                 measure: this.MinimizeOffset_P1IFAdj);
             // K0 is the midpoint code: round((dac + 4096) / 2). For example, dac = 12288 gives
             // 8192. Math.Round rounds halves to even.
@@ -1173,10 +1173,10 @@ namespace Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments
                 I_RefValue = Helpers.MeasureIQDelta(SGInstrumentHelpers.MeasureDeltaPath.IDelta, SGInstrumentHelpers.CirclePointMode.IQMuxI);
                 mDut.WriteLatch(string.Format(IQMPath12IQGain, 1, "I"), (int)Math.Pow(2.0, (7 - i - 1)) - 1);
                 Thread.Sleep(Wait_time_ms);
-                slope = Double.NaN;
+                measured = Double.NaN;
                 I_f_adj_dac = (int)Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments.RFMeasurementTools.MinimizeOffset.MinimizeOffsetIntWithSlope(
                     I_RefValue, I_f_adj_dac, ref criteria, Tol_g_mux, CheckItErr,
-                    upperLimit: 0x3FFF, lowerLimit: 0, maxIterations: 35, measuredValue: ref slope,
+                    upperLimit: 0x3FFF, lowerLimit: 0, maxIterations: 35, measuredValue: ref measured,
                     measure: this.MinimizeOffset_P1IFAdj);
                 if (CheckItErr == true) mPassStatus = false;
                 // Exactly six deltas must be added, because CalculateDeltasAndFillArray reads
@@ -1198,10 +1198,10 @@ namespace Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments
             Q_f_adj_dac = 0x3000;
             mDut.WriteLatch((string.Format(IQMPath12IQFineAdjDac, 1, "Q")), Q_f_adj_dac);
             criteria = 0.0;
-            slope = Double.NaN;
+            measured = Double.NaN;
             Q_f_adj_dac = (int)Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments.RFMeasurementTools.MinimizeOffset.MinimizeOffsetIntWithSlope(
                 Q_RefValue, Q_f_adj_dac, ref criteria, Tol_g_mux, CheckItErr,
-                upperLimit: 0x3FFF, lowerLimit: 0, maxIterations: 35, measuredValue: ref slope,
+                upperLimit: 0x3FFF, lowerLimit: 0, maxIterations: 35, measuredValue: ref measured,
                 measure: this.MinimizeOffset_P1QFAdj);
             K0 = (double)Convert.ToInt32(Math.Round((double)(Q_f_adj_dac + 8192 - 4096) / 2.0));
             PauseService.Check(this);
@@ -1215,10 +1215,10 @@ namespace Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments
                 Q_RefValue = Helpers.MeasureIQDelta(SGInstrumentHelpers.MeasureDeltaPath.QDelta, SGInstrumentHelpers.CirclePointMode.IQMuxI);
                 mDut.WriteLatch(string.Format(IQMPath12IQGain, 1, "Q"), (int)Math.Pow(2.0, (7 - i - 1)) - 1);
                 Thread.Sleep(Wait_time_ms);
-                slope = Double.NaN;
+                measured = Double.NaN;
                 Q_f_adj_dac = (int)Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments.RFMeasurementTools.MinimizeOffset.MinimizeOffsetIntWithSlope(
                     Q_RefValue, Q_f_adj_dac, ref criteria, Tol_g_mux, CheckItErr,
-                    upperLimit: 0x3FFF, lowerLimit: 0, maxIterations: 35, measuredValue: ref slope,
+                    upperLimit: 0x3FFF, lowerLimit: 0, maxIterations: 35, measuredValue: ref measured,
                     measure: this.MinimizeOffset_P1QFAdj);
                 Delta.Add(Q_f_adj_dac - K0);
             }
@@ -1364,28 +1364,28 @@ namespace Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments
             int I_iter = 1;
             string Prev_adj = "";
             bool limit_warn = false;
-            SGInstrumentHelpers.CirclePointMode Position;
-            if (Cal_Source.CompareTo("BBG1F") == 0) Position = SGInstrumentHelpers.CirclePointMode.BBG1F;
-            else if (Cal_Source.CompareTo("IQ_MUX") == 0) Position = SGInstrumentHelpers.CirclePointMode.IQMux;
+            SGInstrumentHelpers.CirclePointMode mode;
+            if (Cal_Source.CompareTo("BBG1F") == 0) mode = SGInstrumentHelpers.CirclePointMode.BBG1F;
+            else if (Cal_Source.CompareTo("IQ_MUX") == 0) mode = SGInstrumentHelpers.CirclePointMode.IQMux;
             else throw new Exception("Invalid circle point mode for Check_level");
             // Each pass measures all four errors and re-levels whenever a reading hits its limit.
             // It stops when all four are within 1.5 × tolerance. Prev_adj stops the same
             // adjustment from running twice in a row. After 10 passes it throws.
             while (true)
             {
-                q_err = Helpers.MeasureQuadDelta(Position, (int)Avgs, (int)Period, Wait_time_ms, Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Tol_iq_gain], out limit_warn);
+                q_err = Helpers.MeasureQuadDelta(mode, (int)Avgs, (int)Period, Wait_time_ms, Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Tol_iq_gain], out limit_warn);
                 if (limit_warn == true) Check_level(Cal_Source, Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Tol_iq_gain]);
-                gain_err = Helpers.MeasureGainDelta(Position, (int)Avgs, (int)Period,
+                gain_err = Helpers.MeasureGainDelta(mode, (int)Avgs, (int)Period,
                     new TimeSpan(0, 0, 0, 0, Wait_time_ms), Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Tol_iq_gain], out limit_warn);
                 if (limit_warn == true) Check_level(Cal_Source, Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Tol_iq_gain]);
-                if (i_pol_sel == 2) i_err = Helpers.MeasureIQDelta(SGInstrumentHelpers.MeasureDeltaPath.QDelta, Position, (int)Avgs,
+                if (i_pol_sel == 2) i_err = Helpers.MeasureIQDelta(SGInstrumentHelpers.MeasureDeltaPath.QDelta, mode, (int)Avgs,
                     Period, Wait_time_ms, Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Tol_iq_gain], out limit_warn);
-                else i_err = Helpers.MeasureIQDelta(SGInstrumentHelpers.MeasureDeltaPath.IDelta, Position,
+                else i_err = Helpers.MeasureIQDelta(SGInstrumentHelpers.MeasureDeltaPath.IDelta, mode,
                     (int)Avgs, Period, Wait_time_ms, Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Tol_iq_gain], out limit_warn);
                 if (limit_warn == true) Check_level(Cal_Source, Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Tol_iq_gain]);
-                if (i_pol_sel == 2) ofst_err = Helpers.MeasureIQDelta(SGInstrumentHelpers.MeasureDeltaPath.IDelta, Position,
+                if (i_pol_sel == 2) ofst_err = Helpers.MeasureIQDelta(SGInstrumentHelpers.MeasureDeltaPath.IDelta, mode,
                     (int)Avgs, Period, Wait_time_ms, Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Tol_iq_gain], out limit_warn);
-                else ofst_err = Helpers.MeasureIQDelta(SGInstrumentHelpers.MeasureDeltaPath.QDelta, Position, (int)Avgs, Period, Wait_time_ms,
+                else ofst_err = Helpers.MeasureIQDelta(SGInstrumentHelpers.MeasureDeltaPath.QDelta, mode, (int)Avgs, Period, Wait_time_ms,
                     Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Tol_iq_gain], out limit_warn);
                 if (limit_warn == true) Check_level(Cal_Source, Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Tol_iq_gain]);
 

@@ -195,13 +195,13 @@ namespace Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments.BBMeasuremen
             var lobCols = matrix.GetLowerBound(1);
             var uobCols = matrix.GetUpperBound(1);
 
-            var max = matrix[lobRows, lobCols];
+            var min = matrix[lobRows, lobCols];
 
             for (var i = lobRows; i <= uobRows; i++)
                 for (j = lobCols; j <= uobCols; j++)
-                    if (matrix[i, j] < max) max = matrix[i, j];
+                    if (matrix[i, j] < min) min = matrix[i, j];
 
-            return max;
+            return min;
         }
 
         //*********************************************************
@@ -209,12 +209,12 @@ namespace Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments.BBMeasuremen
         {
             var lob = vector.GetLowerBound(0);
             var uob = vector.GetUpperBound(0);
-            var max = vector[lob];
+            var min = vector[lob];
 
             for (var i = lob; i <= uob; i++)
-                if (vector[i] < max) max = vector[i];
+                if (vector[i] < min) min = vector[i];
 
-            return max;
+            return min;
         }
 
         //*********************************************************

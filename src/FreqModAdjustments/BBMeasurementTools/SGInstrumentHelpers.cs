@@ -368,8 +368,8 @@ namespace Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments.BBMeasuremen
             int calDac2PolVal = 0;
             int maxDac = 0;
             int minDac = 0;
-            double calDac1Center = 0;
-            double calDac2Center = 0;
+            double circleCenter = 0;
+            double circleRadius = 0;
 
             // initialize relevant cal dac values based on mode and condition
             switch (mode)
@@ -379,11 +379,8 @@ namespace Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments.BBMeasuremen
                     // initialize cal dac control varibles
                     if (mode == CirclePointMode.IQMux) maxCalDac = 2047;
                     else maxCalDac = 4095;
-                    calDac1Center = 0;
-                    // The names are swapped in meaning here: calDac1Center is the circle centre,
-                    // always 0, and calDac2Center is the radius. Every position formula below uses
-                    // them that way.
-                    calDac2Center = (maxCalDac * localScaleFactor);
+                    circleCenter = 0;
+                    circleRadius = (maxCalDac * localScaleFactor);
                     minDac = -4095;
                     maxDac = 4095;
                     calDac1Name = "IQM: CAL_I_DAC";
@@ -399,8 +396,8 @@ namespace Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments.BBMeasuremen
                     // range. At a scale of 2 the radius is 46400, and positions 1, 3, 5 and 7 then
                     // fail the range check.
                     maxCalDac = 23200;
-                    calDac1Center = 0;
-                    calDac2Center = maxCalDac * localScaleFactor;
+                    circleCenter = 0;
+                    circleRadius = maxCalDac * localScaleFactor;
                     minDac = -32767;
                     maxDac = 32767;
                     // These DIAG:BBGn:DACI/DACQ names are exactly the ones SetDACValue rejects
@@ -413,8 +410,8 @@ namespace Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments.BBMeasuremen
                 case CirclePointMode.BBG2F:
                 case CirclePointMode.BBG3F:
                     maxCalDac = 23200;
-                    calDac1Center = 0;
-                    calDac2Center = maxCalDac * localScaleFactor;
+                    circleCenter = 0;
+                    circleRadius = maxCalDac * localScaleFactor;
                     minDac = -32767;
                     maxDac = 32767;
                     // The first four characters of the mode name, such as "BBG1" from "BBG1F",
@@ -429,44 +426,44 @@ namespace Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments.BBMeasuremen
             switch (position)
             {
                 case CirclePointPosition._1:
-                    calDac1Val = (int)Math.Round(calDac1Center + calDac2Center, 0);
-                    calDac2Val = (int)calDac1Center;
+                    calDac1Val = (int)Math.Round(circleCenter + circleRadius, 0);
+                    calDac2Val = (int)circleCenter;
                     break;
                 case CirclePointPosition._2:
-                    calDac1Val = (int)Math.Round(calDac1Center + calDac2Center * Math.Sqrt(2.0) / 2, 0);
+                    calDac1Val = (int)Math.Round(circleCenter + circleRadius * Math.Sqrt(2.0) / 2, 0);
                     calDac2Val = calDac1Val;
                     break;
                 case CirclePointPosition._3:
-                    calDac1Val = (int)calDac1Center;
-                    calDac2Val = (int)Math.Round(calDac1Center + calDac2Center, 0);
+                    calDac1Val = (int)circleCenter;
+                    calDac2Val = (int)Math.Round(circleCenter + circleRadius, 0);
                     break;
                 case CirclePointPosition._4:
-                    calDac1Val = (int)Math.Round(calDac1Center - calDac2Center * Math.Sqrt(2.0) / 2, 0);
-                    calDac2Val = (int)Math.Round(calDac1Center + calDac2Center * Math.Sqrt(2.0) / 2, 0);
+                    calDac1Val = (int)Math.Round(circleCenter - circleRadius * Math.Sqrt(2.0) / 2, 0);
+                    calDac2Val = (int)Math.Round(circleCenter + circleRadius * Math.Sqrt(2.0) / 2, 0);
                     break;
                 case CirclePointPosition._5:
-                    calDac1Val = (int)Math.Round(calDac1Center - calDac2Center, 0);
-                    calDac2Val = (int)calDac1Center;
+                    calDac1Val = (int)Math.Round(circleCenter - circleRadius, 0);
+                    calDac2Val = (int)circleCenter;
                     break;
                 case CirclePointPosition._6:
-                    calDac1Val = (int)Math.Round(calDac1Center - calDac2Center * Math.Sqrt(2.0) / 2, 0);
+                    calDac1Val = (int)Math.Round(circleCenter - circleRadius * Math.Sqrt(2.0) / 2, 0);
                     calDac2Val = calDac1Val;
                     break;
                 case CirclePointPosition._7:
-                    calDac1Val = (int)calDac1Center;
-                    calDac2Val = (int)Math.Round(calDac1Center - calDac2Center, 0);
+                    calDac1Val = (int)circleCenter;
+                    calDac2Val = (int)Math.Round(circleCenter - circleRadius, 0);
                     break;
                 case CirclePointPosition._8:
-                    calDac1Val = (int)Math.Round(calDac1Center + calDac2Center * Math.Sqrt(2.0) / 2, 0);
-                    calDac2Val = (int)Math.Round(calDac1Center - calDac2Center * Math.Sqrt(2.0) / 2, 0);
+                    calDac1Val = (int)Math.Round(circleCenter + circleRadius * Math.Sqrt(2.0) / 2, 0);
+                    calDac2Val = (int)Math.Round(circleCenter - circleRadius * Math.Sqrt(2.0) / 2, 0);
                     break;
                 case CirclePointPosition._9:
-                    calDac1Val = (int)calDac1Center;
+                    calDac1Val = (int)circleCenter;
                     calDac2Val = calDac1Val;
                     break;
                 case CirclePointPosition._10:
-                    calDac1Val = (int)Math.Round(calDac1Center + calDac2Center * 0.33, 0);
-                    calDac2Val = (int)calDac1Center;
+                    calDac1Val = (int)Math.Round(circleCenter + circleRadius * 0.33, 0);
+                    calDac2Val = (int)circleCenter;
                     break;
             }
 

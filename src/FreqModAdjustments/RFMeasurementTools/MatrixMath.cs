@@ -11,8 +11,8 @@ namespace Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments.RFMeasuremen
             double temp;
             int row, col;
 
-            // Despite the names, the outer loop runs over columns and the inner over rows;
-            // indexing csum by row assumes zero-based arrays.
+            // The outer loop runs over columns and the inner over rows; indexing csum by column
+            // assumes zero-based arrays.
             int i = matrix.GetLowerBound(0);
             int j = matrix.GetUpperBound(0);
             int k = matrix.GetLowerBound(1);
@@ -21,15 +21,15 @@ namespace Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments.RFMeasuremen
             int n = matrix.GetLength(1);
 
             double[] csum = new double[n];
-            for (row = k; row <= l; row++)
+            for (col = k; col <= l; col++)
             {
                 temp = 0;
-                for (col = i; col <= j; col++)
+                for (row = i; row <= j; row++)
                 {
-                    temp = temp + (double)matrix.GetValue(col, row);
+                    temp = temp + (double)matrix.GetValue(row, col);
                 }
 
-                csum[row] = temp;
+                csum[col] = temp;
             }
 
             return csum;

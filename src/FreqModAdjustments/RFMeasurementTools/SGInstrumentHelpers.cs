@@ -241,8 +241,8 @@ namespace Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments.RFMeasuremen
             int qSignValue = 0;
             int lowLimit = 0;
             int highLimit = 0;
-            double qCenter = 0;
-            double iCenter = 0;
+            double circleCenter = 0;
+            double circleRadius = 0;
 
             switch (mode)
             {
@@ -252,8 +252,8 @@ namespace Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments.RFMeasuremen
                         fullScale = 2047; //for fastIQ feedthru cancelation, need to handle sign seperatley
                     else
                         fullScale = 4095; //for IQDC feedthru, magnitude only is used
-                    qCenter = 0;
-                    iCenter = fullScale * scale;
+                    circleCenter = 0;
+                    circleRadius = fullScale * scale;
                     lowLimit = -4095;
                     highLimit = 4095;
                     iDac = "IQM: CAL_I_DAC";
@@ -267,8 +267,8 @@ namespace Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments.RFMeasuremen
                     //full scale for BBG used by QuadMod calibration is 0.72Vdc.  
                     //This translates to a diciaml value 23,200 when scpi command is :DIAG:BBG, 3FA0  when scpi is :DIAG:BIN
                     fullScale = 23200; 
-                    qCenter = 0;
-                    iCenter = fullScale * scale;
+                    circleCenter = 0;
+                    circleRadius = fullScale * scale;
                     lowLimit = -32767;
                     highLimit = 32767;
                     iDac = "DIAG:" + mode.ToString() + ":DACI";
@@ -280,8 +280,8 @@ namespace Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments.RFMeasuremen
                     //full scale for BBG used by QuadMod calibration is 0.72Vdc.  
                     //This translates to a diciaml value 23,200 when scpi command is :DIAG:BBG, 3FA0  when scpi is :DIAG:BIN
                     fullScale = 23200;
-                    qCenter = 0;
-                    iCenter = fullScale * scale;
+                    circleCenter = 0;
+                    circleRadius = fullScale * scale;
                     lowLimit = -32767;
                     highLimit = 32767;
                     iDac = "DIAG:" + mode.ToString().Substring(0,4) + ":ICAL"; //remove the F at the end
@@ -294,44 +294,44 @@ namespace Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments.RFMeasuremen
             switch (position)
             {
                 case CirclePointPosition._1: //vector angle equals 0 degrees
-                    iDacValue = (int)Math.Round(qCenter + iCenter, 0);
-                    qDacValue = (int)qCenter;
+                    iDacValue = (int)Math.Round(circleCenter + circleRadius, 0);
+                    qDacValue = (int)circleCenter;
                     break;
                 case CirclePointPosition._2:
-                    iDacValue = (int)Math.Round(qCenter + iCenter * Math.Sqrt(2) / 2, 0);
+                    iDacValue = (int)Math.Round(circleCenter + circleRadius * Math.Sqrt(2) / 2, 0);
                     qDacValue = iDacValue;
                     break;
                 case CirclePointPosition._3: //vector angle equals 90 degrees
-                    iDacValue = (int)qCenter;
-                    qDacValue = (int)Math.Round(qCenter + iCenter, 0);
+                    iDacValue = (int)circleCenter;
+                    qDacValue = (int)Math.Round(circleCenter + circleRadius, 0);
                     break;
                 case CirclePointPosition._4:
-                    iDacValue = (int)Math.Round(qCenter - iCenter * Math.Sqrt(2) / 2, 0);
-                    qDacValue = (int)Math.Round(qCenter + iCenter * Math.Sqrt(2) / 2, 0);
+                    iDacValue = (int)Math.Round(circleCenter - circleRadius * Math.Sqrt(2) / 2, 0);
+                    qDacValue = (int)Math.Round(circleCenter + circleRadius * Math.Sqrt(2) / 2, 0);
                     break;
                 case CirclePointPosition._5: //vector angle equals 180 degrees
-                    iDacValue = (int)Math.Round(qCenter - iCenter, 0);
-                    qDacValue = (int)qCenter;
+                    iDacValue = (int)Math.Round(circleCenter - circleRadius, 0);
+                    qDacValue = (int)circleCenter;
                     break;
                 case CirclePointPosition._6:
-                    iDacValue = (int)Math.Round(qCenter - iCenter * Math.Sqrt(2) / 2, 0);
+                    iDacValue = (int)Math.Round(circleCenter - circleRadius * Math.Sqrt(2) / 2, 0);
                     qDacValue = iDacValue;
                     break;
                 case CirclePointPosition._7: //vector angle equals 270 degrees
-                    iDacValue = (int)qCenter;
-                    qDacValue = (int)Math.Round(qCenter - iCenter, 0);
+                    iDacValue = (int)circleCenter;
+                    qDacValue = (int)Math.Round(circleCenter - circleRadius, 0);
                     break;
                 case CirclePointPosition._8:
-                    iDacValue = (int)Math.Round(qCenter + iCenter * Math.Sqrt(2) / 2, 0);
-                    qDacValue = (int)Math.Round(qCenter - iCenter * Math.Sqrt(2) / 2, 0);
+                    iDacValue = (int)Math.Round(circleCenter + circleRadius * Math.Sqrt(2) / 2, 0);
+                    qDacValue = (int)Math.Round(circleCenter - circleRadius * Math.Sqrt(2) / 2, 0);
                     break;
                 case CirclePointPosition._9:
-                    iDacValue = (int)qCenter;
+                    iDacValue = (int)circleCenter;
                     qDacValue = iDacValue;
                     break;
                 case CirclePointPosition._10:
-                    iDacValue = (int)Math.Round(qCenter + iCenter * 0.33, 0);
-                    qDacValue = (int)qCenter;
+                    iDacValue = (int)Math.Round(circleCenter + circleRadius * 0.33, 0);
+                    qDacValue = (int)circleCenter;
                     break;
             }
 
@@ -818,29 +818,29 @@ namespace Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments.RFMeasuremen
                 || Math.Abs(mAbusSample3) > HelperConstants.AbusMax|| Math.Abs(mAbusSample4) > HelperConstants.AbusMax)
             {
                 abusRailed = true;
-                string lognsh;
+                string logMessage;
                 if (Math.Abs(mAbusSample1) > HelperConstants.AbusMax)
                 {
-                    lognsh = string.Format("ABUS RAILED in MeasureIQDelta. Limit = +/- {0}V, Value = {1}V", HelperConstants.AbusMax, mAbusSample1);
-                    LoggingUtils.logErrorMessage("MeasureQuadDelta", lognsh);
+                    logMessage = string.Format("ABUS RAILED in MeasureIQDelta. Limit = +/- {0}V, Value = {1}V", HelperConstants.AbusMax, mAbusSample1);
+                    LoggingUtils.logErrorMessage("MeasureQuadDelta", logMessage);
                 }
 
                 if (Math.Abs(mAbusSample2) > HelperConstants.AbusMax)
                 {
-                    lognsh = string.Format("ABUS RAILED in MeasureIQDelta. Limit = +/- {0}V, Value = {1}V", HelperConstants.AbusMax, mAbusSample2);
-                    LoggingUtils.logErrorMessage("MeasureQuadDelta", lognsh);
+                    logMessage = string.Format("ABUS RAILED in MeasureIQDelta. Limit = +/- {0}V, Value = {1}V", HelperConstants.AbusMax, mAbusSample2);
+                    LoggingUtils.logErrorMessage("MeasureQuadDelta", logMessage);
                 }
 
                 if (Math.Abs(mAbusSample3) > HelperConstants.AbusMax)
                 {
-                    lognsh = string.Format("ABUS RAILED in MeasureIQDelta. Limit = +/- {0}V, Value = {1}V", HelperConstants.AbusMax, mAbusSample3);
-                    LoggingUtils.logErrorMessage("MeasureQuadDelta", lognsh);
+                    logMessage = string.Format("ABUS RAILED in MeasureIQDelta. Limit = +/- {0}V, Value = {1}V", HelperConstants.AbusMax, mAbusSample3);
+                    LoggingUtils.logErrorMessage("MeasureQuadDelta", logMessage);
                 }
 
                 if (Math.Abs(mAbusSample4) > HelperConstants.AbusMax)
                 {
-                    lognsh = string.Format("ABUS RAILED in MeasureIQDelta. Limit = +/- {0}V, Value = {1}V", HelperConstants.AbusMax, mAbusSample4);
-                    LoggingUtils.logErrorMessage("MeasureQuadDelta", lognsh);
+                    logMessage = string.Format("ABUS RAILED in MeasureIQDelta. Limit = +/- {0}V, Value = {1}V", HelperConstants.AbusMax, mAbusSample4);
+                    LoggingUtils.logErrorMessage("MeasureQuadDelta", logMessage);
                 }
             }
 
