@@ -114,12 +114,11 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
                 mDut.Frequency_MHz = cwFreqInMhz;
                 mSpectrumAnalyzer.Frequency_MHz = cwFreqInMhz;
 
-                double IFfrequencyInMHz;
-                mDut.QueryDevice("DIAG:SAMP:IF?", out IFfrequencyInMHz);
+                double IFfrequencyInHz;
+                mDut.QueryDevice("DIAG:SAMP:IF?", out IFfrequencyInHz);
 
-                // The IF reply is added to a value in hertz, so whatever unit the instrument
-                // returns is summed as is with 750e6.
-                double fractionalSynthFreq = 500e6 + 250e6 + IFfrequencyInMHz;
+                // The IF reply is in hertz, like the 750e6 it is summed with.
+                double fractionalSynthFreq = 500e6 + 250e6 + IFfrequencyInHz;
 
                 mDut.WriteDevice("diag:fracn:freq " + fractionalSynthFreq);
                 mDut.WriteLatch("SMP: FM_MODE_A_B", 1);

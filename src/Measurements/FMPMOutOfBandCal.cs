@@ -367,7 +367,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
 
             
             //'use the value we measured to drive the unit
-            double FreqVsPMDevOffset150kHzAt100kDev_Hz_fn = mFunctionGenerator.WaveformAmplitude_Vrms;
+            double Ref150kHzVrms = mFunctionGenerator.WaveformAmplitude_Vrms;
 
                    
             
@@ -451,9 +451,8 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
                 FreqVsPMDevOffset30kHzAt100kDev_Hz_fn  = mAnalogModulationAnalyzer.MeasureFMDeviation_kHz();   //kHz
                 
                 mFunctionGenerator.WaveformFrequency_kHz = 150;
-                // This is the 150 kHz levelled amplitude. Despite its name, the variable holds
-                // Vrms and not a deviation.
-                mFunctionGenerator.WaveformAmplitude_Vrms = FreqVsPMDevOffset150kHzAt100kDev_Hz_fn;
+                // This is the 150 kHz levelled amplitude.
+                mFunctionGenerator.WaveformAmplitude_Vrms = Ref150kHzVrms;
 
                 MiscUtils.sleep(100);
                 mAnalogModulationAnalyzer.SetupFMDemod(150 , funcGenFreq); 

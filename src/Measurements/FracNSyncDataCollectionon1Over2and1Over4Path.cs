@@ -360,13 +360,13 @@ private PrimaryOutcome UpdateStatus()
         // Append mode creates the file if it is missing and never truncates it, so repeated runs
         // add to the same file.
         string theFileName = toDirectory + toFileName;
-       System.IO.FileStream fileStreaMipi = new System.IO.FileStream(theFileName, System.IO.FileMode.Append, System.IO.FileAccess.Write);
+       System.IO.FileStream fileStream = new System.IO.FileStream(theFileName, System.IO.FileMode.Append, System.IO.FileAccess.Write);
     
-       System.IO.StreamWriter streamWriterMipi= new System.IO.StreamWriter(fileStreaMipi);
+       System.IO.StreamWriter streamWriter= new System.IO.StreamWriter(fileStream);
       
-       streamWriterMipi.Write(savedContent);
-       streamWriterMipi.Close();
-       fileStreaMipi.Close();    
+       streamWriter.Write(savedContent);
+       streamWriter.Close();
+       fileStream.Close();    
 
 
 

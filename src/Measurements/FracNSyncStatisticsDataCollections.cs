@@ -317,10 +317,10 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
         {
             // The directory string must end with a separator because it is joined by plain
             // concatenation.
-            string whole_dir = @toDirectory + toFileName;
+            string filePath = @toDirectory + toFileName;
 
             //Use FileMode.Append, so that it will write to a new file if file does not exist
-            FileStream saveFile_stream = new FileStream(whole_dir, FileMode.Append, FileAccess.Write);
+            FileStream saveFile_stream = new FileStream(filePath, FileMode.Append, FileAccess.Write);
 
             StreamWriter saveFile_OpenFile = new StreamWriter(saveFile_stream);
 

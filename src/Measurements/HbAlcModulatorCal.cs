@@ -220,15 +220,15 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
 
                     if (!isx00C)
                     {
-                        List<double> mAlcModBiasArray7;
-                        mAlcModBiasArray7 = GetCalArrayForReadWrite("ALC MOD BIAS 5");
-                        for (int i = 0; i < mAlcModBiasArray7.Count; ++i)
+                        List<double> alcModBias5;
+                        alcModBias5 = GetCalArrayForReadWrite("ALC MOD BIAS 5");
+                        for (int i = 0; i < alcModBias5.Count; ++i)
                         {
                             // This copies the freshly calibrated BIAS 4 values into BIAS 5 point
                             // by point. It assumes BIAS 5 is no longer than BIAS 4 and the chain
                             // index.
-                            mAlcModBiasArray7[i] = mAlcModBiasArray[i];
-                            UpdateFrequencyIndexedResult("ALC MOD BIAS 5", mFreqIndexArray[i] / 1e6, mAlcModBiasArray7[i], "");
+                            alcModBias5[i] = mAlcModBiasArray[i];
+                            UpdateFrequencyIndexedResult("ALC MOD BIAS 5", mFreqIndexArray[i] / 1e6, alcModBias5[i], "");
                         }
                         CommitModifiedArrayToDut(mPassStatus, "ALC MOD BIAS 5");
                     }
@@ -323,15 +323,15 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
                     {
                         if (!isx00C)
                         {
-                            List<double> mAlcModBiasArray7;
-                            mAlcModBiasArray7 = GetCalArrayForReadWrite("ALC MOD BIAS DC 5");
-                            for (int i = 0; i < mAlcModBiasArray7.Count; ++i)
+                            List<double> alcModBias5;
+                            alcModBias5 = GetCalArrayForReadWrite("ALC MOD BIAS DC 5");
+                            for (int i = 0; i < alcModBias5.Count; ++i)
                             {
                                 // This relies on the step just before it, "H18 VECTOR HI PWR",
                                 // having left mAlcModBiasArray holding the DC 4 result and
                                 // mFreqIndexArray holding the DC chain index. The run-list order
                                 // in UserRun must keep the two steps adjacent.
-                                mAlcModBiasArray7[i] = mAlcModBiasArray[i];
+                                alcModBias5[i] = mAlcModBiasArray[i];
                                 UpdateFrequencyIndexedResult("ALC MOD BIAS DC 5", mFreqIndexArray[i] / 1e6, mAlcModBiasArray[i], "");
                             }
                             CommitModifiedArrayToDut(mPassStatus, "ALC MOD BIAS DC 5");

@@ -441,11 +441,11 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements {
             double minCalFreq = mMinCalFreq;
             double maxCalFreq = mMaxCalFreq;
             string minimizeGraphTitle = "ALC: ALCMOD_BIAS_DAC";
-			// Despite the GHz names, these are MHz axis limits with the H18/HTS offset removed.
-			double minimizeCalFreqGHz_Min = (minCalFreq - mH18orHtsFreqOffset_Hz) / 1E6;
-			double minimizeCalFreqGHz_Max = (maxCalFreq - mH18orHtsFreqOffset_Hz) / 1E6;
+			// MHz axis limits with the H18/HTS offset removed.
+			double minimizeCalFreqMHz_Min = (minCalFreq - mH18orHtsFreqOffset_Hz) / 1E6;
+			double minimizeCalFreqMHz_Max = (maxCalFreq - mH18orHtsFreqOffset_Hz) / 1E6;
 			/* For BiasArray Minimize */
-            IXYGraphProperties minimizeGraphProps = CreateGraph(minimizeCalFreqGHz_Min, minimizeCalFreqGHz_Max, calPath, "Frequency (MHz)", "Array Value (bits)");
+            IXYGraphProperties minimizeGraphProps = CreateGraph(minimizeCalFreqMHz_Min, minimizeCalFreqMHz_Max, calPath, "Frequency (MHz)", "Array Value (bits)");
 			IXYCurveProperties minimizeCurveProps = CreateCurve(biasArrayName, minimizeGraphProps);
  
             AbusMeas abus = new AbusMeas(mDut, "ALC: INT_OUT_ABUS", 0, mAvgs, pmToolNegPauseFactor, signFilter);
@@ -573,10 +573,10 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements {
 				calGraphTitle = "HB CW Alc Modulator Cal";
 			}
 			
-			double minimizeCalFreqGHz_Min = (minCalFreq - mH18orHtsFreqOffset_Hz) / 1E6;
-			double minimizeCalFreqGHz_Max = (maxCalFreq - mH18orHtsFreqOffset_Hz) / 1E6;
+			double minimizeCalFreqMHz_Min = (minCalFreq - mH18orHtsFreqOffset_Hz) / 1E6;
+			double minimizeCalFreqMHz_Max = (maxCalFreq - mH18orHtsFreqOffset_Hz) / 1E6;
 			/* For BiasArray Minimize */
-            IXYGraphProperties minimizeGraphProps = CreateGraph(minimizeCalFreqGHz_Min, minimizeCalFreqGHz_Max, calGraphTitle, "Frequency (MHz)", "Array Value (bits)");
+            IXYGraphProperties minimizeGraphProps = CreateGraph(minimizeCalFreqMHz_Min, minimizeCalFreqMHz_Max, calGraphTitle, "Frequency (MHz)", "Array Value (bits)");
 			IXYCurveProperties minimizeCurveProps = CreateCurve(biasArrayName, minimizeGraphProps);
 			/* For GainArray Minimize */
 			IXYCurveProperties gainCurveProps = CreateCurve(gainArrayName, minimizeGraphProps);

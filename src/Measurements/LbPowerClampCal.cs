@@ -267,7 +267,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
 				IterMax);
 
 			double defaultPreAmpAtten = 20.0;
-			int initialClampDacValue = 0;
+			int errorNumber = 0;
 			string errMessage = "";
 			double origAtten = 0.0;
 			int countVariable = 50;
@@ -293,9 +293,9 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
 				mDut.WriteDevice("pow:alc:sear once");
 				// Any queued error after the ALC search means the output did not level; the
 				// frequency is abandoned with an exception and the pass status is cleared.
-				initialClampDacValue = mDut.GetErrorNumber();
+				errorNumber = mDut.GetErrorNumber();
 				errMessage = mDut.GetErrorText();
-				if (initialClampDacValue != 0)
+				if (errorNumber != 0)
 				{
 					mPassStatus = false;
 					throw new Exception("power is not levelled " + errMessage);

@@ -242,18 +242,17 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
                 bool compressedLvl;
                 double correctionDB = 0;
                 double attenDecrement_dB = 0;
-                double compressedLvlFreq_GHz;
+                double compressedLvlFreq_MHz;
 
-                // compressedLvlFreq_GHz is compared against mCalFreq_MHz, so it holds a value in
-                // MHz. At or below it, the 1EA and LBF ON cases search for the detector
-                // compression point instead of levelling normally.
+                // At or below compressedLvlFreq_MHz, the 1EA and LBF ON cases search for the
+                // detector compression point instead of levelling normally.
                 if (mDut.OptionPresent("521") && arrayName != "ALC POWER LIMIT LBF ON")
                 {
-                    compressedLvlFreq_GHz = 700;   // If in EA1 the Max compression level is turned on after 700 MHz for this case
+                    compressedLvlFreq_MHz = 700;   // If in EA1 the Max compression level is turned on after 700 MHz for this case
                 }
                 else
                 {
-                    compressedLvlFreq_GHz = 250;
+                    compressedLvlFreq_MHz = 250;
                 }
 
                 // The clamp DAC runs from 0 to 255, and 255 means no clamping. It starts there so
@@ -335,7 +334,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
                         if (sweptFilterInUse)
                         {
                             mPassStatus = DoLeveledPowerSearch(clampPwr) && mPassStatus;
-                            if (mCalFreq_MHz > compressedLvlFreq_GHz)
+                            if (mCalFreq_MHz > compressedLvlFreq_MHz)
                             {
                                 forceClamp = false;
                                 compressedLvl = false;
@@ -361,14 +360,14 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
                         // For option 521 above the compression frequency, this case is not
                         // calibrated. The DAC is left at 255 (no clamp), and that value is what
                         // gets stored for the point.
-                        if (mDut.OptionPresent("521") && (mCalFreq_MHz > compressedLvlFreq_GHz))
+                        if (mDut.OptionPresent("521") && (mCalFreq_MHz > compressedLvlFreq_MHz))
                         {
                             mClampDacSetting.ApplySetting(255); //255 is max (no clamping)
                         }
                         else
                         {
                             mPassStatus = DoLeveledPowerSearch(clampPwr) && mPassStatus;
-                            if (mCalFreq_MHz > compressedLvlFreq_GHz)
+                            if (mCalFreq_MHz > compressedLvlFreq_MHz)
                             {
                                 forceClamp = false;
                                 compressedLvl = false;
@@ -727,7 +726,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
                 String searchDac = (calFreq_MHz <= 3200) ? "LBOUT: ALC_MOD_OFFSET_DAC" : "ALC: ALCMOD_BIAS_DAC";
                 mAlcIntAbusMeasObj.calAbus(0x80, 20);
                 DacSetting alcOffsetDac = new DacSetting(mDut, searchDac, 0, 0, 0xFFF, 1);
-                MinimizeOffsetIteration alc_GoobOffset =
+                MinimizeOffsetIteration alcOffsetIteration =
                     new MinimizeOffsetIteration("Minimize Offset Iteration - " + searchDac, alcOffsetDac, mAlcIntAbusMeasObj, alcOffsetDac.ReadSetting(), 0, 0, 2e-3 * 2, 100, 25);
 
                 int loopCount;
@@ -738,15 +737,15 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
                 // at most 30 times, which is 6 dB.
                 do
                 {
-                    passFail = IterationRoutines.minimizeOffset(alc_GoobOffset, out loopCount, out absCurVal);
+                    passFail = IterationRoutines.minimizeOffset(alcOffsetIteration, out loopCount, out absCurVal);
 
                     if (!passFail)
                     {
                         LoggingUtils.logErrorMessage("DoPowerSearchAtLevel()", "Power Search failed.  Lower power 0.2 dB and try again");
                         DSARepeatCount++;
                         mDut.Amplitude_dBm = mDut.Amplitude_dBm - .2;
-                        alc_GoobOffset.MeasValue = 0;
-                        alc_GoobOffset.SettingValue = alc_GoobOffset.ReadSetting();
+                        alcOffsetIteration.MeasValue = 0;
+                        alcOffsetIteration.SettingValue = alcOffsetIteration.ReadSetting();
                         MiscUtils.sleep(500);
                     }
                 } while (!(passFail) & (mDut.Amplitude_dBm > mDut.GetMaxSpecPower(calFreq_MHz, false)) & DSARepeatCount < 30);

@@ -331,22 +331,22 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
 					}
 					finally // ALWAYS execute, even on an uncaught error exception
 					{
-						string toplimit;
+						string rowStatus;
 						// A NaN datum or limit makes both comparisons false, so such a row is
 						// marked P.
 						if (testResults < lowLim || testResults > upLim)
 						{
-							toplimit = "F";
+							rowStatus = "F";
 						}
 						else
 						{
-							toplimit = "P";
+							rowStatus = "P";
 						}
 
 						// Write the results with less noise.
 						LoggingUtils.WriteTextBasedOnVerbosity(
 							LogVerbosityEnum.NORMAL,
-							String.Format("{0,-5}|{1,-31}|{2,-13}|{3,-10}|{4,-10}|{5,1}", testNum, name, testResults, lowLim, upLim, toplimit)
+							String.Format("{0,-5}|{1,-31}|{2,-13}|{3,-10}|{4,-10}|{5,1}", testNum, name, testResults, lowLim, upLim, rowStatus)
 							);
 					}
 				} // end while

@@ -71,7 +71,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
 		private void InitializeDutAndEte()
 		{
 		   double carrierAmplitude;
-		   int updatedTimeOut;              
+		   int savedTimeOut;              
 
 		   int measWarmupTime_sec = 10;
 		   int toleranceLimit_dB = 5;
@@ -100,11 +100,11 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
 
 		   // The modulation turn-on may take up to the warm-up time, so the timeout is raised only
 		   // around that call and then restored.
-		   updatedTimeOut = mDut.TimeOut_ms;
+		   savedTimeOut = mDut.TimeOut_ms;
 		   mDut.TimeOut_ms = measWarmupTime_sec * 1000;
 		   mDut.TurnOnRealTimeCustomIQMod(CustomIQModDataSequenceEnum.PRBS15, CustomIQModFilterTypeEnum.Nyquist, CustomIQModulationType.QPSK, mSymbolRate_Hz);
 		   mDut.OperationComplete();
-		   mDut.TimeOut_ms = updatedTimeOut;
+		   mDut.TimeOut_ms = savedTimeOut;
 		   mDut.CustomIQModFilterAlpha = mFilterAlpha;
 		   mDut.CustomIQModFilterEvmOptimize = false;                
 		   mDut.OperationComplete();
@@ -191,7 +191,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
 		   double derivativeNoiseAmp, derivativeDistAmp;
 		   double divisor = 2;
 		   double noise = 0;
-		   double iterations = 0;
+		   double previousDistortion = 0;
 
 		   mDut.Frequency_MHz = mSpectrumAnalyzer.Frequency_MHz = CalFreqMHz;                
 		   mDut.IQAtten = lastDistGuess = mNoiseAttenuation;
@@ -224,13 +224,13 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
 				 // the previous one, clamped to 1..4 so the step applied to distGuess is never
 				 // larger than the error and never less than a quarter of it. On the first pass
 				 // divisor keeps its initial value of 2.
-				 divisor = Math.Round(Math.Abs((iterations - lastDistortion) / (lastDistGuess - distGuess)), roundDigit);
+				 divisor = Math.Round(Math.Abs((previousDistortion - lastDistortion) / (lastDistGuess - distGuess)), roundDigit);
 				 divisor = Math.Min(4, divisor);
 				 divisor = Math.Max(1, divisor);
 			  }
-			  // iterations holds the previous pass's first distortion reading, so the next pass
-			  // can form the slope above; it does not count loop passes.
-			  iterations = lastDistortion;
+			  // The previous pass's first distortion reading, so the next pass can form the slope
+			  // above.
+			  previousDistortion = lastDistortion;
 
 			  LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.ExtraSummary, "Distortion dBc = " + lastDistortion);
 

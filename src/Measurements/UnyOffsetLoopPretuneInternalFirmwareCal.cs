@@ -66,7 +66,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
 
         public bool PerformOffsetLoopPretuneFirmwareCal()
         {
-            bool passBay = true;
+            bool passed = true;
 
             // The queue is cleared first so the error check afterwards reflects only this
             // adjustment.
@@ -78,10 +78,10 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
             mDut.OperationComplete(600000); // 600 seconds
             if (mDut.GetErrorNumber() != 0)
             {
-                passBay = false;
+                passed = false;
             }
 
-            return passBay;
+            return passed;
         }
     }
 }
