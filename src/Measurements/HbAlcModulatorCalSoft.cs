@@ -425,22 +425,22 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements {
 		}
  
 		private void CalibrateAlcOffset(string calPath, double calPower, string biasArrayName) {
-            int rfIndex, offsetIndex;
+            int iterations, resultCode;
  
-            double parabolic = 1;
-            int parabolicLimit = 4095;
+            double dacStep = 1;
+            int dacMax = 4095;
             int lowerLimit = 0;
-            int overRange = 2048;
-            int mAvgs = 10;
-            int pmToolNegPauseFactor = 1;
-            int signFilter = 25;
-            int pwrConvergeTrackLimit = 20;
-            double mDesiredUncertainty_dB = 300.0;
-            double toleranceGain_dB = 0.001;
+            int dacInit = 2048;
+            int measDelay_ms = 10;
+            int measPeriod = 1;
+            int numAverages = 25;
+            int maxIterations = 20;
+            double slope = 300.0;
+            double tolerance = 0.001;
  
             double minCalFreq = mMinCalFreq;
             double maxCalFreq = mMaxCalFreq;
-            string minimizeGraphTitle = "ALC: ALCMOD_BIAS_DAC";
+            string biasDacName = "ALC: ALCMOD_BIAS_DAC";
 			// MHz axis limits with the H18/HTS offset removed.
 			double minimizeCalFreqMHz_Min = (minCalFreq - mH18orHtsFreqOffset_Hz) / 1E6;
 			double minimizeCalFreqMHz_Max = (maxCalFreq - mH18orHtsFreqOffset_Hz) / 1E6;
@@ -448,10 +448,10 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements {
             IXYGraphProperties minimizeGraphProps = CreateGraph(minimizeCalFreqMHz_Min, minimizeCalFreqMHz_Max, calPath, "Frequency (MHz)", "Array Value (bits)");
 			IXYCurveProperties minimizeCurveProps = CreateCurve(biasArrayName, minimizeGraphProps);
  
-            AbusMeas abus = new AbusMeas(mDut, "ALC: INT_OUT_ABUS", 0, mAvgs, pmToolNegPauseFactor, signFilter);
+            AbusMeas abus = new AbusMeas(mDut, "ALC: INT_OUT_ABUS", 0, measDelay_ms, measPeriod, numAverages);
             abus.calAbus(128, 20);
-			DacSetting biasSetting = new DacSetting(mDut, minimizeGraphTitle, overRange, lowerLimit, parabolicLimit, parabolic);
-			MinimizeOffsetIteration minimizeIt = new MinimizeOffsetIteration("Minimize Offset Iteration - " + minimizeGraphTitle, biasSetting, abus, overRange, 0, 0, toleranceGain_dB, mDesiredUncertainty_dB, pwrConvergeTrackLimit);
+			DacSetting biasSetting = new DacSetting(mDut, biasDacName, dacInit, lowerLimit, dacMax, dacStep);
+			MinimizeOffsetIteration minimizeIt = new MinimizeOffsetIteration("Minimize Offset Iteration - " + biasDacName, biasSetting, abus, dacInit, 0, 0, tolerance, slope, maxIterations);
  
 			mDut.RFState = true;
             mDut.AttenHoldState = false;
@@ -481,15 +481,15 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements {
 				double pset = biasSetting.ReadSetting();
                 // The stored table value can differ from the live DAC reading; that difference is
                 // kept and added back to the minimized setting so the stored row keeps its offset.
-                double mBt = (double)(mAlcModBiasArray[rfLoop] - pset);
-                LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Info, String.Format("Freq_MHz = {0}, Pcal = {1}, BiasDacOffset = {2}", mFreqIndexArray[rfLoop] / 1E6, calPower, mBt));
+                double biasDacOffset = (double)(mAlcModBiasArray[rfLoop] - pset);
+                LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Info, String.Format("Freq_MHz = {0}, Pcal = {1}, BiasDacOffset = {2}", mFreqIndexArray[rfLoop] / 1E6, calPower, biasDacOffset));
  
                 minimizeIt.SettingValue = pset;
                 minimizeIt.MakeMeas();
                 // The && keeps a failure sticky: once any frequency fails, mPassStatus stays false
                 // for the rest of this path.
-                mPassStatus = IterationRoutines.minimizeOffset(minimizeIt, out rfIndex, out offsetIndex) && mPassStatus;
-                mAlcModBiasArray[rfLoop] = minimizeIt.ReadSetting() + mBt;
+                mPassStatus = IterationRoutines.minimizeOffset(minimizeIt, out iterations, out resultCode) && mPassStatus;
+                mAlcModBiasArray[rfLoop] = minimizeIt.ReadSetting() + biasDacOffset;
                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Info, "Bias DAC Setting " + minimizeIt.SettingValue);
                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Info, biasArrayName + " array value = " + mAlcModBiasArray[rfLoop] + " DAC counts.");
                 PauseService.Check(this);
@@ -517,43 +517,43 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements {
 		private void CalHighBandAlcModulator(string biasArrayName, string gainArrayName, string linArrayName) {
  
 			bool calPointConverge = false;
-			double offsetPowerHi, offsetPowerLo;
+			double lvlDacHigh, lvlDacLow;
 			double prevFreq = 0.0;
             int iteration, rfIndex;
-            int iterIndex = 0;
-            int offsetIndex = 0;
+            int iterations = 0;
+            int resultCode = 0;
             int lowerLimit = 0;
             double prevGainDac = 0;
             int minDac = 10;
             int maxDac = 4095;
-            int parabolicLimit = 50;
-            int pmToolNegPauseFactor = 1;
-            int pwrConvergeTrackLimit = 25;
-            int parabolicDivisor = 20;
+            int measDelay_ms = 50;
+            int measPeriod = 1;
+            int numAverages = 25;
+            int maxIterations = 20;
  
-            double parabolic = 2048;
-            double toleranceGain_dB = 1.0;
-            double toleranceOffset_dB = 0.003;
-            double mDesiredUncertaintyInOutputLevel_dB = 400;
+            double dacInit = 2048;
+            double dacStep = 1.0;
+            double biasTolerance = 0.003;
+            double biasSlope = 400;
             double gainConverge_dB = 0.01;
-            double gainOffset_dB = 100;
-            double pllTrackConverge_dB = 0.002;
-            double pllTrackOffset_dB = 100;
-            double powerTrackErr = 0.0;
-            double phaseTrackErr = 0.0;
-            double xOffset;
-            double powerTrackTol = -9.5;
-            double phaseTrackTol = 9.5;
-            double currentSetting;
+            double gainSlope = 100;
+            double linTolerance = 0.002;
+            double linSlope = 100;
+            double initialMeas = 0.0;
+            double desiredMeas = 0.0;
+            double dampedGainDac;
+            double abusMin = -9.5;
+            double abusMax = 9.5;
+            double lvlDacMid;
  
-            string gainGraphTitle = "ALC: ALCMODGAIN_DAC";
-            string biasGraphTitle = "ALC: ALCMOD_BIAS_DAC";
-            string linGraphTitle = "ALC: ALCMOD_LIN_DAC";
+            string gainDacName = "ALC: ALCMODGAIN_DAC";
+            string biasDacName = "ALC: ALCMOD_BIAS_DAC";
+            string linDacName = "ALC: ALCMOD_LIN_DAC";
  
             double minCalFreq = mMinCalFreq;
             double maxCalFreq = mMaxCalFreq;
             double h18orHtsOffset_Hz = mH18orHtsFreqOffset_Hz;
-            double mBt = 0.0;
+            double biasDacOffset = 0.0;
  
             bool firstRun = true;
  
@@ -583,25 +583,25 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements {
 			/* For LinArray Minimize */
 			IXYCurveProperties linCurveProps = CreateCurve(linArrayName, minimizeGraphProps);
  
-			BoundedAbusMeas abus = new BoundedAbusMeas(mDut, "ALC: INT_OUT_ABUS", 0, parabolicLimit, pmToolNegPauseFactor, pwrConvergeTrackLimit, powerTrackTol, phaseTrackTol);
+			BoundedAbusMeas abus = new BoundedAbusMeas(mDut, "ALC: INT_OUT_ABUS", 0, measDelay_ms, measPeriod, numAverages, abusMin, abusMax);
             abus.calAbus(128, 20);
-			DacSetting biasSetting = new DacSetting(mDut, biasGraphTitle, parabolic, lowerLimit, maxDac, toleranceGain_dB);
-            MinimizeOffsetIteration minimizeIt = new MinimizeOffsetIteration("Minimize Offset Iteration - " + biasGraphTitle, biasSetting, abus, parabolic, powerTrackErr, phaseTrackErr, toleranceOffset_dB, mDesiredUncertaintyInOutputLevel_dB, parabolicDivisor);
+			DacSetting biasSetting = new DacSetting(mDut, biasDacName, dacInit, lowerLimit, maxDac, dacStep);
+            MinimizeOffsetIteration minimizeIt = new MinimizeOffsetIteration("Minimize Offset Iteration - " + biasDacName, biasSetting, abus, dacInit, initialMeas, desiredMeas, biasTolerance, biasSlope, maxIterations);
 			
-			// maxDac and parabolic are reused as the 8-bit range (0 to 255, mid step 128) for the
+			// maxDac and dacInit are reused as the 8-bit range (0 to 255, mid step 128) for the
 			// gain and linearity DACs, after the 12-bit bias DAC was built with 4095 and 2048.
-			maxDac = 255; parabolic = 128;
-			DacSetting gainSetting = new DacSetting(mDut, gainGraphTitle, parabolic, minDac, maxDac, toleranceGain_dB);
+			maxDac = 255; dacInit = 128;
+			DacSetting gainSetting = new DacSetting(mDut, gainDacName, dacInit, minDac, maxDac, dacStep);
  
-			DacSetting powLevelSetting = new DacSetting(mDut, "ALC: LVL_DAC", parabolic, lowerLimit, 65535, toleranceGain_dB);
+			DacSetting powLevelSetting = new DacSetting(mDut, "ALC: LVL_DAC", dacInit, lowerLimit, 65535, dacStep);
 			SettingDeltaMeas settingDeltaMeas = new SettingDeltaMeas("ALC Mod Gain Int Voltage Diff Meas", abus, powLevelSetting, PsgUtilities.SettingDeltaMeas, 0, 0);
-            MinimizeOffsetIteration minimizeItMod = new MinimizeOffsetIteration("Minimize Offset Iteration - Mod Gain Dac Delta Meas", gainSetting, settingDeltaMeas, parabolic, powerTrackErr, phaseTrackErr, gainConverge_dB, gainOffset_dB, parabolicDivisor);
+            MinimizeOffsetIteration minimizeItMod = new MinimizeOffsetIteration("Minimize Offset Iteration - Mod Gain Dac Delta Meas", gainSetting, settingDeltaMeas, dacInit, initialMeas, desiredMeas, gainConverge_dB, gainSlope, maxIterations);
 			
-			maxDac = 255; parabolic = 128;
-			DacSetting linSetting = new DacSetting(mDut, linGraphTitle, parabolic, minDac, maxDac, toleranceGain_dB);
+			maxDac = 255; dacInit = 128;
+			DacSetting linSetting = new DacSetting(mDut, linDacName, dacInit, minDac, maxDac, dacStep);
  
 			AlcModLinDeltaMeas linMeas = new AlcModLinDeltaMeas(abus, "ALC Modulator Linearity Meas", PsgUtilities.AlcModLinDeltaMeas, 0.0, powLevelSetting, 0, 0, 0);
-            MinimizeOffsetIteration minimizeItLin = new MinimizeOffsetIteration("Minimize Offset Iteration - Mod Lin Delta Meas", linSetting, linMeas, parabolic, powerTrackErr, phaseTrackErr, pllTrackConverge_dB, pllTrackOffset_dB, parabolicDivisor);
+            MinimizeOffsetIteration minimizeItLin = new MinimizeOffsetIteration("Minimize Offset Iteration - Mod Lin Delta Meas", linSetting, linMeas, dacInit, initialMeas, desiredMeas, linTolerance, linSlope, maxIterations);
  
             // The sweep stops at the first frequency that fails, since mPassStatus is part of the
             // loop condition.
@@ -627,19 +627,19 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements {
 					gainConverge_dB = 0.02;
 					if (mFreqIndexArray[rfIndex] > 20E9) {
 						if (mDut.IsDigital) {
-							pllTrackConverge_dB = 0.05;
+							linTolerance = 0.05;
 						} else {
-							pllTrackConverge_dB = 0.025;
+							linTolerance = 0.025;
 						}
 					} else if (mFreqIndexArray[rfIndex] <= 3.2E9 + h18orHtsOffset_Hz) {
-						pllTrackConverge_dB = 0.003;
+						linTolerance = 0.003;
 					}
 					#endregion
 				} else {
 					if (mDut.IsDigital) {
 						#region ** Set Convergence Factors **
 						gainConverge_dB = 0.02;
-						pllTrackConverge_dB = 0.02;
+						linTolerance = 0.02;
 						#endregion
 					} else {
 						// Above 40 GHz on analog units the linearity loop is turned off for this
@@ -659,22 +659,22 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements {
 				// counts become the low, mid and high references for the linearity and gain delta
 				// measurements.
 				mDut.Amplitude_dBm = mCalPowerLo;
-				offsetPowerLo = mDut.ReadLatch("ALC: LVL_DAC");
-				linMeas.SettingLo = offsetPowerLo;
+				lvlDacLow = mDut.ReadLatch("ALC: LVL_DAC");
+				linMeas.SettingLo = lvlDacLow;
 				mDut.Amplitude_dBm = mCalPowerMid;
-				currentSetting = mDut.ReadLatch("ALC: LVL_DAC");
-				linMeas.SettingMid = currentSetting;
+				lvlDacMid = mDut.ReadLatch("ALC: LVL_DAC");
+				linMeas.SettingMid = lvlDacMid;
 				mDut.Amplitude_dBm = mCalPowerHi;
-				offsetPowerHi = mDut.ReadLatch("ALC: LVL_DAC");
-				linMeas.SettingHi = offsetPowerHi;
+				lvlDacHigh = mDut.ReadLatch("ALC: LVL_DAC");
+				linMeas.SettingHi = lvlDacHigh;
 				// The level is returned to the +5 dBm vernier and the level DAC is forced to the
 				// high count before the loops run.
 				mDut.Amplitude_dBm = mDut.GetVernier(VernierLevelEnum.LeveledPlus5dBm);
-				powLevelSetting.ApplySetting(offsetPowerHi);
+				powLevelSetting.ApplySetting(lvlDacHigh);
 				// Same offset rule as the bias-only routine: the gap between the stored row and
 				// the live DAC is added back when the result is stored.
-				mBt = mAlcModBiasArray[rfIndex] - mDut.ReadLatch(biasGraphTitle);
-				settingDeltaMeas.SettingDelta = offsetPowerHi - offsetPowerLo;
+				biasDacOffset = mAlcModBiasArray[rfIndex] - mDut.ReadLatch(biasDacName);
+				settingDeltaMeas.SettingDelta = lvlDacHigh - lvlDacLow;
 				#endregion
  
 				iteration = 0; calPointConverge = false;
@@ -712,7 +712,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements {
                 #endregion
  
 				minimizeItMod.Tolerance = gainConverge_dB;
-                minimizeItLin.Tolerance = pllTrackConverge_dB;
+                minimizeItLin.Tolerance = linTolerance;
  
                 do
                 {
@@ -724,8 +724,8 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements {
                     // tolerance becomes 0.03, then 0.045.
                     if (Math.IEEERemainder(iteration, 2.0) == 0 && iteration != 0)
                     {
-						xOffset = Math.Round((minimizeItMod.SettingValue - prevGainDac) / 2.0, 0) + prevGainDac;
-                        minimizeItMod.ApplySetting(xOffset); minimizeItMod.MakeMeas();
+						dampedGainDac = Math.Round((minimizeItMod.SettingValue - prevGainDac) / 2.0, 0) + prevGainDac;
+                        minimizeItMod.ApplySetting(dampedGainDac); minimizeItMod.MakeMeas();
 						minimizeItLin.Tolerance += minimizeItLin.Tolerance;
 						minimizeItMod.Tolerance += minimizeItMod.Tolerance * 0.5;
                     }
@@ -736,20 +736,20 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements {
                     // The bias is minimized once before the gain and linearity loops and again
                     // after they converge at the mid level.
                     if (iteration == 1) {
-						mPassStatus = IterationRoutines.minimizeOffset(minimizeIt, out iterIndex, out offsetIndex) && mPassStatus;
+						mPassStatus = IterationRoutines.minimizeOffset(minimizeIt, out iterations, out resultCode) && mPassStatus;
 					}
 					prevGainDac = gainSetting.ReadSetting();
-					mPassStatus = IterationRoutines.minimizeOffset(minimizeItMod, out iterIndex, out offsetIndex) && mPassStatus;
+					mPassStatus = IterationRoutines.minimizeOffset(minimizeItMod, out iterations, out resultCode) && mPassStatus;
                     if (calLinearity) {
                         if (mH18orHtsFreqOffset_Hz != 0)
                         {
                             minimizeItLin.Slope = -1500;
                         }
-						mPassStatus = IterationRoutines.minimizeOffset(minimizeItLin, out iterIndex, out offsetIndex) && mPassStatus;
-                        // An offset index of 4 or 5 is treated as hitting a DAC limit; the pass
+						mPassStatus = IterationRoutines.minimizeOffset(minimizeItLin, out iterations, out resultCode) && mPassStatus;
+                        // A result code of 4 or 5 is treated as hitting a DAC limit; the pass
                         // flag is reset so the loop can still converge, at the cost of an extra
                         // iteration count.
-                        if (offsetIndex == 4 || offsetIndex == 5)
+                        if (resultCode == 4 || resultCode == 5)
                         {
                             iteration += 1;  // creep thru the iteration loop
                             LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Debug, "Iteration is at upper or lower limit.  We will allow it to continue to see if we can converge.");
@@ -758,9 +758,9 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements {
                     }
                     // The non-short-circuit & makes both measurements run every time.
                     if (Math.Abs(minimizeItMod.MakeMeas()) < minimizeItMod.Tolerance & Math.Abs(minimizeItLin.MakeMeas()) < minimizeItLin.Tolerance) {
-						powLevelSetting.ApplySetting(currentSetting);
+						powLevelSetting.ApplySetting(lvlDacMid);
 						MiscUtils.sleep(200); minimizeIt.MeasValue = 0.0;
-						mPassStatus = IterationRoutines.minimizeOffset(minimizeIt, out iterIndex, out offsetIndex) && mPassStatus;
+						mPassStatus = IterationRoutines.minimizeOffset(minimizeIt, out iterations, out resultCode) && mPassStatus;
 						calPointConverge = true;
 					}
                 } while (!calPointConverge && mPassStatus && iteration < 10);
@@ -776,10 +776,10 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements {
 						if (mCalLinearity) {
 							linSetting.ApplySetting(30.0);
 						}
-						powLevelSetting.ApplySetting(currentSetting);
+						powLevelSetting.ApplySetting(lvlDacMid);
 						MiscUtils.sleep(200);
 						minimizeIt.MeasValue = 0.0;
-						mPassStatus = IterationRoutines.minimizeOffset(minimizeIt, out iterIndex, out offsetIndex) && mPassStatus;
+						mPassStatus = IterationRoutines.minimizeOffset(minimizeIt, out iterations, out resultCode) && mPassStatus;
 						calPointConverge = true;
 						mPassStatus = true;
 					} else {
@@ -792,8 +792,8 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements {
 				UpdateStatus(mPassStatus);
  
 				mAlcModGainArray[rfIndex] = minimizeItMod.ReadSetting();
-                mAlcModBiasArray[rfIndex] = minimizeIt.ReadSetting() + mBt;
-				LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Info, string.Format("Freq_MHz = {0}, Pcal = {1}, P2 = {2}, BiasDacOffset = {3}", (mFreqIndexArray[rfIndex] - mH18orHtsFreqOffset_Hz) / 1E6, mCalPowerHi, mCalPowerLo, mBt));
+                mAlcModBiasArray[rfIndex] = minimizeIt.ReadSetting() + biasDacOffset;
+				LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Info, string.Format("Freq_MHz = {0}, Pcal = {1}, P2 = {2}, BiasDacOffset = {3}", (mFreqIndexArray[rfIndex] - mH18orHtsFreqOffset_Hz) / 1E6, mCalPowerHi, mCalPowerLo, biasDacOffset));
                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Info, "Gain DAC Setting " + mAlcModGainArray[rfIndex]);
                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Info, "Bias DAC Setting " + minimizeIt.SettingValue);
                 if (mCalLinearity) {
