@@ -142,27 +142,27 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
         {
             double attenTripPoint = mDut.AttenTripPoint;
 
-            int bestOffsetDac1 = 0, bestOffsetDac2 = 0;
-            int initialOffsetDac = 200, offsetDacLimit = 3000,
-                measureIterationCount = 10, doublesPerSample = 1;
+            int iterations = 0, resultCode = 0;
+            int offsetDacMin = 200, offsetDacLimit = 3000,
+                measDelay_ms = 10, measPeriod = 1;
 
-            int monSensCount = 25;
+            int numAverages = 25;
             int measIterations = 20;
-            double upConvLoFreq_MHz = 0, loFreq_MHz = 1, measSensitivity = 400,
-                offsetTolerance = 0.01, refPower = 0.0, avgTime = 0.0;
+            double offsetDacInit = 0, offsetDacStep = 1, measSensitivity = 400,
+                offsetTolerance = 0.01, refPower = 0.0, desiredMeas = 0.0;
             
-            double powerReference = -9.5, sensitivity = 9.5;
+            double abusMin = -9.5, abusMax = 9.5;
 
             // Index frequencies are in Hz while the instrument reports MHz, so the limit is
             // converted to Hz and capped at 3.2 GHz.
             double maxFreq = Math.Min(3.2e9, mDut.MaxFrequency_MHz * 1.0e6);
             
             string DigOffsetpath = "LBOUT: ALC_MOD_OFFSET_DAC";
-            BoundedAbusMeas meas = new BoundedAbusMeas(mDut, "ALC: INT_OUT_ABUS", refPower, measureIterationCount, doublesPerSample, monSensCount, powerReference, sensitivity);
+            BoundedAbusMeas meas = new BoundedAbusMeas(mDut, "ALC: INT_OUT_ABUS", refPower, measDelay_ms, measPeriod, numAverages, abusMin, abusMax);
             meas.calAbus(128, 20);
 
-            DacSetting dacSetting = new DacSetting(mDut, DigOffsetpath, upConvLoFreq_MHz, initialOffsetDac, offsetDacLimit, loFreq_MHz);
-            MinimizeOffsetIteration mIter = new MinimizeOffsetIteration("Minimize Offset Iteration - " + DigOffsetpath, dacSetting, meas, upConvLoFreq_MHz, refPower, avgTime, offsetTolerance, measSensitivity, measIterations);
+            DacSetting dacSetting = new DacSetting(mDut, DigOffsetpath, offsetDacInit, offsetDacMin, offsetDacLimit, offsetDacStep);
+            MinimizeOffsetIteration mIter = new MinimizeOffsetIteration("Minimize Offset Iteration - " + DigOffsetpath, dacSetting, meas, offsetDacInit, refPower, desiredMeas, offsetTolerance, measSensitivity, measIterations);
 
             mStepAttenCorrArray = new List<List<double>>();
 
@@ -197,7 +197,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
 
                 mIter.SettingValue = dacSetting.ReadSetting();
                 mIter.MakeMeas();
-                mPassStatus &= IterationRoutines.minimizeOffset(mIter, out bestOffsetDac1, out bestOffsetDac2);
+                mPassStatus &= IterationRoutines.minimizeOffset(mIter, out iterations, out resultCode);
 
                 mDut.AlcOpen = true;
 
