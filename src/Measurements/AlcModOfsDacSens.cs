@@ -232,27 +232,27 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
 		private void CalModOffsetDacSens(double P1, double P2, string dacSensArrayName)
 		{
             int resultCode;
-            int activeAttenIndex;
+            int iterations;
 			int dacMax = 4095;
 			int dacMin = 0;
 			int dacStart = 2048;
 			int dacStep = 1;
-			int graphStartFreqMHz = 100;
-			int graphStopFreqMHz = 100;
-			int graphMinLevel = 1000;
-			int graphMaxLevel = 20;
-			double desiredMeasTolerance = 300;
+			int measDelay_ms = 100;
+			int measPeriod = 100;
+			int numAverages = 1000;
+			int maxIterations = 20;
+			double slope = 300;
 			double offset_tol = 0.001;
 			double min_sens = 150;
 			double max_sens = 200;
 
-			CommonTypes.AbusMeas Am = new CommonTypes.AbusMeas(mDut, "ALC: DET_LVL_ABUS", 0, graphStartFreqMHz, graphStopFreqMHz, graphMinLevel);
+			CommonTypes.AbusMeas Am = new CommonTypes.AbusMeas(mDut, "ALC: DET_LVL_ABUS", 0, measDelay_ms, measPeriod, numAverages);
 			Am.calAbus(128, 20);
 
 			CommonTypes.DacSetting Adac = new CommonTypes.DacSetting(mDut, "LBOUT: ALC_MOD_OFFSET_DAC", dacStart, dacMin, dacMax, dacStep);
 			MinimizeOffsetIteration iter = new MinimizeOffsetIteration("Minimize Offset Iteration - LBOUT: ALC_MOD_OFFSET_DAC",
 				Adac, Am, dacStart, 0, 0, offset_tol,
-				desiredMeasTolerance, graphMaxLevel);		
+				slope, maxIterations);		
 
             // mPassStatus is a field that is never reset. After the first failure, this loop and
             // the loops of any later stages stop at once.
@@ -279,13 +279,13 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
 				iter.DesiredMeas = P1sw;
 				iter.MeasValue = 0;
 
-                mPassStatus = IterationRoutines.minimizeOffset(iter, out activeAttenIndex, out resultCode) && mPassStatus;
+                mPassStatus = IterationRoutines.minimizeOffset(iter, out iterations, out resultCode) && mPassStatus;
                 double P1sg = iter.ReadSetting();
 
 				iter.DesiredMeas = P2sw;
 				iter.MeasValue = 0;
 
-                mPassStatus = IterationRoutines.minimizeOffset(iter, out activeAttenIndex, out resultCode) && mPassStatus;
+                mPassStatus = IterationRoutines.minimizeOffset(iter, out iterations, out resultCode) && mPassStatus;
                 double P2sg = iter.ReadSetting();
 
 				// Sensitivity is the DAC code change per 5 dB. For example, a 175-code change over

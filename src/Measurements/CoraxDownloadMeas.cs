@@ -329,8 +329,8 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
             List<double> indexArray2048 = new List<double>();
             List<double> vbloArray = new List<double>();
             List<double> prelevelArray = new List<double>();
-            List<double> prelevel2Arr20k = new List<double>();
             List<double> prelevel3Arr20k = new List<double>();
+            List<double> prelevel2Arr20k = new List<double>();
 
             for (i = 0; i < mIq20IndexArray.Count; i++)
             {
@@ -368,18 +368,18 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
                 vbloArray.Add(vblo);
 
                 double tempPrelevel = MiscUtils.linearInterpolate(freqStepToEeprom, eepromArrayElement, mEepromPrelevelArray[eepromArrayElement], eepromArrayElement + 1, mEepromPrelevelArray[eepromArrayElement + 1]);
-                prelevel2Arr20k.Add(MiscUtils.pround(tempPrelevel, 0));
+                prelevel3Arr20k.Add(MiscUtils.pround(tempPrelevel, 0));
 
-                prelevel3Arr20k.Add(0); // backward compatibility
+                prelevel2Arr20k.Add(0); // backward compatibility
                 // Prelevel 1 is always written as 255 for every IQ20 index point.
                 prelevelArray.Add(255);
 
                 mIQ20MixerBias1[i] = vblo;
                 mIQ20Prelevel1[i] = prelevelArray[i];
                 // Prelevel 2 takes the zero column and Prelevel 3 takes the interpolated EEPROM
-                // prelevel. Keep this mapping if the lists are renamed.
-                mIQ20Prelevel2[i] = prelevel3Arr20k[i];
-                mIQ20Prelevel3[i] = prelevel2Arr20k[i];
+                // prelevel.
+                mIQ20Prelevel2[i] = prelevel2Arr20k[i];
+                mIQ20Prelevel3[i] = prelevel3Arr20k[i];
             }
 
 

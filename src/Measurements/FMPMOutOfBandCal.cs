@@ -571,11 +571,11 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
                 
                 //functions ratio part
                 double tmp1 = Meas_dev_ib / Meas_dev_fn;
-                double yoFmGain0Tmp = (double) mYoFmGainArray[1];
-                yoFmGain0Tmp *= tmp1;
-                mYoFmGainArray[1] = yoFmGain0Tmp;
+                double yoFmGain1Tmp = (double) mYoFmGainArray[1];
+                yoFmGain1Tmp *= tmp1;
+                mYoFmGainArray[1] = yoFmGain1Tmp;
 
-                LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Normal,(" Kgx=" + yoFmGain0Tmp));
+                LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Normal,(" Kgx=" + yoFmGain1Tmp));
 
                 //VERIFY
                 mDut.WriteCal(mYOFMGainCalArrayName , 1 , mYoFmGainArray[1]);
@@ -690,9 +690,9 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Normal," numTries=" + (i+1) + ", Meas_dev_fn=" + Meas_dev_fn + ", Meas_dev_ib=" + Meas_dev_ib);
 
                 //functions ratio
-                double yoFmGain0Tmp = Meas_dev_ib / Meas_dev_fn;
+                double ratio = Meas_dev_ib / Meas_dev_fn;
                 double yoFmGain2Tmp = (double)mYoFmGainArray[2];
-                yoFmGain2Tmp *= yoFmGain0Tmp;
+                yoFmGain2Tmp *= ratio;
                 mYoFmGainArray[2] = yoFmGain2Tmp;
                 
                 //adjust cals

@@ -316,18 +316,18 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
             mFreqIndexArray = mDut.GetCalArray(mIndexArrayName);
             mCalArray = GetCalArrayForReadWrite(mCalArrayName);
             int nyquistRate;
-            double ubFreqMHz;
+            double indexFreq_Hz;
             int lbFreqIndex, ubFreqIndex;
             double RFSymbolBoundary;
 
             for(int x = 0; x<mFreqIndexArray.Count;x++)
             {
-                ubFreqMHz = mFreqIndexArray[x];
+                indexFreq_Hz = mFreqIndexArray[x];
                 // These limits are compared with index entries in the same units, and they set the
                 // divisor used later: 1 up to 20e9, 3 up to 28.5e9, and 5 above that.
-                if (ubFreqMHz <= 20e9)
+                if (indexFreq_Hz <= 20e9)
                     nyquistRate = 1;
-                else if (ubFreqMHz <= 28.5e9)
+                else if (indexFreq_Hz <= 28.5e9)
                     nyquistRate = 3;
                 else
                     nyquistRate = 5;
@@ -335,9 +335,9 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
                 // OneOverEffMeasured and OneOverEffCalFrequency are filled in run order, so [0] is
                 // the first frequency measured. Any STORE 1/F vector must come after the 1/F Cal
                 // vectors.
-                if (ubFreqMHz <= 2.5e8)
+                if (indexFreq_Hz <= 2.5e8)
                     mCalArray[x] = OneOverEffMeasured[0];
-                else if (ubFreqMHz > mDut.MaxFrequency_MHz * mSymbolRate_Hz)
+                else if (indexFreq_Hz > mDut.MaxFrequency_MHz * mSymbolRate_Hz)
                     mCalArray[x] = 0;
                 else
                 {

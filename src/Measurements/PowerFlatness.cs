@@ -364,7 +364,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
 
             Double currentFrequency_MHz;
             Double alcLevel_dBm;
-            Double powerSensor_dBm;
+            Double powerError_dB;
             Double correction_dB;
             Double yOutOfSpecLimit_dB = 10.0;
             Double rawFlatness_dB = yOutOfSpecLimit_dB;
@@ -545,13 +545,13 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
                         // attenuation) gives the power error at this point; e.g. reading -8.7 dBm
                         // with ALC 2.0 dBm and 10 dB attenuation expected -8.0, so the error is
                         // -0.7 dB.
-                        powerSensor_dBm = powerMeterMeasurement.MakeMeas() - (alcLevel_dBm - atten_dB);
+                        powerError_dB = powerMeterMeasurement.MakeMeas() - (alcLevel_dBm - atten_dB);
 
                         // The new correction is the existing table entry minus the measured error.
                         // On the first pass the entry is 0 after DefaultList, so the correction is
                         // just the negated error; on the fine pass it refines the value written
                         // after the first pass.
-                        correction_dB = arrayNamePrePostValue[i] - powerSensor_dBm;
+                        correction_dB = arrayNamePrePostValue[i] - powerError_dB;
 
                         // The lower bound is always -10 dB; the upper bound is 10 dB, or 16 dB in
                         // V band. A single failing point clears ok for the whole array.
@@ -576,8 +576,8 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
 
                         // Only the magnitude is compared, but the signed error is kept, so the
                         // diagnostic log shows which direction the worst point was off.
-                        if (Math.Abs(powerSensor_dBm) > Math.Abs(worstCaseDelta_dB))
-                            worstCaseDelta_dB = powerSensor_dBm;
+                        if (Math.Abs(powerError_dB) > Math.Abs(worstCaseDelta_dB))
+                            worstCaseDelta_dB = powerError_dB;
 
                         // flatnessCalCounter is at least 1, even when numProgressSteps / calsRun
                         // rounds to zero.

@@ -220,8 +220,8 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
             InitializeCardCorrArray();
             string command;
             int freqIndex;
-            double maxLimit;
-            double minLimit;
+            double cardAtten_dB;
+            double cardPower_dBm;
             int attenCardIndex;
             double cardLatchValue;
             double PMmeasurement;
@@ -302,7 +302,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
                         for (attenCardIndex = 0; attenCardIndex < mAttenCardLookup["Atten dB"].Count && mPassStatus; attenCardIndex++)
                         {
                             //read the latch number and key string for the card
-                            maxLimit = Convert.ToDouble(((int)((List<object>)mAttenCardLookup["Atten dB"])[attenCardIndex]));
+                            cardAtten_dB = Convert.ToDouble(((int)((List<object>)mAttenCardLookup["Atten dB"])[attenCardIndex]));
                             cardLatchValue = Convert.ToDouble(((int)((List<object>)mAttenCardLookup["Latch Val"])[attenCardIndex]), System.Globalization.CultureInfo.InvariantCulture);
                             keyString = (string)((List<object>)mAttenCardLookup["Key String"])[attenCardIndex];
 
@@ -315,7 +315,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
                                 if (mVbandMeas)
                                 {
                                     mPassStatus &= mVBSensor.OperationComplete(300); mPassStatus &= mDut.OperationComplete(300);
-                                    minLimit = mVbandMeasObj.MakeMeas(mFreqIndexArray[freqIndex] / 1e6);
+                                    cardPower_dBm = mVbandMeasObj.MakeMeas(mFreqIndexArray[freqIndex] / 1e6);
                                 }
                                 else
                                 {
@@ -326,19 +326,19 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
                                     {
                                         mSpecAn.SweepTime_s = 1.5;
                                         mPassStatus &= mSpecAn.OperationComplete(1000); mPassStatus &= mDut.OperationComplete(300);
-                                        minLimit = mSAMeasObj.MakeMeas();
+                                        cardPower_dBm = mSAMeasObj.MakeMeas();
                                         mSpecAn.SweepTime_s = 0.050;
                                     }
                                     else
                                     {
                                         mPassStatus &= mSpecAn.OperationComplete(300); mPassStatus &= mDut.OperationComplete(300);
-                                        minLimit = mSAMeasObj.MakeSettledMeas(0.01, 100);
+                                        cardPower_dBm = mSAMeasObj.MakeSettledMeas(0.01, 100);
                                     }
                                 }
 
                                 // write the calculated card correction factor to the memory array
-                                mCardCorrArrays[keyString][freqIndex] = Math.Round(PMmeasurement - minLimit
-                                    + mRefAtten - maxLimit + cardCorrection, 3);
+                                mCardCorrArrays[keyString][freqIndex] = Math.Round(PMmeasurement - cardPower_dBm
+                                    + mRefAtten - cardAtten_dB + cardCorrection, 3);
                                 // Any card correction beyond plus or minus 3 dB fails the step;
                                 // mPassStatus going false also ends both the card loop and the
                                 // frequency loop early.

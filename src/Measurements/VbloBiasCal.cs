@@ -266,10 +266,10 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
             int VBLO_Mixer_DAC = 2048;
             // Full scale for the ALC level DAC is 65535; the others stop at 4095. The fixed value
             // 22405 applied in the loop suits only the wider range.
-            const int DACnoff = 65535;     // ALC: LVL_DAC.
-            const int DACnonf = 4095;      // BURST_MOD_OFFSET_DAC, VBLO_DAC, gain adjust DAC.
-            const int DACoff = 0;
-            const int DACnonstep = 1;
+            const int DacMax16Bit = 65535;     // ALC: LVL_DAC.
+            const int DacMax12Bit = 4095;      // BURST_MOD_OFFSET_DAC, VBLO_DAC, gain adjust DAC.
+            const int DacMin = 0;
+            const int DacStep = 1;
 
             double measTrigDelayDefault = 0.0;
 
@@ -294,10 +294,10 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
             int outputCodeMinI, outputCodeMinQ;
 
             AbusMeas AlcLvlMeasObject = new AbusMeas(mDut, "ALC: DET_LVL_ABUS", measTrigDelayDefault, measDelay_ms, measPeriod_ms, measNumAvg);
-            DacSetting BurstModOffsetDac = new DacSetting(mDut, "LBOUT: BURST_MOD_OFFSET_DAC", BURST_MOD_OFFSET_DAC, DACoff, DACnonf, DACnonstep);
-            DacSetting AlcLvlDac = new DacSetting(mDut, "ALC: LVL_DAC", ALC_LVL_DAC, DACoff, DACnoff, DACnonstep);
-            DacSetting GainAdjustDac = new DacSetting(mDut, GAIN_ADJ_MOD_BIAS_DAC_name, GAIN_ADJUST_DAC, DACoff, DACnonf, DACnonstep);
-            DacSetting VbloDAC = new DacSetting(mDut, "LBOUT: VBLO_DAC", VBLO_Mixer_DAC, DACoff, DACnonf, DACnonstep);
+            DacSetting BurstModOffsetDac = new DacSetting(mDut, "LBOUT: BURST_MOD_OFFSET_DAC", BURST_MOD_OFFSET_DAC, DacMin, DacMax12Bit, DacStep);
+            DacSetting AlcLvlDac = new DacSetting(mDut, "ALC: LVL_DAC", ALC_LVL_DAC, DacMin, DacMax16Bit, DacStep);
+            DacSetting GainAdjustDac = new DacSetting(mDut, GAIN_ADJ_MOD_BIAS_DAC_name, GAIN_ADJUST_DAC, DacMin, DacMax12Bit, DacStep);
+            DacSetting VbloDAC = new DacSetting(mDut, "LBOUT: VBLO_DAC", VBLO_Mixer_DAC, DacMin, DacMax12Bit, DacStep);
 
             MinimizeOffsetIteration minimizeIteration1 = new MinimizeOffsetIteration("Minimize Offset Iteration - BurstModOffset", BurstModOffsetDac, AlcLvlMeasObject, BURST_MOD_OFFSET_DAC, measTrigDelayDefault, BurstModAdjustTarget, .100, 1.0, iterationMaximum);
             MinimizeOffsetIteration minimizeIteration2 = new MinimizeOffsetIteration("Minimize Offset Iteration - AlcLvl", AlcLvlDac, AlcLvlMeasObject, ALC_LVL_DAC, measTrigDelayDefault, AlcLVLAdjustTarget, .100, 1.0, iterationMaximum);
