@@ -554,7 +554,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments
                                 // here is abusPrd (20) to 4095.
                                 int ULevel = 4095; //just use the full range for DAC
                                 int LLevel = abusPrd;
-                                Gain_adjust_dac = (int)Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments.RFMeasurementTools.MinimizeOffset.MinimizeOffsetIntWithSlope(
+                                Gain_adjust_dac = Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments.RFMeasurementTools.MinimizeOffset.MinimizeOffsetIntWithSlope(
                                     Compression_v, Gain_adjust_dac, ref criteria, tolerance, CheckItErr,
                                     ULevel, LLevel, 35, ref Pow_ref_err, this.MinimizeOffset_Abus);
                                 PauseService.Check(this);
@@ -780,7 +780,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments
             PauseService.Check(this);
             mDut.WriteLatch(string.Format(IQMPath12IQFineAdjDac, 1, "I"), (int)criteria);
             Thread.Sleep(Wait_time_ms);
-            return (double)Helpers.MeasureIQDelta(SGInstrumentHelpers.MeasureDeltaPath.IDelta,
+            return Helpers.MeasureIQDelta(SGInstrumentHelpers.MeasureDeltaPath.IDelta,
                 SGInstrumentHelpers.CirclePointMode.IQMuxI, (int)Avgs, Period, Wait_time_ms);
         }
 
@@ -789,7 +789,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments
             PauseService.Check(this);
             mDut.WriteLatch(string.Format(IQMPath12IQFineAdjDac, 1, "Q"), (int)criteria);
             Thread.Sleep(Wait_time_ms);
-            return (double)Helpers.MeasureIQDelta(SGInstrumentHelpers.MeasureDeltaPath.QDelta,
+            return Helpers.MeasureIQDelta(SGInstrumentHelpers.MeasureDeltaPath.QDelta,
                 SGInstrumentHelpers.CirclePointMode.IQMuxI, (int)Avgs, Period, Wait_time_ms);
         }
 
@@ -802,10 +802,10 @@ namespace Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments
             // Which, set by the caller before each search, selects BBG1F or IQ-mux measurement. It
             // must contain the expected substrings or the IQ-mux branch is used.
             if (Which.IndexOf("BBG1F") > -1)
-                return (double)Helpers.MeasureQuadDelta(SGInstrumentHelpers.CirclePointMode.BBG1F, (int)Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Period],
+                return Helpers.MeasureQuadDelta(SGInstrumentHelpers.CirclePointMode.BBG1F, (int)Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Period],
                                     Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Avgs], (int)Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Wait_time_ms], Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Tol_iq_gain], out limit_warn);
             else
-                return (double)Helpers.MeasureQuadDelta(SGInstrumentHelpers.CirclePointMode.IQMux, (int)Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Period],
+                return Helpers.MeasureQuadDelta(SGInstrumentHelpers.CirclePointMode.IQMux, (int)Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Period],
                                     Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Avgs], (int)Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Wait_time_ms], Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Tol_iq_gain], out  limit_warn);
         }
 
@@ -817,19 +817,19 @@ namespace Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments
             if (Which.IndexOf("INV") > -1)//inverted quadrature polarity
             {
                 if (Which.IndexOf("BBG1F") > -1)
-                    return (double)Helpers.MeasureIQDelta(SGInstrumentHelpers.MeasureDeltaPath.QDelta, SGInstrumentHelpers.CirclePointMode.BBG1F, (int)Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Period],
+                    return Helpers.MeasureIQDelta(SGInstrumentHelpers.MeasureDeltaPath.QDelta, SGInstrumentHelpers.CirclePointMode.BBG1F, (int)Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Period],
                         Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Avgs], (int)Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Wait_time_ms], Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Tol_iq_gain]);
                 else
-                    return (double)Helpers.MeasureIQDelta(SGInstrumentHelpers.MeasureDeltaPath.QDelta, SGInstrumentHelpers.CirclePointMode.IQMux, (int)Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Period],
+                    return Helpers.MeasureIQDelta(SGInstrumentHelpers.MeasureDeltaPath.QDelta, SGInstrumentHelpers.CirclePointMode.IQMux, (int)Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Period],
                         Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Avgs], (int)Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Wait_time_ms], Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Tol_iq_gain]);
             }
             else
             {
                 if (Which.IndexOf("BBG1F") > -1)
-                    return (double)Helpers.MeasureIQDelta(SGInstrumentHelpers.MeasureDeltaPath.IDelta, SGInstrumentHelpers.CirclePointMode.BBG1F, (int)Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Period],
+                    return Helpers.MeasureIQDelta(SGInstrumentHelpers.MeasureDeltaPath.IDelta, SGInstrumentHelpers.CirclePointMode.BBG1F, (int)Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Period],
                         Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Avgs], (int)Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Wait_time_ms], Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Tol_iq_gain]);
                 else
-                    return (double)Helpers.MeasureIQDelta(SGInstrumentHelpers.MeasureDeltaPath.IDelta, SGInstrumentHelpers.CirclePointMode.IQMux, (int)Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Period],
+                    return Helpers.MeasureIQDelta(SGInstrumentHelpers.MeasureDeltaPath.IDelta, SGInstrumentHelpers.CirclePointMode.IQMux, (int)Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Period],
                         Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Avgs], (int)Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Wait_time_ms], Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Tol_iq_gain]);
             }
         }
@@ -842,19 +842,19 @@ namespace Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments
             if (Which.IndexOf("INV") > -1)//inverted quadrature polarity
             {
                 if (Which.IndexOf("BBG1F") > -1)
-                    return (double)Helpers.MeasureIQDelta(SGInstrumentHelpers.MeasureDeltaPath.IDelta, SGInstrumentHelpers.CirclePointMode.BBG1F, (int)Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Period],
+                    return Helpers.MeasureIQDelta(SGInstrumentHelpers.MeasureDeltaPath.IDelta, SGInstrumentHelpers.CirclePointMode.BBG1F, (int)Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Period],
                         Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Avgs], (int)Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Wait_time_ms], Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Tol_iq_gain]);
                 else
-                    return (double)Helpers.MeasureIQDelta(SGInstrumentHelpers.MeasureDeltaPath.IDelta, SGInstrumentHelpers.CirclePointMode.IQMux, (int)Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Period],
+                    return Helpers.MeasureIQDelta(SGInstrumentHelpers.MeasureDeltaPath.IDelta, SGInstrumentHelpers.CirclePointMode.IQMux, (int)Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Period],
                         Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Avgs], (int)Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Wait_time_ms], Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Tol_iq_gain]);
             }
             else
             {
                 if (Which.IndexOf("BBG1F") > -1)
-                    return (double)Helpers.MeasureIQDelta(SGInstrumentHelpers.MeasureDeltaPath.QDelta, SGInstrumentHelpers.CirclePointMode.BBG1F, (int)Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Period],
+                    return Helpers.MeasureIQDelta(SGInstrumentHelpers.MeasureDeltaPath.QDelta, SGInstrumentHelpers.CirclePointMode.BBG1F, (int)Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Period],
                         Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Avgs], (int)Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Wait_time_ms], Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Tol_iq_gain]);
                 else
-                    return (double)Helpers.MeasureIQDelta(SGInstrumentHelpers.MeasureDeltaPath.QDelta, SGInstrumentHelpers.CirclePointMode.IQMux, (int)Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Period],
+                    return Helpers.MeasureIQDelta(SGInstrumentHelpers.MeasureDeltaPath.QDelta, SGInstrumentHelpers.CirclePointMode.IQMux, (int)Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Period],
                         Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Avgs], (int)Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Wait_time_ms], Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Tol_iq_gain]);
             }
         }
@@ -870,10 +870,10 @@ namespace Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments
             Helpers.SetIQGain(SGInstrumentHelpers.IQPath.Path1, criteria, Iq_gmag_p1, ref ii_cal, ref qq_cal, I_p1_atn, Q_p1_atn);
             Thread.Sleep(Wait_time_ms);
             if (Which.IndexOf("BBG1F") > -1)
-                return (double)Helpers.MeasureGainDelta(SGInstrumentHelpers.CirclePointMode.BBG1F, (int)Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Period], (int)Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Avgs],
+                return Helpers.MeasureGainDelta(SGInstrumentHelpers.CirclePointMode.BBG1F, (int)Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Period], (int)Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Avgs],
                     TimeSpan.FromMilliseconds(Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Wait_time_ms]), Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Tol_iq_gain], out limit_warn);
             else
-                return (double)Helpers.MeasureGainDelta(SGInstrumentHelpers.CirclePointMode.IQMux, (int)Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Period], (int)Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Avgs],
+                return Helpers.MeasureGainDelta(SGInstrumentHelpers.CirclePointMode.IQMux, (int)Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Period], (int)Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Avgs],
                     TimeSpan.FromMilliseconds(Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Wait_time_ms]), Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Tol_iq_gain], out limit_warn);
         }
 
@@ -885,19 +885,19 @@ namespace Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments
             if (Which.IndexOf("INV") > -1)//inverted quadrature polarity
             {
                 if (Which.IndexOf("BBG1F") > -1)
-                    return (double)Helpers.MeasureIQDelta(SGInstrumentHelpers.MeasureDeltaPath.QDelta, SGInstrumentHelpers.CirclePointMode.BBG1F, (int)Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Period],
+                    return Helpers.MeasureIQDelta(SGInstrumentHelpers.MeasureDeltaPath.QDelta, SGInstrumentHelpers.CirclePointMode.BBG1F, (int)Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Period],
                         (int)Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Avgs], (int)Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Wait_time_ms], Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Tol_iq_gain]);
                 else
-                    return (double)Helpers.MeasureIQDelta(SGInstrumentHelpers.MeasureDeltaPath.QDelta, SGInstrumentHelpers.CirclePointMode.IQMux, (int)Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Period],
+                    return Helpers.MeasureIQDelta(SGInstrumentHelpers.MeasureDeltaPath.QDelta, SGInstrumentHelpers.CirclePointMode.IQMux, (int)Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Period],
                         (int)Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Avgs], (int)Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Wait_time_ms], Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Tol_iq_gain]);
             }
             else
             {
                 if (Which.IndexOf("BBG1F") > -1)
-                    return (double)Helpers.MeasureIQDelta(SGInstrumentHelpers.MeasureDeltaPath.IDelta, SGInstrumentHelpers.CirclePointMode.BBG1F, (int)Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Period],
+                    return Helpers.MeasureIQDelta(SGInstrumentHelpers.MeasureDeltaPath.IDelta, SGInstrumentHelpers.CirclePointMode.BBG1F, (int)Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Period],
                         (int)Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Avgs], (int)Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Wait_time_ms], Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Tol_iq_gain]);
                 else
-                    return (double)Helpers.MeasureIQDelta(SGInstrumentHelpers.MeasureDeltaPath.IDelta, SGInstrumentHelpers.CirclePointMode.IQMux, (int)Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Period],
+                    return Helpers.MeasureIQDelta(SGInstrumentHelpers.MeasureDeltaPath.IDelta, SGInstrumentHelpers.CirclePointMode.IQMux, (int)Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Period],
                         (int)Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Avgs], (int)Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Wait_time_ms], Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Tol_iq_gain]);
             }
         }
@@ -910,19 +910,19 @@ namespace Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments
             if (Which.IndexOf("INV") > -1)//inverted quadrature polarity
             {
                 if (Which.IndexOf("BBG1F") > -1)
-                    return (double)Helpers.MeasureIQDelta(SGInstrumentHelpers.MeasureDeltaPath.IDelta, SGInstrumentHelpers.CirclePointMode.BBG1F, (int)Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Period],
+                    return Helpers.MeasureIQDelta(SGInstrumentHelpers.MeasureDeltaPath.IDelta, SGInstrumentHelpers.CirclePointMode.BBG1F, (int)Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Period],
                         (int)Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Avgs], (int)Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Wait_time_ms], Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Tol_iq_gain]);
                 else
-                    return (double)Helpers.MeasureIQDelta(SGInstrumentHelpers.MeasureDeltaPath.IDelta, SGInstrumentHelpers.CirclePointMode.IQMux, (int)Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Period],
+                    return Helpers.MeasureIQDelta(SGInstrumentHelpers.MeasureDeltaPath.IDelta, SGInstrumentHelpers.CirclePointMode.IQMux, (int)Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Period],
                         (int)Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Avgs], (int)Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Wait_time_ms], Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Tol_iq_gain]);
             }
             else
             {
                 if (Which.IndexOf("BBG1F") > -1)
-                    return (double)Helpers.MeasureIQDelta(SGInstrumentHelpers.MeasureDeltaPath.QDelta, SGInstrumentHelpers.CirclePointMode.BBG1F, (int)Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Period],
+                    return Helpers.MeasureIQDelta(SGInstrumentHelpers.MeasureDeltaPath.QDelta, SGInstrumentHelpers.CirclePointMode.BBG1F, (int)Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Period],
                         (int)Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Avgs], (int)Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Wait_time_ms], Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Tol_iq_gain]);
                 else
-                    return (double)Helpers.MeasureIQDelta(SGInstrumentHelpers.MeasureDeltaPath.QDelta, SGInstrumentHelpers.CirclePointMode.IQMux, (int)Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Period],
+                    return Helpers.MeasureIQDelta(SGInstrumentHelpers.MeasureDeltaPath.QDelta, SGInstrumentHelpers.CirclePointMode.IQMux, (int)Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Period],
                         (int)Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Avgs], (int)Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Wait_time_ms], Opt6[(int)SGInstrumentHelpers.CalConstsOrder.Tol_iq_gain]);
             }
         }
@@ -1083,7 +1083,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments
                 double tolerance = 0.1;
                 ULevel = 65535;
                 LLevel = 0;
-                Alc_ref_dac = (int)Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments.RFMeasurementTools.MinimizeOffset.MinimizeOffsetIntWithSlope(
+                Alc_ref_dac = Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments.RFMeasurementTools.MinimizeOffset.MinimizeOffsetIntWithSlope(
                     target, Alc_ref_dac, ref criteria, tolerance, CheckItErr,
                     ULevel, LLevel, 35, ref Pow_ref_err, this.MinimizeOffset_Abus);
             }
@@ -1153,7 +1153,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments
             mDut.WriteLatch(string.Format(IQMPath12IQFineAdjDac, 1, "I"), I_f_adj_dac);
             double criteria = 0.0;
             double measured = Double.NaN;
-            I_f_adj_dac = (int)Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments.RFMeasurementTools.MinimizeOffset.MinimizeOffsetIntWithSlope(
+            I_f_adj_dac = Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments.RFMeasurementTools.MinimizeOffset.MinimizeOffsetIntWithSlope(
                 I_RefValue, I_f_adj_dac, ref criteria, Tol_g_mux, CheckItErr,
                 upperLimit: 0x3FFF, lowerLimit: 0, maxIterations: 35, measuredValue: ref measured,
                 measure: this.MinimizeOffset_P1IFAdj);
@@ -1174,7 +1174,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments
                 mDut.WriteLatch(string.Format(IQMPath12IQGain, 1, "I"), (int)Math.Pow(2.0, (7 - i - 1)) - 1);
                 Thread.Sleep(Wait_time_ms);
                 measured = Double.NaN;
-                I_f_adj_dac = (int)Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments.RFMeasurementTools.MinimizeOffset.MinimizeOffsetIntWithSlope(
+                I_f_adj_dac = Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments.RFMeasurementTools.MinimizeOffset.MinimizeOffsetIntWithSlope(
                     I_RefValue, I_f_adj_dac, ref criteria, Tol_g_mux, CheckItErr,
                     upperLimit: 0x3FFF, lowerLimit: 0, maxIterations: 35, measuredValue: ref measured,
                     measure: this.MinimizeOffset_P1IFAdj);
@@ -1199,7 +1199,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments
             mDut.WriteLatch((string.Format(IQMPath12IQFineAdjDac, 1, "Q")), Q_f_adj_dac);
             criteria = 0.0;
             measured = Double.NaN;
-            Q_f_adj_dac = (int)Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments.RFMeasurementTools.MinimizeOffset.MinimizeOffsetIntWithSlope(
+            Q_f_adj_dac = Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments.RFMeasurementTools.MinimizeOffset.MinimizeOffsetIntWithSlope(
                 Q_RefValue, Q_f_adj_dac, ref criteria, Tol_g_mux, CheckItErr,
                 upperLimit: 0x3FFF, lowerLimit: 0, maxIterations: 35, measuredValue: ref measured,
                 measure: this.MinimizeOffset_P1QFAdj);
@@ -1216,7 +1216,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments
                 mDut.WriteLatch(string.Format(IQMPath12IQGain, 1, "Q"), (int)Math.Pow(2.0, (7 - i - 1)) - 1);
                 Thread.Sleep(Wait_time_ms);
                 measured = Double.NaN;
-                Q_f_adj_dac = (int)Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments.RFMeasurementTools.MinimizeOffset.MinimizeOffsetIntWithSlope(
+                Q_f_adj_dac = Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments.RFMeasurementTools.MinimizeOffset.MinimizeOffsetIntWithSlope(
                     Q_RefValue, Q_f_adj_dac, ref criteria, Tol_g_mux, CheckItErr,
                     upperLimit: 0x3FFF, lowerLimit: 0, maxIterations: 35, measuredValue: ref measured,
                     measure: this.MinimizeOffset_P1QFAdj);
@@ -1403,7 +1403,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments
                     q_err = Double.NaN;
                     ULevel = 0xFFF; //12 bit max.
                     LLevel = 0;
-                    Quad_offset_dac = (int)Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments.RFMeasurementTools.MinimizeOffset.MinimizeOffsetIntWithSlope(0, 
+                    Quad_offset_dac = Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments.RFMeasurementTools.MinimizeOffset.MinimizeOffsetIntWithSlope(0, 
                         Quad_offset_dac, ref crit_q, offset_tol * sc_inv_iqg, CheckItErr,
                         ULevel, LLevel, 35, ref q_err, this.MinimizeOffset_QuadDac);
                     Prev_adj = "QUAD_OFF";
@@ -1419,7 +1419,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments
                     i_err = Double.NaN;
                     ULevel = 0x3FFF; //14 bit max.
                     LLevel = 0;
-                    I_c_off_dac = (int)Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments.RFMeasurementTools.MinimizeOffset.MinimizeOffsetIntWithSlope(
+                    I_c_off_dac = Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments.RFMeasurementTools.MinimizeOffset.MinimizeOffsetIntWithSlope(
                         0, I_c_off_dac, ref crit_i, iq_gain_tol * sc_inv_iqg, CheckItErr, 
                         ULevel, LLevel, 35, ref i_err, this.MinimizeOffset_IDac);
                     Prev_adj = "I_OFF";
@@ -1435,7 +1435,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments
                     ofst_err = Double.NaN;
                     ULevel = 0x3FFF; //14 bit max.
                     LLevel = 0;
-                    Q_c_off_dac = (int)Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments.RFMeasurementTools.MinimizeOffset.MinimizeOffsetIntWithSlope(
+                    Q_c_off_dac = Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments.RFMeasurementTools.MinimizeOffset.MinimizeOffsetIntWithSlope(
                         0, Q_c_off_dac, ref crit_g, iq_gain_tol * sc_inv_iqg, CheckItErr,
                         ULevel, LLevel, 35, ref ofst_err, this.MinimizeOffset_QDac);
                     Prev_adj = "Q_OFF";
@@ -1451,7 +1451,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments
                         Which = "IQ_GAIN_" + Cal_Source + "_" + adj_type;
                     else Which = "IQ_GAIN_PATH1_" + adj_type;
                     gain_err = Double.NaN;
-                    scaleFactor = (double)Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments.RFMeasurementTools.MinimizeOffset.MinimizeOffsetWithSlope(0, 
+                    scaleFactor = Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments.RFMeasurementTools.MinimizeOffset.MinimizeOffsetWithSlope(0, 
                         scaleFactor, ref min_max_span, quad_tol * sc_inv_iqg, CheckItErr,
                         maxSlope, minSlope, 35, ref gain_err, pminc, this.MinimizeOffset_IQGain);
                     Prev_adj = "IQ_GAIN_OFF";
@@ -1475,7 +1475,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments
                 else Which = "I_OFF_FINE_" + adj_type;
             ULevel = 0xFFF;
             LLevel = 0;
-            I_fine_off_15bDac = (int)Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments.RFMeasurementTools.MinimizeOffset.MinimizeOffsetIntWithSlope(
+            I_fine_off_15bDac = Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments.RFMeasurementTools.MinimizeOffset.MinimizeOffsetIntWithSlope(
                 0, I_fine_off_15bDac, ref crit_i, iq_gain_tol * sc_inv_iqg, CheckItErr,
                 ULevel, LLevel, 35, ref i_err, this.MinimizeOffset_IOffFine);
 
@@ -1487,7 +1487,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments
                 else Which = "Q_OFF_FINE_" + adj_type;
             ULevel = 0xFFF;
             LLevel = 0;
-            Q_fine_off_15bDac = (int)Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments.RFMeasurementTools.MinimizeOffset.MinimizeOffsetIntWithSlope(
+            Q_fine_off_15bDac = Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments.RFMeasurementTools.MinimizeOffset.MinimizeOffsetIntWithSlope(
                 0, Q_fine_off_15bDac, ref crit_g, iq_gain_tol * sc_inv_iqg, CheckItErr,
                 ULevel, LLevel, 35, ref ofst_err, this.MinimizeOffset_QOffFine);
             //Turn off i/q if we enabled it

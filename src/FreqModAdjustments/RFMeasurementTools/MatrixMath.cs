@@ -57,7 +57,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments.RFMeasuremen
 
             for (i = lowerBound; i <= upperBound; i++)
             {
-                det = det * ((double[,])temp)[i, i];
+                det = det * temp[i, i];
             }
 
             return det;
@@ -86,7 +86,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments.RFMeasuremen
 
             for (int i = indx0; i <= limit1; i++)
             {
-                col = (double[])GetMatrixColumn(y, i);
+                col = GetMatrixColumn(y, i);
                 LUBksb(temp, index, col);
 
                 PutMatrixColumn(y, col, i);
@@ -272,7 +272,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments.RFMeasuremen
                     temp = 0;
                     for (i = indx0; i <= indx1; i++)
                     {
-                        temp = (double)(temp + ((double)matrixA.GetValue(row, i) * (double)matrixB.GetValue(i, col)));
+                        temp = temp + ((double)matrixA.GetValue(row, i) * (double)matrixB.GetValue(i, col));
                         result[row, col] = temp;
                     }
                 }
@@ -326,7 +326,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments.RFMeasuremen
                     temp = 0;
                     for (i = indx0; i <= indx1; i++)
                     {
-                        temp = (double)(temp + ((double)matrix.GetValue(row, i) * (double)vector.GetValue(i)));
+                        temp = temp + ((double)matrix.GetValue(row, i) * (double)vector.GetValue(i));
                         result[row] = temp;
                     }
                 }

@@ -141,7 +141,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments.RFMeasuremen
                 previousResult = signOfDelta;
                 // Records which side of the target the last measurement fell on, so a later sign
                 // change shows that the target was crossed.
-                signOfPrevious = (int)Math.Sign(desiredMeas - measurementDelta);
+                signOfPrevious = Math.Sign(desiredMeas - measurementDelta);
 
                 while (true)
                 {
@@ -203,7 +203,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments.RFMeasuremen
                         CalculateFirstVal(desiredMeas, val1, measurementDelta, m_slope, lowerBound, upperBound,
                             defaultStep, initialValue, ref delta, ref signOfDelta, ref val2);
                         previousResult = signOfDelta;
-                        signOfPrevious = (int)Math.Sign(desiredMeas - measurementDelta);
+                        signOfPrevious = Math.Sign(desiredMeas - measurementDelta);
                     }
                     else
                     {
@@ -211,7 +211,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments.RFMeasuremen
                         // point (val1, measurementDelta).
                         previousMeasurement = MeasureValueResolution(val2, resolution, ref m_slope, measure);
                         
-                        signOfCurrent = (int)Math.Sign(desiredMeas - previousMeasurement);
+                        signOfCurrent = Math.Sign(desiredMeas - previousMeasurement);
                         /*
                          * converged success
                          */ 
@@ -345,7 +345,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments.RFMeasuremen
                         {
                             nextValue = lowerBound + 1;
                             delta = nextValue - val2;
-                            signOfDelta = (int)Math.Sign(delta);
+                            signOfDelta = Math.Sign(delta);
                         }
                         else
                         {
@@ -365,7 +365,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments.RFMeasuremen
                                 delta = (desiredMeas - previousMeasurement) * m_slope;
                             }
 
-                            signOfDelta = (int)Math.Sign(delta);
+                            signOfDelta = Math.Sign(delta);
                             if (Math.Abs(delta) > 10 * defaultStep)
                             {
                                 // Caps the step at ten default steps; if the capped step merely
@@ -404,7 +404,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments.RFMeasuremen
                                 else if (val2 - 1 > lowerBound) delta = -1;
                                 nextValue = val2 + (int)Math.Round(delta);
                             }
-                            signOfDelta = (int)Math.Sign(delta);
+                            signOfDelta = Math.Sign(delta);
                         }
 
                         if (nextValue >= upperBound || nextValue <= lowerBound)
@@ -618,7 +618,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments.RFMeasuremen
             if (slope != 0)
             {
                 delta = (desiredMeas - meas1) * slope;
-                signOfDelta = (int)Math.Sign(delta);
+                signOfDelta = Math.Sign(delta);
                 if (Math.Abs(delta) > 10 * defaultStep) delta = signOfDelta * 10 * defaultStep;
                 if (Math.Abs(delta) < 1) delta = signOfDelta;
                 val2 = val1 + (int)Math.Round(delta);
@@ -627,7 +627,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments.RFMeasuremen
                 {
                     if (val2 > upperBound) val2 = upperBound - 1; else val2 = lowerBound + 1;
                     delta = val2 - val1;
-                    signOfDelta = (int)Math.Sign(delta);
+                    signOfDelta = Math.Sign(delta);
                 }
             }
             else
@@ -640,7 +640,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments.RFMeasuremen
                     delta = defaultStep;
 
                 val2 = val1 + (int)Math.Round(delta);
-                signOfDelta = (int)Math.Sign(delta);
+                signOfDelta = Math.Sign(delta);
             }
         }
 

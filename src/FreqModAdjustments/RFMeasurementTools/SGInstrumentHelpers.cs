@@ -600,7 +600,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments.RFMeasuremen
                 //gain_dac = (gain_i_Linear - atten_caldac(1)) / (atten_caldac(2)/4096)
                 //which is: (atten_caldac(1) - atten_caldac(2))/(atten_caldac(2)/4096) -
 
-                iDacVal = (int)Math.Round(iAttenCal[0] + (((double)iAttenCal[1] / ((double)maxDACVal)) * i) + iattenAtot, 0);
+                iDacVal = (int)Math.Round(iAttenCal[0] + ((iAttenCal[1] / ((double)maxDACVal)) * i) + iattenAtot, 0);
                 temp_q = (int)(temp_i / iqGainRatio); //this may need to be rounded, kept separate for error checking (round(maxGainLatchVal/gainRatio));
                 i = temp_q;
 
@@ -615,7 +615,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments.RFMeasuremen
                         qattenAtot = qattenAtot + (int)qAttenCal[n + 2];
                     }
                 }
-                qDacVal = (int)Math.Round(qAttenCal[0] + (((double)qAttenCal[1] / ((double)maxDACVal)) * i) + qattenAtot, 0);
+                qDacVal = (int)Math.Round(qAttenCal[0] + ((qAttenCal[1] / ((double)maxDACVal)) * i) + qattenAtot, 0);
             }
             else
             {
@@ -624,7 +624,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments.RFMeasuremen
                 // gain_dac = (gain_i_Linear - atten_caldac(1)) / (atten_caldac(2)/4096)
                 //which is: (atten_caldac(1) - atten_caldac(2))/(atten_caldac(2)/4096) -
 
-                i = (int)maxGainLatchVal;
+                i = maxGainLatchVal;
                 temp_q = i;
                 temp_i = i;
                 for (int n = numGainLatchBits - 1; n >= 0; n--)
