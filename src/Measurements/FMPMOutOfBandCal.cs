@@ -394,7 +394,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
                 // so a stored 0.6 becomes 0.54. A zero reading at 150 kHz would divide by zero and
                 // write Infinity or NaN to the instrument.
                 double ProportionalValue = FreqVsPMDevOffset30kHzAt100kDev_Hz_fn/FreqVsPMDevOffset150kHzAt100kDev_Hz_Ib;
-                double tempVar = (double) mYoConstArray[4];
+                double tempVar = mYoConstArray[4];
                 tempVar *= ProportionalValue;
                 mYoConstArray[4] = tempVar;
                 mDut.WriteCal(mYOConstCalArrayName, 4, mYoConstArray[4]);
@@ -432,7 +432,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
                 ProportionalValue = FreqVsPMDevOffsetIbRef_Hz_fn / FreqVsPMDevOffset30kHzAt100kDev_Hz_fn;
                 // Element 0 of the gain trim is scaled by the 200 Hz over 30 kHz deviation ratio.
                 // The result is only stored by the WriteCal below.
-                double yoFmGain0Tmp = (double) mYoFmGainArray[0];
+                double yoFmGain0Tmp = mYoFmGainArray[0];
                 yoFmGain0Tmp *= ProportionalValue;
                 mYoFmGainArray[0] = yoFmGain0Tmp;
                 
@@ -571,7 +571,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
                 
                 //functions ratio part
                 double tmp1 = Meas_dev_ib / Meas_dev_fn;
-                double yoFmGain1Tmp = (double) mYoFmGainArray[1];
+                double yoFmGain1Tmp = mYoFmGainArray[1];
                 yoFmGain1Tmp *= tmp1;
                 mYoFmGainArray[1] = yoFmGain1Tmp;
 
@@ -691,7 +691,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
 
                 //functions ratio
                 double ratio = Meas_dev_ib / Meas_dev_fn;
-                double yoFmGain2Tmp = (double)mYoFmGainArray[2];
+                double yoFmGain2Tmp = mYoFmGainArray[2];
                 yoFmGain2Tmp *= ratio;
                 mYoFmGainArray[2] = yoFmGain2Tmp;
                 

@@ -19,7 +19,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
     /// <summary>
     /// Algorithm id 490 identifies this step to the test framework.
     /// </summary>
-    [CalTestAlgorithmAttribute((int)490, "FM PM Frequency Compensation Cal", OperationTypeEnum.Normal, OperationRecoverTypeEnum.Normal)]
+    [CalTestAlgorithmAttribute(490, "FM PM Frequency Compensation Cal", OperationTypeEnum.Normal, OperationRecoverTypeEnum.Normal)]
     [DesignerCategory("Code")]
     public class FMPMYOFreqCompCal : PsgAdjustmentBase
     {

@@ -435,7 +435,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
 
           // Element 3 of the FM constants array is the reference FM2 offset DAC value applied
           // while any path is trimmed.
-          double ref_target_value = (double)mFMConstArray[3];
+          double ref_target_value = mFMConstArray[3];
 
 
           mDut.WriteLatch(mRefBoardName + ": FM2_OFFSET_DAC", ref_target_value);

@@ -189,11 +189,11 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
         {
             if (mPassStatus == true)
             {
-                return (PrimaryOutcome)PrimaryOutcome.Top_Pass;
+                return PrimaryOutcome.Top_Pass;
             }
             else
             {
-                return (PrimaryOutcome)PrimaryOutcome.Fail;
+                return PrimaryOutcome.Fail;
             }
         }
 

@@ -481,7 +481,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements {
 				double pset = biasSetting.ReadSetting();
                 // The stored table value can differ from the live DAC reading; that difference is
                 // kept and added back to the minimized setting so the stored row keeps its offset.
-                double biasDacOffset = (double)(mAlcModBiasArray[rfLoop] - pset);
+                double biasDacOffset = mAlcModBiasArray[rfLoop] - pset;
                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Info, String.Format("Freq_MHz = {0}, Pcal = {1}, BiasDacOffset = {2}", mFreqIndexArray[rfLoop] / 1E6, calPower, biasDacOffset));
  
                 minimizeIt.SettingValue = pset;

@@ -1063,7 +1063,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
                 ((ISourceAdjustment)mDut).WriteDevice(string.Format(SourceRadio1MtoneArbSetupTableRow, i, 0, 45, "ON")); // negative freqs
 
             if (Num_tones != Num_tones_rf)
-                ((ISourceAdjustment)mDut).WriteDevice(string.Format(SourceRadio1MtoneArbSetupTableRow, (int)(Num_tones_rf / 2) + 1, 0, 0, "OFF")); // turn off negative freqs
+                ((ISourceAdjustment)mDut).WriteDevice(string.Format(SourceRadio1MtoneArbSetupTableRow, Num_tones_rf / 2 + 1, 0, 0, "OFF")); // turn off negative freqs
             ((ISourceAdjustment)mDut).WriteDevice(string.Format(SourceRadio1MtoneArbSetupStore, "I_TONES"));
 
             //Q path test tones
@@ -1077,7 +1077,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
                 ((ISourceAdjustment)mDut).WriteDevice(string.Format(SourceRadio1MtoneArbSetupTableRow, i, 0, k, "ON")); // negative freqs
 
             if (Num_tones != Num_tones_rf)
-                ((ISourceAdjustment)mDut).WriteDevice(string.Format(SourceRadio1MtoneArbSetupTableRow, (int)(Num_tones_rf / 2) + 1, 0, 0, "OFF"));
+                ((ISourceAdjustment)mDut).WriteDevice(string.Format(SourceRadio1MtoneArbSetupTableRow, Num_tones_rf / 2 + 1, 0, 0, "OFF"));
             ((ISourceAdjustment)mDut).WriteDevice(string.Format(SourceRadio1MtoneArbSetupStore, "Q_TONES"));
 
             //IQ path test tones

@@ -432,13 +432,13 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
             {
                 amDestString = "AM2";
             }
-            mDut.WriteDevice(Convert.ToString(amDestString) + ":STAT OFF");
+            mDut.WriteDevice(amDestString + ":STAT OFF");
             mDut.OperationComplete();
             // The reference power is taken with this path's modulation turned off.
             double amOffValue = mPowerSensorMeasObj.MakeMeas();
 
 			mDut.AMType=PsgAnalogModulationAMTypeEnum.Linear;
-            mDut.WriteDevice(Convert.ToString(amDestString) + ":STAT ON");
+            mDut.WriteDevice(amDestString + ":STAT ON");
             if (mDut.OptionPresent("H43"))
                 mDut.WriteDevice("AM: POL NORM");
             mDut.OperationComplete();

@@ -263,11 +263,11 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
             //set the voltage appropriately
             mDut.WriteDevice("DIAG:MODS" + diagSource + ":DC GND");
             mDut.WriteLatch("SYNTH: MOD_MUX", 14);                      // Theoretically already done. MPG_RCLOSED
-            double measured0V = MeasureFrequencySA_Hz((double)1E9) / 1E6;
+            double measured0V = MeasureFrequencySA_Hz(1E9) / 1E6;
             LogVerbosityEnum logverb0 = LogVerbosityEnum.EverythingLevelVerbose;
             LoggingUtils.WriteTextBasedOnVerbosity(logverb0,"Frequency with 0V applied to " + source + " input = " + measured0V + " MHz");
             mDut.WriteDevice("DIAG:MODS" + diagSource + ":DC MIN");      // -2V
-            double measuredMax = MeasureFrequencySA_Hz((double)1E9) / 1E6;
+            double measuredMax = MeasureFrequencySA_Hz(1E9) / 1E6;
             LogVerbosityEnum logverb1 = LogVerbosityEnum.EverythingLevelVerbose;
             LoggingUtils.WriteTextBasedOnVerbosity(logverb1,"Frequency with -2V applied to " + source + " input = " + measuredMax + " MHz");
             // The shift in Hz is divided by 262144 to convert it into a gain value. Example: a 0.2

@@ -354,11 +354,11 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
                     // The first interpolation turns the frequency into a fractional position
                     // between lbFreqIndex and ubFreqIndex. The second uses that position to
                     // interpolate the measured values.
-                    RFSymbolBoundary = MiscUtils.linearInterpolate(mFreqIndexArray[x] / (nyquistRate * mSymbolRate_Hz), (double)OneOverEffCalFrequency[lbFreqIndex], (double)lbFreqIndex,
-                                 (double)OneOverEffCalFrequency[ubFreqIndex], (double)ubFreqIndex);
+                    RFSymbolBoundary = MiscUtils.linearInterpolate(mFreqIndexArray[x] / (nyquistRate * mSymbolRate_Hz), OneOverEffCalFrequency[lbFreqIndex], (double)lbFreqIndex,
+                                 OneOverEffCalFrequency[ubFreqIndex], (double)ubFreqIndex);
 
-                    mCalArray[x] = MiscUtils.linearInterpolate(RFSymbolBoundary, (double)lbFreqIndex, (double)OneOverEffMeasured[lbFreqIndex],
-                                 (double)ubFreqIndex, (double)OneOverEffMeasured[ubFreqIndex]);
+                    mCalArray[x] = MiscUtils.linearInterpolate(RFSymbolBoundary, (double)lbFreqIndex, OneOverEffMeasured[lbFreqIndex],
+                                 (double)ubFreqIndex, OneOverEffMeasured[ubFreqIndex]);
 
                     if (mFreqIndexArray[x] > 2e10)
                     {

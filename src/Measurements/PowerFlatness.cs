@@ -267,13 +267,13 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
                     PauseService.Check(this);
 
                     List<String> pt;
-                    if ((pt = MiscUtils.DataPtString((Object[])adjArgs)).Count <= 0)
+                    if ((pt = MiscUtils.DataPtString(adjArgs)).Count <= 0)
                         throw new Exception("Invalid driving data for " + mTestName);
 
                     String arrayName = pt[0];
 
                     List<Double> pv;
-                    if ((pv = MiscUtils.DataPtValue((Object[])adjArgs)).Count != 3)
+                    if ((pv = MiscUtils.DataPtValue(adjArgs)).Count != 3)
                         throw new Exception("Invalid driving data for " + mTestName);
 
                     switch (arrayName.ToUpper())

@@ -302,9 +302,9 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
                         for (attenCardIndex = 0; attenCardIndex < mAttenCardLookup["Atten dB"].Count && mPassStatus; attenCardIndex++)
                         {
                             //read the latch number and key string for the card
-                            cardAtten_dB = Convert.ToDouble(((int)((List<object>)mAttenCardLookup["Atten dB"])[attenCardIndex]));
-                            cardLatchValue = Convert.ToDouble(((int)((List<object>)mAttenCardLookup["Latch Val"])[attenCardIndex]), System.Globalization.CultureInfo.InvariantCulture);
-                            keyString = (string)((List<object>)mAttenCardLookup["Key String"])[attenCardIndex];
+                            cardAtten_dB = Convert.ToDouble(((int)mAttenCardLookup["Atten dB"][attenCardIndex]));
+                            cardLatchValue = Convert.ToDouble(((int)mAttenCardLookup["Latch Val"][attenCardIndex]), System.Globalization.CultureInfo.InvariantCulture);
+                            keyString = (string)mAttenCardLookup["Key String"][attenCardIndex];
 
                             // check to see if the gain stage is calibrated
                             if (!CardIsCalibrated(cardLatchValue))

@@ -316,7 +316,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
             const double mBaseVernier = 32768; // Center value of the DAC token.
 
             // Turn the vernier attenuator back to 0
-            mDut.WriteLatch("SYNTH: PRESTO_51", (double)mBaseVernier);
+            mDut.WriteLatch("SYNTH: PRESTO_51", mBaseVernier);
             MiscUtils.sleep(mWaitTime);
 
             double V17 = mDut.ReadLatch("SYNTH: PRESTO_51");

@@ -102,7 +102,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
                 mDut.QueryDevice("DIAG:FRACN:FREQ?", out cvco);
                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.detail, "DUT Freq= " + dut_freq + " VCO Freq= " + cvco);
 
-                dac = (double)mFracNPretuneCalArray[i];
+                dac = mFracNPretuneCalArray[i];
                 mDut.WriteLatch("SYNTH: PRETUNE_DAC", dac);
                 // Gives the loop time to settle after the DAC write before the first reading.
                 Thread.Sleep(sleeptime);

@@ -21,7 +21,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
     /// Algorithm id 455 is the key the test framework uses to find this step, so changing it
     /// detaches the step from its sequence.
     /// </summary>
-    [CalTestAlgorithmAttribute((int)455, "KV vs Frequency Cal (UNY || HNY)", OperationTypeEnum.Normal, OperationRecoverTypeEnum.Normal)]
+    [CalTestAlgorithmAttribute(455, "KV vs Frequency Cal (UNY || HNY)", OperationTypeEnum.Normal, OperationRecoverTypeEnum.Normal)]
     [DesignerCategory("Code")]
     public class UnyKVvsFrequencyCal : PsgAdjustmentBase
     {
