@@ -513,7 +513,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments
                             // LBOUT. Newer boards (hwVers > 150) then switch to the ALC prefix for
                             // the ABUS node.
                             Prefix = ((Meas_freqHz > BandSwitch) ? "MID: IQ20_" : "LBOUT: ");
-                            Alc_ref_dac = 2048;
+                            Alc_ref_dac = Alc_ref_st;
                             Gain_adjust_dac = Gain_adjust_st;
                             Quad_dac = Quad_st;
                             if (Meas_freqHz > BandSwitch)

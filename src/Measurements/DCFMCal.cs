@@ -122,7 +122,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
             mDut.OperationComplete();
             mDut.WriteCalArray(mCalArrayName, mCalArray);
             mDut.Amplitude_dBm = 0;
-            mDut.Frequency_MHz = 1000;
+            mDut.Frequency_MHz = mSetFreq_MHz;
             mDut.RFState = true;
 
             // Measure frequency with FM off first.

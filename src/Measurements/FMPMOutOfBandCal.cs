@@ -350,7 +350,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
 
 
             // need to set FUNC GEN Output
-            if (mFunctionGenerator.ResolveVoltage(0.7071, mTolerance, out actualVrms) == false)
+            if (mFunctionGenerator.ResolveVoltage(mFuncGenDesired_vrms, mTolerance, out actualVrms) == false)
                 return false;
 
            
@@ -362,7 +362,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
             mFunctionGenerator.WaveformFrequency_kHz = 150;
 
             // at the new FREQ need to set FUNC GEN Output
-            if (mFunctionGenerator.ResolveVoltage(0.7071, mTolerance, out actualVrms) == false)
+            if (mFunctionGenerator.ResolveVoltage(mFuncGenDesired_vrms, mTolerance, out actualVrms) == false)
                 return false;
 
             
@@ -520,7 +520,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
             mFunctionGenerator.WaveformFrequency_kHz = .3;
                
  
-            if (mFunctionGenerator.ResolveVoltage(0.7071, .0004, out actualVrms) == false)
+            if (mFunctionGenerator.ResolveVoltage(mFuncGenDesired_vrms, .0004, out actualVrms) == false)
                 return false;
 
             //'use the value we measured to drive the unit

@@ -140,7 +140,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
         bool m_test_Successful = false;
 
         private bool CheckItErr = true;
-        private int[] CalIndexPtr = new int[8];
+        private int[] CalIndexPtr = new int[Num_conditions];
         private double Period = double.NaN;
         private double Avgs = double.NaN;
         private double I_RefValue = double.NaN;
@@ -152,16 +152,16 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
         private double QMaxTone = 0.0;
         private double ToneFreq = double.NaN;
         private double Max_tone_ampl = double.NaN;
-        private double[] Delta = new double[6];
-        private string[] Conditions = new string[8];
-        private string[] I_mag_cal = new string[8];
-        private string[] Q_mag_cal = new string[8];
-        private double[][] Orig_Tone_freq = new double[4][];
-        private double[][] Tone_freq = new double[4][];
-        private double[,][] Orig_I_tone_ampl_ln = new double[4, 8][];
-        private double[,][] I_tone_ampl_ln = new double[4, 8][];
-        private double[,][] Orig_Q_tone_ampl_ln = new double[4, 8][];
-        private double[,][] Q_tone_ampl_ln = new double[4, 8][];
+        private double[] Delta = new double[CalcDeltaLoop];
+        private string[] Conditions = new string[Num_conditions];
+        private string[] I_mag_cal = new string[Num_conditions];
+        private string[] Q_mag_cal = new string[Num_conditions];
+        private double[][] Orig_Tone_freq = new double[Num_filters][];
+        private double[][] Tone_freq = new double[Num_filters][];
+        private double[,][] Orig_I_tone_ampl_ln = new double[Num_filters, Num_conditions][];
+        private double[,][] I_tone_ampl_ln = new double[Num_filters, Num_conditions][];
+        private double[,][] Orig_Q_tone_ampl_ln = new double[Num_filters, Num_conditions][];
+        private double[,][] Q_tone_ampl_ln = new double[Num_filters, Num_conditions][];
 
         /// <summary>
         /// Main Constructor
@@ -326,8 +326,6 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
             Iq_time_skew_cf = Helpers.GetCalibrationArray(IqTimeskewCalFactors);
             IQFiltFreq = Helpers.GetCalibrationArray(IqBbExtOutFiltFreq);
 
-            int Num_conditions = 8;                            // Total number of conditions
-            int Num_filters = 4;                               // Total number of filters
             int test_filters = 0;                               // Number of unblocked filters
             int steps;
 

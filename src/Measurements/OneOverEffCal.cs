@@ -51,7 +51,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
         /// The order of these rates matters: index 0 must be the 1e6 reference that line 257
         /// divides by.
         /// </summary>
-        private List<double> SymbolRates = new List<double> { 1e6, 10e3 };
+        private List<double> SymbolRates = new List<double> { mSymbolRate_Hz, 10e3 };
         
         /// <summary>
         /// Initializes a new instance of the <see cref="OneOverEffCal"/> class.
