@@ -667,8 +667,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments
                                 Fit_theta[i - LOWER_BOUND] = Tone_theta[arCondIdx, arCond][i];
                             }
                         }
-                        double[] res_array = new double[2];
-                        res_array = Curvefit(Fit_freq, Fit_theta, 1, Num_tones_ts);
+                        double[] res_array = Curvefit(Fit_freq, Fit_theta, 1, Num_tones_ts);
                         double Phase_offset_rad = res_array[0];
                         // The first-order fit of phase against frequency gives a slope in rad/Hz.
                         // Dividing by 2π gives seconds and 1e9 converts to ns, rounded to 3

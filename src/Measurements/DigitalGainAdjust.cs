@@ -686,9 +686,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
             double icmtMaxFreq_MHz = mMaxCalFreq_Hz / 1.0e6;
 
             //changed from a populated array list to a hashtable with direct indexing.
-            Hashtable dacHashtable = new Hashtable();
-
-            dacHashtable = UpdateDacHashtable();
+            Hashtable dacHashtable = UpdateDacHashtable();
             /************** variables and arrays ***************/
 
             /************** "Set beginning SCPI commands" ***************/
@@ -790,9 +788,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
                             // itself ran with it open.
                             mDut.AlcOpen = true;
                             ((IInstrument)mDut).OperationComplete();
-                            double dac2Value = -999;
-                            
-                            dac2Value = UpdateOutputGainAdjustArrayForDeltaDB(powerSensorMeasObj, gainAdjModBiasDacSettingObj, alcModOffsetDacSettingObj, excessGaindB, dacValue, "LBOUT: GAIN_ADJ_MOD_BIAS_DAC", frequencyCounter);
+                            double dac2Value = UpdateOutputGainAdjustArrayForDeltaDB(powerSensorMeasObj, gainAdjModBiasDacSettingObj, alcModOffsetDacSettingObj, excessGaindB, dacValue, "LBOUT: GAIN_ADJ_MOD_BIAS_DAC", frequencyCounter);
 
                             //the RF chain safe gain range has a lower limit of 650
                             double outputGainAdjust2LowerBound = 650;
@@ -863,8 +859,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
             bool setSUFTToFactoryDefaultForPsgCost = true;
 
             double[] suftfreqRange = new double[4] { 3150, 2060, 1800, 1670 };//SUFT_FREQ_RANGE
-            Hashtable dacHashtable = new Hashtable();
-            dacHashtable = UpdateDacHashtable();
+            Hashtable dacHashtable = UpdateDacHashtable();
 
             ((ISourceAdjustment)mDut).WriteLatch("LBOUT: H_BYPASS", 0);
             ((ISourceAdjustment)mDut).WriteLatch("LBOUT: PWR_LIMIT_DAC", 4095);

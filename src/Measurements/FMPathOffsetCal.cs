@@ -541,9 +541,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
 
         private double FreqDevRead_Hz()
         {
-            double freq = double.NaN;
-            freq = MeasureFrequencySA_Hz(mExpectedRfFreq_Hz);
-            return freq;
+            return MeasureFrequencySA_Hz(mExpectedRfFreq_Hz);
 
         }
 

@@ -164,7 +164,6 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
             double maxFreq;
             double setFreq_MHz;
             int digLevelIndodBm = 16; // fixed at 16dBm
-            double dMaxFreq;
 
             List<Object[]> iqPowerFloorList = new List<object[]>();
             // A caller-supplied vars array is used as the single band marker, and its first
@@ -200,8 +199,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
                     startFreqIndex = GetStartFreqIndex("LB");
                     // maxFreq is in Hz. For example, a 6000 MHz instrument gives min(3.2e9, 6.0e9)
                     // = 3.2e9 Hz for LB.
-                    dMaxFreq = Math.Min(3200000000.0, mDut.MaxFrequency_MHz * 1000000.0); // in Hz
-                    maxFreq = dMaxFreq;
+                    maxFreq = Math.Min(3200000000.0, mDut.MaxFrequency_MHz * 1000000.0); // in Hz
                     setFreq_MHz = 200; // 200MHz
                     LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.L3, "Calibrating LB IQ Power Floor");
                 }

@@ -492,8 +492,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
             int numberAverage = 100;
             int settlingTime = 50;
 
-            int numberofSteps = 128;
-			numberofSteps = 1024;
+            int numberofSteps = 1024;
 
             // Each bus measurement averages 100 readings with a 50 ms settling time.
             AbusMeas abusMeasBef = new AbusMeas(mDut, "CPU: ACOM_ABUS", 0, numberAverage, settlingTime, numberofSteps);

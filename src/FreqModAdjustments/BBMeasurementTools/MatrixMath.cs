@@ -61,7 +61,6 @@ namespace Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments.BBMeasuremen
             var lob = matrix.GetLowerBound(0);
             var uob = matrix.GetUpperBound(0);
             var index = new double[rows];
-            var column = new double[rows];
             var LUMatrix = (double[,])matrix.Clone();
             var inverse = new double[rows, cols];
 
@@ -72,7 +71,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments.BBMeasuremen
             LUDecomp(LUMatrix, index, ref det);
             for (var i = lob; i <= uob; i++)
             {
-                column = GetMatrixColumn(inverse, i);
+                var column = GetMatrixColumn(inverse, i);
                 LUBksb(LUMatrix, index, column);
                 PutMatrixColumn(inverse, column, i);
             }

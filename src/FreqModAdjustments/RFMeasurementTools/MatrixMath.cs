@@ -73,7 +73,6 @@ namespace Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments.RFMeasuremen
             int limit1 = matrix.GetUpperBound(0);
 
             double[] index = new double[m_row];
-            double[] col = new double[m_row];
 
             double[,] temp = (double[,])matrix.Clone();
 
@@ -86,7 +85,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.FreqModAdjustments.RFMeasuremen
 
             for (int i = indx0; i <= limit1; i++)
             {
-                col = GetMatrixColumn(y, i);
+                double[] col = GetMatrixColumn(y, i);
                 LUBksb(temp, index, col);
 
                 PutMatrixColumn(y, col, i);
