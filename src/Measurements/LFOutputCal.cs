@@ -131,10 +131,10 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
                 AgInstReporting.MiscUtils.sleep(200);
                 measuredVolts = mDigitalMultiMeter.MeasureInput;
 
-                // The DMM measures AC RMS, so the peak setting is converted to RMS. With 1.0 V
-                // peak the expected RMS is 0.7071 V; a reading of 0.75 V gives 2 * 1.0 / 0.75 /
-                // 1.4142 = 0.943. A reading of zero makes the gain infinite, and the range check
-                // below rejects it.
+                // The DMM measures AC RMS, so the peak setting is converted to RMS, and it reads
+                // the output unloaded, at twice its level into 50 ohm: a 1.0 V peak setting reads
+                // 1.414 V, and a reading of 1.5 V gives 2 * 1.0 / 1.5 / 1.4142 = 0.943. A reading
+                // of zero makes the gain infinite, and the range check below rejects it.
                 actualcalGain = 2 * mCalVoltsPeak / measuredVolts / Math.Sqrt(2);
                 lastValue = mDut.ReadLatch("AMG: LF_OUT_DAC");
                 // When the gain is in range the latch is scaled, the output read again and the latch
