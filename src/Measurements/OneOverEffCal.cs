@@ -93,8 +93,6 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
 
         private void InitializeDutAndEte()
         {
-            int dutTimeOut;
-            int singleSweepTimeOut_Sec = 10;
             int allowableDelta_dB = 5;
 
             mDut.PowerOnPreset();
@@ -123,27 +121,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
             {
             }
 
-            // save the old PSG timeout and increase to allow enough time for the
-            // modulation to load
-            dutTimeOut = mDut.TimeOut_ms;
-            // The timeout is raised to 10 s while the modulation loads and is restored straight
-            // after OperationComplete.
-            mDut.TimeOut_ms = singleSweepTimeOut_Sec * 1000;
-
-            // set the source to real-time custom IQ modulation
-
-            mDut.TurnOnRealTimeCustomIQMod(CustomIQModDataSequenceEnum.PN9, CustomIQModFilterTypeEnum.Nyquist,
-                CustomIQModulationType.QPSK, mSymbolRate_Hz);
-            
-            mDut.OperationComplete();
-
-            // restore the old PSG timeout
-            mDut.TimeOut_ms = dutTimeOut;
-
-            // reapply the custom filter alpha
-            mDut.CustomIQModFilterAlpha = mFilterAlpha;
-            mDut.CustomIQModFilterEvmOptimize = false;
-            mDut.OperationComplete();
+            TurnOnCustomIQMod(mSymbolRate_Hz);
 
             mDut.IQAttenState = IQAttenEnum.Normal;
             mDut.SetVernier(VernierLevelEnum.On);
@@ -217,6 +195,33 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
             return Status;
         }
 
+        private void TurnOnCustomIQMod(double symbolRate_Hz)
+        {
+            int singleSweepTimeOut_Sec = 10;
+
+            // save the old PSG timeout and increase to allow enough time for the
+            // modulation to load
+            int dutTimeOut = mDut.TimeOut_ms;
+            // The timeout is raised to 10 s while the modulation loads and is restored straight
+            // after OperationComplete.
+            mDut.TimeOut_ms = singleSweepTimeOut_Sec * 1000;
+
+            // set the source to real-time custom IQ modulation
+
+            mDut.TurnOnRealTimeCustomIQMod(CustomIQModDataSequenceEnum.PN9, CustomIQModFilterTypeEnum.Nyquist,
+                CustomIQModulationType.QPSK, symbolRate_Hz);
+            
+            mDut.OperationComplete();
+
+            // restore the old PSG timeout
+            mDut.TimeOut_ms = dutTimeOut;
+
+            // reapply the custom filter alpha
+            mDut.CustomIQModFilterAlpha = mFilterAlpha;
+            mDut.CustomIQModFilterEvmOptimize = false;
+            mDut.OperationComplete();
+        }
+
         private bool PerformOneOverEffCal(double CalFreqMHz)
         {
             bool stepStatus = true;
@@ -231,17 +236,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
             foreach (double symbolRate in SymbolRates)
             {
                 PauseService.Check(this);
-                int dutTimeOut = mDut.TimeOut_ms;
-                mDut.TimeOut_ms = 10 * 1000;
-                mDut.TurnOnRealTimeCustomIQMod(CustomIQModDataSequenceEnum.PN9, CustomIQModFilterTypeEnum.Nyquist,
-                CustomIQModulationType.QPSK, symbolRate);
-                mDut.OperationComplete();
-                mDut.TimeOut_ms = dutTimeOut;
-
-                // reapply the custom filter alpha
-                mDut.CustomIQModFilterAlpha = mFilterAlpha;
-                mDut.CustomIQModFilterEvmOptimize = false;
-                mDut.OperationComplete();
+                TurnOnCustomIQMod(symbolRate);
 
                 // The span scales with the symbol rate: 5 MHz at 1e6 symbols per second and 0.05
                 // MHz at 10e3.
