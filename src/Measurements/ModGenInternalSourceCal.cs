@@ -57,9 +57,9 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
             mDigitalMultiMeter.Preset();
             mDigitalMultiMeter.DmmMeasureMode = "DCV";
             mDigitalMultiMeter.PowerLineCycles = 2;
-            // The latch is written before the reset, so the reset happens with it already set.
-            mDut.WriteLatch("CPU: ABUS_OUT", 1.0);
+            // The latch is written after the reset, which would clear it.
             mDut.Reset();
+            mDut.WriteLatch("CPU: ABUS_OUT", 1.0);
 
             // These arrays are filled in place by performInternalSourceOffsetCal.
             mFgen1OffsetArray = GetCalArrayForReadWrite("FGEN1 OFFSET DAC");
