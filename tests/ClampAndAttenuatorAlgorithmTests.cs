@@ -75,6 +75,7 @@ namespace Tests
             double[] array = CalArray(output, "ALC POWER LIMIT");
             Assert.Equal(stored, array[0], 9);
             Assert.Equal(stored, array[1], 9);
+            Assert.Equal(150, array[2], 9);   // above 2 GHz: not capped, no counts added
         }
 
         private static readonly Dictionary<string, Action<JsonNode>> PowerClampFaults = new Dictionary<string, Action<JsonNode>>

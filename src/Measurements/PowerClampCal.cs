@@ -240,7 +240,6 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
                 double maxPwrSetting = mSystemValuesArray[3];
                 bool forceClamp;
                 bool compressedLvl;
-                double correctionDB = 0;
                 double attenDecrement_dB = 0;
                 double compressedLvlFreq_MHz;
 
@@ -286,6 +285,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
 
                     mMaxSpecPower = mDut.GetMaxSpecPower(mFreqIndexArray[mFreqIndex] / 1e6, true);
                     clampPwr = GetClampPower(arrayName, mCalFreq_MHz);
+                    double correctionDB = 0;
 
                     LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Verbose, "\n************* Freq = " + mCalFreq_MHz + " MHz ; Alc Pwr Limit = " + clampPwr + " dBm ************");
 
