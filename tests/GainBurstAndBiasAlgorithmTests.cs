@@ -53,11 +53,12 @@ namespace Tests
         /// <summary>
         /// The high-power mode calibrates array 4, which only a digital unit has: an analog unit
         /// writes nothing; on a digital unit the gain search at 500 MHz can't reach its target,
-        /// and the outlier handling that passes it leaves array 1 alone.
+        /// and the outlier handling that passes it stores 4095 and leaves array 1 alone; the
+        /// search at 1500 MHz starts again from the whole DAC range and finds 800.
         /// </summary>
         [Theory]
         [InlineData(false, null)]
-        [InlineData(true, "Cal array OUTPUT GAIN ADJUST 4: 2500, 3000, 3000")]
+        [InlineData(true, "Cal array OUTPUT GAIN ADJUST 4: 4095, 800, 3000")]
         public void LbBypassGainAdjustHighPowerModeWritesOnlyArray4OfADigitalUnit(bool digital, string array4)
         {
             var (exitCode, output) = HostRun.Run(LbBypass, "LbBypassGainAdjust", s =>
@@ -69,6 +70,8 @@ namespace Tests
                 {
                     s["readings"][DriveAbus][1]["of"] = "DUT.Latch.LBOUT: GAIN_ADJ_MOD_BIAS_DAC";
                     s["readings"][DriveAbus][3]["table"][0][1] = -6;
+                    s["readings"][DriveAbus][3]["table"][1][1] = -2.2;
+                    s["dut"]["maxFrequency_MHz"] = 2000;
                 }
             });
             Assert.Equal(0, exitCode);

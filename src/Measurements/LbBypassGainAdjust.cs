@@ -158,6 +158,11 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
 
             //Defines the desired measurment value
             MinimizeOffsetObj.DesiredMeas = desiredMeas;
+            // The retries below relax these on the shared object; each call starts from the
+            // caller's tolerance and the object's own limit and delay, and puts them back.
+            MinimizeOffsetObj.Tolerance = tolerance;
+            double settingLowerLimit = MinimizeOffsetObj.SettingLowerLimit;
+            int measDelay_ms = MinimizeOffsetObj.MeasObj.MeasDelay_ms;
 
             int iterationloop;
             int iterationCount;
@@ -244,6 +249,8 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
                     }
 
                 }
+                MinimizeOffsetObj.SettingLowerLimit = settingLowerLimit;
+                MinimizeOffsetObj.MeasObj.MeasDelay_ms = measDelay_ms;
             }
             else
             {
@@ -487,8 +494,8 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
                                     // by extrapolation. The first index gets 4095, each later
                                     // index gets the previous value plus 150, and the result is
                                     // capped at 4095. mPassStatus is then forced true, so the run
-                                    // continues. The stored value is overwritten below by
-                                    // ReadSetting.
+                                    // continues. The DAC is set to it, so that the ReadSetting
+                                    // below stores it.
                                     List<double> outlierArray = (calMode == "CAL_HP") ? mOutputGainAdjust4Array : mOutputGainAdjust1Array;
                                     if (FrequencyIndex == 0)
                                         outlierArray[FrequencyIndex] = 4095;
@@ -497,6 +504,7 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
 
                                     if (outlierArray[FrequencyIndex] >= 4095)
                                         outlierArray[FrequencyIndex] = 4095;
+                                    gainAdjustDac.ApplySetting(outlierArray[FrequencyIndex]);
 
                                     //allow it to pass no matter what
                                     mPassStatus = true;
