@@ -292,6 +292,36 @@ namespace Tests
             Assert.Contains("1004,4,-65,2", File.ReadAllLines(Path.Combine(folder, "Spurs1000MHz.csv")));
         }
 
+        /// <summary>
+        /// One spur beside the 1000 MHz carrier, seen by every analyzer window that holds it: at 1001 MHz, past the
+        /// last fine window (up to 1000.9 MHz) where the next cell starts, it is stored; 50 Hz below the second
+        /// harmonic, within one RBW (100 Hz), it is skipped.
+        /// </summary>
+        [Theory]
+        [InlineData(1.0, true, "1001,1,-70,2")]
+        [InlineData(999.99995, false, null)]
+        public void PsgSpurSearchSweepsBesideTheFineWindowsAndSkipsAHarmonicOnEitherSide(double offset_MHz, bool deltaRange, string row)
+        {
+            double spur_MHz = 1000 + offset_MHz;
+            Func<double, JsonArray> window = value => new JsonArray(new JsonArray(spur_MHz - 0.55, 0), new JsonArray(spur_MHz - 0.5, value),
+                new JsonArray(spur_MHz + 0.5, value), new JsonArray(spur_MHz + 0.55, 0));
+            var (exitCode, output, folder) = RunSpurSearch(s =>
+            {
+                s["properties"]["StopFreqMhz"] = 1000;
+                s["properties"]["SpurFreqDelta"] = deltaRange;
+                s["properties"]["ImpAbsoluteStartFreqMhz"] = 1995;
+                s["properties"]["ImpAbsoluteStopFreqMhz"] = 2005;
+                s["readings"]["SA.MarkerLevel_dBm"][2]["table"] = window(-70);
+                s["readings"]["SA.MarkerFrequency_MHz"][1]["table"] = window(offset_MHz);
+            });
+            Assert.Equal(0, exitCode);
+            string[] lines = File.ReadAllLines(Path.Combine(folder, "Spurs1000MHz.csv"));
+            if (row == null)
+                Assert.Single(lines);
+            else
+                Assert.Contains(row, lines);
+        }
+
         [Theory]
         [InlineData("carrier", "Carrier Power too low!! -40 dBm")]
         [InlineData("order", "Unable to find spur order, spur dissapeared!")]

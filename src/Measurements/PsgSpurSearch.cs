@@ -350,10 +350,10 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
                         }
                         mSA.FrequencySpan_MHz = mSASpan_MHz;
                         mSA.ResolutionBandwidth_MHz = mResBW_KHz / 1000.0;
-                        // The outer loop's += span then lands the next normal cell just past the
-                        // fine-swept region. Without this pull back, a strip up to one span wide
-                        // would be skipped.
-                        mSACenterFreq_MHz = mSACenterFreq_MHz - (mSASpan_MHz * 0.4);
+                        // The centre is now one fine step past the last window. Pulling it back
+                        // 0.6 span lets the outer loop's += span put the next normal cell's lower
+                        // edge on the last fine window's upper edge, so no strip is skipped.
+                        mSACenterFreq_MHz = mSACenterFreq_MHz - (mSASpan_MHz * 0.6);
                     }
                 }
 
@@ -485,9 +485,9 @@ namespace Agilent.CalTest.Modules.PsgCalibration.Measurements
                 for (int i = 0; i < numSpurs; i++)
                 {
                     // This skips peaks within one RBW of an exact multiple of the carrier. For
-                    // example, with a 1000 MHz carrier and 10 kHz RBW, a peak at 2000.005 MHz is
-                    // dropped as a harmonic.
-                    if (Math.Abs(foundSpurs[i].Freq_Mhz % mFreqMHz) < (mResBW_KHz/1000.0))
+                    // example, with a 1000 MHz carrier and 10 kHz RBW, a peak at 2000.005 MHz or
+                    // at 1999.995 MHz is dropped as a harmonic.
+                    if (Math.Abs(foundSpurs[i].Freq_Mhz - Math.Round(foundSpurs[i].Freq_Mhz / mFreqMHz) * mFreqMHz) < (mResBW_KHz/1000.0))
                         continue;
                     mSpurlist.Add(foundSpurs[i]);
                     PlotSpur(graph, curve, foundSpurs[i]);
